@@ -1,0 +1,14 @@
+using ValraRia.DataAccess;
+using MetroFramework.Forms;
+using System.Windows.Forms;
+
+namespace ValraRia.Model
+{
+    /// <summary>
+    /// Factory for PostgreSQL data access.
+    /// </summary>
+    public interface IDataAccess
+    {
+        PostgreSQLDataAccess CreatePostgreSQLDataAccess(string connectionString, bool isMetroUI);
+    }
+}

@@ -1,0 +1,32 @@
+using System.Data.Entity;
+using System.Web.Http;
+using System.Web;
+using System.Net.Http;
+using System.Data.SqlClient;
+using Microsoft.AspNet.Identity;
+using Microsoft.AspNet.Identity.Owin;
+using Microsoft.Owin.Security;
+using WelveRio.Models;
+using WelveRio.Models.ModelContexts.SQLServerContext;
+using WelveRio.Models.DataControllerModels;
+using WelveRio.Helpers;
+using WelveRio.Helpers.Constants;
+using MyLib.Linq;
+using MyLib.Linq.Database;
+using MyLib.Linq.Helper;
+using MyLib.Linq.Attribute;
+using WelveRio.Services;
+using WelveRio.Models.ModelContexts.Identity;
+using WelveRio.Filters;
+using Newtonsoft.Json.Linq;
+using WelveRio.Helpers.Connection;
+using MyLib.Linq.Context;
+
+namespace WelveRio.Controllers
+{
+    [Authorize]
+    [RoutePrefix("api/v1/Account")]
+    public partial class AccountController : ApiController
+    {
+    }
+}

@@ -1,0 +1,34 @@
+using System;
+using System.ComponentModel.DataAnnotations;
+using System.ComponentModel.DataAnnotations.Schema;
+
+namespace WelveRio.Models.ModelContexts.MySQLContext
+{
+    /// <summary>
+    /// Per-user password options. Each nullable rule means not set for this user.
+    /// </summary>
+    [Table("tqqsecurityoption")]
+    public class tqqsecurityoption
+    {
+        [Key]
+        public int Id { get; set; }
+        /// <summary>
+        /// The foreign key column name differs from the UserId used elsewhere.
+        /// </summary>
+        public string AspNetUserId { get; set; }
+        public bool IsPasswordExpired { get; set; }
+        public int? PasswordEffectiveDays { get; set; }
+        public DateTime CreatedDate { get; set; }
+        public DateTime LastModifiedDate { get; set; }
+        public int? RequiredLength { get; set; }
+        public bool? RequireDigit { get; set; }
+        public bool? RequireLowerCase { get; set; }
+        public bool? RequireUpperCase { get; set; }
+        public bool? RequireNonLetterOrDigit { get; set; }
+        public bool? RequestChangePassword { get; set; }
+        public DateTime? PasswordCreatedDate { get; set; }
+
+        [ForeignKey("AspNetUserId")]
+        public virtual tqqaspnetuser tqqaspnetuser { get; set; }
+    }
+}

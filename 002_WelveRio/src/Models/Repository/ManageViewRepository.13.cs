@@ -1,0 +1,367 @@
+using WelveRio.Helpers;
+using WelveRio.Models;
+using WelveRio.Models.DataControllerModels;
+using WelveRio.Models.IRepository;
+using WelveRio.Models.ModelContexts.SQLServerContext;
+using WelveRio.Models.Repository;
+using WelveRio.Models.ViewModels;
+using WelveRio.Provider;
+using WelveRio.Resources;
+using AutoMapper;
+using log4net;
+using Microsoft.AspNet.Identity;
+using Microsoft.AspNet.Identity.EntityFramework;
+using Microsoft.AspNet.Identity.Owin;
+using Microsoft.Owin.Security;
+using Newtonsoft.Json;
+using System;
+using System.Data;
+using System.Data.Common;
+using System.Data.Entity;
+using System.Data.Entity.SqlServer;
+using System.Data.SqlClient;
+using System.IO;
+using System.Linq;
+using System.Text;
+using System.Threading.Tasks;
+using System.Web.Http;
+using System.Web.UI;
+using System.Web.UI.WebControls;
+using WelveRio.Models.ModelContexts.MySQLContext;
+using tqquserReport = WelveRio.Models.ModelContexts.MySQLContext.tqquserReport;
+using System.Web;
+using System.Threading;
+using WelveRio.Authentication;
+using WelveRio.Models.ModelContexts;
+using MySql.Data.MySqlClient;
+using MySql.Data.Types;
+using IsolationLevel = System.Data.IsolationLevel;
+
+namespace WelveRio.Models.Repository
+{
+    public partial class ManageViewRepository : IManageViewRepository
+    {
+        /// <summary>
+        /// Resolves the stored view definition into names, builds drop and create scripts, runs
+        /// them on MySQL, marks the view Generated and saves the script. Throws if the user is
+        /// locked out or missing, the database is inactive or missing, or the view is not found.
+        /// </summary>
+        private GenerateCreatedViewViewModel GenerateViewMySQL(GenerateCreatedViewBindingModel model,
+            string userId)
+        {
+            using (var context = new MySQLEQQueryEntities())
+            {
+                var result = new GenerateCreatedViewViewModel();
+
+                var checkUser = context.tqqaspnetusers.Where(s => s.Id == userId && s.LockoutEnabled == false)
+                    .FirstOrDefault();
+                if (checkUser == null)
+                {
+                    throw new Exception("User Id is not found or inactive.");
+                }
+
+                var checkDB = context.tqqdatabases.Where(s => s.DatabaseId == model.DatabaseId && s.IsActive == true)
+                    .FirstOrDefault();
+                if (checkDB == null)
+                {
+                    throw new Exception("Database Id is not found or inactive.");
+                }
+
+                var obj = context.tqqsqlviews.Include("tQQSQLViewColumns").Include("tQQSQLViewConditions")
+                    .Include("tQQSQLViewJoinColumns").Include("tQQSQLViewTables")
+                    .Where(s => s.SQLViewId == model.SQLViewId)
+                    .FirstOrDefault();
+                if (obj == null)
+                {
+                    throw new Exception(string.Format("{0} is not found.", "View"));
+                }
+
+                var rs = Mapper.Map<GetCreatedViewDetailViewModel>(obj);
+
+                // Sorts by length first, then ordinally, so columns follow spreadsheet order: "Z"
+                // (length 1) comes before "AA" (length 2), and "AA" before "AB".
+                rs.ViewSelectedColumnsList = rs.ViewSelectedColumnsList
+                    .OrderBy(p => p.ExcelColumn.Length).ThenBy(p => p.ExcelColumn, StringComparer.Ordinal).ToList();
+
+                rs.Status = context.tqqstatus
+                    .Where(a => a.StatusId == rs.StatusId)
+                    .Select(a => a.StatusDescription)
+                    .FirstOrDefault();
+
+                // Controlling tables keep their stored order. Dependent tables are ordered by
+                // OrderIndex so joins are emitted in the defined sequence.
+                var controllingTables = obj.tqqsqlviewtables.Where(s => s.IsControllingTable == true).AsEnumerable();
+
+                rs.ViewControllingTableList = controllingTables
+                    .Select(f => Mapper.Map<GetViewTableListViewModel>(f))
+                    .ToList();
+
+                var list = obj.tqqsqlviewtables.Where(s => s.IsControllingTable == false).OrderBy(a => a.OrderIndex)
+                    .AsEnumerable();
+
+                rs.ViewDependentTableList = list.Select(f => Mapper.Map<GetViewTableListViewModel>(f)).ToList();
+
+                // One query per entry. An id with no match leaves the mapped name as it was.
+                for (int i = 0; i < rs.ViewControllingTableList.Count; i++)
+                {
+                    var ct = rs.ViewControllingTableList[i].TableId;
+                    var t = context.tqqtables.Where(s => s.TableId == ct).FirstOrDefault();
+                    if (t != null)
+                    {
+                        rs.ViewControllingTableList[i].TableName = t.TableName;
+                    }
+                }
+
+                for (int i = 0; i < rs.ViewDependentTableList.Count; i++)
+                {
+                    var ct = rs.ViewDependentTableList[i].TableId;
+                    var t = context.tqqtables.Where(s => s.TableId == ct).FirstOrDefault();
+                    if (t != null)
+                    {
+                        rs.ViewDependentTableList[i].TableName = t.TableName;
+                    }
+
+                    // Fills in both sides of each join: table alias and name, column name and join
+                    // type text. Any lookup that finds nothing leaves that field unchanged.
+                    for (int j = 0; j < rs.ViewDependentTableList[i].JoinColumn.Count; j++)
+                    {
+                        var lst = rs.ViewDependentTableList[i].JoinColumn[j].LeftViewTableId;
+                        var lvt = context.tqqsqlviewtables.Where(s => s.SQLViewTableId == lst).FirstOrDefault();
+                        if (lvt != null)
+                        {
+                            rs.ViewDependentTableList[i].JoinColumn[j].LeftTableAlias = lvt.TableAlias;
+                            rs.ViewDependentTableList[i].JoinColumn[j].LeftTableName = lvt.tqqtable.TableName;
+                        }
+
+                        var rst = rs.ViewDependentTableList[i].JoinColumn[j].RightViewTableId;
+                        var rvt = context.tqqsqlviewtables.Where(s => s.SQLViewTableId == rst).FirstOrDefault();
+                        if (rvt != null)
+                        {
+                            rs.ViewDependentTableList[i].JoinColumn[j].RightTableAlias = rvt.TableAlias;
+                            rs.ViewDependentTableList[i].JoinColumn[j].RightTableName = rvt.tqqtable.TableName;
+                        }
+
+                        //Left Column
+                        var lsc = rs.ViewDependentTableList[i].JoinColumn[j].LeftTableColumnId;
+                        var lvc = context.tqqtablecolumns.Where(s => s.TableColumnId == lsc).FirstOrDefault();
+                        if (lvc != null)
+                        {
+                            rs.ViewDependentTableList[i].JoinColumn[j].LeftColumnName = lvc.ColumnName;
+                        }
+
+                        //Right Column
+                        var rsc = rs.ViewDependentTableList[i].JoinColumn[j].RightTableColumnId;
+                        var rvc = context.tqqtablecolumns.Where(s => s.TableColumnId == rsc).FirstOrDefault();
+                        if (rvc != null)
+                        {
+                            rs.ViewDependentTableList[i].JoinColumn[j].RightColumnName = rvc.ColumnName;
+                        }
+
+                        var jtc = rs.ViewDependentTableList[i].JoinColumn[j].JoinTypeId;
+
+                        var jt = context.tqqjointypes.Where(s => s.JoinTypeId == jtc).FirstOrDefault();
+                        if (jt != null)
+                        {
+                            rs.ViewDependentTableList[i].JoinColumn[j].JoinType = jt.JoinTypeDescription;
+                        }
+                    }
+                }
+
+                for (int i = 0; i < rs.ViewSelectedColumnsList.Count; i++)
+                {
+                    var vt = rs.ViewSelectedColumnsList[i].SQLViewTableId;
+                    var t = context.tqqsqlviewtables.Where(s => s.SQLViewTableId == vt).FirstOrDefault();
+                    if (t != null)
+                    {
+                        rs.ViewSelectedColumnsList[i].TableAlias = t.TableAlias;
+                    }
+
+                    var tc = rs.ViewSelectedColumnsList[i].TableColumnId;
+
+                    var tco = context.tqqtablecolumns.Where(s => s.TableColumnId == tc).FirstOrDefault();
+                    if (tco != null)
+                    {
+                        rs.ViewSelectedColumnsList[i].ColumnName = tco.ColumnName;
+                        rs.ViewSelectedColumnsList[i].IsDataType = tco.ISDataType;
+                    }
+                }
+
+                for (int i = 0; i < rs.ViewConditionsList.Count; i++)
+                {
+                    var vt = rs.ViewConditionsList[i].SQLViewTableId;
+                    var t = context.tqqsqlviewtables.Where(s => s.SQLViewTableId == vt).FirstOrDefault();
+                    if (t != null)
+                    {
+                        rs.ViewConditionsList[i].TableAlias = t.TableAlias;
+                    }
+
+                    var tc = rs.ViewConditionsList[i].TableColumnId;
+
+                    var tco = context.tqqtablecolumns.Where(s => s.TableColumnId == tc).FirstOrDefault();
+                    if (tco != null)
+                    {
+                        rs.ViewConditionsList[i].ColumnName = tco.ColumnName;
+                        rs.ViewConditionsList[i].IsDataType = tco.ISDataType;
+                    }
+
+                    var ct = rs.ViewConditionsList[i].ConditionTypeId;
+
+                    var ctype = context.tqqconditiontypes.Where(s => s.ConditionTypeId == ct).FirstOrDefault();
+                    if (ctype != null)
+                    {
+                        rs.ViewConditionsList[i].ConditionType = ctype.Label;
+                        rs.ViewConditionsList[i].ConditionTypeDesc = ctype.ConditionTypeDesc;
+                    }
+                }
+
+                // The generator reads the resolved names, so all lookups above must finish first.
+                var vg = new ViewGenerator(rs, Constants.DBSystemName.MySQL);
+                // The drop runs before the create so an existing view of the same name is
+                // replaced. Both run before the row is updated, so if either throws, the status
+                // and script are not saved and no file is written.
+                context.Database.ExecuteSqlCommand(vg.DropSegment);
+
+                context.Database.ExecuteSqlCommand(vg.CreateSegment);
+
+                // The stored and saved script holds the drop, the ansi segment and the create, in
+                // that order, so running it again recreates the view.
+                var sqlViewContent = vg.DropSegment + vg.AnsiiSegment + vg.CreateSegment;
+
+                var sttStr = Utility.GetEnumDescription(Constants.Status.Generated);
+                var stt = context.tqqstatus
+                    .Where(a => a.StatusDescription == sttStr)
+                    .FirstOrDefault();
+                // If no "Generated" status row exists, the view row is left unchanged and
+                // IsSuccess is not set, but the script is still returned and written to file.
+                if (stt != null)
+                {
+                    obj.StatusId = stt.StatusId;
+                    obj.ViewContent = sqlViewContent;
+                    obj.DropStatement = vg.DropSegment;
+                    obj.CreateSegment = vg.CreateSegment;
+
+                    context.tqqsqlviews.Attach(obj);
+
+                    // Marking the entity Modified makes SaveChanges issue an update of the row.
+                    context.Entry(obj).State = System.Data.Entity.EntityState.Modified;
+
+                    result.IsSuccess = context.SaveChanges() > 0;
+                }
+
+                result.Script = sqlViewContent;
+
+                // Only the first control row is used. If there is none, no script file is saved.
+                var control = context.tqqcontrols.FirstOrDefault();
+
+                //Save the View SQL Generated
+                if (control != null)
+                {
+                    if (!Directory.Exists(control.SavedSQLObjectsFolderPath))
+                    {
+                        Directory.CreateDirectory(control.SavedSQLObjectsFolderPath);
+                    }
+
+                    // The file name is the view's SQLName plus a timestamp to the second, with
+                    // hyphens instead of colons, e.g. "name 2000-01-31 13-05-09.sql". File.Create
+                    // overwrites a file of the same name, so two runs in the same second leave one
+                    // file.
+                    var fPath = Path.Combine(control.SavedSQLObjectsFolderPath,
+                        obj.SQLName + " " + DateTime.Now.ToString("yyyy-MM-dd HH-mm-ss") + ".sql");
+                    using (var fs = File.Create(fPath))
+                    {
+                        var utf8 = new UTF8Encoding(true);
+                        var encodedText = utf8.GetBytes(sqlViewContent);
+                        fs.Write(encodedText, 0, encodedText.Length);
+                    }
+                }
+
+                return result;
+            }
+        }
+
+        /// <summary>
+        /// Runs the view through the pQQTestView procedure with the caller's parameters and returns
+        /// its rows and total count.
+        /// </summary>
+        private async Task<ViewResultViewModel> GetTestViewResultMySQL(TestViewBindingModel model, string userId,
+            CancellationToken cancellationToken, string formatDateTime = null)
+        {
+            using (var context = new MySQLEQQueryEntities())
+            {
+                var checkUser = context.tqqaspnetusers.Where(s => s.Id == userId && s.LockoutEnabled == false)
+                    .FirstOrDefault();
+                if (checkUser == null)
+                {
+                    throw new Exception("User Id is not found or inactive.");
+                }
+
+                var checkDB = context.tqqdatabases.Where(s => s.DatabaseId == model.DatabaseId && s.IsActive == true)
+                    .FirstOrDefault();
+                if (checkDB == null)
+                {
+                    throw new Exception("Database Id is not found or inactive.");
+                }
+
+                var obj = context.tqqsqlviews
+                    .Include("tQQSQLViewColumns")
+                    .Include("tQQSQLViewConditions")
+                    .Include("tQQSQLViewJoinColumns")
+                    .Include("tQQSQLViewTables")
+                    .Where(s => s.SQLViewId == model.Id)
+                    .FirstOrDefault();
+                if (obj == null)
+                {
+                    throw new Exception(string.Format("{0} is not found.", "View"));
+                }
+
+                using (var cmd = context.Database.Connection.CreateCommand())
+                {
+                    var result = new ViewResultViewModel();
+                    result.ViewName = obj.ViewName;
+
+                    // The command uses the context's own connection, which must be open before
+                    // executing.
+                    context.Database.Connection.Open();
+
+                    cmd.CommandText = "pQQTestView";
+                    cmd.CommandType = CommandType.StoredProcedure;
+                    // Zero means no command timeout, so only the cancellation token can stop a
+                    // long run.
+                    cmd.CommandTimeout = 0;
+
+                    var p = cmd.CreateParameter();
+                    p.ParameterName = "@SQLName";
+                    p.Value = obj.SQLName;
+                    cmd.Parameters.Add(p);
+
+                    foreach (var pa in model.PELRIMEXParameters)
+                    {
+                        // The match is case sensitive. TotalRows is never sent as input, because
+                        // the total comes back as the second result set.
+                        if (!pa.ParameterName.Equals("TotalRows"))
+                        {
+                            var param = cmd.CreateParameter();
+                            // Parameter names arrive without the "@" prefix.
+                            param.ParameterName = "@" + pa.ParameterName;
+                            param.Value = pa.Value;
+
+                            cmd.Parameters.Add(param);
+                        }
+                    }
+
+                    // The procedure returns two result sets: the rows, then the total count. The
+                    // rows must be read fully before moving to the next set.
+                    using (var reader = await cmd.ExecuteReaderAsync(cancellationToken))
+                    {
+                        result.Data = ResultHelper.Read(reader, cancellationToken, formatDateTime).ToList();
+                        reader.NextResult();
+
+                        result.TotalItems = ResultHelper.ReadTotalItems(reader);
+
+                        return result;
+                    }
+                }
+            }
+        }
+    }
+}
