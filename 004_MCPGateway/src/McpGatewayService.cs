@@ -505,7 +505,7 @@ public class McpGatewayService
         var queryId = GetOptionalInt(paramsElement, "queryId", "id", "sqlExecId");
         var queryName = GetOptionalString(paramsElement, "queryName", "name");
         var parameters = GetOptionalParameters(paramsElement);
-        var rowSize = GetOptionalInt(paramsElement, "rowSize", "pageSize");
+        var rowSize = GetOptionalInt(paramsElement, "rowSize", "pageSize", "fetchCount");
 
         var service = _serviceProvider.GetRequiredService<McpCompatibilityService>();
         return await service.StartStreamAsync(apiKey, queryId, queryName, parameters, rowSize);
@@ -516,7 +516,7 @@ public class McpGatewayService
         var apiKey = GetRequiredString(paramsElement, "apiKey");
         var streamIdOrToken = GetOptionalString(paramsElement, "streamId", "queryMoreCode", "cursor", "sessionId")
             ?? throw new Exception("streamId/queryMoreCode/cursor/sessionId is required");
-        var rowSize = GetOptionalInt(paramsElement, "rowSize", "pageSize");
+        var rowSize = GetOptionalInt(paramsElement, "rowSize", "pageSize", "fetchCount");
 
         var service = _serviceProvider.GetRequiredService<McpCompatibilityService>();
         return await service.ResumeStreamAsync(streamIdOrToken, rowSize);
@@ -527,9 +527,7 @@ public class McpGatewayService
         var apiKey = GetRequiredString(paramsElement, "apiKey");
         var queryId = GetOptionalInt(paramsElement, "queryId", "id", "sqlExecId");
         var queryName = GetOptionalString(paramsElement, "queryName", "name");
-        var format = paramsElement?.TryGetProperty("format", out var formatElement) == true && formatElement.ValueKind == JsonValueKind.String
-            ? formatElement.GetString() ?? "json"
-            : "json";
+        var format = GetOptionalString(paramsElement, "exportFormat", "format") ?? "json";
         var parameters = GetOptionalParameters(paramsElement);
 
         var service = _serviceProvider.GetRequiredService<McpCompatibilityService>();
