@@ -111,7 +111,8 @@ EOF
         # creates databases, users and grants.
         mariadb --defaults-file="$my_cnf" -u "$MY_USER" <<EOF
 ALTER USER 'root'@'localhost' IDENTIFIED BY '$MY_PASSWORD';
-CREATE USER IF NOT EXISTS 'root'@'127.0.0.1' IDENTIFIED BY '$MY_PASSWORD';
+CREATE USER IF NOT EXISTS 'root'@'127.0.0.1';
+ALTER USER 'root'@'127.0.0.1' IDENTIFIED BY '$MY_PASSWORD';
 GRANT ALL PRIVILEGES ON *.* TO 'root'@'127.0.0.1' WITH GRANT OPTION;
 FLUSH PRIVILEGES;
 EOF
