@@ -1,0 +1,7 @@
+namespace WelveRio.Models.IRepository
+{
+    public interface IAuditLoggerStrategyFactory
+    {
+        IAuditLoggerStrategy GetAuditLoggerStrategy();
+    }
+}

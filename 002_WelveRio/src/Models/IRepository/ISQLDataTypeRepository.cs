@@ -1,0 +1,9 @@
+using WelveRio.Models.DataControllerModels;
+
+namespace WelveRio.Models.IRepository
+{
+    public interface ISQLDataTypeRepository
+    {
+        GetSQLDataTypesViewModel GetDataTypes(QueryModel model);
+    }
+}

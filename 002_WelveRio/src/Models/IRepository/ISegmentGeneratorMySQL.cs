@@ -1,0 +1,11 @@
+using WelveRio.Models.DataControllerModels;
+
+namespace WelveRio.Models.IRepository
+{
+    /// <summary>
+    /// Builds the SQL segments of a saved query for MySQL.
+    /// </summary>
+    public interface ISegmentGeneratorMySQL
+    {
+    }
+}

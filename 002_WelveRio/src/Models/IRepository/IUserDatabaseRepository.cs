@@ -1,0 +1,10 @@
+using WelveRio.Models.DataControllerModels;
+
+namespace WelveRio.Models.IRepository
+{
+    public interface IUserDatabaseRepository
+    {
+        CreateUserDatabaseViewModel CreateUserDatabase(CreateUserDatabaseBindingModel model, string userId);
+        GetUserDatabaseViewModel GetUserDatabase(GetUserDatabaseBindingModel model);
+    }
+}

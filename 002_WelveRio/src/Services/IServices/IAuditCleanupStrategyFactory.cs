@@ -1,0 +1,7 @@
+namespace WelveRio.Services.IServices
+{
+    public interface IAuditCleanupStrategyFactory
+    {
+        IAuditCleanupStrategy GetCleanupOldAuditLogsStrategy();
+    }
+}
