@@ -23,7 +23,7 @@ using AutoMapper.QueryableExtensions;
 using WelveRio.Models.ModelContexts.MySQLContext;
 using WelveRio.Models.ModelContexts.SQLServerContext;
 using WelveRio.Models.ViewModels;
-using WelveRio.Helpers.Constants;
+using static WelveRio.Helpers.Constants;
 using WelveRio.Models.DataControllerModels;
 using WelveRio.Utilities;
 using WelveRio.Helpers;

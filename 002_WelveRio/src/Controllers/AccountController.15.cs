@@ -10,7 +10,7 @@ using WelveRio.Models;
 using WelveRio.Models.ModelContexts.SQLServerContext;
 using WelveRio.Models.DataControllerModels;
 using WelveRio.Helpers;
-using WelveRio.Helpers.Constants;
+using static WelveRio.Helpers.Constants;
 using MyLib.Linq;
 using MyLib.Linq.Database;
 using MyLib.Linq.Helper;

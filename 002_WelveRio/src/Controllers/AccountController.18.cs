@@ -21,7 +21,7 @@ using WelveRio.Helpers;
 using WelveRio.Models.Repository;
 using AutoMapper;
 using WelveRio.Models.ModelContexts.SQLServerContext;
-using WelveRio.Helpers.Constants;
+using static WelveRio.Helpers.Constants;
 using WelveRio.Resources;
 using WelveRio.Models.DataControllerModels;
 using Microsoft.Owin.Security.Cookies;

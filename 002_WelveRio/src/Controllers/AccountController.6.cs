@@ -14,7 +14,7 @@ using System.Web.Http.Description;
 using System.Web.Http.ModelBinding;
 using System.Web.Security;
 using AutoMapper;
-using WelveRio.Helpers.Constants;
+using static WelveRio.Helpers.Constants;
 using WelveRio.Models;
 using WelveRio.Models.ModelContexts.MySQLContext;
 using WelveRio.Models.ModelContexts.PostgreSQLContext;

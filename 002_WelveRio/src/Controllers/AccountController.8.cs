@@ -10,7 +10,7 @@ using System.Threading.Tasks;
 using System.Web;
 using System.Web.Http;
 using WelveRio.Helpers;
-using WelveRio.Helpers.Constants;
+using static WelveRio.Helpers.Constants;
 using WelveRio.Models.DataControllerModels;
 using WelveRio.Models.DefaultValueSettings;
 using WelveRio.Models.ModelContexts.Identity;

@@ -10,7 +10,7 @@ using WelveRio.Models;
 using WelveRio.Models.ModelContexts;
 using WelveRio.Models.ModelContexts.SQLServerContext;
 using WelveRio.Helpers;
-using WelveRio.Helpers.Constants;
+using static WelveRio.Helpers.Constants;
 using WelveRio.Models.ModelContexts.Identity;
 using WelveRio.Models.DataControllerModels;
 using System.Text.RegularExpressions;

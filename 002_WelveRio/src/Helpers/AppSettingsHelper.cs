@@ -5,7 +5,7 @@ using WelveRio.Models.Repository;
 using WelveRio.Models.ModelContexts.MySQLContext;
 using WelveRio.Models.ModelContexts.PostgreSQLContext;
 using WelveRio.Models.DataControllerModels;
-using Constants;
+using static WelveRio.Helpers.Constants;
 
 namespace WelveRio.Helpers
 {

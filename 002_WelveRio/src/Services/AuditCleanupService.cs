@@ -1,5 +1,5 @@
 using WelveRio.Services.IServices;
-using WelveRio.Helpers.Constants;
+using static WelveRio.Helpers.Constants;
 using System;
 using WelveRio.Properties;
 using System.Net.Http;

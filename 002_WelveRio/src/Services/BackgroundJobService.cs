@@ -6,7 +6,7 @@ namespace WelveRio.Services
     using Models.ModelContexts.PostgreSQLContext;
     using Models.ModelContexts.SQLServerContext;
     using Helpers;
-    using Helpers.Constants;
+    using static Helpers.Constants;
     using log4net;
     using Newtonsoft.Json;
     using System;

@@ -1,5 +1,5 @@
 using WelveRio.Helpers;
-using WelveRio.Helpers.Constants;
+using static WelveRio.Helpers.Constants;
 using WelveRio.Models.ModelContexts.MySQLContext;
 using WelveRio.Models.ModelContexts.PostgreSQLContext;
 using WelveRio.Models.ModelContexts.SQLServerContext;

@@ -1,4 +1,4 @@
-using WelveRio.Helpers.Constants;
+using static WelveRio.Helpers.Constants;
 using System;
 using System.Collections.Generic;
 using System.ComponentModel.DataAnnotations;

@@ -1,5 +1,5 @@
 using WelveRio.Helpers;
-using WelveRio.Helpers.Constants;
+using static WelveRio.Helpers.Constants;
 using System;
 using System.Collections.Generic;
 using System.ComponentModel.DataAnnotations;

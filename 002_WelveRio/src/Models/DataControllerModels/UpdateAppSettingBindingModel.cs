@@ -1,4 +1,4 @@
-using WelveRio.Helpers.Constants;
+using static WelveRio.Helpers.Constants;
 using System.ComponentModel.DataAnnotations;
 using System.Web;
 

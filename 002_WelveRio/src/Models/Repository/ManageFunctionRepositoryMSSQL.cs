@@ -5,7 +5,7 @@ using System.Linq.Dynamic;
 using System.Text.RegularExpressions;
 
 using WelveRio.Helpers;
-using WelveRio.Helpers.Constants;
+using static WelveRio.Helpers.Constants;
 using WelveRio.Models.DataControllerModels;
 using WelveRio.Models.ModelContexts.SQLServerContext;
 using WelveRio.Models.IRepositoryHelpers;

@@ -6,7 +6,7 @@ using System.Linq.Dynamic;
 using System.Text;
 using System.Transactions;
 using WelveRio.Helpers;
-using WelveRio.Helpers.Constants;
+using static WelveRio.Helpers.Constants;
 using WelveRio.Models.DataControllerModels;
 using WelveRio.Models.IRepository;
 using WelveRio.Models.ModelContexts.MySQLContext;

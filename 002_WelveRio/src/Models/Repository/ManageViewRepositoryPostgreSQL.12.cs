@@ -1,7 +1,6 @@
 using AutoMapper;
 using WelveRio.Helpers;
 using WelveRio.Helpers.Common;
-using WelveRio.Helpers.ConnectionSQLModel;
 using WelveRio.Models.DataControllerModels;
 using WelveRio.Models.IRepository;
 using WelveRio.Models.IRepositoryHelpers;
@@ -279,7 +278,7 @@ namespace WelveRio.Models.Repository
 
                     SQLViewFunctionArgNode viewFunc = new SQLViewFunctionArgNode();
                     viewFunc.Name = functionParams.FunctionName;
-                    viewFunc.SyntaxTemplate = functionParams.tQQSQLFunctionSyntaxs.FirstOrDefault(f => f.DatabaseType == DBSystem.PostgreSQL.ToString()).SyntaxTemplate;
+                    viewFunc.SyntaxTemplate = functionParams.tQQSQLFunctionSyntaxs.FirstOrDefault(f => f.DatabaseType == DBSystemName.PostgreSQL.ToString()).SyntaxTemplate;
                     viewFunc.Args = new List<ParameterViewInfoFunction>();
 
                     foreach (var funcParam in functionParams.tQQSQLFunctionParameters)
