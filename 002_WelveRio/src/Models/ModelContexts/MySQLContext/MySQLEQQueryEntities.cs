@@ -1,0 +1,98 @@
+using System;
+using System.ComponentModel.DataAnnotations.Schema;
+using System.Data.Entity;
+using tQQErrorLog = WelveRio.Models.ModelContexts.SQLServerContext.tQQErrorLog;
+
+namespace WelveRio.Models.ModelContexts.MySQLContext
+{
+    /// <summary>
+    /// Code-first context over the MySQL/MariaDB EQQuery database, opened through the connection string
+    /// "MySQLEQQueryEntities" of Web.config. The schema comes from the install scripts: no initializer
+    /// creates or migrates the database.
+    /// </summary>
+    public partial class MySQLEQQueryEntities : DbContext
+    {
+        static MySQLEQQueryEntities()
+        {
+            Database.SetInitializer<MySQLEQQueryEntities>(null);
+        }
+
+        public MySQLEQQueryEntities()
+            : base("name=MySQLEQQueryEntities")
+        {
+        }
+
+        protected override void OnModelCreating(DbModelBuilder modelBuilder)
+        {
+            // MariaDB runs with lower_case_table_names=1: every table is named in lower case.
+            modelBuilder.Types().Configure(t => t.ToTable(GetTableName(t.ClrType).ToLowerInvariant()));
+
+            modelBuilder.Entity<tQQErrorLog>().ToTable("tqqerrorlog").HasKey(e => e.ErrorId);
+            modelBuilder.Entity<tQQErrorLog>().Property(e => e.ErrorId).HasDatabaseGeneratedOption(DatabaseGeneratedOption.None);
+        }
+
+        private static string GetTableName(Type type)
+        {
+            var table = (TableAttribute)Attribute.GetCustomAttribute(type, typeof(TableAttribute));
+            return table != null ? table.Name : type.Name;
+        }
+
+        public virtual DbSet<tqqapikey> tqqapikeys { get; set; }
+        public virtual DbSet<tqqappsetting> tqqappsettings { get; set; }
+        public virtual DbSet<tqqappuserotp> tqqappuserotps { get; set; }
+        public virtual DbSet<tqqaspnetrole> tqqaspnetroles { get; set; }
+        public virtual DbSet<tqqaspnetuser> tqqaspnetusers { get; set; }
+        public virtual DbSet<tqqaspnetuserclaim> tqqaspnetuserclaims { get; set; }
+        public virtual DbSet<tqqaspnetuserlogin> tqqaspnetuserlogins { get; set; }
+        public virtual DbSet<tqqaspnetuserrole> tqqaspnetuserroles { get; set; }
+        public virtual DbSet<tqqaspnetuserroleemailpassword> tqqaspnetuserroleemailpasswords { get; set; }
+        public virtual DbSet<tqqaspnetuserroletemplate> tqqaspnetuserroletemplates { get; set; }
+        public virtual DbSet<tqqaspnetusersaudit> tqqaspnetusersaudits { get; set; }
+        public virtual DbSet<tqqauditlog> tqqauditlogs { get; set; }
+        public virtual DbSet<tqqbackgroundjob> tqqbackgroundjobs { get; set; }
+        public virtual DbSet<tqqconditiondatatype> tqqconditiondatatypes { get; set; }
+        public virtual DbSet<tqqconditiontype> tqqconditiontypes { get; set; }
+        public virtual DbSet<tqqcontrol> tqqcontrols { get; set; }
+        public virtual DbSet<tqqdatabase> tqqdatabases { get; set; }
+        public virtual DbSet<tqqdefaultpasswordsetting> tqqdefaultpasswordsettings { get; set; }
+        public virtual DbSet<tqqemailtemplate> tqqemailtemplates { get; set; }
+        public virtual DbSet<tqqjointype> tqqjointypes { get; set; }
+        public virtual DbSet<tqqloginhistory> tqqloginhistories { get; set; }
+        public virtual DbSet<tqqmfadevice> tqqmfadevices { get; set; }
+        public virtual DbSet<tqqmfasession> tqqmfasessions { get; set; }
+        public virtual DbSet<tqqmfaverificationcode> tqqmfaverificationcodes { get; set; }
+        public virtual DbSet<tqqnonexceldatatype> tqqnonexceldatatypes { get; set; }
+        public virtual DbSet<tqqnotificationlog> tqqnotificationlogs { get; set; }
+        public virtual DbSet<tqqpendinginvitation> tqqpendinginvitations { get; set; }
+        public virtual DbSet<tqqpermission> tqqpermissions { get; set; }
+        public virtual DbSet<tqqroletemplate> tqqroletemplates { get; set; }
+        public virtual DbSet<tqqsecurityoption> tqqsecurityoptions { get; set; }
+        public virtual DbSet<tqqsqlcreatorcolumn> tqqsqlcreatorcolumns { get; set; }
+        public virtual DbSet<tqqsqlcreatorparam> tqqsqlcreatorparams { get; set; }
+        public virtual DbSet<tqqsqlcreatorsortby> tqqsqlcreatorsortbies { get; set; }
+        public virtual DbSet<tqqsqlcreatorstaticwhere> tqqsqlcreatorstaticwheres { get; set; }
+        public virtual DbSet<tqqsqldatatype> tqqsqldatatypes { get; set; }
+        public virtual DbSet<tqqsqlexec> tqqsqlexecs { get; set; }
+        public virtual DbSet<tqqsqlexecparam> tqqsqlexecparams { get; set; }
+        public virtual DbSet<tqqsqlfunction> tqqsqlfunctions { get; set; }
+        public virtual DbSet<tqqsqlfunctioncategory> tqqsqlfunctioncategorys { get; set; }
+        public virtual DbSet<tqqsqlfunctioncattag> tqqsqlfunctioncattags { get; set; }
+        public virtual DbSet<tqqsqlfunctionparameter> tqqsqlfunctionparameters { get; set; }
+        public virtual DbSet<tqqsqlfunctionrelation> tqqsqlfunctionrelations { get; set; }
+        public virtual DbSet<tqqsqlfunctionsyntax> tqqsqlfunctionsyntaxs { get; set; }
+        public virtual DbSet<tqqsqlview> tqqsqlviews { get; set; }
+        public virtual DbSet<tqqsqlviewcolumn> tqqsqlviewcolumns { get; set; }
+        public virtual DbSet<tqqsqlviewcondition> tqqsqlviewconditions { get; set; }
+        public virtual DbSet<tqqsqlviewjoincolumn> tqqsqlviewjoincolumns { get; set; }
+        public virtual DbSet<tqqsqlviewtable> tqqsqlviewtables { get; set; }
+        public virtual DbSet<tqqstatu> tqqstatus { get; set; }
+        public virtual DbSet<tqqtable> tqqtables { get; set; }
+        public virtual DbSet<tqqtablecolumn> tqqtablecolumns { get; set; }
+        public virtual DbSet<tqqtypequery> tqqtypequeries { get; set; }
+        public virtual DbSet<tqqtypequerybydatabase> tqqtypequerybydatabases { get; set; }
+        public virtual DbSet<tqqtypesql> tqqtypesqls { get; set; }
+        public virtual DbSet<tqquserdatabase> tqquserdatabases { get; set; }
+        public virtual DbSet<tqquserdetail> tqquserdetails { get; set; }
+        public virtual DbSet<tqqusernotificationsetting> tqqusernotificationsettings { get; set; }
+    }
+}

@@ -1,0 +1,29 @@
+using System;
+using System.ComponentModel.DataAnnotations;
+using System.ComponentModel.DataAnnotations.Schema;
+
+namespace WelveRio.Models.ModelContexts.MySQLContext
+{
+    /// <summary>
+    /// One-time code e-mailed to a user; the newest row per e-mail rate-limits new requests.
+    /// </summary>
+    [Table("tqqappuserotp")]
+    public class tqqappuserotp
+    {
+        [Key]
+        public int Id { get; set; }
+
+        public string email { get; set; }
+
+        public string OTP { get; set; }
+
+        public DateTime CreatedAt { get; set; }
+
+        public DateTime ExpireAt { get; set; }
+
+        /// <summary>
+        /// Whether the e-mail carrying the code was accepted for delivery.
+        /// </summary>
+        public bool result { get; set; }
+    }
+}

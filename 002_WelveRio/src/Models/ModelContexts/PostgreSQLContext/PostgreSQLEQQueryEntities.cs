@@ -1,0 +1,81 @@
+using System.ComponentModel.DataAnnotations.Schema;
+using System.Data.Entity;
+using tQQErrorLog = WelveRio.Models.ModelContexts.SQLServerContext.tQQErrorLog;
+
+namespace WelveRio.Models.ModelContexts.PostgreSQLContext
+{
+    /// <summary>
+    /// Code-first context over the PostgreSQL EQQuery database (tables in schema public), opened through the connection string
+    /// "PostgreSQLEQQueryEntities" of Web.config. The schema comes from the install scripts: no initializer
+    /// creates or migrates the database.
+    /// </summary>
+    public partial class PostgreSQLEQQueryEntities : DbContext
+    {
+        static PostgreSQLEQQueryEntities()
+        {
+            Database.SetInitializer<PostgreSQLEQQueryEntities>(null);
+        }
+
+        public PostgreSQLEQQueryEntities()
+            : base("name=PostgreSQLEQQueryEntities")
+        {
+        }
+
+        protected override void OnModelCreating(DbModelBuilder modelBuilder)
+        {
+            modelBuilder.HasDefaultSchema("public");
+
+            modelBuilder.Entity<tQQErrorLog>().ToTable("tQQErrorLog", "public").HasKey(e => e.ErrorId);
+            modelBuilder.Entity<tQQErrorLog>().Property(e => e.ErrorId).HasDatabaseGeneratedOption(DatabaseGeneratedOption.None);
+        }
+
+        public virtual DbSet<tQQApiKey> tQQApiKeys { get; set; }
+        public virtual DbSet<tQQAppSetting> tQQAppSettings { get; set; }
+        public virtual DbSet<tQQAspNetRole> tQQAspNetRoles { get; set; }
+        public virtual DbSet<tQQAspNetUser> tQQAspNetUsers { get; set; }
+        public virtual DbSet<tQQAspNetUserClaim> tQQAspNetUserClaims { get; set; }
+        public virtual DbSet<tQQAspNetUserLogin> tQQAspNetUserLogins { get; set; }
+        public virtual DbSet<tQQAspNetUserRole> tQQAspNetUserRoles { get; set; }
+        public virtual DbSet<tQQAspNetUserRoleTemplate> tQQAspNetUserRoleTemplates { get; set; }
+        public virtual DbSet<tQQAuditLog> tQQAuditLogs { get; set; }
+        public virtual DbSet<tQQBackgroundJob> tQQBackgroundJobs { get; set; }
+        public virtual DbSet<tQQConditionDataType> tQQConditionDataTypes { get; set; }
+        public virtual DbSet<tQQConditionType> tQQConditionTypes { get; set; }
+        public virtual DbSet<tQQControl> tQQControls { get; set; }
+        public virtual DbSet<tQQDatabase> tQQDatabases { get; set; }
+        public virtual DbSet<tQQDefaultPasswordSetting> tQQDefaultPasswordSettings { get; set; }
+        public virtual DbSet<tQQJoinType> tQQJoinTypes { get; set; }
+        public virtual DbSet<tQQLoginHistory> tQQLoginHistories { get; set; }
+        public virtual DbSet<tQQMfaDevice> tQQMfaDevices { get; set; }
+        public virtual DbSet<tQQMfaSession> tQQMfaSessions { get; set; }
+        public virtual DbSet<tQQMfaVerificationCode> tQQMfaVerificationCodes { get; set; }
+        public virtual DbSet<tQQNonExcelDataType> tQQNonExcelDataTypes { get; set; }
+        public virtual DbSet<tQQPermission> tQQPermissions { get; set; }
+        public virtual DbSet<tQQSecurityOption> tQQSecurityOptions { get; set; }
+        public virtual DbSet<tQQSQLCreatorColumn> tQQSQLCreatorColumns { get; set; }
+        public virtual DbSet<tQQSQLCreatorParam> tQQSQLCreatorParams { get; set; }
+        public virtual DbSet<tQQSQLCreatorSortBy> tQQSQLCreatorSortBies { get; set; }
+        public virtual DbSet<tQQSQLCreatorStaticWhere> tQQSQLCreatorStaticWheres { get; set; }
+        public virtual DbSet<tQQSQLDataType> tQQSQLDataTypes { get; set; }
+        public virtual DbSet<tQQSQLExec> tQQSQLExecs { get; set; }
+        public virtual DbSet<tQQSQLExecParam> tQQSQLExecParams { get; set; }
+        public virtual DbSet<tQQSQLFunction> tQQSQLFunctions { get; set; }
+        public virtual DbSet<tQQSQLFunctionCategory> tQQSQLFunctionCategorys { get; set; }
+        public virtual DbSet<tQQSQLFunctionCatTag> tQQSQLFunctionCatTags { get; set; }
+        public virtual DbSet<tQQSQLFunctionParameter> tQQSQLFunctionParameters { get; set; }
+        public virtual DbSet<tQQSQLFunctionRelation> tQQSQLFunctionRelations { get; set; }
+        public virtual DbSet<tQQSQLFunctionSyntax> tQQSQLFunctionSyntaxs { get; set; }
+        public virtual DbSet<tQQSQLView> tQQSQLViews { get; set; }
+        public virtual DbSet<tQQSQLViewColumn> tQQSQLViewColumns { get; set; }
+        public virtual DbSet<tQQSQLViewCondition> tQQSQLViewConditions { get; set; }
+        public virtual DbSet<tQQSQLViewJoinColumn> tQQSQLViewJoinColumns { get; set; }
+        public virtual DbSet<tQQSQLViewTable> tQQSQLViewTables { get; set; }
+        public virtual DbSet<tQQStatus> tQQStatuses { get; set; }
+        public virtual DbSet<tQQTable> tQQTables { get; set; }
+        public virtual DbSet<tQQTableColumn> tQQTableColumns { get; set; }
+        public virtual DbSet<tQQTypeQuery> tQQTypeQueries { get; set; }
+        public virtual DbSet<tQQTypeQueryByDatabase> tQQTypeQueryByDatabases { get; set; }
+        public virtual DbSet<tQQTypeSQL> tQQTypeSQLs { get; set; }
+        public virtual DbSet<tQQUserDatabase> tQQUserDatabases { get; set; }
+    }
+}
