@@ -1,5 +1,3 @@
-using WelveRio.Models.DataControllerModels;
-
 namespace WelveRio.Models.IRepository
 {
     /// <summary>

@@ -11,12 +11,8 @@ using System.Linq;
 
 namespace WelveRio.Models.Repository
 {
-    public class ManageQueryRepositoryMySQL : ManageQueryRepositoryBase
+    public partial class ManageQueryRepositoryMySQL : ManageQueryRepositoryBase
     {
-        private readonly IMySQLEQQDbContext _mySQLEQQDbContext;
-        private readonly IUtilityWrapper _utilityWrapper;
-        private readonly ILicenseHelperWrapper _licenseHelperWrapper;
-
         /// <summary>
         /// Combines a folder and a file name, returning null when the result lies outside the folder
         /// </summary>

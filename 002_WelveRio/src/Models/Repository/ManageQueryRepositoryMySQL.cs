@@ -15,7 +15,7 @@ using System.Web;
 
 namespace WelveRio.Models.Repository
 {
-    public class ManageQueryRepositoryMySQL: ManageQueryRepositoryBase
+    public partial class ManageQueryRepositoryMySQL: ManageQueryRepositoryBase
     {
         private ExportQueryResultContext _exportQueryResult;
         private readonly IMySQLEQQDbContext _mySQLEQQDbContext;

@@ -16,7 +16,7 @@ namespace WelveRio.Models.Repository
     /// Saved-query repository for PostgreSQL. The parameter update below runs inside one context,
     /// and its rows are staged and written by a single SaveChanges.
     /// </summary>
-    public class ManageQueryRepositoryPostgreSQL : ManageQueryRepositoryBase
+    public partial class ManageQueryRepositoryPostgreSQL : ManageQueryRepositoryBase
     {
         // PostgreSQL - new
         private UpdateQueryParametersListViewModel UpdateParameterListPostgreSQL(UpdateCreatedQueryBindingModel model, string userId)

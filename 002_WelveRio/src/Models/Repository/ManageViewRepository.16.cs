@@ -12,7 +12,7 @@ using System.Linq;
 
 namespace WelveRio.Models.Repository
 {
-    public class ManageViewRepository : IManageViewRepository
+    public partial class ManageViewRepository : IManageViewRepository
     {
         private UpdateViewTablesListViewModel UpdateTableListMySQL(UpdateCreatedViewBindingModel model, string userId)
         {

@@ -14,7 +14,7 @@ using System.Data.SqlClient;
 
 namespace WelveRio.Models.Repository
 {
-    public class ManageViewRepository : IManageViewRepository
+    public partial class ManageViewRepository : IManageViewRepository
     {
         // private
         #region Update_MSSQL

@@ -12,7 +12,7 @@ using System.Linq;
 
 namespace WelveRio.Models.Repository
 {
-    public class ManageViewRepositoryMySQL : ManageViewRepositoryBase
+    public partial class ManageViewRepositoryMySQL : ManageViewRepositoryBase
     {
         #region Update Controlling Table
         /// <summary>

@@ -13,7 +13,7 @@ using System.Web;
 
 namespace WelveRio.Models.Repository
 {
-    public class ManageViewRepositoryPostgreSQL : ManageViewRepositoryBase
+    public partial class ManageViewRepositoryPostgreSQL : ManageViewRepositoryBase
     {
         /// <summary>
         /// Lấy chi tiết thông tin View mà người dùng đã tạo PostgreSQL
