@@ -4,7 +4,8 @@
 // AuthenticateRequest, runs the middleware it built. A request the middleware answers (the token
 // endpoint) ends there; every other request goes on to System.Web's handler (Web API) with the
 // user the authentication middleware set. Sign-in cookies and challenges are applied as the
-// response headers go out.
+// response headers go out, and the per-request objects on the context (the user manager...)
+// are disposed when the request ends.
 using System;
 using System.Collections.Generic;
 using System.Configuration;
@@ -28,7 +29,7 @@ namespace Microsoft.Owin.Host.SystemWeb
             EnsurePipeline();
             application.AddOnAuthenticateRequestAsync(BeginAuthenticateRequest, EndAuthenticateRequest);
             application.PreSendRequestHeaders += (sender, e) => SendHeaders(((HttpApplication)sender).Context);
-            application.EndRequest += (sender, e) => SendHeaders(((HttpApplication)sender).Context);
+            application.EndRequest += (sender, e) => EndRequest(((HttpApplication)sender).Context);
         }
 
         public void Dispose()
@@ -141,6 +142,20 @@ namespace Microsoft.Owin.Host.SystemWeb
             if (context?.Items[HttpContextBaseExtensions.OwinContextKey] is SystemWebOwinContext owinContext)
             {
                 owinContext.SendHeaders();
+            }
+        }
+
+        /// <summary>Applies what is left for the headers, then disposes the per-request objects kept on the context.</summary>
+        private static void EndRequest(HttpContext context)
+        {
+            if (context?.Items[HttpContextBaseExtensions.OwinContextKey] is SystemWebOwinContext owinContext)
+            {
+                owinContext.SendHeaders();
+                foreach (IDisposable disposable in owinContext.Environment.Values.OfType<IDisposable>().ToList())
+                {
+                    disposable.Dispose();
+                }
+                owinContext.Environment.Clear();
             }
         }
     }
