@@ -65,7 +65,7 @@ namespace WelveRio.Models.Repository
         }
 
 
-        private static readonly ILog _log = LogManager.GetLogger(typeof(CommonRepositoryBase));
+        protected static readonly ILog _log = LogManager.GetLogger(typeof(CommonRepositoryBase));
         #endregion
         #region Get application informarion
         /// <summary>

@@ -159,10 +159,10 @@ namespace WelveRio.Models.Repository
                                 dbContext.SaveChanges();
                             }
 
-                            List<tQQSQLFunctionRelation> listFunctionRelation = dbContext.tQQSQLFunctionRelations.Where(s => s.SQLExecId == checkExisting.SQLExecId).ToList();
-                            if (listFunctionRelation.Count > 0)
+                            List<tQQSQLFunctionRelation> listExistingFunctionRelation = dbContext.tQQSQLFunctionRelations.Where(s => s.SQLExecId == checkExisting.SQLExecId).ToList();
+                            if (listExistingFunctionRelation.Count > 0)
                             {
-                                dbContext.tQQSQLFunctionRelations.RemoveRange(listFunctionRelation);
+                                dbContext.tQQSQLFunctionRelations.RemoveRange(listExistingFunctionRelation);
                                 dbContext.SaveChanges();
                             }
                         }

@@ -215,7 +215,7 @@ namespace WelveRio.Models.Repository
                         // relating lists grow as the loop advances, so the same table can yield
                         // different ON clauses depending on its position.
                         string sPString = $"call pQQSearchingFKRelationShip (@DatabaseName, @targetTable, @targetAlias, @relatingTables, @relatingAliases)";
-                        MySqlParameter[] mySqlParameters = new MySqlParameter[]
+                        MySqlParameter[] onClauseParameters = new MySqlParameter[]
                         {
                                 new MySqlParameter
                                 {
@@ -247,7 +247,7 @@ namespace WelveRio.Models.Repository
                                     Direction = System.Data.ParameterDirection.Input
                                 },
                         };
-                        var OnClauses = _executor.ExecuteStoredProcedure<GetOnClauseRelationshipViewModel>(sPString, mySqlParameters);
+                        var OnClauses = _executor.ExecuteStoredProcedure<GetOnClauseRelationshipViewModel>(sPString, onClauseParameters);
                         res.ViewDependentTableList[i].OnClauses = OnClauses;
                     }
 
