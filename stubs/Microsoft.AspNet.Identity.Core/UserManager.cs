@@ -320,7 +320,8 @@ namespace Microsoft.AspNet.Identity
 
     public class UserManager<TUser> : UserManager<TUser, string> where TUser : class, IUser<string>
     {
-        public UserManager(IUserStore<TUser> store)
+        /// <summary>Any store of string-keyed users (IUserStore&lt;TUser&gt; or a generic EF store keyed by string).</summary>
+        public UserManager(IUserStore<TUser, string> store)
             : base(store)
         {
         }

@@ -32,8 +32,8 @@ namespace Microsoft.AspNet.Identity.EntityFramework
 
         public DbContext Context { get; }
 
-        /// <summary>When true (the default) disposing the store disposes the context too.</summary>
-        public bool DisposeContext { get; set; } = true;
+        /// <summary>When true disposing the store disposes the context too; by default the context's owner disposes it.</summary>
+        public bool DisposeContext { get; set; }
 
         private DbSet<TUser> Users => Context.Set<TUser>();
 
