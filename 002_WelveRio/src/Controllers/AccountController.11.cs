@@ -21,8 +21,6 @@ using static WelveRio.Helpers.Constants;
 
 namespace WelveRio.Controllers
 {
-    [Authorize]
-    [RoutePrefix("api/v1/Account")]
     public partial class AccountController : ApiController
     {
         /// <summary>

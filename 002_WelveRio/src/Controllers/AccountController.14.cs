@@ -21,8 +21,6 @@ using System.Web.Http;
 
 namespace WelveRio.Controllers
 {
-    [Authorize]
-    [RoutePrefix("api/v1/Account")]
     public partial class AccountController : ApiController
     {
         // POST api/v1/Account/UpdateUser

@@ -24,8 +24,6 @@ using MyLib.Linq.Context;
 
 namespace WelveRio.Controllers
 {
-    [Authorize]
-    [RoutePrefix("api/v1/Account")]
     public partial class AccountController : ApiController
     {
     }

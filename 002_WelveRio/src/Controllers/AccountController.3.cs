@@ -21,8 +21,6 @@ using System.Web.Http.Description;
 
 namespace WelveRio.Controllers
 {
-    [Authorize]
-    [RoutePrefix("api/v1/Account")]
     public partial class AccountController : ApiController
     {
         //GET: api/v1/Account/GetUser/{key}
