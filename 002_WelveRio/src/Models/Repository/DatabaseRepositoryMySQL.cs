@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Web;
-using System.Data.SqlClient;
 using System.Data;
 using System.Linq.Dynamic.Core;
 using System.Configuration;
@@ -101,14 +100,14 @@ namespace WelveRio.Models.Repository
             catch (Exception ex)
             {
                 // EF wraps provider errors two levels deep, so only the innermost exception
-                // carries the server error number; 547 is the SQL Server foreign key violation
-                // number.
+                // carries the server error number; 1451 is the MySQL foreign key violation
+                // number (a parent row still referenced).
                 if (ex.InnerException != null && ex.InnerException.InnerException != null
-                    && ex.InnerException.InnerException is SqlException)
+                    && ex.InnerException.InnerException is MySqlException)
                 {
-                    // Any other SqlException, and any non-SqlException, is rethrown unchanged with
+                    // Any other MySqlException, and any non-MySqlException, is rethrown unchanged with
                     // its original stack.
-                    if (((SqlException)ex.InnerException.InnerException).Number == 547)
+                    if (((MySqlException)ex.InnerException.InnerException).Number == 1451)
                         throw new Exception("You cannot delete this record because it is used in other places.");
                     else
                         throw;
