@@ -21,6 +21,7 @@ namespace WelveRio.Models.Repository
 		private readonly IMfaRepositoryMSSQLHelper _helper;
 		
 
+		[Unity.InjectionConstructor]
 		public MfaRepositoryMSSQL()
 		{
 			// The parameterless constructor builds its own context, which this class never

@@ -24,6 +24,7 @@ namespace WelveRio.Models.Repository
         /// The parameterless constructor builds a helper over a new MySQL context that this class
         /// never disposes.
         /// </summary>
+        [Unity.InjectionConstructor]
         public MfaRepositoryMySQL()
         {
             _helper = new MfaRepositoryMySQLHelper(new MySQLEQQueryEntities());

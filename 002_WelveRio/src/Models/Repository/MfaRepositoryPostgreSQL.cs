@@ -24,6 +24,7 @@ namespace WelveRio.Models.Repository
         /// Creates a fresh PostgreSQL context for the helper; the context's lifetime is not managed
         /// here.
         /// </summary>
+        [Unity.InjectionConstructor]
         public MfaRepositoryPostgreSQL()
         {
             _helper = new MfaRepositoryPostgreSQLHelper(new PostgreSQLEQQueryEntities());
