@@ -1,5 +1,4 @@
 using System.ComponentModel.DataAnnotations;
-using WelveRio.Models.Builder;
 using Newtonsoft.Json;
 using System.Collections.Generic;
 

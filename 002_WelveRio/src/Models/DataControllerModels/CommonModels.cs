@@ -1,4 +1,3 @@
-using WelveRio.Models.Entity;
 using System.Collections.Generic;
 
 namespace WelveRio.Models.DataControllerModels

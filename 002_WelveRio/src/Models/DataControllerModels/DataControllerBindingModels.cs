@@ -1,4 +1,3 @@
-using WelveRio.Models.Entity;
 using System;
 using System.ComponentModel;
 using System.ComponentModel.DataAnnotations;

@@ -1,7 +1,6 @@
 using WelveRio.Helpers;
 using System;
 using System.Xml.Serialization;
-using WelveRio.Models.Entity;
 
 namespace WelveRio.Models.DataControllerModels
 {

@@ -1,4 +1,3 @@
-using WelveRio.Dto;
 using WelveRio.Helpers;
 using System;
 using System.Collections.Generic;

@@ -1,5 +1,4 @@
 using WelveRio.Helpers;
-using WelveRio.Help;
 using System;
 using System.Collections.Generic;
 using System.ComponentModel.DataAnnotations;

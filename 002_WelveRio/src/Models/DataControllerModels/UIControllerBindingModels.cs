@@ -1,6 +1,5 @@
 using System;
 using System.ComponentModel.DataAnnotations;
-using WelveRio.Models.Builder;
 using Newtonsoft.Json;
 using System.Collections.Generic;
 
