@@ -4,7 +4,7 @@ using System.Linq;
 using System.Web;
 using System.Data.SqlClient;
 using System.Data;
-using System.Linq.Dynamic;
+using System.Linq.Dynamic.Core;
 using System.Configuration;
 using System.Reflection;
 using Npgsql;

@@ -4,7 +4,7 @@ using System.Linq;
 using WelveRio.Helpers;
 using WelveRio.Models.DataControllerModels;
 using WelveRio.Models.IRepository;
-using System.Linq.Dynamic;
+using System.Linq.Dynamic.Core;
 using AutoMapper;
 
 namespace WelveRio.Models.Repository

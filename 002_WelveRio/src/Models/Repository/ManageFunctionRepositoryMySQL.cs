@@ -12,7 +12,7 @@ using System.Data.Entity;
 using System.Dynamic;
 using System.IO;
 using System.Linq;
-using System.Linq.Dynamic;
+using System.Linq.Dynamic.Core;
 using System.Text;
 using System.Text.RegularExpressions;
 using System.Web;

@@ -8,7 +8,7 @@ using WelveRio.Models.Entity;
 using System;
 using System.Data.Entity;
 using System.Linq;
-using System.Linq.Dynamic;
+using System.Linq.Dynamic.Core;
 using System.Security.Cryptography;
 using WelveRio.Jobs;
 

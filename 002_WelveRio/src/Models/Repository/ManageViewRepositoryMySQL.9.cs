@@ -9,7 +9,7 @@ using System.IO;
 using System.Linq;
 using System.Linq.Expressions;
 using System.Web;
-using System.Linq.Dynamic;
+using System.Linq.Dynamic.Core;
 using System.Data.Entity.SqlServer;
 
 namespace WelveRio.Models.Repository

@@ -12,7 +12,7 @@ using System.Data;
 using System.Data.Entity;
 using System.Globalization;
 using System.Linq;
-using System.Linq.Dynamic;
+using System.Linq.Dynamic.Core;
 using System.Reflection;
 using System.Text;
 using System.Text.RegularExpressions;
