@@ -1,5 +1,4 @@
 using WelveRio.Helpers;
-using WelveRio.Models.ControllerModels;
 using WelveRio.Models.DataControllerModels;
 using WelveRio.Models.IRepositoryHelpers;
 using WelveRio.Models.ModelContexts.SQLServerContext;

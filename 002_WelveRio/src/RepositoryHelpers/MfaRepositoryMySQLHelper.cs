@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using WelveRio.Helpers;
-using WelveRio.Models.BusinessLogicModels;
 using WelveRio.Models.DataControllerModels;
 using WelveRio.Models.IRepositoryHelpers;
 using WelveRio.Models.ModelContexts.MySQLContext;

@@ -1,7 +1,4 @@
 using WelveRio.Helpers;
-using WelveRio.Helpers.Exceptions;
-using WelveRio.Models.ModelContexts.ControllerContext;
-using WelveRio.Models.ModelContexts.MappingContext;
 using WelveRio.Models.ModelContexts.PostgreSQLContext;
 using log4net;
 using System;
@@ -12,7 +9,6 @@ using WelveRio.Models.DataControllerModels;
 using System.Collections.Generic;
 using System.Web;
 using WelveRio.Models.IRepository;
-using WelveRio.Models.LookUpModels;
 using System.Text;
 using Newtonsoft.Json;
 

@@ -24,7 +24,6 @@ using System.Web.Http;
 using OfficeOpenXml;
 using OfficeOpenXml.DataValidation;
 
-using OpenHtmlToPdf;
 
 namespace WelveRio.Models.Repository
 {

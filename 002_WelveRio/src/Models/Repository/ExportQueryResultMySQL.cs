@@ -9,7 +9,6 @@ using System.Threading.Tasks;
 using OfficeOpenXml;
 using System.IO;
 using System.Text;
-using WelveRio.Models.ExportDataControllerModels;
 
 namespace WelveRio.Models.Repository
 {

@@ -3,8 +3,6 @@ using System.Data;
 using System;
 using System.Linq;
 using WelveRio.Models.DataControllerModels;
-using WelveRio.Models.ViewModels;
-using SqlParser;
 using System.Data.Entity;
 using System.Web.Configuration;
 using WelveRio.Models.ModelContexts.MySQLContext;
@@ -12,7 +10,6 @@ using System.Data.Entity.Infrastructure;
 using AutoMapper;
 using WelveRio.Models.IRepository;
 using WelveRio.Helpers;
-using WelveRio.Repository.Base;
 using System.Transactions;
 using WelveRio.Models.Repository;
 

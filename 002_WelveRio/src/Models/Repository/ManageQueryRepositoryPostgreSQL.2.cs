@@ -7,14 +7,11 @@ using WelveRio.Models.DataControllerModels;
 using WelveRio.Models.IRepository;
 using WelveRio.Helpers;
 using WelveRio.Models.ModelContexts.PostgreSQLContext;
-using WelveRio.Helpers.ExecuteQueryHelper;
 using System.Data.Entity;
 using System.Data;
 using System.Data.Common;
 using System.IO;
 using Newtonsoft.Json;
-using WelveRio.Models.Enum;
-using WelveRio.Models.Schema;
 
 namespace WelveRio.Models.Repository
 {

@@ -15,7 +15,6 @@ using System.Text.RegularExpressions;
 using System.Web;
 using Microsoft.SqlServer.TransactSql.ScriptDom;
 using MySql.Data.MySqlClient;
-using WelveRio.Helpers.PDFHelper;
 using System.Globalization;
 
 namespace WelveRio.Models.Repository

@@ -1,11 +1,7 @@
 using WelveRio.Helpers;
-using WelveRio.Log;
 using WelveRio.Models.DataControllerModels;
-using WelveRio.Models.EntityBindingModels;
-using WelveRio.Models.ModelContexts.MsSqlContext;
 using WelveRio.Models.ModelContexts.MySQLContext;
 using WelveRio.Models.IRepository;
-using WelveRio.Models.ViewModels;
 using System;
 using System.Collections.Generic;
 using System.Data;
@@ -18,7 +14,6 @@ using System.Text.RegularExpressions;
 using System.Globalization;
 using Constants = WelveRio.Helpers.Constants;
 using MySql.Data.MySqlClient;
-using Response = WelveRio.Models.ViewModels.Response;
 
 namespace WelveRio.Models.Repository
 {

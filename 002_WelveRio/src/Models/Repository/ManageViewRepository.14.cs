@@ -3,14 +3,11 @@ using WelveRio.Helpers;
 using WelveRio.Models.DataControllerModels;
 using WelveRio.Models.ModelContexts.MySQLContext;
 using WelveRio.Models.IRepository;
-using WelveRio.ViewModels.Admin;
-using WelveRio.Models.Entity;
 using System;
 using System.Data.Entity;
 using System.Linq;
 using System.Linq.Dynamic.Core;
 using System.Security.Cryptography;
-using WelveRio.Jobs;
 
 namespace WelveRio.Models.Repository
 {

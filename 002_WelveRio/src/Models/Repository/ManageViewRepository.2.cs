@@ -1,14 +1,10 @@
 using ClosedXML.Excel;
-using WelveRio.BaseClasses;
 using WelveRio.Helpers;
-using WelveRio.Logger;
 using WelveRio.Models.DataControllerModels;
 using WelveRio.Models.IRepository;
 using WelveRio.Models.ModelContexts;
-using WelveRio.Models.ModelContexts.FileImportContext;
 using WelveRio.Models.ModelContexts.MySQLContext;
 using WelveRio.Models.ModelContexts.SQLServerContext;
-using WelveRio.Models.ScriptModels;
 using Microsoft.SqlServer.TransactSql.ScriptDom;
 using System;
 using System.Collections.Generic;

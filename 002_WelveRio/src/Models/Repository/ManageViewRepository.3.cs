@@ -2,7 +2,6 @@ using WelveRio.Helpers;
 using WelveRio.Models.DataControllerModels;
 using WelveRio.Models.IRepository;
 using WelveRio.Models.ModelContexts.SQLServerContext;
-using WelveRio.Models.ViewModels;
 using Microsoft.SqlServer.TransactSql.ScriptDom;
 using System;
 using System.Collections.Generic;

@@ -9,7 +9,6 @@ using System.Data;
 using System.Linq;
 using System.Web;
 using System.Data.Entity;
-using WelveRio.Models.IntegrityControl;
 using System.Data.SqlClient;
 
 namespace WelveRio.Models.Repository

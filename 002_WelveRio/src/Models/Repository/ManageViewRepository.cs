@@ -18,9 +18,7 @@ using System.Data.Entity.Core.Objects;
 using System.Dynamic;
 using System.IO;
 using System.Web;
-using WelveRio.Models.Entity;
 using Newtonsoft.Json;
-using WelveRio.Models.ModelContexts.CentralContext;
 using log4net;
 
 namespace WelveRio.Models.Repository

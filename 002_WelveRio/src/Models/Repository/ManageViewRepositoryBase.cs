@@ -10,7 +10,6 @@ using System.Threading;
 using System.Threading.Tasks;
 using System.Web;
 using Quartz.Util;
-using WelveRio.Models.DataControllerModels.Mapper;
 
 namespace WelveRio.Models.Repository
 {

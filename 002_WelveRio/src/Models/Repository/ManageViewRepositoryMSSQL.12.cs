@@ -2,7 +2,6 @@ using AutoMapper;
 using WelveRio.Helpers;
 using WelveRio.Models;
 using WelveRio.Models.ModelContexts.SQLServerContext;
-using WelveRio.Models.ModelContexts.SQLServerContext.Schema;
 using WelveRio.Models.DataControllerModels;
 using WelveRio.Models.IRepository;
 using WelveRio.Models.IRepositoryHelpers;
@@ -26,7 +25,6 @@ using Quartz.Util;
 using System.Diagnostics.Eventing.Reader;
 using System.Text.RegularExpressions;
 using OfficeOpenXml.Table;
-using WelveRio.Models.DataControllerModels.Mapper;
 
 namespace WelveRio.Models.Repository
 {

@@ -1,13 +1,9 @@
 using AutoMapper;
 using WelveRio.Helpers;
-using WelveRio.ITOperation.DAL;
 using WelveRio.Models.DataControllerModels;
-using WelveRio.Models.ExportModels.SQL;
 using WelveRio.Models.IRepository;
 using WelveRio.Models.IRepositoryHelpers;
-using WelveRio.Models.ModelContexts.ExportDataContext;
 using WelveRio.Models.ModelContexts.SQLServerContext;
-using WelveRio.Models.ViewModels;
 using Microsoft.SqlServer.TransactSql.ScriptDom;
 using System;
 using System.Collections.Generic;

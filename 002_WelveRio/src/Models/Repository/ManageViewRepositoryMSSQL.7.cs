@@ -1,20 +1,14 @@
 using WelveRio.Models.DataControllerModels;
 using WelveRio.Models.IRepository;
-using WelveRio.Models.ViewModels;
 using System;
 using System.Data.Entity;
 using System.Linq;
-using WelveRio.Models.ModelContexts.MongoEQQueryContext;
-using WelveRio.Models.ModelContexts.ODBCContext;
-using WelveRio.Models.ModelContexts.PgSQLContext;
 using WelveRio.Models.ModelContexts.SQLServerContext;
 using WelveRio.Helpers;
 using System.Data.SqlClient;
 using Npgsql;
 using MySql.Data.MySqlClient;
-using WelveRio.Models.Utilities;
 using System.Data;
-using WelveRio.Models.Common;
 
 namespace WelveRio.Models.Repository
 {

@@ -5,10 +5,8 @@ using System.Data.Entity.Core.Objects;
 using System.Linq;
 using AutoMapper;
 using WelveRio.Helpers;
-using WelveRio.Helpers.Sql;
 using WelveRio.Models.ModelContexts.SQLServerContext;
 using WelveRio.Models.DataControllerModels;
-using WelveRio.Models.DataModels;
 using System.Data;
 using System.Data.SqlClient;
 

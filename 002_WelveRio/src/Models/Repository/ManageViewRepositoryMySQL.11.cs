@@ -1,9 +1,7 @@
 using AutoMapper;
 using WelveRio.Helpers;
-using WelveRio.Helpers.Common;
 using WelveRio.Models.DataControllerModels;
 using WelveRio.Models.IRepository;
-using WelveRio.Models.IRepositoryHelpers.RepositoryHelperBase;
 using log4net;
 using MySql.Data.MySqlClient;
 using Quartz.Util;

@@ -9,10 +9,8 @@ using WelveRio.Helpers;
 
 using WelveRio.Models.IRepository;
 using WelveRio.Models.DataControllerModels;
-using WelveRio.Models.ModelContexts.SqlServerContext;
 using WelveRio.Models.Repository;
 
-using static WelveRio.Helpers.Enums;
 using WelveRio.Models.ModelContexts.MySQLContext;
 
 namespace WelveRio.Models.Repository

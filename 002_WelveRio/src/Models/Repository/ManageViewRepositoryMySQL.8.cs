@@ -1,7 +1,5 @@
 using AutoMapper;
 using WelveRio.Helpers;
-using WelveRio.Models.Data;
-using WelveRio.Models.DataAccess;
 using WelveRio.Models.DataControllerModels;
 using WelveRio.Models.IRepositoryHelpers;
 using WelveRio.Models.ModelContexts.MySQLContext;

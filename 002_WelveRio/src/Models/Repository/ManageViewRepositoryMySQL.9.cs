@@ -1,7 +1,6 @@
 using AutoMapper;
 using WelveRio.Models.DataControllerModels;
 using WelveRio.Models.IRepository;
-using WelveRio.Models.ModelContexts.PELRIMEXContext;
 using WelveRio.Models.ModelContexts.MySQLContext;
 using System;
 using System.Data.Entity.Core.Common.CommandTrees;

@@ -1,7 +1,5 @@
-using WelveRio.Entity;
 using WelveRio.Helpers;
 using WelveRio.Models.DataControllerModels;
-using WelveRio.Models.DataControllerModels.ReturnModel;
 using WelveRio.Models.IRepository;
 using WelveRio.Models.IRepositoryHelpers;
 using WelveRio.Properties;

@@ -8,8 +8,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Data.Entity;
-using Log = WelveRio.Helpers.Log;
-using WelveRio.Helpers.Extensions;
 using Npgsql;
 
 namespace WelveRio.Models.Repository

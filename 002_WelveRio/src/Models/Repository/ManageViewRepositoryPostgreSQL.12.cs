@@ -1,6 +1,5 @@
 using AutoMapper;
 using WelveRio.Helpers;
-using WelveRio.Helpers.Common;
 using WelveRio.Models.DataControllerModels;
 using WelveRio.Models.IRepository;
 using WelveRio.Models.IRepositoryHelpers;

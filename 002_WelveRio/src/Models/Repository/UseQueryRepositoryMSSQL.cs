@@ -1,6 +1,5 @@
 using AutoMapper;
 using WelveRio.Helpers;
-using WelveRio.Logging;
 using WelveRio.Models.DataControllerModels;
 using WelveRio.Models.IRepository;
 using WelveRio.Models.ModelContexts.SQLServerContext;

@@ -1,7 +1,6 @@
 using MySql.Data.MySqlClient;
 using WelveRio.Helpers;
 using WelveRio.Models.DataControllerModels;
-using WelveRio.Util;
 using System;
 using System.Collections.Generic;
 using System.Data;
