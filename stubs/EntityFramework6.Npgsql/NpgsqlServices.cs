@@ -11,7 +11,8 @@ namespace Npgsql
     public class NpgsqlServices : DbProviderServices
     {
         private static readonly NpgsqlServices instance = new NpgsqlServices();
-        private readonly DbProviderManifest manifest = StoreManifest.PostgreSql();
+        // Built on first use: building it needs EF configuration, which may be what is creating this instance.
+        private readonly System.Lazy<DbProviderManifest> manifest = new System.Lazy<DbProviderManifest>(StoreManifest.PostgreSql);
 
         public static NpgsqlServices Instance
         {
@@ -30,7 +31,7 @@ namespace Npgsql
 
         protected override DbProviderManifest GetDbProviderManifest(string manifestToken)
         {
-            return manifest;
+            return manifest.Value;
         }
     }
 }

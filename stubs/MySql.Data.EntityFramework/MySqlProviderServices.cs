@@ -11,7 +11,8 @@ namespace MySql.Data.MySqlClient
     public class MySqlProviderServices : DbProviderServices
     {
         private static readonly MySqlProviderServices instance = new MySqlProviderServices();
-        private readonly DbProviderManifest manifest = StoreManifest.MySql();
+        // Built on first use: building it needs EF configuration, which may be what is creating this instance.
+        private readonly System.Lazy<DbProviderManifest> manifest = new System.Lazy<DbProviderManifest>(StoreManifest.MySql);
 
         public static MySqlProviderServices Instance
         {
@@ -30,7 +31,7 @@ namespace MySql.Data.MySqlClient
 
         protected override DbProviderManifest GetDbProviderManifest(string manifestToken)
         {
-            return manifest;
+            return manifest.Value;
         }
     }
 }

@@ -247,8 +247,10 @@ namespace EF6Provider.Common
         private SelectStatement GroupBy(DbGroupByExpression group)
         {
             var s = Relation(group.Input.Expression);
-            if (!s.IsPlain)
+            // Grouping merges over a filter (so a correlated count stays out of a derived table).
+            if (s.GroupBy != null || s.Distinct || s.Limit != null || s.Offset != null || s.Projected)
                 s = Wrap(s);
+            s.OrderBy = null;
             variables[group.Input.VariableName] = s.Element;
             variables[group.Input.GroupVariableName] = s.Element;
             var keys = group.Keys.Select(Scalar).ToList();
@@ -549,7 +551,7 @@ namespace EF6Provider.Common
                     {
                         var quantifier = (DbQuantifierExpression)e;
                         var s = Relation(quantifier.Input.Expression);
-                        if (!s.IsPlain && !(s.Where.Count > 0 && s.GroupBy == null && s.Limit == null && s.Offset == null && !s.Distinct && !s.Projected))
+                        if (s.GroupBy != null || s.Distinct || s.Limit != null || s.Offset != null || s.Projected)
                             s = Wrap(s);
                         var predicate = Bound(quantifier.Input.VariableName, s.Element, () => Scalar(quantifier.Predicate));
                         if (e.ExpressionKind == DbExpressionKind.Any)

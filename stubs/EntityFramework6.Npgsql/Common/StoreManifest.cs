@@ -58,6 +58,8 @@ namespace EF6Provider.Common
                 if (types[i, 1] == "Decimal")
                     xml.Append("<FacetDescriptions><Precision Minimum=\"1\" Maximum=\"65\" DefaultValue=\"18\" Constant=\"false\" />")
                        .Append("<Scale Minimum=\"0\" Maximum=\"30\" DefaultValue=\"2\" Constant=\"false\" /></FacetDescriptions>");
+                if (types[i, 1] == "DateTime" || types[i, 1] == "DateTimeOffset" || types[i, 1] == "Time")
+                    xml.Append("<FacetDescriptions><Precision Minimum=\"0\" Maximum=\"6\" DefaultValue=\"6\" Constant=\"false\" /></FacetDescriptions>");
                 if (types[i, 1] == "Binary")
                     xml.Append("<FacetDescriptions><MaxLength DefaultValue=\"2147483647\" Constant=\"true\" />")
                        .Append("<FixedLength DefaultValue=\"false\" Constant=\"true\" /></FacetDescriptions>");
