@@ -27,7 +27,7 @@ namespace Microsoft.Owin.Host.SystemWeb
         public void Init(HttpApplication application)
         {
             EnsurePipeline();
-            application.AddOnAuthenticateRequestAsync(BeginAuthenticateRequest, EndAuthenticateRequest);
+            application.AuthenticateRequest += AuthenticateRequest;
             application.PreSendRequestHeaders += (sender, e) => SendHeaders(((HttpApplication)sender).Context);
             application.EndRequest += (sender, e) => EndRequest(((HttpApplication)sender).Context);
         }
@@ -96,40 +96,21 @@ namespace Microsoft.Owin.Host.SystemWeb
             }
         }
 
-        private static IAsyncResult BeginAuthenticateRequest(object sender, EventArgs e, AsyncCallback callback, object state)
+        /// <summary>
+        /// Runs the middleware on a pool thread (no request synchronization context to wait on) with
+        /// HttpContext.Current set, and waits for it, so System.Web goes on with the same request
+        /// thread and context (Mono's pipeline does not carry HttpContext.Current over an async event).
+        /// </summary>
+        private static void AuthenticateRequest(object sender, EventArgs e)
         {
             var application = (HttpApplication)sender;
-            Task task = RunPipelineAsync(application);
-            var completion = new TaskCompletionSource<object>(state);
-            task.ContinueWith(t =>
+            HttpContext httpContext = application.Context;
+            IOwinContext owinContext = new HttpContextWrapper(httpContext).GetOwinContext();
+            Task.Run(() =>
             {
-                if (t.IsFaulted)
-                {
-                    completion.TrySetException(t.Exception.InnerExceptions);
-                }
-                else if (t.IsCanceled)
-                {
-                    completion.TrySetCanceled();
-                }
-                else
-                {
-                    completion.TrySetResult(null);
-                }
-                callback?.Invoke(completion.Task);
-            }, TaskScheduler.Default);
-            return completion.Task;
-        }
-
-        private static void EndAuthenticateRequest(IAsyncResult result)
-        {
-            ((Task)result).GetAwaiter().GetResult();
-        }
-
-        private static async Task RunPipelineAsync(HttpApplication application)
-        {
-            var httpContext = new HttpContextWrapper(application.Context);
-            IOwinContext owinContext = httpContext.GetOwinContext();
-            await _pipeline.Invoke(owinContext).ConfigureAwait(false);
+                HttpContext.Current = httpContext;
+                return _pipeline.Invoke(owinContext);
+            }).GetAwaiter().GetResult();
             if (!owinContext.Get<bool>(PassThroughMiddleware.ReachedKey))
             {
                 ((SystemWebOwinContext)owinContext).SendHeaders();
