@@ -34,7 +34,7 @@ namespace WelveRio.Helpers
     /// <summary>
 	/// Utility Helper contained general purpose code.
 	/// </summary>
-    public static class Utility
+    public static partial class Utility
 	{
 		private static readonly ILog log = log4net.LogManager.GetLogger(typeof(Utility));
 		public static void LogInformation(string message)

@@ -1,0 +1,89 @@
+using System.Data.Entity;
+using Microsoft.AspNet.Identity;
+using Microsoft.AspNet.Identity.EntityFramework;
+
+namespace WelveRio.Helpers
+{
+    /// <summary>
+    /// A user manager for ApplicationUser (the user the create-user actions build), storing users in
+    /// the same user table as the sign-in code.
+    /// </summary>
+    public static class ApplicationManager
+    {
+        /// <summary>
+        /// A new manager over a new context on each read; the password rules are those of
+        /// ApplicationUserManager.
+        /// </summary>
+        public static UserManager<ApplicationUser> UserManager
+        {
+            get
+            {
+                var store = new UserStore<ApplicationUser, IdentityRole, string, IdentityUserLogin, IdentityUserRole, IdentityUserClaim>(new ApplicationUserDbContext())
+                {
+                    DisposeContext = true
+                };
+                return new UserManager<ApplicationUser>(store)
+                {
+                    PasswordValidator = new PasswordValidator
+                    {
+                        RequiredLength = 6,
+                        RequireNonLetterOrDigit = true,
+                        RequireDigit = true,
+                        RequireLowercase = true,
+                        RequireUppercase = true
+                    }
+                };
+            }
+        }
+
+        /// <summary>
+        /// Maps ApplicationUser to the user table of the system database in use.
+        /// </summary>
+        private class ApplicationUserDbContext : DbContext
+        {
+            static ApplicationUserDbContext()
+            {
+                Database.SetInitializer<ApplicationUserDbContext>(null);
+            }
+
+            public ApplicationUserDbContext()
+                : base(ConnectionName())
+            {
+            }
+
+            public virtual DbSet<ApplicationUser> Users { get; set; }
+
+            protected override void OnModelCreating(DbModelBuilder modelBuilder)
+            {
+                switch (ConnectionSQLModel.DBSystem)
+                {
+                    case Constants.DBSystemName.PostgreSQL:
+                        modelBuilder.Entity<ApplicationUser>().ToTable("tQQAspNetUser", "public");
+                        break;
+                    case Constants.DBSystemName.MySQL:
+                        modelBuilder.Entity<ApplicationUser>().ToTable("tqqaspnetusers");
+                        break;
+                    default:
+                        modelBuilder.Entity<ApplicationUser>().ToTable("tQQAspNetUsers", "dbo");
+                        break;
+                }
+                modelBuilder.Entity<ApplicationUser>().HasKey(u => u.Id);
+                modelBuilder.Ignore<IdentityRole>();
+                modelBuilder.Ignore<IdentityUserRole>();
+            }
+
+            private static string ConnectionName()
+            {
+                switch (ConnectionSQLModel.DBSystem)
+                {
+                    case Constants.DBSystemName.PostgreSQL:
+                        return "name=PostgreSQLEQQueryEntities";
+                    case Constants.DBSystemName.MySQL:
+                        return "name=MySQLEQQueryEntities";
+                    default:
+                        return "name=SQLServerEQQueryEntities";
+                }
+            }
+        }
+    }
+}

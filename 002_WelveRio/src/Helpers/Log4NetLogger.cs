@@ -1,0 +1,18 @@
+using System;
+using log4net;
+
+namespace WelveRio.Helpers
+{
+    /// <summary>
+    /// Writes errors to the log4net log.
+    /// </summary>
+    public static class Log4NetLogger
+    {
+        private static readonly ILog _log = LogManager.GetLogger(typeof(Log4NetLogger));
+
+        public static void Error(string message, Exception exception)
+        {
+            _log.Error(message, exception);
+        }
+    }
+}

@@ -1,0 +1,75 @@
+using System;
+using System.Security.Cryptography;
+using System.Text;
+using System.Text.RegularExpressions;
+using System.Web;
+using Microsoft.AspNet.Identity;
+
+namespace WelveRio.Helpers
+{
+    public static partial class Utility
+    {
+        /// <summary>
+        /// The id of the user the request is signed in as (bearer token or API key), or null for an
+        /// anonymous request.
+        /// </summary>
+        public static string GetUserIdFromRequest(HttpRequest request)
+        {
+            var user = request?.RequestContext?.HttpContext?.User ?? HttpContext.Current?.User;
+            if (user == null || user.Identity == null || !user.Identity.IsAuthenticated)
+            {
+                return null;
+            }
+            return user.Identity.GetUserId();
+        }
+
+        /// <summary>
+        /// A checksum of a query's SQL text that ignores letter case and the layout of white space,
+        /// so the same query copied between databases gets the same checksum (SHA-256, hex).
+        /// </summary>
+        public static string GenerateChecksumFromSQLQuery(string sqlQuery)
+        {
+            string normalized = Regex.Replace(sqlQuery ?? string.Empty, @"\s+", " ").Trim().ToUpperInvariant();
+            using (SHA256 sha = SHA256.Create())
+            {
+                byte[] hash = sha.ComputeHash(Encoding.UTF8.GetBytes(normalized));
+                var builder = new StringBuilder(hash.Length * 2);
+                foreach (byte b in hash)
+                {
+                    builder.Append(b.ToString("x2"));
+                }
+                return builder.ToString();
+            }
+        }
+
+        /// <summary>
+        /// Converts Thai letters from Unicode (U+0E01 to U+0E5B) to their single-byte Thai
+        /// standard codes (0xA1 to 0xFB); every other character is kept.
+        /// </summary>
+        public static string UnicodeToKoDTSConverter(string text)
+        {
+            if (string.IsNullOrEmpty(text))
+            {
+                return text;
+            }
+            var builder = new StringBuilder(text.Length);
+            foreach (char c in text)
+            {
+                builder.Append(c >= '\u0E01' && c <= '\u0E5B' ? (char)(c - 0x0E00 + 0xA0) : c);
+            }
+            return builder.ToString();
+        }
+    }
+
+    public static class TypeExtensions
+    {
+        /// <summary>
+        /// The dynamic-LINQ condition for one filter on a property of the type
+        /// (see Utility.GetWhereConditionString).
+        /// </summary>
+        public static string GetWhereConditionString(this Type type, string filterName, string filterValue, string comparision = null)
+        {
+            return Utility.GetWhereConditionString(type, filterName, filterValue, comparision);
+        }
+    }
+}
