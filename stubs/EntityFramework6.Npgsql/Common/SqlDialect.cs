@@ -34,6 +34,7 @@ namespace EF6Provider.Common
         public abstract bool ReturningClause { get; }
         public abstract string LastInsertId { get; }
         public abstract string LateralJoin(bool outer);
+        public abstract bool SupportsLateral { get; }
 
         public static PrimitiveTypeKind KindOf(TypeUsage type)
         {
@@ -123,6 +124,7 @@ namespace EF6Provider.Common
         public override bool ReturningClause { get { return true; } }
         public override string LastInsertId { get { return null; } }
         public override string LateralJoin(bool outer) { return outer ? "LEFT JOIN LATERAL" : "CROSS JOIN LATERAL"; }
+        public override bool SupportsLateral { get { return true; } }
     }
 
     internal sealed class MySqlDialect : SqlDialect
@@ -192,5 +194,6 @@ namespace EF6Provider.Common
         public override bool ReturningClause { get { return false; } }
         public override string LastInsertId { get { return "LAST_INSERT_ID()"; } }
         public override string LateralJoin(bool outer) { return outer ? "LEFT JOIN LATERAL" : "CROSS JOIN LATERAL"; }
+        public override bool SupportsLateral { get { return false; } }
     }
 }

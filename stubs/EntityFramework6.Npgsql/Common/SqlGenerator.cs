@@ -43,6 +43,11 @@ namespace EF6Provider.Common
         /// <summary>The element: scalar SQL text or a RecordShape, in terms of the FROM scope.</summary>
         public object Element;
 
+        public SelectStatement MemberwiseCopy()
+        {
+            return (SelectStatement)MemberwiseClone();
+        }
+
         public bool IsPlain
         {
             get { return Where.Count == 0 && GroupBy == null && OrderBy == null && Limit == null && Offset == null && !Distinct && !Projected; }
@@ -101,7 +106,8 @@ namespace EF6Provider.Common
                     {
                         var filter = (DbFilterExpression)e;
                         var s = Relation(filter.Input.Expression);
-                        if (s.GroupBy != null || s.Distinct || s.Limit != null || s.Offset != null || s.Projected)
+                        // A projection's values are expressions of the FROM scope, so WHERE can use them.
+                        if (s.GroupBy != null || s.Distinct || s.Limit != null || s.Offset != null)
                             s = Wrap(s);
                         s.Where.Add(Bound(filter.Input.VariableName, s.Element, () => Scalar(filter.Predicate)));
                         return s;
@@ -110,7 +116,7 @@ namespace EF6Provider.Common
                     {
                         var project = (DbProjectExpression)e;
                         var s = Relation(project.Input.Expression);
-                        if (s.Projected || s.Distinct)
+                        if (s.Distinct)
                             s = Wrap(s);
                         s.Element = Bound(project.Input.VariableName, s.Element, () => Value(project.Projection));
                         s.Projected = true;
@@ -120,7 +126,7 @@ namespace EF6Provider.Common
                     {
                         var sort = (DbSortExpression)e;
                         var s = Relation(sort.Input.Expression);
-                        if (s.GroupBy != null || s.Distinct || s.Limit != null || s.Offset != null || s.Projected)
+                        if (s.Distinct || s.Limit != null || s.Offset != null)
                             s = Wrap(s);
                         s.OrderBy = Bound(sort.Input.VariableName, s.Element, () => SortKeys(sort.SortOrder));
                         return s;
@@ -129,7 +135,7 @@ namespace EF6Provider.Common
                     {
                         var skip = (DbSkipExpression)e;
                         var s = Relation(skip.Input.Expression);
-                        if (s.GroupBy != null || s.Distinct || s.Limit != null || s.Offset != null || s.Projected)
+                        if (s.Distinct || s.Limit != null || s.Offset != null)
                             s = Wrap(s);
                         s.OrderBy = Bound(skip.Input.VariableName, s.Element, () => SortKeys(skip.SortOrder));
                         s.Offset = Scalar(skip.Count);
@@ -193,14 +199,22 @@ namespace EF6Provider.Common
                     {
                         var apply = (DbApplyExpression)e;
                         var left = FromItem(Relation(apply.Input.Expression));
-                        variables[apply.Input.VariableName] = left.Element;
-                        var rightStatement = Relation(apply.Apply.Expression);
-                        variables.Remove(apply.Input.VariableName);
-                        var right = Wrap(rightStatement);
+                        var rightStatement = Bound(apply.Input.VariableName, left.Element, () => Relation(apply.Apply.Expression));
+                        var outer = e.ExpressionKind == DbExpressionKind.OuterApply;
                         var element = new RecordShape();
                         element.Members.Add(new KeyValuePair<string, object>(apply.Input.VariableName, left.Element));
+                        if (!dialect.SupportsLateral && IsSingleRow(apply.Apply.Expression))
+                        {
+                            // No LATERAL (MariaDB): a one-row apply becomes one scalar subquery per column.
+                            element.Members.Add(new KeyValuePair<string, object>(apply.Apply.VariableName, MapLeaves(rightStatement.Element,
+                                leaf => "(" + Finalize(WithElement(rightStatement, leaf), null).Sql + ")")));
+                            var applied = new SelectStatement { From = left.From, FromIsSingleTable = left.FromIsSingleTable, Element = element };
+                            if (!outer)
+                                applied.Where.Add("EXISTS (" + Finalize(rightStatement, null).Sql + ")");
+                            return applied;
+                        }
+                        var right = Wrap(rightStatement);
                         element.Members.Add(new KeyValuePair<string, object>(apply.Apply.VariableName, right.Element));
-                        var outer = e.ExpressionKind == DbExpressionKind.OuterApply;
                         return new SelectStatement
                         {
                             From = left.From + " " + dialect.LateralJoin(outer) + " " + right.From + (outer ? " ON TRUE" : ""),
@@ -242,6 +256,32 @@ namespace EF6Provider.Common
                 default:
                     throw new NotSupportedException("The expression " + e.ExpressionKind + " is not supported as a query source.");
             }
+        }
+
+        private static bool IsSingleRow(DbExpression e)
+        {
+            var limit = e as DbLimitExpression;
+            var count = limit == null ? null : limit.Limit as DbConstantExpression;
+            return count != null && Convert.ToInt64(count.Value, CultureInfo.InvariantCulture) == 1;
+        }
+
+        private static SelectStatement WithElement(SelectStatement s, object element)
+        {
+            var copy = s.MemberwiseCopy();
+            copy.Element = element;
+            copy.Projected = true;
+            return copy;
+        }
+
+        private static object MapLeaves(object shape, Func<string, string> map)
+        {
+            var record = shape as RecordShape;
+            if (record == null)
+                return map((string)shape);
+            var result = new RecordShape();
+            foreach (var member in record.Members)
+                result.Members.Add(new KeyValuePair<string, object>(member.Key, MapLeaves(member.Value, map)));
+            return result;
         }
 
         private SelectStatement GroupBy(DbGroupByExpression group)
