@@ -879,7 +879,7 @@ IF NOT EXISTS (SELECT 1 FROM sys.database_permissions perm
                     }
                     else
                     {
-                        list = list.OrderBy(BuildOrdering(model.Order.FieldName, model.Order.Type)).ToList();
+                        list = list.AsQueryable().OrderBy(BuildOrdering(model.Order.FieldName, model.Order.Type)).ToList();
                     }
                 }
                 else
@@ -907,11 +907,11 @@ IF NOT EXISTS (SELECT 1 FROM sys.database_permissions perm
                             string allFilters = string.Join(" AND ", filters);
 
                             //Execute where string
-                            list = list.Where(allFilters).ToList();
+                            list = list.AsQueryable().Where(allFilters).ToList();
                         }
                         else
                         {
-                            list = list.Where(filters[0]).ToList();
+                            list = list.AsQueryable().Where(filters[0]).ToList();
                         }
                     }
                 }

@@ -582,7 +582,7 @@ namespace WelveRio.Models.Repository
                         }
                     }
                     else
-                        result = result.OrderBy(GetOrderingExpression(model.Order.FieldName, model.Order.Type)).ToList<GetDatabaseViewModel>();
+                        result = result.AsQueryable().OrderBy(GetOrderingExpression(model.Order.FieldName, model.Order.Type)).ToList<GetDatabaseViewModel>();
                 }
                 else
                     result = result.OrderBy(s => s.DatabaseId).ToList<GetDatabaseViewModel>();
@@ -608,11 +608,11 @@ namespace WelveRio.Models.Repository
                         if (filterFinalList.Count > 1)
                         {
                             string totalFilter = String.Join(" AND ", filterFinalList);
-                            result = result.Where(totalFilter).ToList<GetDatabaseViewModel>();
+                            result = result.AsQueryable().Where(totalFilter).ToList<GetDatabaseViewModel>();
                         }
                         else
                         {
-                            result = result.Where(filterFinalList[0]).ToList<GetDatabaseViewModel>();
+                            result = result.AsQueryable().Where(filterFinalList[0]).ToList<GetDatabaseViewModel>();
                         }
                     }
                 }

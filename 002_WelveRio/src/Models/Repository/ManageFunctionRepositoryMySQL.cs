@@ -237,11 +237,11 @@ namespace WelveRio.Models.Repository
                         .ToList();
                     scopeConditions.Insert(0, "(SQLCatalog == null && SQLSchema == null)");
 
-                    queryableData = DynamicQueryable.Where(queryableData, string.Join(" OR ", scopeConditions));
+                    queryableData = DynamicQueryableExtensions.Where(queryableData, string.Join(" OR ", scopeConditions));
                 }
                 else
                 {
-                    queryableData = DynamicQueryable.Where(queryableData, "SQLCatalog == null && SQLSchema == null");
+                    queryableData = DynamicQueryableExtensions.Where(queryableData, "SQLCatalog == null && SQLSchema == null");
                 }
 
                 if (model.Order != null)

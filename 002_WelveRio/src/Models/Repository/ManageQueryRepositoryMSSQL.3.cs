@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Data.Entity;
 using System.Linq;
 using WelveRio.Helpers;
 using WelveRio.Models.DataControllerModels;
