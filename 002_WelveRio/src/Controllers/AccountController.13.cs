@@ -22,13 +22,9 @@ using AutoMapper;
 using AutoMapper.QueryableExtensions;
 using WelveRio.Models.ModelContexts.MySQLContext;
 using WelveRio.Models.ModelContexts.SQLServerContext;
-using WelveRio.Models.ViewModels;
 using static WelveRio.Helpers.Constants;
 using WelveRio.Models.DataControllerModels;
-using WelveRio.Utilities;
 using WelveRio.Helpers;
-using WelveRio.Models.DTO;
-using WelveRio.Models.PostgreSQLContext;
 
 namespace WelveRio.Controllers
 {

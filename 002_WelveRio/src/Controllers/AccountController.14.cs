@@ -1,5 +1,4 @@
 using WelveRio.Helpers;
-using WelveRio.Models.ConfigurationModels;
 using WelveRio.Models.DataControllerModels;
 using WelveRio.Models.ModelContexts.Identity;
 using WelveRio.Models.ModelContexts.MySQLContext;

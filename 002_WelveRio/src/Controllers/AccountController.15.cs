@@ -11,16 +11,10 @@ using WelveRio.Models.ModelContexts.SQLServerContext;
 using WelveRio.Models.DataControllerModels;
 using WelveRio.Helpers;
 using static WelveRio.Helpers.Constants;
-using MyLib.Linq;
-using MyLib.Linq.Database;
-using MyLib.Linq.Helper;
-using MyLib.Linq.Attribute;
 using WelveRio.Services;
 using WelveRio.Models.ModelContexts.Identity;
 using WelveRio.Filters;
 using Newtonsoft.Json.Linq;
-using WelveRio.Helpers.Connection;
-using MyLib.Linq.Context;
 
 namespace WelveRio.Controllers
 {

@@ -13,7 +13,6 @@ using System.Web.Routing;
 using System.Xml.Linq;
 using System.Xml.Serialization;
 using AutoMapper;
-using WelveRio.Attributes;
 using WelveRio.Helpers;
 using WelveRio.Models;
 using WelveRio.Models.DataControllerModels;
@@ -29,7 +28,6 @@ using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using Npgsql;
 using Portable.Licensing.Validation;
-using ExceptionHandler = WelveRio.Helpers.ExceptionHandler;
 #endregion
 namespace WelveRio.Controllers
 {

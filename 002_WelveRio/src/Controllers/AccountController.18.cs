@@ -11,18 +11,14 @@ using Microsoft.AspNet.Identity;
 using Microsoft.AspNet.Identity.EntityFramework;
 using Microsoft.AspNet.Identity.Owin;
 using Microsoft.Owin.Security;
-using WelveRio.AuthOwin;
 using WelveRio.Models;
 using WelveRio.Models.ModelContexts.Identity;
-using WelveRio.Models.ViewModels;
-using WelveRio.Models.BindingModels;
 using System.Web.Http.Cors;
 using WelveRio.Helpers;
 using WelveRio.Models.Repository;
 using AutoMapper;
 using WelveRio.Models.ModelContexts.SQLServerContext;
 using static WelveRio.Helpers.Constants;
-using WelveRio.Resources;
 using WelveRio.Models.DataControllerModels;
 using Microsoft.Owin.Security.Cookies;
 

@@ -5,7 +5,6 @@ using WelveRio.Models.DataControllerModels;
 using WelveRio.Models.ModelContexts.Identity;
 using WelveRio.Models.ModelContexts.MySQLContext;
 using WelveRio.Models.ModelContexts.SQLServerContext;
-using WelveRio.Models.Operation.Enums;
 using Microsoft.AspNet.Identity;
 using Microsoft.AspNet.Identity.Owin;
 using System;

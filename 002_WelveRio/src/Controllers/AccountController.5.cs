@@ -1,7 +1,6 @@
 using AutoMapper;
 using WelveRio.Helpers;
 using WelveRio.Models.DataControllerModels;
-using WelveRio.Models.MessagingModels;
 using WelveRio.Models.ModelContexts;
 using WelveRio.Models.ModelContexts.Identity;
 using WelveRio.Models.ModelContexts.MySQLContext;

@@ -18,7 +18,6 @@ using WelveRio.Models.ModelContexts.Identity;
 using WelveRio.Models.ModelContexts.MySQLContext;
 using WelveRio.Models.ModelContexts.PostgreSQLContext;
 using WelveRio.Models.ModelContexts.SQLServerContext;
-using WelveRio.Models.ViewControllerModels;
 using WelveRio.Services;
 using WelveRio.Providers;
 using WelveRio.Results;

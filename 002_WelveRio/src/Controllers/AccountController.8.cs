@@ -12,7 +12,6 @@ using System.Web.Http;
 using WelveRio.Helpers;
 using static WelveRio.Helpers.Constants;
 using WelveRio.Models.DataControllerModels;
-using WelveRio.Models.DefaultValueSettings;
 using WelveRio.Models.ModelContexts.Identity;
 using WelveRio.Models.ModelContexts.MySQLContext;
 using WelveRio.Providers;

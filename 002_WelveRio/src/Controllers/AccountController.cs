@@ -20,7 +20,6 @@ using WelveRio.Models.ModelContexts.SQLServerContext;
 using WelveRio.Models.ModelContexts.MySQLContext;
 using System.Security.Cryptography;
 using Npgsql;
-using WelveRio.Models.ModelContexts.PostgreSQL;
 using System.Linq.Dynamic;
 using System.Reflection;
 

@@ -1,5 +1,3 @@
-using WelveRio.Infrastructure;
-using WelveRio.Migrations;
 using WelveRio.Models.DataControllerModels;
 using System;
 using System.Collections.Generic;

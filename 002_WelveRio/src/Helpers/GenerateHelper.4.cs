@@ -1,5 +1,4 @@
 using System;
-using WelveRio.DataAccessLayer;
 using System.Collections.Generic;
 using System.Linq;
 using WelveRio.Models;

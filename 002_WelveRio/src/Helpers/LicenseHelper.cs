@@ -3,7 +3,6 @@ using System.IO;
 using System.Web;
 using Portable.Licensing;
 using Portable.Licensing.Exceptions;
-using WelveRio.Models.SQLModels.eQueryAdmin;
 using WelveRio.Helpers;
 using Portable.Licensing.Security.Cryptography;
 using System.Security.Cryptography;

@@ -1,6 +1,5 @@
 using WelveRio.Models.IRepository;
 using WelveRio.Models.ModelContexts.PostgreSQLContext;
-using WelveRio.Models.ModelContexts.SQLContext;
 using System.Web;
 
 namespace WelveRio.Helpers
