@@ -22,5 +22,7 @@ namespace WelveRio.Models.IRepository
         List<string> VerifyForeignKeys(List<KeyWithTwoValuesPair> listForeignKeys);
         bool VerifyUserRole(string userId, Constants.PELRIMEXRole role, Constants.PELRIMEXPermissionLevel level);
         bool VerifyUserDatabase(int databaseId, string userId);
+        List<UserDatabasePermissionScopeItem> GetAssignedDatabases(string userId);
+        List<UserDatabasePermissionScopeItem> ResolveAuthorizedDatabases(string userId, int? requestedDatabaseId = null);
     }
 }
