@@ -16,8 +16,6 @@ namespace WelveRio
     using WelveRio.Services.IServices;
     using WelveRio.Services;
     using WelveRio.Models;
-    using WelveRio.ResponseModels;
-    using WelveRio.Models.General;
 
     /// <summary>
     /// Builds the Web API pipeline at startup: authentication and licence filters, CORS, the Unity
@@ -170,6 +168,7 @@ namespace WelveRio
 
             #region Not Handle Session
             container.RegisterType<IRepositoryResolveFactory, RepositoryResolveFactory>(new HierarchicalLifetimeManager());
+            container.RegisterType<ISettingControlRepository, SettingControlRepository>(new HierarchicalLifetimeManager());
             container.RegisterType<IUtilityWrapper, UtilityWrapper>(new HierarchicalLifetimeManager());
             container.RegisterType<ILicenseHelperWrapper, LicenseHelperWrapper>(new HierarchicalLifetimeManager());
             container.RegisterType<ISQLServerPELRIMEXDbContext, SQLServerPELRIMEXDbContext>(new HierarchicalLifetimeManager());
