@@ -3,31 +3,30 @@ using static WelveRio.Helpers.Constants;
 namespace WelveRio.Helpers
 {
     /// <summary>
-    /// Translations between role areas and role-template permission levels.
+    /// Translations between roles and role-template permission levels.
     /// </summary>
     public static class TranslateHelper
     {
         /// <summary>
-        /// The template level a role area is granted with: using queries is a viewer's right,
-        /// managing queries, views and functions a contributor's, the admin areas an
-        /// administrator's; the query-and-admin role has a custom template.
+        /// The template level of a role given by its tQQAspNetRole id (1 viewer, 2 contributor,
+        /// 3 administrator, 4 super administrator); the query-and-admin role has a custom template.
         /// </summary>
         public static PELRIMEXPermissionLevel GetRolePermission(PELRIMEXRole role)
         {
-            switch (role)
+            if (role == PELRIMEXRole.QUERYANDADMIN)
             {
-                case PELRIMEXRole.UseQQ:
+                return PELRIMEXPermissionLevel.CUSTOM;
+            }
+            switch ((int)role)
+            {
+                case 1:
                     return PELRIMEXPermissionLevel.VIEWER;
-                case PELRIMEXRole.ManageQQ:
-                case PELRIMEXRole.ManageView:
-                case PELRIMEXRole.ManageFunction:
+                case 2:
                     return PELRIMEXPermissionLevel.CONTRIBUTOR;
-                case PELRIMEXRole.SettingsAdmin:
-                case PELRIMEXRole.SecurityAdmin:
-                case PELRIMEXRole.UpdateAppData:
+                case 3:
                     return PELRIMEXPermissionLevel.ADMINISTRATOR;
-                case PELRIMEXRole.QUERYANDADMIN:
-                    return PELRIMEXPermissionLevel.CUSTOM;
+                case 4:
+                    return PELRIMEXPermissionLevel.SUPERADMIN;
                 default:
                     return PELRIMEXPermissionLevel.None;
             }

@@ -26,31 +26,32 @@ namespace WelveRio.Helpers
         }
 
         /// <summary>
-        /// Lifecycle of queries and views. The numbers are the StatusId of the tQQStatus rows and
-        /// follow the lifecycle order, since callers compare ids with ">=" ("In-Process or any later
-        /// status"). NotSent is the state of a notification that was not mailed yet.
+        /// Lifecycle of queries and views. The numbers are the StatusId of the tQQStatus rows
+        /// (1, 2, 4, 128, 256, 512) and follow the lifecycle order, since callers compare ids with
+        /// ">=" ("In Process or any later status"). NotSent is the state of a notification that was
+        /// not mailed yet.
         /// </summary>
         public enum Status
         {
             [Description("Not Sent")]
             NotSent = 0,
-            [Description("In-Process")]
+            [Description("In Process")]
             InProcess = 1,
             [Description("All Saved")]
             AllSaved = 2,
             [Description("Generated")]
-            Generated = 3,
+            Generated = 4,
             [Description("Active")]
-            Active = 4,
+            Active = 128,
             [Description("Inactive")]
-            Inactive = 5,
+            Inactive = 256,
             [Description("Void")]
-            Void = 6
+            Void = 512
         }
 
         /// <summary>
         /// Role areas. Each name is a column of tQQAspNetUserRole, read by Utility.VerifyUserRole as
-        /// "{role} >= {level}"; the number is the role id used by the role templates.
+        /// "{role} >= {level}"; the number is the PermissionId of the area's tQQPermission row.
         /// </summary>
         public enum PELRIMEXRole
         {
@@ -246,7 +247,7 @@ namespace WelveRio.Helpers
 
         public static class Error
         {
-            public const string CannotFindUserID = "Cannot find the user ID.";
+            public const string CannotFindUserEmail = "Cannot find a user with this e-mail address.";
             public const string RequestOTPTooFrequent = "An OTP was requested too recently. Please wait before requesting another one.";
         }
 
@@ -258,7 +259,7 @@ namespace WelveRio.Helpers
         /// <summary>
         /// Join types that come with the system; they are marked IsDefault.
         /// </summary>
-        public static readonly List<string> DefaultJoinType = new List<string> { "INNER JOIN", "LEFT JOIN", "RIGHT JOIN" };
+        public static readonly List<string> DefaultJoinType = new List<string> { "INNER JOIN", "LEFT JOIN", "RIGHT JOIN", "FULL JOIN" };
 
         /// <summary>
         /// Rows per Excel sheet when the Control:LimitRowExcelPerSheet setting is absent
