@@ -13,5 +13,6 @@ namespace WelveRio.Models.IRepository
         int? GetSettingAsInt(string key, int? defaultValue = null);
         bool GetSettingAsBool(string key, bool defaultValue = false);
         List<AppSettingItem> GetAllSettings();
+        List<AppSettingItem> GetAllSettingsForUI();
     }
 }

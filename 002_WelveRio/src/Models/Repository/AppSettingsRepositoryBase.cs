@@ -19,6 +19,23 @@ namespace WelveRio.Models.Repository
         public abstract List<AppSettingItem> GetAllSettings();
 
         /// <summary>
+        /// The active settings as the settings screen shows them: a setting stored encrypted is
+        /// listed without its value, so no secret leaves the server.
+        /// </summary>
+        public virtual List<AppSettingItem> GetAllSettingsForUI()
+        {
+            List<AppSettingItem> settings = GetAllSettings();
+            foreach (AppSettingItem setting in settings)
+            {
+                if (setting.IsEncrypted)
+                {
+                    setting.SettingValue = null;
+                }
+            }
+            return settings;
+        }
+
+        /// <summary>
         /// A missing key or a value that is not a whole number yields defaultValue.
         /// </summary>
         public virtual int? GetSettingAsInt(string key, int? defaultValue = null)
