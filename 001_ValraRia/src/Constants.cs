@@ -7,7 +7,7 @@ namespace ValraRia
     /// Shared names for folders, registry keys, connection strings, SQL text and procedure names
     /// used across the installer.
     /// </summary>
-    public static class Constants
+    public static partial class Constants
     {
         public const string SQLServerScriptFolder = "SQLServerScriptFolder";
 

@@ -2,7 +2,6 @@ using ValraRia.DataAccess;
 using ValraRia.Helpers;
 using ValraRia.Model;
 using ValraRia.Properties;
-using ValraRia.Services;
 using Microsoft.Web.Administration;
 using MetroFramework.Forms;
 using Newtonsoft.Json;
@@ -59,7 +58,7 @@ namespace ValraRia
             if (_mysqlDa == null)
             {
                 string connectionString = Helper.GetMySQLConnectionString(txtMySQLHostName.Text, txtMySQLPort.Text, "sys", txtMySQLUserName.Text, txtMySQLPass.Text);
-                _mysqlDa = new MySQLDataAccess(connectionString, this);
+                _mysqlDa = new MySQLDataAccess(connectionString, this, true);
             }
 
             if (!_mysqlDa.CheckConnection())
@@ -304,7 +303,7 @@ namespace ValraRia
             if (_postgreSQLDa == null)
             {
                 string connectionString = Helper.GetPostgreSQLConnectionString(txtPostgreServer.Text, txtPostgrePort.Text, "postgres", txtPostgreUser.Text, txtPostgrePassword.Text);
-                _postgreSQLDa = new PostgreSQLDataAccess(connectionString, this);
+                _postgreSQLDa = new PostgreSQLDataAccess(connectionString, this, true);
             }
 
             if (!_postgreSQLDa.CheckConnection())

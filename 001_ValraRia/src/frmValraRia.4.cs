@@ -1,8 +1,5 @@
 using ValraRia.DataAccess;
-using ValraRia.DataAccess.Migration;
 using ValraRia.Helpers;
-using ValraRia.Helpers.Log;
-using ValraRia.Helpers.Model;
 using ValraRia.Model;
 using ValraRia.Properties;
 using MetroFramework.Forms;
@@ -25,7 +22,6 @@ using System.Web.UI.WebControls;
 using System.Windows.Forms;
 using System.Windows.Forms.VisualStyles;
 using CheckBox = System.Windows.Forms.CheckBox;
-using Constants = ValraRia.Helpers.Constants;
 using ListBox = System.Windows.Forms.ListBox;
 using TabPage = System.Windows.Forms.TabPage;
 using TextBox = System.Windows.Forms.TextBox;

@@ -340,7 +340,7 @@ namespace ValraRia
                         var siteRemoved = _common.RemoveWebsite(_siteName);
                         // None means nothing was removed, so the deployment stops. Any other
                         // result lets it go on.
-                        if (siteRemoved == WebsiteRemovalResult.None)
+                        if (siteRemoved == WebsiteRemovalResult.Failed)
                         {
                             return false;
                         }

@@ -92,9 +92,32 @@ namespace ValraRia.Headless
         /// </summary>
         public bool PostgreDemoOnly { get; set; } = true;
 
+        /// <summary>MSSQL: client database (empty for the demo database only)</summary>
+        public string SqlClientDatabase { get; set; } = "";
+
+        // ── PELRIMEX identity ─────────────────────────────────
+        /// <summary>E-mail of the first PELRIMEX administrator</summary>
+        public string PelrimexAdminEmail { get; set; } = "";
+
+        /// <summary>Password of the first PELRIMEX administrator</summary>
+        public string PelrimexAdminPassword { get; set; } = "";
+
+        // ── Optional components ───────────────────────────────
+        /// <summary>Install the MCP Gateway</summary>
+        public bool InstallMcpGateway { get; set; }
+
+        /// <summary>Port of the MCP Gateway</summary>
+        public int McpGatewayPort { get; set; } = 5000;
+
+        /// <summary>MSSQL upgrade: give the signing certificate a new password</summary>
+        public bool RotateMssqlCertPasswordOnUpgrade { get; set; }
+
         // ── Shared application settings ───────────────────────
         /// <summary>IIS Website Name (e.g. "PELRIMEX_App")</summary>
         public string SiteName { get; set; } = "PELRIMEX_App";
+
+        /// <summary>IIS application pool ("None" creates one named like the site)</summary>
+        public string AppPoolName { get; set; } = "None";
 
         /// <summary>Application files install path</summary>
         public string WebRootFolder { get; set; } = @"C:\PELRIMEX\PELRIMEX_App";

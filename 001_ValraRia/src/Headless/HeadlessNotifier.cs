@@ -83,6 +83,16 @@ namespace ValraRia.Headless
             return DialogResult.Yes;
         }
 
+        /// <summary>
+        /// Auto-answers Yes, as AskYesNo does.
+        /// </summary>
+        public DialogResult AskYesNoCancel(string message, string title,
+                                           MessageBoxIcon icon, bool isMetroUI = false)
+        {
+            Console.WriteLine("[Ask]   {0} — auto-answering YES", message);
+            return DialogResult.Yes;
+        }
+
         public void ShowMessage(string message, string title,
                                 MessageBoxIcon icon, bool isMetroUI = false)
         {

@@ -610,7 +610,7 @@ namespace ValraRia.Helpers
             // silently leaves the file as it was.
             if (postgreSQLDa.CheckConnection(true))
             {
-                var settings = new ConnectionStringSettings(Constants.DBSystemName.PostgreSQLEQQueryEntities, connectionString, Constants.Config.NpgsqlConnectionName);
+                var settings = new ConnectionStringSettings(Constants.PostgreSQLEQQueryEntitiesConnection, connectionString, Constants.Config.NpgsqlConnectionName);
                 // Remove followed by Add replaces any existing entry with the same name. Add alone
                 // would throw on a duplicate key.
                 connectionStringsConfg.ConnectionStrings.Remove(settings);

@@ -1,8 +1,6 @@
 using ValraRia.DataAccess;
 using ValraRia.Model;
 using ValraRia.Properties;
-using ValraRia.Ultility;
-using ValraRia.Utility;
 using System;
 using System.Collections.Generic;
 using System.Configuration;
@@ -124,7 +122,7 @@ namespace ValraRia.Helpers
                                         string updatedContent = SubstituteCertPassword(File.ReadAllText(sqlFilePath), installCertPassword);
                                         // result keeps only the last script's outcome; a failure
                                         // in an earlier script is overwritten.
-                                        result = da.ExecuteScriptFile(updatedContent, useTransaction: true);
+                                        result = da.ExecuteScriptFile(updatedContent, showMessage: true);
 
                                         // After a script that mentions this procedure, the
                                         // environment is set up again using the folder SQL Server
@@ -147,7 +145,7 @@ namespace ValraRia.Helpers
                 var strCreateCertAndUserOnClientDbSql = Path.Combine(_common.MakeValidScriptFolderPath(Constants.DBSystemName.MSSQL, false), @"1_EQQuery Environment Scripts\04StoreProcedures\4040 Create Certificate and User on Client.sql");
                 da.ExecuteScriptFile(
                     SubstituteCertPassword(File.ReadAllText(strCreateCertAndUserOnClientDbSql), installCertPassword),
-                    useTransaction: true);
+                    showMessage: true);
                 // A demo-only install creates the cert user in PELRIMEXDemo only. Otherwise both the
                 // chosen client database and PELRIMEXDemo get it.
                 if (sQLServerModel.cbDemoChecked)
@@ -161,7 +159,7 @@ namespace ValraRia.Helpers
                 }
                 // Re-sign stored procedures after certificate is established on all databases
                 var strQryDropSignature = SubstituteCertPassword(File.ReadAllText(_common.MakeValidScriptFolderPath(Constants.DBSystemName.MSSQL, true) + "//2_EQQuery//3 Drop all signed signature and create again.sql"), installCertPassword);
-                da.ExecuteScriptFile(strQryDropSignature, useTransaction: true);
+                da.ExecuteScriptFile(strQryDropSignature, showMessage: true);
 
                 // When the database name box is disabled, an empty name is passed.
                 da.UpdateUser(sQLServerModel.txtSQLServer, sQLServerModel.cbDatabaseNameEnabled ? sQLServerModel.cbDatabaseName : string.Empty);
@@ -170,7 +168,7 @@ namespace ValraRia.Helpers
             }
             catch (Exception ex)
             {
-                _notifier.ShowMessage(ex.Message, Resources.Title_Common, MessageBoxIcon.Error, useIconForError: true);
+                _notifier.ShowMessage(ex.Message, Resources.Title_Common, MessageBoxIcon.Error, isMetroUI: true);
                 _notifier.UpdateLogs(new Log(ex.Message, LogType.Error, ex.StackTrace));
                 return false;
             }
@@ -188,14 +186,14 @@ namespace ValraRia.Helpers
                 foreach (var scriptFilePath in scriptFilePaths)
                 {
                     var scriptContent = File.ReadAllText(scriptFilePath);
-                    result = da.ExecuteScriptFile(scriptContent, useTransaction: true);
+                    result = da.ExecuteScriptFile(scriptContent, showMessage: true);
                 }
 
                 return result;
             }
             catch (Exception ex)
             {
-                _notifier.ShowMessage(ex.Message, Resources.Title_Common, MessageBoxIcon.Error, useIconForError: true);
+                _notifier.ShowMessage(ex.Message, Resources.Title_Common, MessageBoxIcon.Error, isMetroUI: true);
                 _notifier.UpdateLogs(new Log(ex.Message, LogType.Error, ex.StackTrace));
                 return false;
             }
@@ -240,11 +238,11 @@ namespace ValraRia.Helpers
                                             result = da.SetUpPelrimexEnvironment(ParameterList(Path.Combine(resultPath, folder), sQLServerModel));
                                             paramsSaved = true;
                                         }
-                                        result = da.ExecuteScriptFile(updatedContent, useTransaction: true);
+                                        result = da.ExecuteScriptFile(updatedContent, showMessage: true);
                                     }
                                     else
                                     {
-                                        result = da.ExecuteScriptFile(updatedContent, useTransaction: true);
+                                        result = da.ExecuteScriptFile(updatedContent, showMessage: true);
                                     }
                                 }
                             }
@@ -280,7 +278,7 @@ namespace ValraRia.Helpers
                         certExported
                             ? $"[Cert] Certificate generated and exported to '{certSharedFolderPath}'."
                             : $"[Cert] Certificate export may have failed — see SQL errors above.",
-                        certExported ? LogType.Information : LogType.Error));
+                        certExported ? LogType.Info : LogType.Error));
                     da.SaveAppSetting("Cert:SigningPassword", certPassword);
                     _notifier.UpdateLogs(new Log($"[Cert] Signing password saved to tQQAppSettings."));
 
@@ -328,7 +326,7 @@ namespace ValraRia.Helpers
             }
             catch (Exception ex)
             {
-                _notifier.ShowMessage(ex.Message, Resources.Title_Common, MessageBoxIcon.Error, useIconForError: true);
+                _notifier.ShowMessage(ex.Message, Resources.Title_Common, MessageBoxIcon.Error, isMetroUI: true);
                 _notifier.UpdateLogs(new Log(ex.Message, LogType.Error, ex.StackTrace));
                 return false;
             }
@@ -441,7 +439,7 @@ namespace ValraRia.Helpers
                                     certExported
                                         ? $"[Cert] Certificate generated and exported to '{strCertPath}'."
                                         : $"[Cert] Certificate export may have failed — see SQL errors above.",
-                                    certExported ? LogType.Information : LogType.Error));
+                                    certExported ? LogType.Info : LogType.Error));
                                 da.SaveAppSetting("Cert:SigningPassword", currentCertPassword);
                                 _notifier.UpdateLogs(new Log($"[Cert] Signing password saved to tQQAppSettings."));
 
@@ -513,7 +511,7 @@ namespace ValraRia.Helpers
             }
             catch (Exception ex)
             {
-                _notifier.ShowMessage(ex.Message, Resources.Title_Common, MessageBoxIcon.Error, useIconForError: true);
+                _notifier.ShowMessage(ex.Message, Resources.Title_Common, MessageBoxIcon.Error, isMetroUI: true);
                 _notifier.UpdateLogs(new Log(ex.Message, LogType.Error, ex.StackTrace));
                 return false;
             }
@@ -539,7 +537,7 @@ namespace ValraRia.Helpers
             var strConnect = Helper.GetConnectionString(server, database, user, pass, 60);
 
             // Nothing is written when the connection check fails.
-            var isConnect = da.CheckConnection(isUpdateConnectionIfExist: true);
+            var isConnect = da.CheckConnection(showMessage: true);
             if (isConnect)
             {
                 // If QQConnectionString exists, only that entry is replaced. Otherwise the Elmah
@@ -587,7 +585,7 @@ namespace ValraRia.Helpers
                 if (File.Exists(path))
                 {
                     var scriptContent = File.ReadAllText(path);
-                    result = da.ExecuteScriptFile(scriptContent, useTransaction: true);
+                    result = da.ExecuteScriptFile(scriptContent, showMessage: true);
                 }
 
                 return result;
@@ -595,7 +593,7 @@ namespace ValraRia.Helpers
             catch (Exception ex)
             {
                 _notifier.UpdateLogs(new Log(ex.Message, LogType.Error, ex.StackTrace));
-                _notifier.ShowMessage(ex.Message, Resources.Title_Common, MessageBoxIcon.Error, useIconForError: true);
+                _notifier.ShowMessage(ex.Message, Resources.Title_Common, MessageBoxIcon.Error, isMetroUI: true);
                 return false;
             }
         }
@@ -605,25 +603,25 @@ namespace ValraRia.Helpers
             // The checks run in order; the first failure shows its message and returns false.
             if (string.IsNullOrEmpty(sQLServerModel.txtSQLServer.Trim()))
             {
-                _notifier.ShowMessage(Resources.E002_InvalidSQLServer, Resources.Title_Common, MessageBoxIcon.Error, useIconForError: true);
+                _notifier.ShowMessage(Resources.E002_InvalidSQLServer, Resources.Title_Common, MessageBoxIcon.Error, isMetroUI: true);
                 return false;
             }
 
             if (string.IsNullOrEmpty(sQLServerModel.txtSQLServerAdmin.Trim()))
             {
-                _notifier.ShowMessage(Resources.E003_InvalidSQLServerAdminUser, Resources.Title_Common, MessageBoxIcon.Error, useIconForError: true);
+                _notifier.ShowMessage(Resources.E003_InvalidSQLServerAdminUser, Resources.Title_Common, MessageBoxIcon.Error, isMetroUI: true);
                 return false;
             }
 
             if (string.IsNullOrEmpty(sQLServerModel.txtPasswordSQLServerAdmin.Trim()))
             {
-                _notifier.ShowMessage(Resources.E004_InvalidSQLServerAdminPassword, Resources.Title_Common, MessageBoxIcon.Error, useIconForError: true);
+                _notifier.ShowMessage(Resources.E004_InvalidSQLServerAdminPassword, Resources.Title_Common, MessageBoxIcon.Error, isMetroUI: true);
                 return false;
             }
 
             if (string.IsNullOrEmpty(sQLServerModel.txtPasswordPELRIMEXLogin.Trim()))
             {
-                _notifier.ShowMessage(Resources.E014_InvalidPELRIMEXLoginPassword, Resources.Title_Common, MessageBoxIcon.Error, useIconForError: true);
+                _notifier.ShowMessage(Resources.E014_InvalidPELRIMEXLoginPassword, Resources.Title_Common, MessageBoxIcon.Error, isMetroUI: true);
                 return false;
             }
 
@@ -634,20 +632,20 @@ namespace ValraRia.Helpers
                     // The retyped password is compared exactly, without trimming.
                     if (!sQLServerModel.txtRepasswordPELRIMEXLogin.Equals(sQLServerModel.txtPasswordPELRIMEXLogin))
                     {
-                        _notifier.ShowMessage(Resources.E015_RePasswordNotMatched, Resources.Title_Common, MessageBoxIcon.Error, useIconForError: true);
+                        _notifier.ShowMessage(Resources.E015_RePasswordNotMatched, Resources.Title_Common, MessageBoxIcon.Error, isMetroUI: true);
                         return false;
                     }
                 }
                 else
                 {
-                    _notifier.ShowMessage(Resources.E0016_RulePELRIMEXLoginPassword, Resources.Title_Common, MessageBoxIcon.Error, useIconForError: true);
+                    _notifier.ShowMessage(Resources.E0016_RulePELRIMEXLoginPassword, Resources.Title_Common, MessageBoxIcon.Error, isMetroUI: true);
                     return false;
                 }
             }
 
             if (string.IsNullOrEmpty(sQLServerModel.txtPELRIMEXControlFolder.Trim()))
             {
-                _notifier.ShowMessage(Resources.E013_InvalidPELRIMEXControlFolder, Resources.Title_Common, MessageBoxIcon.Error, useIconForError: true);
+                _notifier.ShowMessage(Resources.E013_InvalidPELRIMEXControlFolder, Resources.Title_Common, MessageBoxIcon.Error, isMetroUI: true);
                 return false;
             }
 
@@ -655,21 +653,21 @@ namespace ValraRia.Helpers
             DirectoryInfo dirInfo = new DirectoryInfo(sQLServerModel.txtPELRIMEXControlFolder.Trim());
             if (!(dirInfo.Exists))
             {
-                _notifier.ShowMessage(Resources.E013_InvalidPELRIMEXControlFolder, Resources.Title_Common, MessageBoxIcon.Error, useIconForError: true);
+                _notifier.ShowMessage(Resources.E013_InvalidPELRIMEXControlFolder, Resources.Title_Common, MessageBoxIcon.Error, isMetroUI: true);
                 return false;
             }
 
             // A database name is required only when the install is not demo-only.
             if (!sQLServerModel.cbDemoChecked && string.IsNullOrEmpty(sQLServerModel.cbDatabaseName))
             {
-                _notifier.ShowMessage(Resources.E012_InvalidDatabaseName, Resources.Title_Common, MessageBoxIcon.Error, useIconForError: true);
+                _notifier.ShowMessage(Resources.E012_InvalidDatabaseName, Resources.Title_Common, MessageBoxIcon.Error, isMetroUI: true);
                 return false;
             }
 
             // A separate database server needs the location the certificate files are copied to.
             if (sQLServerModel.cbSeparateDbServerChecked && string.IsNullOrEmpty(sQLServerModel.txtSeparateDbLocation))
             {
-                _notifier.ShowMessage(Resources.E026_InvalidSeparateDbServerLocation, Resources.Title_Common, MessageBoxIcon.Error, useIconForError: true);
+                _notifier.ShowMessage(Resources.E026_InvalidSeparateDbServerLocation, Resources.Title_Common, MessageBoxIcon.Error, isMetroUI: true);
                 return false;
             }
 
@@ -787,7 +785,7 @@ namespace ValraRia.Helpers
                         _notifier.UpdateLogs(new Log($"[Cert] Running signing script: {Path.GetFileName(file)}"));
                         var scriptContent = SubstituteCertPassword(File.ReadAllText(file), certPassword);
                         // Signing scripts run without a transaction.
-                        da.ExecuteScriptFile(scriptContent, useTransaction: false);
+                        da.ExecuteScriptFile(scriptContent, showMessage: false);
                     }
                 }
             }
@@ -808,7 +806,7 @@ namespace ValraRia.Helpers
                 "    GRANT VIEW DEFINITION ON CERTIFICATE::[QQCrossDbCertificate] TO PELRIMEXAdminRole; " +
                 "    GRANT CONTROL        ON CERTIFICATE::[QQCrossDbCertificate] TO PELRIMEXAdminRole; " +
                 "END",
-                useTransaction: false);
+                showMessage: false);
         }
 
         /// <summary>
@@ -883,7 +881,7 @@ namespace ValraRia.Helpers
                 $"Click OK when the files are in place to continue the installation.",
                 Resources.Title_Common,
                 MessageBoxIcon.Information,
-                useIconForError: true
+                isMetroUI: true
             );
             _notifier.UpdateLogs(new Log($"User confirmed cert files copied to SQL Server machine. Continuing."));
         }

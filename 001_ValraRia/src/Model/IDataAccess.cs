@@ -1,5 +1,4 @@
 using ValraRia.DataAccess;
-using MetroFramework.Forms;
 using System.Windows.Forms;
 
 namespace ValraRia.Model

@@ -1,5 +1,4 @@
 using System.Windows.Forms;
-using MetroFramework.Forms;
 
 namespace ValraRia.Model
 {
@@ -12,6 +11,7 @@ namespace ValraRia.Model
         /// isMetroUI picks Metro-styled dialogs over standard ones.
         /// </summary>
         DialogResult AskYesNo(string message, string title, MessageBoxIcon icon, bool isMetroUI = false);
+        DialogResult AskYesNoCancel(string message, string title, MessageBoxIcon icon, bool isMetroUI = false);
         void ShowMessage(string message, string title, MessageBoxIcon icon, bool isMetroUI = false);
         /// <summary>
         /// doClean asks for the log to be cleared before this entry is added.

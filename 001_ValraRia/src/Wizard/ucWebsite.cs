@@ -252,7 +252,7 @@ namespace ValraRia.Wizard
             if (!_activatedOnce)
             {
                 _activatedOnce = true;
-                if (InstallerState.Current.Mode != InstallerMode.Fresh)
+                if (InstallerState.Current.Mode != InstallerState.InstallMode.New)
                     LoadFromIisSite(InstallerState.Current.SiteName);
                 // Defaults are applied again after the IIS read to fill any field the existing
                 // site did not provide.
