@@ -26,6 +26,11 @@ namespace WelveRio.Models.DataControllerModels
         /// be remembered.
         /// </summary>
         public bool RememberDevice { get; set; }
+
+        /// <summary>
+        /// Code of an authenticator app, for the TOTP variant of the second factor.
+        /// </summary>
+        public string Totp { get; set; }
     }
 
     #region User Management
@@ -127,6 +132,45 @@ namespace WelveRio.Models.DataControllerModels
         public bool RequireLowercase { get; set; }
 
         public bool RequireUppercase { get; set; }
+
+        public string UserId { get; set; }
+
+        public string Password { get; set; }
+
+        public string FirstName { get; set; }
+
+        public string LastName { get; set; }
+
+        public string JobTitle { get; set; }
+
+        public bool IsGlobalAdmin { get; set; }
+
+        public bool IsContractor { get; set; }
+
+        /// <summary>
+        /// The user's e-mail is UserName@EmailDomain where the account code builds it.
+        /// </summary>
+        public string EmailDomain { get; set; }
+
+        public string UserDomain { get; set; }
+
+        public string IdentityProvider { get; set; }
+
+        public string RoleId { get; set; }
+
+        public byte UseQQ { get; set; }
+
+        public byte ManageQQ { get; set; }
+
+        public byte ManageView { get; set; }
+
+        public byte SettingsAdmin { get; set; }
+
+        public byte SecurityAdmin { get; set; }
+
+        public byte UpdateAppData { get; set; }
+
+        public byte ManageFunction { get; set; }
     }
 
     public class UpdateSecurityUserBindingModel
@@ -182,6 +226,22 @@ namespace WelveRio.Models.DataControllerModels
         /// Not Required, so a request without it still passes model validation.
         /// </summary>
         public string AdminPassword { get; set; }
+
+        public string RoleId { get; set; }
+
+        public int MaxFailedLoginCount { get; set; }
+
+        public int LockOutType { get; set; }
+
+        public bool PasswordNeverExpires { get; set; }
+
+        public List<int> SelectedDBNumbers { get; set; }
+
+        public bool ShouldSaveTemplate { get; set; }
+
+        public string TemplateName { get; set; }
+
+        public List<PELRIMEXMenuCaptionInfo> ModuleRightsItem { get; set; }
     }
 
     public class UpdateMyUserBindingModel
@@ -215,6 +275,8 @@ namespace WelveRio.Models.DataControllerModels
 
         [Required]
         public string Email { get; set; }
+
+        public string UserName { get; set; }
     }
 
     public class GetSecurityOptionsByEmailBindingModel
@@ -264,6 +326,44 @@ namespace WelveRio.Models.DataControllerModels
         [DefaultValue(false)]
         [JsonProperty(DefaultValueHandling = DefaultValueHandling.Include)]
         public bool TwoFactorEnabled { get; set; }
+
+        public string assignedRoles { get; set; }
+
+        public string assignedDatabase { get; set; }
+
+        public string assignedDatabaseList { get; set; }
+
+        public string latestRoles { get; set; }
+
+        public string latestDatabase { get; set; }
+
+        public string accountMax { get; set; }
+
+        public string authorizedDomains { get; set; }
+
+        public string defaultDomain { get; set; }
+
+        public string daysLeftToChangePassword { get; set; }
+
+        public string fullPermissions { get; set; }
+
+        public string isAccountList { get; set; }
+
+        public string machineLicenses { get; set; }
+
+        public string printGroup { get; set; }
+
+        public bool isDeviceOrIPBinded { get; set; }
+
+        public bool isLDAPUser { get; set; }
+
+        public bool isOAuthUser { get; set; }
+
+        public bool isTrialAccount { get; set; }
+
+        public bool shouldChangePassword { get; set; }
+
+        public int trialExpirationDays { get; set; }
     }
 
     public class UserInfoViewModel : UserInfoCore
@@ -376,6 +476,26 @@ namespace WelveRio.Models.DataControllerModels
         public bool IsActivated { get; set; }
 
         public bool EmailConfirmed { get; set; }
+
+        public bool ProjectNumberEnabled { get; set; }
+
+        public bool ProjectNameEnabled { get; set; }
+
+        public bool JobNumberEnabled { get; set; }
+
+        public bool UserGroupEnabled { get; set; }
+
+        public bool SalesNumberEnabled { get; set; }
+
+        public bool CommentsEnabled { get; set; }
+
+        public bool CanHidePassword { get; set; }
+
+        public bool WeeklyReportSettingEnabled { get; set; }
+
+        public bool GeneralReportSettingEnabled { get; set; }
+
+        public bool AccessByDatabase { get; set; }
     }
     public class GetSecurityUsersViewModel
     {

@@ -60,9 +60,9 @@ namespace WelveRio.Models.DataControllerModels
         /// <summary>
         /// The optional argument means "new BooleanViewModel()" reports false.
         /// </summary>
-        public BooleanViewModel(bool val = false)
+        public BooleanViewModel(bool isSuccess = false)
         {
-            this.IsSuccess = val;
+            this.IsSuccess = isSuccess;
         }
 
         public bool IsSuccess { get; set; }

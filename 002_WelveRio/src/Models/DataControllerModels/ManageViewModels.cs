@@ -118,6 +118,11 @@ namespace WelveRio.Models.DataControllerModels
         public string FromValue { get; set; }
         public string ToValue { get; set; }
         public string CustomCondition { get; set; }
+        /// <summary>
+        /// Data types of the two sides of the condition, checked against each other.
+        /// </summary>
+        public string LeftDataType { get; set; }
+        public string RightDataType { get; set; }
         public bool HasFunction { get; set; }
         public int? FunctionId { get; set; }
         public List<int> FunctionCategoryIds { get; set; }
@@ -242,6 +247,8 @@ namespace WelveRio.Models.DataControllerModels
         public string Expression { get; set; }
         public string IsDataType { get; set; }
         public bool DisplayOnOutput { get; set; }
+        public string ExcelColumn { get; set; }
+        public bool HasFunction { get; set; }
         public int? FunctionId { get; set; }
         public List<int> FunctionCategoryIds { get; set; }
         public List<FunctionParamViewBindingModel> FunctionParamInfos { get; set; }
@@ -251,6 +258,7 @@ namespace WelveRio.Models.DataControllerModels
     public class GetViewConditionListViewModel
     {
         public int SQLViewConditionId { get; set; }
+        public int SQLViewId { get; set; }
         public int SQLViewTableId { get; set; }
         public int TableColumnId { get; set; }
         public string TableAlias { get; set; }
@@ -263,6 +271,7 @@ namespace WelveRio.Models.DataControllerModels
         public string FromValue { get; set; }
         public string ToValue { get; set; }
         public string CustomCondition { get; set; }
+        public bool HasFunction { get; set; }
         public int? FunctionId { get; set; }
         public List<int> FunctionCategoryIds { get; set; }
         public List<FunctionParamViewBindingModel> FunctionParamInfos { get; set; }
@@ -275,7 +284,14 @@ namespace WelveRio.Models.DataControllerModels
         public string LeftColumnName { get; set; }
         public string RightTableAlias { get; set; }
         public string RightColumnName { get; set; }
+        public int JoinTypeId { get; set; }
         public string JoinType { get; set; }
+        public int LeftViewTableId { get; set; }
+        public int LeftTableColumnId { get; set; }
+        public string LeftTableName { get; set; }
+        public int RightViewTableId { get; set; }
+        public int RightTableColumnId { get; set; }
+        public string RightTableName { get; set; }
         public string LeftJoinClause { get; set; }
         public string RightJoinClause { get; set; }
     }
@@ -350,6 +366,7 @@ namespace WelveRio.Models.DataControllerModels
         public string SQLName { get; set; }
         public string ViewName { get; set; }
         public string SQLTip { get; set; }
+        public int? StatusId { get; set; }
         public string ViewStatus { get; set; }
     }
 
@@ -362,6 +379,7 @@ namespace WelveRio.Models.DataControllerModels
 
     public class ExportTestViewResultViewModel
     {
+        public int? TotalItems { get; set; }
         public string FileName { get; set; }
         public string FileType { get; set; }
         /// <summary>

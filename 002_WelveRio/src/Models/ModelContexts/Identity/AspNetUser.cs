@@ -51,5 +51,22 @@ namespace WelveRio.Models.ModelContexts.Identity
         /// </summary>
         public int? DatabaseId { get; set; }
         public bool DefaultPassword { get; set; }
+
+        // Set when a user is created through Account/CreateUser; the user table has no such
+        // columns, so they are not mapped.
+        [System.ComponentModel.DataAnnotations.Schema.NotMapped]
+        public string FirstName { get; set; }
+
+        [System.ComponentModel.DataAnnotations.Schema.NotMapped]
+        public string LastName { get; set; }
+
+        [System.ComponentModel.DataAnnotations.Schema.NotMapped]
+        public string JobTitle { get; set; }
+
+        [System.ComponentModel.DataAnnotations.Schema.NotMapped]
+        public bool IsGlobalAdmin { get; set; }
+
+        [System.ComponentModel.DataAnnotations.Schema.NotMapped]
+        public bool IsContractor { get; set; }
     }
 }

@@ -48,5 +48,21 @@ namespace WelveRio.Models.ModelContexts.MySQLContext
 
         [ForeignKey("FunctionId")]
         public virtual tqqsqlfunction tqqsqlfunction { get; set; }
+
+        /// <summary>
+        /// Used by the copy code to match rows; the table has no such columns, so they are not
+        /// mapped.
+        /// </summary>
+        [NotMapped]
+        public string ConstName { get; set; }
+
+        [NotMapped]
+        public string QueryColumnName { get; set; }
+
+        /// <summary>
+        /// The column's number within its query, under the name the copy code uses; not a column.
+        /// </summary>
+        [NotMapped]
+        public int SQLCreatorColumnId { get { return SeqNo; } set { SeqNo = value; } }
     }
 }

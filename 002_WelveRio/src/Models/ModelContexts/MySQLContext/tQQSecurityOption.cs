@@ -30,5 +30,21 @@ namespace WelveRio.Models.ModelContexts.MySQLContext
 
         [ForeignKey("AspNetUserId")]
         public virtual tqqaspnetuser tqqaspnetuser { get; set; }
+
+        // Used by the account code; the security option table has no such columns, so they are not mapped.
+        [NotMapped]
+        public bool? RequireActivation { get; set; }
+        [NotMapped]
+        public bool? EnableLDAP { get; set; }
+        [NotMapped]
+        public string ActionType { get; set; }
+        [NotMapped]
+        public string AspNetUsersId { get; set; }
+        [NotMapped]
+        public string RemarkEn { get; set; }
+        [NotMapped]
+        public string RemarkSc { get; set; }
+        [NotMapped]
+        public string RemarkTc { get; set; }
     }
 }

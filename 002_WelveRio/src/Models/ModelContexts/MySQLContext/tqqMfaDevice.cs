@@ -103,6 +103,14 @@ namespace WelveRio.Models.ModelContexts.MySQLContext
         // Navigation property
         [ForeignKey("UserId")]
         public virtual tqqaspnetuser tqqaspnetuser { get; set; }
+
+        /// <summary>
+        /// The e-mailed one-time code awaiting verification, and when it was sent; both null when
+        /// no code is pending.
+        /// </summary>
+        public string PendingOtpHash { get; set; }
+
+        public DateTime? LastOtpSentAt { get; set; }
     }
 
     /// <summary>

@@ -79,5 +79,21 @@ namespace WelveRio.Models.ModelContexts.MySQLContext
         public virtual ICollection<tqquserdatabase> tqquserdatabases { get; set; }
 
         public virtual ICollection<tqqauditlog> tqqauditlogs { get; set; }
+
+        // Set by the user-maintenance code; the user table has no such columns, so they are not mapped.
+        [NotMapped]
+        public string FirstName { get; set; }
+        [NotMapped]
+        public string LastName { get; set; }
+        [NotMapped]
+        public string RoleId { get; set; }
+        [NotMapped]
+        public int MaxFailedLoginCount { get; set; }
+        [NotMapped]
+        public int LockOutType { get; set; }
+        [NotMapped]
+        public bool PasswordNeverExpires { get; set; }
+        [NotMapped]
+        public tqqaspnetusersaudit AspNetUsersAudit { get; set; }
     }
 }

@@ -36,5 +36,23 @@ namespace WelveRio.Models.ModelContexts.MySQLContext
 
         [ForeignKey("UserId")]
         public virtual tqqaspnetuser tqqaspnetuser { get; set; }
+
+        // Audit values set when a role is given; the role table has no such columns, so they are not mapped.
+        [NotMapped]
+        public string guid { get; set; }
+        [NotMapped]
+        public string created_by { get; set; }
+        [NotMapped]
+        public System.DateTime? created_date { get; set; }
+        [NotMapped]
+        public string modified_by { get; set; }
+        [NotMapped]
+        public System.DateTime? modified_date { get; set; }
+        [NotMapped]
+        public string deleted_by { get; set; }
+        [NotMapped]
+        public System.DateTime? deleted_date { get; set; }
+        [NotMapped]
+        public bool IsDeleted { get; set; }
     }
 }

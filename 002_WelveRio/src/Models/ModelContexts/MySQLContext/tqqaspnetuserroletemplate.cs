@@ -24,5 +24,46 @@ namespace WelveRio.Models.ModelContexts.MySQLContext
 
         [ForeignKey("RoleID")]
         public virtual tqqaspnetrole tqqaspnetrole { get; set; }
+
+        /// <summary>
+        /// RoleId is another name of the key RoleID. The other members are used by the account
+        /// code; the template table has no such columns, so they are not mapped.
+        /// </summary>
+        [NotMapped]
+        public string RoleId { get { return RoleID; } set { RoleID = value; } }
+
+        [NotMapped]
+        public string rolename { get; set; }
+
+        [NotMapped]
+        public string UserId { get; set; }
+
+        [NotMapped]
+        public string Templates { get; set; }
+
+        // The column names in the lower-case spelling some of the account code uses; not columns.
+        [NotMapped]
+        public string roleid { get { return RoleID; } set { RoleID = value; } }
+
+        [NotMapped]
+        public byte use_qq { get { return UseQQ; } set { UseQQ = value; } }
+
+        [NotMapped]
+        public byte manage_qq { get { return ManageQQ; } set { ManageQQ = value; } }
+
+        [NotMapped]
+        public byte manage_view { get { return ManageView; } set { ManageView = value; } }
+
+        [NotMapped]
+        public byte settings_admin { get { return SettingsAdmin; } set { SettingsAdmin = value; } }
+
+        [NotMapped]
+        public byte security_admin { get { return SecurityAdmin; } set { SecurityAdmin = value; } }
+
+        [NotMapped]
+        public byte update_app_data { get { return UpdateAppData; } set { UpdateAppData = value; } }
+
+        [NotMapped]
+        public byte manage_function { get { return ManageFunction; } set { ManageFunction = value; } }
     }
 }

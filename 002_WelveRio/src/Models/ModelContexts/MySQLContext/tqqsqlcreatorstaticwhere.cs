@@ -47,5 +47,15 @@ namespace WelveRio.Models.ModelContexts.MySQLContext
         /// </summary>
         [ForeignKey("FunctionId")]
         public virtual tqqsqlfunction tqqsqlfunction { get; set; }
+
+        /// <summary>
+        /// Used by the copy code to match rows; the table has no such columns, so they are not
+        /// mapped.
+        /// </summary>
+        [NotMapped]
+        public string ConstName { get; set; }
+
+        [NotMapped]
+        public string QueryColumnName { get; set; }
     }
 }

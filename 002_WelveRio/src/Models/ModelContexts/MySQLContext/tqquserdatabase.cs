@@ -19,5 +19,17 @@ namespace WelveRio.Models.ModelContexts.MySQLContext
         public virtual tqqaspnetuser tqqaspnetuser { get; set; }
         [ForeignKey("DatabaseId")]
         public virtual tqqdatabase tqqdatabase { get; set; }
+
+        /// <summary>
+        /// Other names of DatabaseId and UserId used by the account code; not columns.
+        /// </summary>
+        [NotMapped]
+        public int DBNumber { get { return DatabaseId; } set { DatabaseId = value; } }
+
+        [NotMapped]
+        public int databaseid { get { return DatabaseId; } set { DatabaseId = value; } }
+
+        [NotMapped]
+        public string userid { get { return UserId; } set { UserId = value; } }
     }
 }

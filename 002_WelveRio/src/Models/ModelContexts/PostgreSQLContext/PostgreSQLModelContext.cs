@@ -371,6 +371,16 @@ namespace WelveRio.Models.ModelContexts.PostgreSQLContext
         // Navigation property
         [ForeignKey("UserId")]
         public virtual tQQAspNetUser tQQAspNetUser { get; set; }
+
+        /// <summary>
+        /// The e-mailed one-time code awaiting verification, and when it was sent; both null when
+        /// no code is pending.
+        /// </summary>
+        [Column("PendingOtpHash"), MaxLength(500)]
+        public string PendingOtpHash { get; set; }
+
+        [Column("LastOtpSentAt")]
+        public DateTime? LastOtpSentAt { get; set; }
     }
 
     // MFA Device Types

@@ -102,6 +102,12 @@ namespace WelveRio.Models.ModelContexts.PostgreSQLContext
         /// </summary>
         [ForeignKey("FunctionId")]
         public virtual tQQSQLFunction tQQSQLFunction { get; set; }
+
+        /// <summary>
+        /// The column's number within its query, under the name the copy code uses; not a column.
+        /// </summary>
+        [NotMapped]
+        public int QueryColumnId { get { return SeqNo; } set { SeqNo = value; } }
     }
 
     /// <summary>

@@ -72,5 +72,21 @@ namespace WelveRio.Models.ModelContexts.SQLServerContext
         public virtual tQQDatabase tQQDatabase { get; set; }
         public virtual ICollection<tQQUserDatabase> tQQUserDatabases { get; set; }
         public virtual ICollection<tQQAuditLog> tQQAuditLogs { get; set; }
+
+        // Set by the user-maintenance code; the user table has no such columns, so they are not mapped.
+        [NotMapped]
+        public string FirstName { get; set; }
+        [NotMapped]
+        public string LastName { get; set; }
+        [NotMapped]
+        public string RoleId { get; set; }
+        [NotMapped]
+        public int MaxFailedLoginCount { get; set; }
+        [NotMapped]
+        public int LockOutType { get; set; }
+        [NotMapped]
+        public bool PasswordNeverExpires { get; set; }
+        [NotMapped]
+        public tQQAspNetUsersAudit AspNetUsersAudit { get; set; }
     }
 }

@@ -30,5 +30,9 @@ namespace WelveRio.Models.ModelContexts.SQLServerContext
 
         [ForeignKey("UserId")]
         public virtual tQQAspNetUser tQQAspNetUser { get; set; }
+
+        // Audit value set when a role is given; the role table has no such column, so it is not mapped.
+        [NotMapped]
+        public System.Guid GUID { get; set; }
     }
 }

@@ -25,5 +25,21 @@ namespace WelveRio.Models.ModelContexts.SQLServerContext
 
         [ForeignKey("RoleID")]
         public virtual tQQAspNetRole tQQAspNetRole { get; set; }
+
+        /// <summary>
+        /// RoleId is another name of the key RoleID. The other members are used by the account
+        /// code; the template table has no such columns, so they are not mapped.
+        /// </summary>
+        [NotMapped]
+        public string RoleId { get { return RoleID; } set { RoleID = value; } }
+
+        [NotMapped]
+        public string RoleName { get; set; }
+
+        [NotMapped]
+        public string UserId { get; set; }
+
+        [NotMapped]
+        public string Templates { get; set; }
     }
 }

@@ -73,6 +73,14 @@ namespace WelveRio.Models.ModelContexts.SQLServerContext
 
         [ForeignKey("UserId")]
         public virtual tQQAspNetUser tQQAspNetUser { get; set; }
+
+        /// <summary>
+        /// The e-mailed one-time code awaiting verification, and when it was sent; both null when
+        /// no code is pending.
+        /// </summary>
+        public string PendingOtpHash { get; set; }
+
+        public DateTime? LastOtpSentAt { get; set; }
     }
 
     /// <summary>

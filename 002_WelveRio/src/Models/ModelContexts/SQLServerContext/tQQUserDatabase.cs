@@ -23,5 +23,11 @@ namespace WelveRio.Models.ModelContexts.SQLServerContext
         /// </summary>
         [ForeignKey("DatabaseId")]
         public virtual tQQDatabase tQQDatabase { get; set; }
+
+        /// <summary>
+        /// Other names of DatabaseId and UserId used by the account code; not columns.
+        /// </summary>
+        [NotMapped]
+        public int DBNumber { get { return DatabaseId; } set { DatabaseId = value; } }
     }
 }
