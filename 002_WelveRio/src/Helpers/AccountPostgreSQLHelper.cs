@@ -2,7 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Data.Entity;
 using System.Linq;
-using System.Linq.Dynamic;
+using System.Linq.Dynamic.Core;
 using System.Net;
 using System.Net.Http;
 using System.Security.Claims;
@@ -824,7 +824,7 @@ namespace WelveRio.Helpers
             }
         }
 
-        public async Task<UserInfoCore> CreateUserPostgreSQL(CreateSecurityUserBindingModel model, ApplicationUserManager UserManager, bool isExceed)
+        public async Task<UserInfoCore> CreateUserPostgreSQL(CreateUserBindingModel model, ApplicationUserManager UserManager, bool isExceed)
         {
             using (var context = new PostgreSQLEQQueryEntities())
             {

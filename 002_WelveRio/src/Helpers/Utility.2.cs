@@ -60,16 +60,4 @@ namespace WelveRio.Helpers
             return builder.ToString();
         }
     }
-
-    public static class TypeExtensions
-    {
-        /// <summary>
-        /// The dynamic-LINQ condition for one filter on a property of the type
-        /// (see Utility.GetWhereConditionString).
-        /// </summary>
-        public static string GetWhereConditionString(this Type type, string filterName, string filterValue, string comparision = null)
-        {
-            return Utility.GetWhereConditionString(type, filterName, filterValue, comparision);
-        }
-    }
 }

@@ -16,7 +16,7 @@ using System.Dynamic;
 using System.Globalization;
 using System.IO;
 using System.Linq;
-using System.Linq.Dynamic;
+using System.Linq.Dynamic.Core;
 using System.Net.Http;
 using System.Net.NetworkInformation;
 using System.Reflection;
@@ -86,7 +86,7 @@ namespace WelveRio.Helpers
 			return string.Format("\"{0}\"", value?.Replace("\"", "\"\""));
 		}
 
-		public static string GetWhereConditionString(System.Type t, string filterName, string filterValue, string comparision = null)
+		public static string GetWhereConditionString(this System.Type t, string filterName, string filterValue, string comparision = null)
 		{
 			PropertyInfo[] properties = t.GetProperties();
 			var theProperty = properties.Where(s => s.Name == filterName).FirstOrDefault();
@@ -317,7 +317,7 @@ namespace WelveRio.Helpers
 			}
 		}
 
-		public static string GetEnumDescription(Enum value)
+		public static string GetEnumDescription(this Enum value)
 		{
 			FieldInfo fi = value.GetType().GetField(value.ToString());
 			DescriptionAttribute[] attributes = (DescriptionAttribute[])fi.GetCustomAttributes(typeof(DescriptionAttribute), false);
