@@ -312,7 +312,7 @@ namespace ValraRia.Helpers
                                 var subFolders = _common.GetAllSubFoldersInParentFolder(Path.Combine(path, version));
                                 foreach (var subFolder in subFolders)
                                 {
-                                    var files = Directory.GetFiles(Path.Combine(path, version, subFolder), Constants.Config.PostgreSQLScriptFile);
+                                    var files = Directory.GetFiles(Path.Combine(path, version, subFolder), Constants.Config.PostgreSQLScriptFile).OrderBy(f => f, StringComparer.Ordinal).ToArray();
                                     foreach (var file in files)
                                     {
                                         var script = File.ReadAllText(file);
@@ -375,7 +375,7 @@ namespace ValraRia.Helpers
                             var subFolders = _common.GetAllSubFoldersInParentFolder(Path.Combine(path, version));
                             foreach (var subFolder in subFolders)
                             { 
-                                var files = Directory.GetFiles(Path.Combine(path, version, subFolder), Constants.Config.PostgreSQLScriptFile);
+                                var files = Directory.GetFiles(Path.Combine(path, version, subFolder), Constants.Config.PostgreSQLScriptFile).OrderBy(f => f, StringComparer.Ordinal).ToArray();
                                 foreach (var file in files)
                                 {
                                     _notifier.UpdateLogs(new Log("Running script: " + Path.GetFileName(file)));
@@ -393,7 +393,7 @@ namespace ValraRia.Helpers
                         {
                             // Version folders without subfolders are handled here. Only this path
                             // gets the special handling for procedure, function and demo files.
-                            var files = Directory.GetFiles(Path.Combine(path, version), Constants.Config.PostgreSQLScriptFile);
+                            var files = Directory.GetFiles(Path.Combine(path, version), Constants.Config.PostgreSQLScriptFile).OrderBy(f => f, StringComparer.Ordinal).ToArray();
                             {
                                 foreach (var file in files)
                                 {
@@ -539,7 +539,7 @@ namespace ValraRia.Helpers
                     }
                 }
 
-                var files = Directory.GetFiles(path, Constants.Config.PostgreSQLScriptFile);
+                var files = Directory.GetFiles(path, Constants.Config.PostgreSQLScriptFile).OrderBy(f => f, StringComparer.Ordinal).ToArray();
                 foreach (var file in files)
                 {
                     var script = File.ReadAllText(file);
