@@ -2,7 +2,6 @@ using WelveRio.Helpers;
 using WelveRio.Models;
 using WelveRio.Models.DataControllerModels;
 using WelveRio.Models.ModelContexts.MySQLContext;
-using WelveRio.Models.ModelContexts.PostgreSQLContext;
 using WelveRio.Models.ModelContexts.SQLServerContext;
 using Microsoft.AspNet.Identity;
 using Microsoft.AspNet.Identity.EntityFramework;
@@ -305,8 +304,8 @@ namespace WelveRio.Controllers
                 }
                 else if (ConnectionSQLModel.DBSystem == Constants.DBSystemName.PostgreSQL)
                 {
-                    ResetPasswordByEmailPostgreSQLResult resultPostgreSQL = await AccountPostgreSQL.ResetPasswordByEmailPostgreSQL(model);
-                    result = resultPostgreSQL.Result;
+                    ResetPasswordByEmailPostgreSQLResult resultPostgreSQL = await AccountPostgreSQL.ResetPasswordByEmailPostgreSQL(model, UserManager);
+                    result = resultPostgreSQL.PasswordResult;
                 }
                 else
                 {

@@ -14,7 +14,7 @@ using System;
 using System.Collections.Generic;
 using System.Data.Entity;
 using System.Linq;
-using System.Linq.Dynamic;
+using System.Linq.Dynamic.Core;
 using System.Net;
 using System.Net.Http;
 using System.Threading.Tasks;
@@ -254,131 +254,6 @@ namespace WelveRio.Controllers
             base.Dispose(disposing);
         }
 
-        // POST api/v1/Account/CreateUser
-        [Route("CreateUser")]
-        [HttpPost]
-        [ResponseType(typeof(UserInfoCore))]
-        public async Task<IHttpActionResult> CreateUser(CreateSecurityUserBindingModel model)
-        {
-            try
-            {
-                if (!ModelState.IsValid)
-                {
-                    return BadRequest(ModelState);
-                }
-
-                var user = new AspNetUser
-                {
-                    UserName = model.UserName,
-                    Email = model.UserName + "@" + model.EmailDomain,
-                    PhoneNumber = model.PhoneNumber,
-                    FirstName = model.FirstName,
-                    LastName = model.LastName,
-                    JobTitle = model.JobTitle,
-                    IsGlobalAdmin = model.IsGlobalAdmin,
-                    IsContractor = model.IsContractor
-                };
-
-                var result = await UserManager.CreateAsync(user, Constants.TempPassword);
-
-                if (!result.Succeeded)
-                {
-                    throw new HttpResponseException(Request.CreateErrorResponse(HttpStatusCode.BadRequest, string.Join(";", result.Errors)));
-                }
-
-                //Assign the role to user
-                if (ConnectionSQLModel.DBSystem == DBSystemName.MSSQL)
-                {
-                    using (SQLServerEQQueryEntities context = new SQLServerEQQueryEntities())
-                    {
-                        foreach (var role in model.RoleId)
-                        {
-                            var aspNetUserRole = new tQQAspNetUserRole
-                            {
-                                UseQQ = model.UseQQ,
-                                ManageQQ = model.ManageQQ,
-                                ManageView = model.ManageView,
-                                SettingsAdmin = model.SettingsAdmin,
-                                SecurityAdmin = model.SecurityAdmin,
-                                UpdateAppData = model.UpdateAppData,
-                                RoleId = role,
-                                UserId = user.Id,
-                                ManageFunction = model.ManageFunction,
-                            };
-
-                            var invite = JsonConvert.SerializeObject(new
-                            {
-                                UserName = model.UserName,
-                                Email = user.Email,
-                                TempPassword = Constants.TempPassword,
-                                InviteKey = Utility.UnicodeToKoDTSConverter(CryptographyHelper.Encrypt(model.UserName + ";" + user.Email + ";" + Constants.TempPassword, "KeyCode")),
-                                invitedBy = "",
-                                link = CryptographyHelper.Encrypt(ConfigSettings.ReadSetting("DomainName"), "KeyCode")
-                            });
-
-                            var invitationEmail = await new SendGrid().SendDefaultEmailAsync(new List<string> { user.Email },
-                                                           Constants.InvitationEmailSubject,
-                                                           invite,
-                                                           400);
-
-                            context.tQQAspNetUserRoles.Add(aspNetUserRole);
-                        }
-                        context.SaveChanges();
-                        return Ok(Mapper.Map<UserInfoCore>(user));
-                    }
-                }
-                else if (ConnectionSQLModel.DBSystem == DBSystemName.MySQL)
-                {
-                    using (MySQLEQQueryEntities context = new MySQLEQQueryEntities())
-                    {
-                        foreach (var role in model.RoleId)
-                        {
-                            var aspNetUserRole = new tqqaspnetuserrole
-                            {
-                                UseQQ = model.UseQQ,
-                                ManageQQ = model.ManageQQ,
-                                ManageView = model.ManageView,
-                                SettingsAdmin = model.SettingsAdmin,
-                                SecurityAdmin = model.SecurityAdmin,
-                                UpdateAppData = model.UpdateAppData,
-                                RoleId = role,
-                                UserId = user.Id,
-                                ManageFunction = model.ManageFunction
-                            };
-
-                            var invite = JsonConvert.SerializeObject(new
-                            {
-                                UserName = model.UserName,
-                                Email = user.Email,
-                                TempPassword = Constants.TempPassword,
-                                InviteKey = System.Text.RegularExpressions.Regex.Replace(Utility.UnicodeToKoDTSConverter(CryptographyHelper.Encrypt(model.UserName + ";" + user.Email + ";" + Constants.TempPassword, "KeyCode")), @"\t|\n|\r", ""),
-                                invitedBy = "",
-                                link = CryptographyHelper.Encrypt(ConfigSettings.ReadSetting("DomainName"), "KeyCode")
-                            });
-
-                            var invitationEmail = await new SendGrid().SendDefaultEmailAsync(new List<string> { user.Email },
-                                                           Constants.InvitationEmailSubject,
-                                                           invite,
-                                                           400);
-
-                            context.tqqaspnetuserroles.Add(aspNetUserRole);
-                        }
-                        context.SaveChanges();
-                        return Ok(Mapper.Map<UserInfoCore>(user));
-                    }
-                }
-                else if (ConnectionSQLModel.DBSystem == DBSystemName.PostgreSQL)
-                {
-                    return await AccountPostgreSQL.CreateUserPostgreSQL(model, user);
-                }
-                else
-                {
-                    return ResponseMessage(Request.CreateErrorResponse(HttpStatusCode.NotFound, "Cannot connect to database."));
-                }
-            }
-            catch (Exception ex) { throw ex; }
-        }
-
         // POST api/v1/Account/SendOTP
         [Route("SendOTP")]
         [HttpPost]
@@ -470,7 +345,7 @@ namespace WelveRio.Controllers
                 }
                 else if (ConnectionSQLModel.DBSystem == DBSystemName.PostgreSQL)
                 {
-                    return await AccountPostgreSQL.SendOTPPostgreSQL(model);
+                    return Ok(await AccountPostgreSQL.SendOTPPostgreSQL(model));
                 }
                 else
                 {

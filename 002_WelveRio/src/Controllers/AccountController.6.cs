@@ -17,7 +17,6 @@ using AutoMapper;
 using static WelveRio.Helpers.Constants;
 using WelveRio.Models;
 using WelveRio.Models.ModelContexts.MySQLContext;
-using WelveRio.Models.ModelContexts.PostgreSQLContext;
 using WelveRio.Models.ModelContexts.SQLServerContext;
 using Microsoft.AspNet.Identity;
 using Microsoft.AspNet.Identity.Owin;

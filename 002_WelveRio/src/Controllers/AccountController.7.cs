@@ -160,7 +160,7 @@ namespace WelveRio.Controllers
                         
                         DateTime currentUtcTime = DateTime.UtcNow;
                         // 系統的Email measureTimeSpan
-                        double systemsMesaureTimeSpan = MfaConfigurationHelper.OtpValiditySeconds;
+                        double systemsMesaureTimeSpan = MfaConfigurationHelper.OtpExpirationSeconds;
                         // OTP 的 measureTimeSpan
                         double otpMesaureTimeSpan = (currentUtcTime - (emailDevice.LastOtpSentAt ?? DateTime.MinValue)).TotalSeconds;
                         // otpMesaureTimeSpan < systemsMesaureTimeSpan 仍在時效內
@@ -220,7 +220,7 @@ namespace WelveRio.Controllers
                         
                         DateTime currentUtcTime = DateTime.UtcNow;
                         // 系統的Email measureTimeSpan
-                        double systemsMesaureTimeSpan = MfaConfigurationHelper.OtpValiditySeconds;
+                        double systemsMesaureTimeSpan = MfaConfigurationHelper.OtpExpirationSeconds;
                         // OTP 的 measureTimeSpan
                         double otpMesaureTimeSpan = (currentUtcTime - (emailDevice.LastOtpSentAt ?? DateTime.MinValue)).TotalSeconds;
                         // otpMesaureTimeSpan < systemsMesaureTimeSpan 仍在時效內
@@ -279,7 +279,7 @@ namespace WelveRio.Controllers
                         
                         DateTime currentUtcTime = DateTime.UtcNow;
                         // 系統的Email measureTimeSpan
-                        double systemsMesaureTimeSpan = MfaConfigurationHelper.OtpValiditySeconds;
+                        double systemsMesaureTimeSpan = MfaConfigurationHelper.OtpExpirationSeconds;
                         // OTP 的 measureTimeSpan
                         double otpMesaureTimeSpan = (currentUtcTime - (emailDevice.LastOtpSentAt ?? DateTime.MinValue)).TotalSeconds;
                         // otpMesaureTimeSpan < systemsMesaureTimeSpan 仍在時效內

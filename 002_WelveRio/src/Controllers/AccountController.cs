@@ -20,7 +20,7 @@ using WelveRio.Models.ModelContexts.SQLServerContext;
 using WelveRio.Models.ModelContexts.MySQLContext;
 using System.Security.Cryptography;
 using Npgsql;
-using System.Linq.Dynamic;
+using System.Linq.Dynamic.Core;
 using System.Reflection;
 
 namespace WelveRio.Controllers
@@ -151,7 +151,7 @@ namespace WelveRio.Controllers
                                 // Sorting and paging run in memory on the mapped view models. Sort
                                 // field names must therefore be GetSecurityUserViewModel
                                 // properties, not entity columns.
-                                users = users.OrderBy(GetUserSortOrdering(query.Order.FieldName, Convert.ToString(query.Order.Type))).ToList();
+                                users = users.AsQueryable().OrderBy(GetUserSortOrdering(query.Order.FieldName, Convert.ToString(query.Order.Type))).ToList();
                             }
                             else
                             {
@@ -246,7 +246,7 @@ namespace WelveRio.Controllers
                             // sort
                             if (query.Order != null)
                             {
-                                users = users.OrderBy(GetUserSortOrdering(query.Order.FieldName, Convert.ToString(query.Order.Type))).ToList();
+                                users = users.AsQueryable().OrderBy(GetUserSortOrdering(query.Order.FieldName, Convert.ToString(query.Order.Type))).ToList();
                             }
                             else
                             {

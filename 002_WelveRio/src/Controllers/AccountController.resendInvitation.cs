@@ -8,6 +8,8 @@ using System.Net;
 using Microsoft.AspNet.Identity;
 using WelveRio.Models;
 using WelveRio.Models.ModelContexts;
+using MySQLContext = WelveRio.Models.ModelContexts.MySQLContext;
+using PostgreSQLContext = WelveRio.Models.ModelContexts.PostgreSQLContext;
 using WelveRio.Models.ModelContexts.SQLServerContext;
 using WelveRio.Helpers;
 using static WelveRio.Helpers.Constants;
