@@ -24,6 +24,8 @@ namespace WelveRio.Models.ModelContexts.MySQLContext
 
         protected override void OnModelCreating(DbModelBuilder modelBuilder)
         {
+            // A role has at most one template, whose key is the role's Id.
+            modelBuilder.Entity<tqqaspnetuserroletemplate>().HasRequired(t => t.tqqaspnetrole).WithOptional(r => r.tqqaspnetuserroletemplate);
             // MariaDB runs with lower_case_table_names=1: every table is named in lower case.
             modelBuilder.Types().Configure(t => t.ToTable(GetTableName(t.ClrType).ToLowerInvariant()));
 

@@ -23,6 +23,8 @@ namespace WelveRio.Models.ModelContexts.PostgreSQLContext
 
         protected override void OnModelCreating(DbModelBuilder modelBuilder)
         {
+            // A role has at most one template, whose key is the role's Id.
+            modelBuilder.Entity<tQQAspNetUserRoleTemplate>().HasRequired(t => t.tQQAspNetRole).WithOptional(r => r.tQQAspNetUserRoleTemplate);
             modelBuilder.HasDefaultSchema("public");
 
             modelBuilder.Entity<tQQErrorLog>().ToTable("tQQErrorLog", "public").HasKey(e => e.ErrorId);

@@ -22,6 +22,8 @@ namespace WelveRio.Models.ModelContexts.SQLServerContext
 
         protected override void OnModelCreating(DbModelBuilder modelBuilder)
         {
+            // A role has at most one template, whose key is the role's Id.
+            modelBuilder.Entity<tQQAspNetUserRoleTemplate>().HasRequired(t => t.tQQAspNetRole).WithOptional(r => r.tQQAspNetUserRoleTemplate);
             modelBuilder.Entity<tQQErrorLog>().ToTable("tQQErrorLog", "dbo").HasKey(e => e.ErrorId);
             modelBuilder.Entity<tQQErrorLog>().Property(e => e.ErrorId).HasDatabaseGeneratedOption(DatabaseGeneratedOption.None);
         }
