@@ -25,11 +25,20 @@ namespace ValraRia
     public static class Helper
     {
         /// <summary>
-        /// Shows a message over the window. With no window and no open form (the headless
-        /// command) the message goes to the console and a Yes/OK answer is given.
+        /// Shows a message over the window. A window that is a notifier but not a form (the
+        /// headless runner's) gets the message through the notifier; with no window and no open
+        /// form the message goes to the console. Both give a Yes/OK answer.
         /// </summary>
         public static DialogResult ShowMessage(string message, string title, MessageBoxButtons buttons, MessageBoxIcon icon, IWin32Window window, bool isMetroUI = false)
         {
+            if (window is IUserNotifier notifier && !(window is Form))
+            {
+                if (buttons == MessageBoxButtons.YesNo || buttons == MessageBoxButtons.YesNoCancel)
+                    return notifier.AskYesNo(message, title, icon, isMetroUI);
+                notifier.ShowMessage(message, title, icon, isMetroUI);
+                return DialogResult.OK;
+            }
+
             if (window == null && Application.OpenForms.Count == 0)
             {
                 bool isError = icon == MessageBoxIcon.Error || icon == MessageBoxIcon.Hand;

@@ -26,9 +26,12 @@ namespace ValraRia.Enginee
         private readonly IUserNotifier _notifier;
         private readonly IDataAccess _dataAccess;
         private readonly Common _common;
+        private readonly System.Windows.Forms.IWin32Window _window;
 
-        public InstallEngine(HeadlessConfig config, IUserNotifier notifier, IDataAccess dataAccess)
+        /// <summary>window: where the data-access classes report their errors (the notifier itself when it is a window).</summary>
+        public InstallEngine(HeadlessConfig config, IUserNotifier notifier, IDataAccess dataAccess, System.Windows.Forms.IWin32Window window)
         {
+            _window = window;
             _config = config;
             _notifier = notifier;
             _dataAccess = dataAccess;
@@ -178,7 +181,7 @@ namespace ValraRia.Enginee
             if (!installer.ValidatePostgreSQLDatabaseInformation(false, model))
                 return false;
             string postgres = PostgresConnection(model, Constants.PostgresDatabase);
-            var da = new PostgreSQLDataAccess(postgres, null, false);
+            var da = new PostgreSQLDataAccess(postgres, _window, false);
             if (!da.CheckConnection(true))
                 return false;
 
@@ -214,7 +217,7 @@ namespace ValraRia.Enginee
             var installer = new ValraRiaMySQL(_common, _notifier);
             if (!installer.ValidateMySQLDatabaseInformation(false, model))
                 return false;
-            var da = new MySQLDataAccess(Helper.GetMySQLConnectionString(model.txtMySQLHostName, model.txtMySQLPort, Constants.SysDatabase, model.txtMySQLUserName, model.txtMySQLPass));
+            var da = new MySQLDataAccess(Helper.GetMySQLConnectionString(model.txtMySQLHostName, model.txtMySQLPort, Constants.SysDatabase, model.txtMySQLUserName, model.txtMySQLPass), _window, false);
             if (!da.CheckConnection(true))
                 return false;
             Info("Executing scripts to create new database...");
@@ -235,7 +238,7 @@ namespace ValraRia.Enginee
             var installer = new ValraRiaSQLServer(_common, _notifier);
             if (!installer.ValidateDatabaseInformation(false, model))
                 return false;
-            var da = new SQLServerDataAccess(Helper.GetConnectionString(model.txtSQLServer, Constants.MasterDatabase, model.txtSQLServerAdmin, model.txtPasswordSQLServerAdmin, 60));
+            var da = new SQLServerDataAccess(Helper.GetConnectionString(model.txtSQLServer, Constants.MasterDatabase, model.txtSQLServerAdmin, model.txtPasswordSQLServerAdmin, 60), _window, false);
             if (!da.CheckConnection(false))
                 return Fail(string.Format(Properties.Resources.E001_TestConnectionFail, "MSSQL"));
             da.UpdatePelrimexLoginPassword(model.txtPasswordPELRIMEXLogin);
@@ -465,7 +468,7 @@ namespace ValraRia.Enginee
             {
                 case Constants.DBSystemName.PostgreSQL:
                     var pg = models.postgreModel;
-                    var pgDa = new PostgreSQLDataAccess(PostgresConnection(pg, Constants.PostgresDatabase), null, false);
+                    var pgDa = new PostgreSQLDataAccess(PostgresConnection(pg, Constants.PostgresDatabase), _window, false);
                     string eqquery = PostgresConnection(pg, Constants.Eqquery);
                     upgraded = new ValraRiaPostgreSQL(_common, _notifier).ExecutePostgreSQLScriptsToUpgrade(
                         _common.GetAllSubFoldersInParentFolder(_common.MakeValidUpgradeScriptFolderPath(Constants.DBSystemName.PostgreSQL)), pgDa, pg, eqquery);
@@ -474,7 +477,7 @@ namespace ValraRia.Enginee
                     break;
                 case Constants.DBSystemName.MySQL:
                     var my = models.mySQLModel;
-                    var myDa = new MySQLDataAccess(Helper.GetMySQLConnectionString(my.txtMySQLHostName, my.txtMySQLPort, Constants.SysDatabase, my.txtMySQLUserName, my.txtMySQLPass));
+                    var myDa = new MySQLDataAccess(Helper.GetMySQLConnectionString(my.txtMySQLHostName, my.txtMySQLPort, Constants.SysDatabase, my.txtMySQLUserName, my.txtMySQLPass), _window, false);
                     var mySql = new ValraRiaMySQL(_common, _notifier);
                     upgraded = mySql.ExecuteMySqlScriptsToUpgrade(_common.GetAllSubFoldersInParentFolder(_common.MakeValidUpgradeScriptFolderPath(Constants.DBSystemName.MySQL)), myDa);
                     if (upgraded)
@@ -482,7 +485,7 @@ namespace ValraRia.Enginee
                     break;
                 default:
                     var sql = models.sQLServerModel;
-                    var sqlDa = new SQLServerDataAccess(Helper.GetConnectionString(sql.txtSQLServer, Constants.MasterDatabase, sql.txtSQLServerAdmin, sql.txtPasswordSQLServerAdmin, 60));
+                    var sqlDa = new SQLServerDataAccess(Helper.GetConnectionString(sql.txtSQLServer, Constants.MasterDatabase, sql.txtSQLServerAdmin, sql.txtPasswordSQLServerAdmin, 60), _window, false);
                     var sqlServer = new ValraRiaSQLServer(_common, _notifier);
                     upgraded = sqlServer.ExecuteScriptsToUpgrade(_common.GetAllSubFoldersInParentFolder(_common.MakeValidUpgradeScriptFolderPath(Constants.DBSystemName.MSSQL)), sqlDa, sql);
                     RunSQLServerPostInstall(sqlDa);
@@ -520,15 +523,15 @@ namespace ValraRia.Enginee
                     pg.txtPostgreUser = profile.ServerAdminUser;
                     string postgres = Helper.GetPostgreSQLConnectionString(profile.ServerHostName, profile.Port.ToString(), Constants.PostgresDatabase, profile.ServerAdminUser, profile.ServerAdminUserPwd);
                     removed = new ValraRiaPostgreSQL(_common, _notifier).ExecutePostgreSQLScriptsToUninstall(
-                        new PostgreSQLDataAccess(postgres, null, false), pg, _common.MakeValidUninstallScriptFolderPath(Constants.DBSystemName.PostgreSQL), profile, postgres);
+                        new PostgreSQLDataAccess(postgres, _window, false), pg, _common.MakeValidUninstallScriptFolderPath(Constants.DBSystemName.PostgreSQL), profile, postgres);
                     NpgsqlConnection.ClearAllPools();
                     break;
                 case Constants.DBSystemName.MySQL:
-                    var myDa = new MySQLDataAccess(Helper.GetMySQLConnectionString(profile.ServerHostName, profile.Port.ToString(), Constants.SysDatabase, profile.ServerAdminUser, profile.ServerAdminUserPwd));
+                    var myDa = new MySQLDataAccess(Helper.GetMySQLConnectionString(profile.ServerHostName, profile.Port.ToString(), Constants.SysDatabase, profile.ServerAdminUser, profile.ServerAdminUserPwd), _window, false);
                     removed = new ValraRiaMySQL(_common, _notifier).ExecuteMySQLScriptsToUninstall(myDa, _common.MakeValidUninstallScriptFolderPath(Constants.DBSystemName.MySQL), profile.ServerHostName);
                     break;
                 default:
-                    var sqlDa = new SQLServerDataAccess(Helper.GetConnectionString(profile.ServerHostName, Constants.MasterDatabase, profile.ServerAdminUser, profile.ServerAdminUserPwd, 60));
+                    var sqlDa = new SQLServerDataAccess(Helper.GetConnectionString(profile.ServerHostName, Constants.MasterDatabase, profile.ServerAdminUser, profile.ServerAdminUserPwd, 60), _window, false);
                     removed = new ValraRiaSQLServer(_common, _notifier).ExecuteScriptsToUninstall(sqlDa, _common.MakeValidUninstallScriptFolderPath(Constants.DBSystemName.MSSQL))
                               && sqlDa.DropEQQueryDatabase() && sqlDa.DropDatabaseAndPELRIMEXLoginUser() && sqlDa.DropUserAndCertOnClientDb();
                     break;

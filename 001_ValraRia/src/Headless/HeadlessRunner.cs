@@ -34,7 +34,7 @@ namespace ValraRia.Headless
                 return 2;
             }
 
-            var engine = new InstallEngine(config, notifier, notifier);
+            var engine = new InstallEngine(config, notifier, notifier, notifier);
             bool success;
             switch (config.Mode.Trim().ToLowerInvariant())
             {
@@ -130,7 +130,7 @@ namespace ValraRia.Headless
         /// Hands every log line to the caller's action, counts the errors and answers every
         /// question Yes (the wizard asked its questions before the run).
         /// </summary>
-        private sealed class RelayNotifier : IUserNotifier, IDataAccess
+        private sealed class RelayNotifier : IUserNotifier, IDataAccess, IWin32Window
         {
             private readonly Action<Log> _onLog;
 
@@ -140,6 +140,9 @@ namespace ValraRia.Headless
             }
 
             public bool HasErrors { get; private set; }
+
+            /// <summary>No window: the data-access classes given this notifier as their window report to it.</summary>
+            public IntPtr Handle => IntPtr.Zero;
 
             public void UpdateLogs(Log log, bool doClean = false)
             {
@@ -171,7 +174,7 @@ namespace ValraRia.Headless
 
             public PostgreSQLDataAccess CreatePostgreSQLDataAccess(string connectionString, bool isMetroUI)
             {
-                return new PostgreSQLDataAccess(connectionString, null, isMetroUI);
+                return new PostgreSQLDataAccess(connectionString, this, isMetroUI);
             }
         }
     }
