@@ -4,6 +4,7 @@ using System.Net.Mail;
 using System.Text;
 using System.Threading.Tasks;
 using Microsoft.AspNet.Identity;
+using log4net;
 using Newtonsoft.Json;
 
 namespace WelveRio.Helpers
@@ -14,21 +15,36 @@ namespace WelveRio.Helpers
     /// </summary>
     public class EmailService : IIdentityMessageService
     {
+        private static readonly ILog _log = LogManager.GetLogger(typeof(EmailService));
+
         public Task SendAsync(IdentityMessage message)
         {
             return SendEmailAsync(message);
         }
 
-        public async Task SendEmailAsync(IdentityMessage message)
+        /// <summary>
+        /// True when the mail server took the message; false when sending failed (the failure is
+        /// logged).
+        /// </summary>
+        public async Task<bool> SendEmailAsync(IdentityMessage message)
         {
-            using (var mail = new MailMessage())
-            using (var client = new SmtpClient())
+            try
             {
-                mail.To.Add(message.Destination);
-                mail.Subject = message.Subject;
-                mail.Body = message.Body;
-                mail.IsBodyHtml = true;
-                await client.SendMailAsync(mail).ConfigureAwait(false);
+                using (var mail = new MailMessage())
+                using (var client = new SmtpClient())
+                {
+                    mail.To.Add(message.Destination);
+                    mail.Subject = message.Subject;
+                    mail.Body = message.Body;
+                    mail.IsBodyHtml = true;
+                    await client.SendMailAsync(mail).ConfigureAwait(false);
+                }
+                return true;
+            }
+            catch (Exception ex)
+            {
+                _log.Error("Sending e-mail failed.", ex);
+                return false;
             }
         }
 
