@@ -928,7 +928,7 @@ namespace WelveRio.Models.Repository
                     context.SaveChanges();
 
                     // --- Save to SQL Objects AutoSave folder if configured ---
-                    string savedSQLObjectsFolderPath = AppSettingsHelper.GetSetting<string>(AppSettingKey.Control_SavedSQLObjectsFolderPath, "");
+                    string savedSQLObjectsFolderPath = AppSettingsHelper.GetSetting(AppSettingKey.Control_SavedSQLObjectsFolderPath, "");
                     if (!string.IsNullOrEmpty(savedSQLObjectsFolderPath))
                     {
                         if (!Directory.Exists(savedSQLObjectsFolderPath))
