@@ -79,8 +79,8 @@ namespace WelveRio.Helpers
 
         /// <summary>
         /// One argument: [IN | OUT | INOUT | VARIADIC] [name] type [DEFAULT value | = value]. OUT
-        /// arguments are results, not inputs, and are left out; an unnamed argument is named by its
-        /// position ($1, $2 ...).
+        /// arguments are results, not inputs, and are left out; an unnamed argument (read as $1, $2
+        /// ... in the body) is named by its position: arg1, arg2 ...
         /// </summary>
         private static FunctionArgument ParseArgument(string text, int position)
         {
@@ -111,7 +111,7 @@ namespace WelveRio.Helpers
             }
             else
             {
-                parameterName = "$" + position;
+                parameterName = "arg" + position;
                 dataType = string.Join(" ", words);
             }
             return new FunctionArgument
