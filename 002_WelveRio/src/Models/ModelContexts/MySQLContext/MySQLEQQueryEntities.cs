@@ -24,6 +24,15 @@ namespace WelveRio.Models.ModelContexts.MySQLContext
 
         protected override void OnModelCreating(DbModelBuilder modelBuilder)
         {
+            // Navigations whose foreign key or inverse collection EF cannot find by its conventions.
+            modelBuilder.Entity<tqqapikey>().HasRequired(k => k.tqqaspnetuser).WithMany().HasForeignKey(k => k.UserId);
+            modelBuilder.Entity<tqqauditlog>().HasOptional(a => a.tqqaspnetuser).WithMany(u => u.tqqauditlogs).HasForeignKey(a => a.UserId);
+            modelBuilder.Entity<tqqbackgroundjob>().HasRequired(b => b.tqqaspnetuser).WithMany().HasForeignKey(b => b.UserId);
+            modelBuilder.Entity<tqqsqlviewjoincolumn>().HasOptional(j => j.tqqsqlviewtable).WithMany(t => t.tqqsqlviewjoincolumns).HasForeignKey(j => j.LeftViewTableId);
+            modelBuilder.Entity<tqqsqlviewjoincolumn>().HasOptional(j => j.tqqsqlviewtable1).WithMany(t => t.tqqsqlviewjoincolumns1).HasForeignKey(j => j.RightViewTableId);
+            modelBuilder.Entity<tqqsqlviewjoincolumn>().HasOptional(j => j.tqqtablecolumn).WithMany(c => c.tqqsqlviewjoincolumns).HasForeignKey(j => j.LeftTableColumnId);
+            modelBuilder.Entity<tqqsqlviewjoincolumn>().HasOptional(j => j.tqqtablecolumn1).WithMany(c => c.tqqsqlviewjoincolumns1).HasForeignKey(j => j.RightTableColumnId);
+
             // A role has at most one template, whose key is the role's Id.
             modelBuilder.Entity<tqqaspnetuserroletemplate>().HasRequired(t => t.tqqaspnetrole).WithOptional(r => r.tqqaspnetuserroletemplate);
             // MariaDB runs with lower_case_table_names=1: every table is named in lower case.

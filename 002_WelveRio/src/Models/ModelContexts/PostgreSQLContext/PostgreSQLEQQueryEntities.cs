@@ -23,6 +23,14 @@ namespace WelveRio.Models.ModelContexts.PostgreSQLContext
 
         protected override void OnModelCreating(DbModelBuilder modelBuilder)
         {
+            // Navigations whose foreign key or inverse collection EF cannot find by its conventions.
+            modelBuilder.Entity<tQQApiKey>().HasRequired(k => k.tQQAspNetUser).WithMany().HasForeignKey(k => k.UserId);
+            modelBuilder.Entity<tQQAuditLog>().HasOptional(a => a.tQQAspNetUser).WithMany(u => u.tQQAuditLogs).HasForeignKey(a => a.UserId);
+            modelBuilder.Entity<tQQSQLViewJoinColumn>().HasOptional(j => j.LeftViewTable).WithMany(t => t.tQQSQLViewJoinColumns).HasForeignKey(j => j.LeftViewTableId);
+            modelBuilder.Entity<tQQSQLViewJoinColumn>().HasOptional(j => j.RightViewTable).WithMany(t => t.tQQSQLViewJoinColumn1).HasForeignKey(j => j.RightViewTableId);
+            modelBuilder.Entity<tQQSQLViewJoinColumn>().HasOptional(j => j.LeftTableColumn).WithMany(c => c.tQQSQLViewJoinColumns).HasForeignKey(j => j.LeftTableColumnId);
+            modelBuilder.Entity<tQQSQLViewJoinColumn>().HasOptional(j => j.RightTableColumn).WithMany(c => c.tQQSQLViewJoinColumn1).HasForeignKey(j => j.RightTableColumnId);
+
             // A role has at most one template, whose key is the role's Id.
             modelBuilder.Entity<tQQAspNetUserRoleTemplate>().HasRequired(t => t.tQQAspNetRole).WithOptional(r => r.tQQAspNetUserRoleTemplate);
             modelBuilder.HasDefaultSchema("public");

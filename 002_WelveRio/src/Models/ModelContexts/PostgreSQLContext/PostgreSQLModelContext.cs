@@ -374,12 +374,12 @@ namespace WelveRio.Models.ModelContexts.PostgreSQLContext
 
         /// <summary>
         /// The e-mailed one-time code awaiting verification, and when it was sent; both null when
-        /// no code is pending.
+        /// no code is pending. The device table has no such columns, so they are not mapped.
         /// </summary>
-        [Column("PendingOtpHash"), MaxLength(500)]
+        [NotMapped]
         public string PendingOtpHash { get; set; }
 
-        [Column("LastOtpSentAt")]
+        [NotMapped]
         public DateTime? LastOtpSentAt { get; set; }
     }
 

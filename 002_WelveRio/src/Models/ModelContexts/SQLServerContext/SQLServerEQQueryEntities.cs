@@ -22,6 +22,14 @@ namespace WelveRio.Models.ModelContexts.SQLServerContext
 
         protected override void OnModelCreating(DbModelBuilder modelBuilder)
         {
+            // Navigations whose foreign key or inverse collection EF cannot find by its conventions.
+            modelBuilder.Entity<tQQApiKey>().HasRequired(k => k.tQQAspNetUser).WithMany().HasForeignKey(k => k.UserId);
+            modelBuilder.Entity<tQQAuditLog>().HasOptional(a => a.tQQAspNetUser).WithMany(u => u.tQQAuditLogs).HasForeignKey(a => a.UserId);
+            modelBuilder.Entity<tQQSQLViewJoinColumn>().HasOptional(j => j.tQQSQLViewTable).WithMany(t => t.tQQSQLViewJoinColumns).HasForeignKey(j => j.LeftViewTableId);
+            modelBuilder.Entity<tQQSQLViewJoinColumn>().HasOptional(j => j.tQQSQLViewTable1).WithMany(t => t.tQQSQLViewJoinColumns1).HasForeignKey(j => j.RightViewTableId);
+            modelBuilder.Entity<tQQSQLViewJoinColumn>().HasOptional(j => j.tQQTableColumn).WithMany(c => c.tQQSQLViewJoinColumns).HasForeignKey(j => j.LeftTableColumnId);
+            modelBuilder.Entity<tQQSQLViewJoinColumn>().HasOptional(j => j.tQQTableColumn1).WithMany(c => c.tQQSQLViewJoinColumns1).HasForeignKey(j => j.RightTableColumnId);
+
             // A role has at most one template, whose key is the role's Id.
             modelBuilder.Entity<tQQAspNetUserRoleTemplate>().HasRequired(t => t.tQQAspNetRole).WithOptional(r => r.tQQAspNetUserRoleTemplate);
             modelBuilder.Entity<tQQErrorLog>().ToTable("tQQErrorLog", "dbo").HasKey(e => e.ErrorId);

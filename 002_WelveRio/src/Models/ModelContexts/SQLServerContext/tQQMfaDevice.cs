@@ -76,10 +76,12 @@ namespace WelveRio.Models.ModelContexts.SQLServerContext
 
         /// <summary>
         /// The e-mailed one-time code awaiting verification, and when it was sent; both null when
-        /// no code is pending.
+        /// no code is pending. The device table has no such columns, so they are not mapped.
         /// </summary>
+        [NotMapped]
         public string PendingOtpHash { get; set; }
 
+        [NotMapped]
         public DateTime? LastOtpSentAt { get; set; }
     }
 
