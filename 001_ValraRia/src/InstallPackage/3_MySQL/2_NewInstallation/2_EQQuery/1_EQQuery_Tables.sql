@@ -685,19 +685,17 @@ INSERT INTO tqqconditiontype (`ConditionTypeId`, `ConditionTypeDesc`, `Label`) V
     (2, 'Is Not Equal To', 'IsNotEqualTo'),
     (3, 'Is Less Than', 'IsLessThan'),
     (4, 'Is Less Than Or Equal To', 'IsLessThanOrEqualTo'),
-    (5, 'Is Greater Than', 'IsGreaterThan'),
-    (6, 'Is Greater Than Or Equal To', 'IsGreaterThanOrEqualTo'),
-    (7, 'From To Range', 'FromToRange'),
-    (8, 'List Include', 'ListInclude'),
-    (9, 'List Exclude', 'ListExclude'),
-    (10, 'Contains', 'Contains'),
-    (11, 'Does Not Contain', 'DoesNotContain'),
-    (12, 'Begins With', 'BeginsWith'),
-    (13, 'Does Not Begin With', 'DoesNotBeginWith'),
-    (14, 'Ends With', 'EndsWith'),
-    (15, 'Does Not End With', 'DoesNotEndWith'),
-    (16, 'Is Null Or Not Null', 'IsNullOrNotNull'),
-    (17, 'Output', 'Output');
+    (5, 'Contains', 'Contains'),
+    (6, 'Does Not Contain', 'DoesNotContain'),
+    (7, 'Begins With', 'BeginsWith'),
+    (8, 'Does Not Begin With', 'DoesNotBeginWith'),
+    (9, 'Ends With', 'EndsWith'),
+    (10, 'Does Not End With', 'DoesNotEndWith'),
+    (11, 'List Include', 'ListInclude'),
+    (12, 'List Exclude', 'ListExclude'),
+    (13, 'Is Null Or Not Null', 'IsNullOrNotNull'),
+    (14, 'From To Range', 'FromToRange'),
+    (15, 'Output', 'Output');
 
 INSERT INTO tqqsqldatatype (`DataTypeId`, `DataType`, `Category`, `ExcelOK`) VALUES
     (1, 'tinyint', 'Number', true),
@@ -721,15 +719,16 @@ INSERT INTO tqqsqldatatype (`DataTypeId`, `DataType`, `Category`, `ExcelOK`) VAL
     (19, 'varbinary', 'Binary', false),
     (20, 'json', 'Text', false);
 
--- Which conditions each data type offers: text types get the text conditions, the others the
--- comparisons and ranges; every type gets equality, lists, null checks and output.
+-- Which conditions each data type offers (ids as Constants.ConditionType): text types get the
+-- text conditions, numbers and dates the comparisons and the range; every type gets equality,
+-- lists, null checks and output.
 INSERT INTO tqqconditiondatatype (`DataTypeId`, `ConditionTypeId`)
 SELECT d.`DataTypeId`, c.`ConditionTypeId`
 FROM tqqsqldatatype d
 CROSS JOIN tqqconditiontype c
-WHERE c.`ConditionTypeId` IN (1, 2, 8, 9, 16, 17)
-   OR (d.`Category` = 'Text' AND c.`ConditionTypeId` BETWEEN 10 AND 15)
-   OR (d.`Category` IN ('Number', 'Date') AND c.`ConditionTypeId` BETWEEN 3 AND 7)
+WHERE c.`ConditionTypeId` IN (1, 2, 11, 12, 13, 15)
+   OR (d.`Category` = 'Text' AND c.`ConditionTypeId` BETWEEN 5 AND 10)
+   OR (d.`Category` IN ('Number', 'Date') AND c.`ConditionTypeId` IN (3, 4, 14))
 ORDER BY d.`DataTypeId`, c.`ConditionTypeId`;
 
 INSERT INTO tqqnonexceldatatype (`NonExportableDataType`) VALUES
@@ -752,20 +751,21 @@ INSERT INTO tqqpermission (`PermissionId`, `Permission`) VALUES
     (6, 'UpdateAppData'),
     (7, 'ManageFunction');
 
--- Roles: the Id is the permission level of the role (viewer 1, contributor 2, administrator 3,
--- super administrator 4); the template holds the flags a new user of that role gets.
+-- Roles: the Id is the role's level in Constants.PELRIMEXPermissionLevel (VIEWER 3, CONTRIBUTOR 4,
+-- ADMINISTRATOR 5, SUPERADMIN 6); the template holds the flags (0 none, 1 View, 2 Use) a new user
+-- of that role gets.
 INSERT INTO tqqaspnetroles (`Id`, `Name`) VALUES
-    ('1', 'Viewer'),
-    ('2', 'Contributor'),
-    ('3', 'Administrator'),
-    ('4', 'SuperAdmin');
+    ('3', 'Viewer'),
+    ('4', 'Contributor'),
+    ('5', 'Administrator'),
+    ('6', 'SuperAdmin');
 
 INSERT INTO tqqaspnetuserroletemplates
     (`RoleID`, `UseQQ`, `ManageQQ`, `ManageView`, `SettingsAdmin`, `SecurityAdmin`, `UpdateAppData`, `ManageFunction`) VALUES
-    ('1', 2, 1, 1, 0, 0, 0, 1),
-    ('2', 2, 2, 2, 1, 0, 1, 2),
-    ('3', 2, 2, 2, 2, 2, 2, 2),
-    ('4', 2, 2, 2, 2, 2, 2, 2);
+    ('3', 2, 1, 1, 0, 0, 0, 1),
+    ('4', 2, 2, 2, 1, 0, 1, 2),
+    ('5', 2, 2, 2, 2, 2, 2, 2),
+    ('6', 2, 2, 2, 2, 2, 2, 2);
 
 -- The password rule for new users, and the default password given on a reset.
 INSERT INTO tqqdefaultpasswordsetting
@@ -816,7 +816,7 @@ INSERT INTO tqqaspnetuserroles
 SELECT '00000000-0000-0000-0000-000000000001', t.`RoleID`, t.`UseQQ`, t.`ManageQQ`, t.`ManageView`, t.`SettingsAdmin`,
        t.`SecurityAdmin`, t.`UpdateAppData`, t.`ManageFunction`
 FROM tqqaspnetuserroletemplates t
-WHERE t.`RoleID` = '4';
+WHERE t.`RoleID` = '6';
 
 INSERT INTO tqqsecurityoption
     (`AspNetUserId`, `IsPasswordExpired`, `PasswordEffectiveDays`, `RequiredLength`, `RequireDigit`, `RequireLowerCase`,

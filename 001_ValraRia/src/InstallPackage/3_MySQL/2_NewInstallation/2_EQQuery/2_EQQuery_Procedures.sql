@@ -153,7 +153,7 @@ BEGIN
 
             INSERT INTO tqquserdatabase (DatabaseId, UserId)
             SELECT DISTINCT v_database_id, ur.UserId FROM tqqaspnetuserroles ur
-             WHERE ur.RoleId IN ('3', '4')
+             WHERE ur.RoleId IN ('5', '6')
                AND NOT EXISTS (SELECT 1 FROM tqquserdatabase x WHERE x.DatabaseId = v_database_id AND x.UserId = ur.UserId);
 
             CALL pQQFillOutTableInformation(ServerName, v_name);

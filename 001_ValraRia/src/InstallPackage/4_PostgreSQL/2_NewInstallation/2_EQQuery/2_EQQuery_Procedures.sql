@@ -194,7 +194,7 @@ BEGIN
 
         INSERT INTO public."tQQUserDatabase" ("DatabaseId", "UserId")
         SELECT DISTINCT v_database_id, ur."UserId" FROM public."tQQAspNetUserRole" ur
-         WHERE ur."RoleId" IN ('3', '4')
+         WHERE ur."RoleId" IN ('5', '6')
            AND NOT EXISTS (SELECT 1 FROM public."tQQUserDatabase" x
                             WHERE x."DatabaseId" = v_database_id AND x."UserId" = ur."UserId");
 
