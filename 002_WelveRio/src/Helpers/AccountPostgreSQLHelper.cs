@@ -378,7 +378,7 @@ namespace WelveRio.Helpers
                 // Sorting
                 if (model.Order != null)
                 {
-                    glist = glist.OrderBy(model.Order.FieldName + " " + model.Order.Type).ToList();
+                    glist = glist.AsQueryable().OrderBy(model.Order.FieldName + " " + model.Order.Type).ToList();
                 }
                 else
                 {
