@@ -12,6 +12,7 @@ namespace WelveRio
     {
         protected void Application_Start()
         {
+            App_Start.AutoMapperConfig.Register();
             GlobalConfiguration.Configure(WebApiConfig.Register);
         }
     }
