@@ -10,7 +10,7 @@ namespace WelveRio.App_Start
     /// <summary>
     /// The maps behind the static Mapper.Map calls of the controllers and repositories: entities
     /// to view models and binding models to entities, members matched by name. Register runs once,
-    /// at the start of the application (WebApiConfig.Register).
+    /// at the start of the application (WebApiApplication.Application_Start).
     /// </summary>
     public static class AutoMapperConfig
     {
