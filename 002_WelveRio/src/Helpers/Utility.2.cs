@@ -41,23 +41,5 @@ namespace WelveRio.Helpers
                 return builder.ToString();
             }
         }
-
-        /// <summary>
-        /// Converts Thai letters from Unicode (U+0E01 to U+0E5B) to their single-byte Thai
-        /// standard codes (0xA1 to 0xFB); every other character is kept.
-        /// </summary>
-        public static string UnicodeToKoDTSConverter(string text)
-        {
-            if (string.IsNullOrEmpty(text))
-            {
-                return text;
-            }
-            var builder = new StringBuilder(text.Length);
-            foreach (char c in text)
-            {
-                builder.Append(c >= '\u0E01' && c <= '\u0E5B' ? (char)(c - 0x0E00 + 0xA0) : c);
-            }
-            return builder.ToString();
-        }
     }
 }

@@ -38,15 +38,6 @@ namespace WelveRio.Helpers
     }
 
     /// <summary>
-    /// Names under which tokens are protected (the data protection application name and purpose).
-    /// </summary>
-    public static class PELRIMEXStorageConstant
-    {
-        public const string PELRIMEXSecretKey = "PELRIMEX";
-        public const string EmailChangeEmailProvider = "EmailChangeEmailProvider";
-    }
-
-    /// <summary>
     /// Free-text actions passed to IAuditLoggerService.LogAdminActionAsync.
     /// </summary>
     public static class AuditLogConstants

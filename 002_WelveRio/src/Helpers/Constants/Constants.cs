@@ -267,13 +267,6 @@ namespace WelveRio.Helpers
         /// </summary>
         public const int MaxRowExcelPerSheet = 1000000;
 
-        /// <summary>
-        /// Password given to an invited user until the invitation is accepted.
-        /// </summary>
-        public const string TempPassword = "Temp@Password1";
-
-        public const string InvitationEmailSubject = "PELRIMEX - Invitation";
-
         public const string User = "User";
         public const string Database = "Database";
         public const string Query = "Query";
