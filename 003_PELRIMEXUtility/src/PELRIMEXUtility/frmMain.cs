@@ -1,5 +1,5 @@
 using ValraRia;
-using ValraRia.Constants;
+using static ValraRia.Constants;
 using ValraRia.DataAccess;
 using ValraRia.Model;
 using PELRIMEXUtility.Helpers;
@@ -35,7 +35,7 @@ namespace PELRIMEXUtility
         /// This is loaded once in the constructor. Every action that needs the site or database
         /// checks it for null first, because null means no install was found.
         /// </summary>
-        ValraRia.Model.InstalledProfile installedProfile;
+        internal ValraRia.Model.InstalledProfile installedProfile;
         private IContainer components = null;
         private System.Windows.Forms.Button button1;
         private System.Windows.Forms.Label label1;
@@ -381,7 +381,7 @@ namespace PELRIMEXUtility
                 return;
             }
 
-            double sqlServerVersion = sqlDataAccess.GetSQLServerVersion();
+            string sqlServerVersion = sqlDataAccess.GetSQLServerVersion();
 
             // Scripts are read from Scripts\AfterRestoreDatabase next to the executable. Each runs
             // in the order GetFiles returns them.
