@@ -64,7 +64,8 @@ namespace WelveRio.Helpers
                 {
                     ParameterName = parameter.VariableName.Value.TrimStart('@'),
                     DataType = ScriptOf(parameter.DataType),
-                    IsRequired = parameter.Value == null
+                    IsRequired = parameter.Value == null,
+                    ParameterOrder = parsed.FunctionArguments.Count + 1
                 });
             }
             parsed.FunctionSignature = SqlScriptText.BuildSignature(parsed.TechnicalImportedFunctionName, parsed.FunctionArguments);

@@ -69,7 +69,8 @@ namespace WelveRio.Helpers
                 {
                     ParameterName = words[0].Trim('`'),
                     DataType = string.Join(" ", words.Skip(1)),
-                    IsRequired = true
+                    IsRequired = true,
+                    ParameterOrder = parsed.FunctionArguments.Count + 1
                 });
             }
             parsed.FunctionSignature = SqlScriptText.BuildSignature(parsed.HasBacktick ? "`" + name + "`" : name, parsed.FunctionArguments);

@@ -69,6 +69,7 @@ namespace WelveRio.Helpers
                 var argument = ParseArgument(part, position);
                 if (argument != null)
                 {
+                    argument.ParameterOrder = parsed.FunctionArguments.Count + 1;
                     parsed.FunctionArguments.Add(argument);
                 }
             }

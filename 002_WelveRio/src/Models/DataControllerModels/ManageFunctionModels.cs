@@ -89,6 +89,10 @@ namespace WelveRio.Models.DataControllerModels
         public string DataType { get; set; }
         public string ParameterType { get; set; }
         public bool IsRequired { get; set; }
+        /// <summary>
+        /// 1-based position among the function's input parameters.
+        /// </summary>
+        public int ParameterOrder { get; set; }
     }
 
     /// <summary>
