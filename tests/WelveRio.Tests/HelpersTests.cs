@@ -22,6 +22,7 @@ namespace WelveRio.Tests
             Assert.Equal("public.fQQ_Convert", result.TechnicalImportedFunctionName);
             Assert.True(result.HasQuotes);
             Assert.Equal(new[] { "p_amount", "p_rate" }, result.FunctionArguments.Select(a => a.ParameterName));
+            Assert.Equal(new[] { 1, 2 }, result.FunctionArguments.Select(a => a.ParameterOrder));
             Assert.Equal("double precision", result.FunctionArguments[1].DataType);
             Assert.False(result.FunctionArguments[1].IsRequired);
             Assert.Equal("\"fQQ_Convert\"(:p_amount, :p_rate)", result.FunctionSignature);
