@@ -146,7 +146,7 @@ namespace WelveRio.Models.Repository
         /// Moves a view from Active to Inactive. Any other current status returns false and nothing
         /// is saved.
         /// </summary>
-        private BooleanViewModel InactivateViewMySQL(UpdateViewStatusBindingModel model, string userId)
+        internal BooleanViewModel InactivateViewMySQL(UpdateViewStatusBindingModel model, string userId)
         {
             using (var dbContext = new MySQLEQQueryEntities())
             {
@@ -197,7 +197,7 @@ namespace WelveRio.Models.Repository
         /// <summary>
         /// Moves a view to Active, subject to the license limit on active views for this database.
         /// </summary>
-        private BooleanViewModel ActivateViewMySQL(UpdateViewStatusBindingModel model, string userId)
+        internal BooleanViewModel ActivateViewMySQL(UpdateViewStatusBindingModel model, string userId)
         {
             using (var dbContext = new MySQLEQQueryEntities())
             {
@@ -272,7 +272,7 @@ namespace WelveRio.Models.Repository
         /// Recomputes a view's status: AllSaved when it has tables and columns, otherwise
         /// InProcess.
         /// </summary>
-        private BooleanViewModel SaveAllViewMySQL(UpdateViewStatusBindingModel model, string userId)
+        internal BooleanViewModel SaveAllViewMySQL(UpdateViewStatusBindingModel model, string userId)
         {
             using (var dbContext = new MySQLEQQueryEntities())
             {

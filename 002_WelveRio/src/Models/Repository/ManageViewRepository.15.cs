@@ -18,7 +18,7 @@ namespace WelveRio.Models.Repository
     public partial class ManageViewRepository : IManageViewRepository
     {
         #region UpdateTable
-        private UpdateViewConditionsListViewModel UpdateConditionListMySQL(UpdateCreatedViewBindingModel model, string userId)
+        internal UpdateViewConditionsListViewModel UpdateConditionListMySQL(UpdateCreatedViewBindingModel model, string userId)
         {
             using (MySQLEQQueryEntities context = new MySQLEQQueryEntities())
             {
@@ -151,7 +151,7 @@ namespace WelveRio.Models.Repository
             }
         }
 
-        private UpdateViewColumnsListViewModel UpdateColumnListMySQL(UpdateCreatedViewBindingModel model, string userId)
+        internal UpdateViewColumnsListViewModel UpdateColumnListMySQL(UpdateCreatedViewBindingModel model, string userId)
         {
             using (MySQLEQQueryEntities context = new MySQLEQQueryEntities())
             {

@@ -13,7 +13,7 @@ namespace WelveRio.Models.Repository
 {
     public partial class ManageViewRepository : IManageViewRepository
     {
-        private UpdateViewColumnsListViewModel UpdateColumnListMSSQL(UpdateCreatedViewBindingModel model, string userId)
+        internal UpdateViewColumnsListViewModel UpdateColumnListMSSQL(UpdateCreatedViewBindingModel model, string userId)
         {
             using (SQLServerEQQueryEntities context = new SQLServerEQQueryEntities())
             {

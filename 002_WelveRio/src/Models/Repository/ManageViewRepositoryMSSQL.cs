@@ -291,7 +291,7 @@ namespace WelveRio.Models.Repository
                     throw new Exception(exceptionMessage);
                 }
 
-                var rs = this.UpdateColumnListMSSQL(model, userId);
+                var rs = new ManageViewRepository().UpdateColumnListMSSQL(model, userId);
                 return rs;
             }
             catch (Exception)

@@ -260,7 +260,7 @@ namespace WelveRio.Models.Repository
                     throw new Exception(exceptionMessage);
                 }
 
-                return UpdateColumnListMySQL(model, userId);
+                return new ManageViewRepository().UpdateColumnListMySQL(model, userId);
             }
             catch (Exception e)
             {
@@ -282,7 +282,7 @@ namespace WelveRio.Models.Repository
                     throw new Exception(exceptionMessage);
                 }
 
-                return UpdateConditionListMySQL(model, userId);
+                return new ManageViewRepository().UpdateConditionListMySQL(model, userId);
             }
             catch (Exception e)
             {
@@ -304,7 +304,7 @@ namespace WelveRio.Models.Repository
                     throw new Exception(exceptionMessage);
                 }
 
-                return SaveAllViewMySQL(model, userId);
+                return new ManageViewRepository().SaveAllViewMySQL(model, userId);
             }
             catch (Exception e)
             {
@@ -326,7 +326,7 @@ namespace WelveRio.Models.Repository
                     throw new Exception(exceptionMessage);
                 }
 
-                return ActivateViewMySQL(model, userId);
+                return new ManageViewRepository().ActivateViewMySQL(model, userId);
             }
             catch (Exception e)
             {
@@ -348,7 +348,7 @@ namespace WelveRio.Models.Repository
                     throw new Exception(exceptionMessage);
                 }
 
-                return InactivateViewMySQL(model, userId);
+                return new ManageViewRepository().InactivateViewMySQL(model, userId);
             }
             catch (Exception e)
             {
