@@ -1,6 +1,10 @@
+using System;
 using System.Collections.Generic;
+using System.Diagnostics;
 using System.IO;
 using Microsoft.Web.Administration;
+using MySql.Data.MySqlClient;
+using Newtonsoft.Json;
 using Npgsql;
 using ValraRia.Headless;
 using ValraRia.Model;
@@ -12,10 +16,33 @@ namespace ValraRia.Tests
     {
         private static int Run(HeadlessConfig config, List<Log> logs) => HeadlessRunner.Run(config, logs.Add);
 
-        private static void Succeeds(HeadlessConfig config, List<Log> logs)
+        /// <summary>The typed command "ValraRia.exe --headless file" under the same runtime: its exit code and output.</summary>
+        private static (int ExitCode, string Output) RunCommand(string configFile)
         {
-            int result = Run(config, logs);
-            Assert.True(result == 0, string.Join("\n", logs.ConvertAll(l => l.LogText)));
+            string exe = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "ValraRia.exe");
+            var start = new ProcessStartInfo(Process.GetCurrentProcess().MainModule.FileName, "\"" + exe + "\" --headless \"" + configFile + "\"")
+            {
+                UseShellExecute = false,
+                RedirectStandardOutput = true,
+                RedirectStandardError = true
+            };
+            using (Process process = Process.Start(start))
+            {
+                var error = process.StandardError.ReadToEndAsync();
+                string output = process.StandardOutput.ReadToEnd();
+                process.WaitForExit();
+                return (process.ExitCode, output + error.Result);
+            }
+        }
+
+        /// <summary>Writes the configuration to a JSON file and runs the command on it; the run must succeed.</summary>
+        private static void Succeeds(HeadlessConfig config)
+        {
+            string file = Path.Combine(Path.GetTempPath(), "valraria-tests", config.SiteName + "-" + config.Mode + ".json");
+            Directory.CreateDirectory(Path.GetDirectoryName(file));
+            File.WriteAllText(file, JsonConvert.SerializeObject(config, Formatting.Indented));
+            var (exitCode, output) = RunCommand(file);
+            Assert.True(exitCode == 0, output);
         }
 
         /// <summary>A mode the runner does not know is refused before anything runs.</summary>
@@ -27,7 +54,7 @@ namespace ValraRia.Tests
             Assert.Contains(logs, l => l.LogType == LogType.Error && l.LogText.Contains("Mode must be"));
         }
 
-        private static HeadlessConfig PostgreSQL(string mode) => new HeadlessConfig
+        private static HeadlessConfig PostgreSQL(string mode, string version = "5-2-118") => new HeadlessConfig
         {
             Mode = mode,
             DbType = "postgresql",
@@ -38,13 +65,13 @@ namespace ValraRia.Tests
             PostgrePelrimexLoginPassword = "Login#Pass1",
             PostgreDemoOnly = true,
             PelrimexControlFolder = Path.Combine(Path.GetTempPath(), "valraria-tests", "pg-control"),
-            Version = "5-2-118",
+            Version = version,
             SiteName = "PELRIMEX_PgTest",
             WebRootFolder = Path.Combine(Path.GetTempPath(), "valraria-tests", "pg-site"),
             Bindings = new List<HeadlessSiteBinding> { new HeadlessSiteBinding { BindingType = "http", IpAddress = "*", Port = 8091 } }
         };
 
-        private static HeadlessConfig MariaDB(string mode) => new HeadlessConfig
+        private static HeadlessConfig MariaDB(string mode, string version = "5-2-118") => new HeadlessConfig
         {
             Mode = mode,
             DbType = "mysql",
@@ -55,53 +82,95 @@ namespace ValraRia.Tests
             MySqlPelrimexLoginPassword = "Login#Pass1",
             MySqlDemoOnly = true,
             PelrimexControlFolder = Path.Combine(Path.GetTempPath(), "valraria-tests", "my-control"),
-            Version = "5-2-118",
+            Version = version,
             SiteName = "PELRIMEX_MyTest",
             WebRootFolder = Path.Combine(Path.GetTempPath(), "valraria-tests", "my-site"),
             Bindings = new List<HeadlessSiteBinding> { new HeadlessSiteBinding { BindingType = "http", IpAddress = "*", Port = 8092 } }
         };
 
-        /// <summary>I2/I4/I5 on PostgreSQL: install creates the databases, Web.config, site and profile; uninstall removes them.</summary>
+        /// <summary>The command refuses a configuration file with a key HeadlessConfig does not have (a typo is not ignored).</summary>
         [Fact]
-        public void Headless_install_and_uninstall_on_PostgreSQL()
+        public void Headless_command_refuses_an_unknown_key()
+        {
+            string file = Path.Combine(TestEnvironment.TempFolder("unknown-key"), "config.json");
+            File.WriteAllText(file, "{ \"Mode\": \"install\", \"DbType\": \"postgresql\", \"PostgresPort\": 5432 }");
+            var (exitCode, output) = RunCommand(file);
+            Assert.Equal(2, exitCode);
+            Assert.Contains("PostgresPort", output);
+        }
+
+        /// <summary>
+        /// I2-I5 on PostgreSQL through the headless command: install build 118 (databases, role,
+        /// Web.config, site, profile); upgrade to 119 runs the 3_Upgrade/5-2-119 scripts once (a
+        /// second upgrade does not run them again: their CREATE INDEX would fail); uninstall
+        /// removes the databases, the role, the site, its folder and the profile.
+        /// </summary>
+        [Fact]
+        public void Headless_install_upgrade_and_uninstall_on_PostgreSQL()
         {
             TestEnvironment.Prepare();
-            var logs = new List<Log>();
-            Succeeds(PostgreSQL("install"), logs);
+            Succeeds(PostgreSQL("install"));
             Assert.Contains("PostgreSQLEQQueryEntities", File.ReadAllText(Path.Combine(PostgreSQL("install").WebRootFolder, "Web.config")));
             using (var iis = new ServerManager())
                 Assert.NotNull(iis.Sites["PELRIMEX_PgTest"]);
             Assert.Contains(HeadlessRunner.LoadProfilesFromRegistry(), p => p.SiteName == "PELRIMEX_PgTest");
 
-            Succeeds(PostgreSQL("uninstall"), logs);
+            Succeeds(PostgreSQL("upgrade", "5-2-119"));
+            Assert.Equal("5-2-119", PostgreSQLScalar("EQQuery", "SELECT \"InstalledBuildLevel\" FROM public.\"tQQControl\" WHERE \"IsDefault\""));
+            Assert.Equal(1L, PostgreSQLScalar("EQQuery", "SELECT count(*) FROM pg_indexes WHERE indexname = 'IX_tQQBackgroundJob_ExpiresDate'"));
+            Succeeds(PostgreSQL("upgrade", "5-2-119"));
+
+            Succeeds(PostgreSQL("uninstall"));
             using (var iis = new ServerManager())
                 Assert.Null(iis.Sites["PELRIMEX_PgTest"]);
             Assert.DoesNotContain(HeadlessRunner.LoadProfilesFromRegistry(), p => p.SiteName == "PELRIMEX_PgTest");
-            var admin = PostgreSQL("install");
-            using (var connection = new NpgsqlConnection($"Host={admin.PostgreServer};Port={admin.PostgrePort};Database=postgres;Username={admin.PostgreAdminUser};Password={admin.PostgreAdminPassword}"))
-            {
-                connection.Open();
-                using (var command = new NpgsqlCommand("SELECT count(*) FROM pg_database WHERE datname IN ('EQQuery','PELRIMEXDemo')", connection))
-                    Assert.Equal(0L, (long)command.ExecuteScalar());
-            }
+            Assert.False(Directory.Exists(PostgreSQL("install").WebRootFolder));
+            Assert.Equal(0L, PostgreSQLScalar("postgres", "SELECT count(*) FROM pg_database WHERE datname IN ('EQQuery','PELRIMEXDemo')"));
+            Assert.Equal(0L, PostgreSQLScalar("postgres", "SELECT count(*) FROM pg_roles WHERE rolname = 'PELRIMEXLogin'"));
         }
 
-        /// <summary>I2/I4/I5 on MariaDB: install creates the databases, Web.config, site and profile; uninstall removes them.</summary>
+        /// <summary>I2-I5 on MariaDB through the headless command: install build 118, upgrade to 119 (its script folder runs), uninstall.</summary>
         [Fact]
-        public void Headless_install_and_uninstall_on_MariaDB()
+        public void Headless_install_upgrade_and_uninstall_on_MariaDB()
         {
             TestEnvironment.Prepare();
-            var logs = new List<Log>();
-            Succeeds(MariaDB("install"), logs);
+            Succeeds(MariaDB("install"));
             Assert.Contains("MySQLEQQueryEntities", File.ReadAllText(Path.Combine(MariaDB("install").WebRootFolder, "Web.config")));
             using (var iis = new ServerManager())
                 Assert.NotNull(iis.Sites["PELRIMEX_MyTest"]);
 
-            Succeeds(MariaDB("uninstall"), logs);
+            Succeeds(MariaDB("upgrade", "5-2-119"));
+            Assert.Equal("5-2-119", MariaDBScalar("SELECT InstalledBuildLevel FROM EQQuery.tqqcontrol WHERE IsDefault = 1"));
+            Assert.Equal(1L, Convert.ToInt64(MariaDBScalar("SELECT count(*) FROM information_schema.statistics WHERE table_schema = 'eqquery' AND index_name = 'IX_tqqbackgroundjob_ExpiresDate'")));
+
+            Succeeds(MariaDB("uninstall"));
             using (var iis = new ServerManager())
                 Assert.Null(iis.Sites["PELRIMEX_MyTest"]);
             Assert.DoesNotContain(HeadlessRunner.LoadProfilesFromRegistry(), p => p.SiteName == "PELRIMEX_MyTest");
             Assert.False(Directory.Exists(MariaDB("install").WebRootFolder));
+            Assert.Equal(0L, Convert.ToInt64(MariaDBScalar("SELECT count(*) FROM information_schema.schemata WHERE schema_name IN ('eqquery','pelrimexdemo')")));
+        }
+
+        private static object PostgreSQLScalar(string database, string sql)
+        {
+            var admin = PostgreSQL("install");
+            using (var connection = new NpgsqlConnection($"Host={admin.PostgreServer};Port={admin.PostgrePort};Database={database};Username={admin.PostgreAdminUser};Password={admin.PostgreAdminPassword};Pooling=false"))
+            {
+                connection.Open();
+                using (var command = new NpgsqlCommand(sql, connection))
+                    return command.ExecuteScalar();
+            }
+        }
+
+        private static object MariaDBScalar(string sql)
+        {
+            var admin = MariaDB("install");
+            using (var connection = new MySqlConnection($"Server={admin.MySqlServer};Port={admin.MySqlPort};Uid={admin.MySqlAdminUser};Pwd={admin.MySqlAdminPassword};Pooling=false"))
+            {
+                connection.Open();
+                using (var command = new MySqlCommand(sql, connection))
+                    return command.ExecuteScalar();
+            }
         }
     }
 }

@@ -463,6 +463,7 @@ namespace ValraRia.Enginee
             ValraRiaModels models = BuildModels();
             string version = PackageVersion();
             Info("Upgrading PELRIMEX to " + version + " on " + profile.SystemDatabaseType + "...");
+            Info("Executing scripts to upgrade to the latest version...");
             bool upgraded;
             switch (profile.SystemDatabaseType)
             {
