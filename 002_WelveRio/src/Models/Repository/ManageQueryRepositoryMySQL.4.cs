@@ -13,6 +13,11 @@ namespace WelveRio.Models.Repository
 {
     public partial class ManageQueryRepositoryMySQL : ManageQueryRepositoryBase
     {
+        private readonly IMySQLEQQDbContext _mySQLEQQDbContext;
+        private readonly IUtilityWrapper _utilityWrapper;
+        private readonly ILicenseHelperWrapper _licenseHelperWrapper;
+        private readonly IRepositoryHelpers.IQueryExecutor _executor;
+
         /// <summary>
         /// Combines a folder and a file name, returning null when the result lies outside the folder
         /// </summary>

@@ -18,10 +18,6 @@ namespace WelveRio.Models.Repository
     public partial class ManageQueryRepositoryMySQL: ManageQueryRepositoryBase
     {
         private ExportQueryResultContext _exportQueryResult;
-        private readonly IMySQLEQQDbContext _mySQLEQQDbContext;
-        private readonly IUtilityWrapper _utilityWrapper;
-        private readonly IQueryExecutor _executor;
-        private readonly ILicenseHelperWrapper _licenseHelperWrapper;
         private readonly ISegmentGeneratorMySQL _segmentGeneratorMySQL;
 
         public ManageQueryRepositoryMySQL(ExportQueryResultContext exportQueryResult, IMySQLEQQDbContext mySQLEQQDbContext, IUtilityWrapper utilityWrapper, IQueryExecutor executor, ILicenseHelperWrapper licenseHelperWrapper, ISegmentGeneratorMySQL segmentGeneratorMySQL)
