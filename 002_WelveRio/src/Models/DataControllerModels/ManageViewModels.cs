@@ -147,14 +147,14 @@ namespace WelveRio.Models.DataControllerModels
         public string IsDataType { get; set; }
         public string ParamName { get; set; }
         public string ParameterType { get; set; }
-        public string ConstantValue { get; set; }
+        public object ConstantValue { get; set; }
         public int ParameterOrder { get; set; }
         public bool IsRequired { get; set; }
     }
 
     public class SQLViewFunctionArgBindingModel
     {
-        public int FunctionId { get; set; }
+        public int? FunctionId { get; set; }
         public List<FunctionParamViewBindingModel> FunctionParamInfos { get; set; }
     }
     #endregion

@@ -396,6 +396,8 @@ namespace WelveRio.Models.ModelContexts.PostgreSQLContext
 
         [Key]
         public int SQLViewId { get; set; }
+        [NotMapped]
+        public int DatabaseId { get; set; }
         public string SQLName { get; set; }
         public string ViewName { get; set; }
         public string SourceServerName { get; set; }

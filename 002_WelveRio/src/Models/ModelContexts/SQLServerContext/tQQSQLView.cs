@@ -28,6 +28,9 @@ namespace WelveRio.Models.ModelContexts.SQLServerContext
         [Key]
         public int SQLViewId { get; set; }
 
+        [NotMapped]
+        public int DatabaseId { get; set; }
+
         public string SQLName { get; set; }
 
         public string ViewName { get; set; }
