@@ -154,7 +154,7 @@ namespace WelveRio.Models.DataControllerModels
         }
 
         public int PasswordEffectiveDays { get; set; }
-        public int RequiredLength { get; set; }
+        public int? RequiredLength { get; set; }
         public bool RequireDigit { get; set; }
         public bool RequireLowerCase { get; set; }
         public bool RequireUpperCase { get; set; }

@@ -38,5 +38,18 @@ namespace WelveRio.Models.ModelContexts.SQLServerContext
     
         [ForeignKey("AspNetUserId")]
         public virtual tQQAspNetUser tQQAspNetUser { get; set; }
+
+        // Used by the account code (the change-password log row); the security option table has no
+        // such columns, so they are not mapped (as on the MySQL entity).
+        [NotMapped]
+        public string ActionType { get; set; }
+        [NotMapped]
+        public string AspNetUsersId { get; set; }
+        [NotMapped]
+        public string RemarkEn { get; set; }
+        [NotMapped]
+        public string RemarkSc { get; set; }
+        [NotMapped]
+        public string RemarkTc { get; set; }
     }
 }
