@@ -15,6 +15,7 @@ namespace WelveRio.Tests
     /// The back end as the README starts it (scripts/start-backend.sh: the database, its schema from
     /// the install scripts, fastcgi-mono-server4 behind nginx on 127.0.0.1), asked over HTTP.
     /// </summary>
+    [Collection("Databases")]
     public class HostTests
     {
         private const string BaseUrl = "http://127.0.0.1:8081/";
@@ -81,6 +82,9 @@ namespace WelveRio.Tests
                         { "password", "not-the-password" }
                     })).Result;
                     Assert.Equal(HttpStatusCode.BadRequest, refused.StatusCode);
+
+                    // Not signed in: 401 before the licence is looked at.
+                    Assert.Equal(HttpStatusCode.Unauthorized, client.GetAsync("api/v1/Database/GetSettingDatabases").Result.StatusCode);
 
                     // A licensed action, signed in, with no licence installed: 403 and X-License-Invalid.
                     var request = new HttpRequestMessage(HttpMethod.Get, "api/v1/Database/GetSettingDatabases");
