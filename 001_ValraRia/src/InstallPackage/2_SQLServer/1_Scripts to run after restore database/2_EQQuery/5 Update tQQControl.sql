@@ -9,12 +9,12 @@ IF OBJECT_ID(N'dbo.pQQUpdatetQQControl', N'P') IS NOT NULL
     DROP PROCEDURE dbo.pQQUpdatetQQControl;
 GO
 
--- Points the default control row and the Control:* app settings at the server, schema and
--- saved-objects folder. Registered databases of the control row's former server move to the new
--- server name (a restore on another server keeps their rows).
+-- Points the default control row and the Control:* app settings at the server, schema (kept when
+-- none is given) and saved-objects folder. Registered databases of the control row's former server
+-- move to the new server name (a restore on another server keeps their rows).
 CREATE PROCEDURE dbo.pQQUpdatetQQControl
     @ServerName NVARCHAR(256),
-    @SchemaName NVARCHAR(128) = N'dbo',
+    @SchemaName NVARCHAR(128) = NULL,
     @SavedSQLObjectsPath NVARCHAR(1000)
 AS
 BEGIN
@@ -26,14 +26,15 @@ BEGIN
 
     UPDATE dbo.tQQControl
        SET SourceServerName = @ServerName,
-           SourceSchema = ISNULL(NULLIF(@SchemaName, N''), N'dbo'),
+           SourceSchema = COALESCE(NULLIF(@SchemaName, N''), SourceSchema, N'dbo'),
            SavedSQLObjectsFolderPath = @SavedSQLObjectsPath,
            DateLastChanged = GETDATE(),
            ChangedBy = N'Installer'
      WHERE IsDefault = 1;
 
     EXEC dbo.pQQSaveAppSetting N'Control:SourceServerName', @ServerName;
-    EXEC dbo.pQQSaveAppSetting N'Control:SourceSchema', @SchemaName;
+    IF ISNULL(@SchemaName, N'') <> N''
+        EXEC dbo.pQQSaveAppSetting N'Control:SourceSchema', @SchemaName;
     EXEC dbo.pQQSaveAppSetting N'Control:SavedSQLObjectsFolderPath', @SavedSQLObjectsPath;
 END
 GO
