@@ -4,6 +4,11 @@ using System.IO;
 using System.Linq;
 using System.Windows.Forms;
 using ValraRia.Model;
+using Xunit;
+
+// The tests share the database servers (EQQuery and PELRIMEXDemo have fixed names), the registry
+// profile (an install keeps only its own) and the wizard's InstallerState: they run one at a time.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
 
 namespace ValraRia.Tests
 {
