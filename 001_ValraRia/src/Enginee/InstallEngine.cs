@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Configuration;
 using System.IO;
 using System.Linq;
+using System.Security.AccessControl;
 using System.Xml.Linq;
 using Microsoft.Win32;
 using Npgsql;
@@ -166,6 +167,8 @@ namespace ValraRia.Enginee
                 return false;
 
             CopyControlFolder();
+            if (DbType == Constants.DBSystemName.MSSQL)
+                ReExportSQLServerCertificate(models.sQLServerModel);
             if (!CopyWebAndChangeConnectionString(DbType, models, _config.WebRootFolder, _notifier))
                 return Fail("Copying web and change connection string: FAILED");
             if (!DeployWebsite(false))
@@ -238,24 +241,85 @@ namespace ValraRia.Enginee
             var installer = new ValraRiaSQLServer(_common, _notifier);
             if (!installer.ValidateDatabaseInformation(false, model))
                 return false;
-            var da = new SQLServerDataAccess(Helper.GetConnectionString(model.txtSQLServer, Constants.MasterDatabase, model.txtSQLServerAdmin, model.txtPasswordSQLServerAdmin, 60), _window, false);
+            // SQL Server reads the standard backups from the Databases folder beside the program.
+            Helper.AddDirectorySecurity(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Databases"), "Everyone", FileSystemRights.Read, AccessControlType.Allow);
+            var da = SQLServerAdmin(model);
             if (!da.CheckConnection(false))
                 return Fail(string.Format(Properties.Resources.E001_TestConnectionFail, "MSSQL"));
             da.UpdatePelrimexLoginPassword(model.txtPasswordPELRIMEXLogin);
-            string sqlServerVersion = da.GetSQLServerVersion();
             foreach (string dbName in new[] { Constants.PelrimexDemo, Constants.Eqquery })
             {
-                Info("Creating database " + dbName + "...");
-                bool created = _config.UseStandardBackup
-                    ? installer.ExecuteScriptToRestoreDb(da, _common.GetAllSubFoldersInParentFolder(_common.MakeValidScriptFolderPath(Constants.DBSystemName.MSSQL, true)), dbName, sqlServerVersion, model)
-                    : installer.ExecuteScriptsToCreateDB(da, _common.GetAllSubFoldersInParentFolder(_common.MakeValidScriptFolderPath(Constants.DBSystemName.MSSQL, false)), dbName, model);
-                if (!created)
+                if (!CreateSQLServerDatabase(installer, da, dbName, model))
                     return Fail(string.Format(Properties.Resources.E011_RestoreDBFailed, dbName));
             }
             RunSQLServerPostInstall(da);
             installer.UpdateInstalledVersion(da, version);
             installer.UpdateControlFolderPath(da, model);
             return true;
+        }
+
+        private SQLServerDataAccess SQLServerAdmin(ValraRiaSQLServerModel model)
+        {
+            return new SQLServerDataAccess(Helper.GetConnectionString(model.txtSQLServer, Constants.MasterDatabase, model.txtSQLServerAdmin, model.txtPasswordSQLServerAdmin, 60), _window, false);
+        }
+
+        /// <summary>Creates the database from the standard backup or from the scripts, as UseStandardBackup says.</summary>
+        private bool CreateSQLServerDatabase(ValraRiaSQLServer installer, SQLServerDataAccess da, string dbName, ValraRiaSQLServerModel model)
+        {
+            Info("Creating database " + dbName + "...");
+            return _config.UseStandardBackup
+                ? installer.ExecuteScriptToRestoreDb(da, _common.GetAllSubFoldersInParentFolder(_common.MakeValidScriptFolderPath(Constants.DBSystemName.MSSQL, true)), dbName, da.GetSQLServerVersion(), model)
+                : installer.ExecuteScriptsToCreateDB(da, _common.GetAllSubFoldersInParentFolder(_common.MakeValidScriptFolderPath(Constants.DBSystemName.MSSQL, false)), dbName, model);
+        }
+
+        /// <summary>
+        /// Upgrade on SQL Server, as the installer form runs it: a missing EQQuery is made, a
+        /// missing PELRIMEXDemo is made when the user agrees (an existing one gets its date-time
+        /// update script), the certificate gets a new password when asked, then the upgrade
+        /// folders newer than the installed build and the post-install scripts run; the version
+        /// and the control folder path are written.
+        /// </summary>
+        private bool UpgradeSQLServer(ValraRiaSQLServerModel model, string version)
+        {
+            var installer = new ValraRiaSQLServer(_common, _notifier);
+            var da = SQLServerAdmin(model);
+            if (!da.CheckConnection(false))
+                return Fail(string.Format(Properties.Resources.E001_TestConnectionFail, "MSSQL"));
+            da.UpdatePelrimexLoginPassword(model.txtPasswordPELRIMEXLogin);
+            if (!da.IsExistEQQuery() && !CreateSQLServerDatabase(installer, da, Constants.Eqquery, model))
+                return Fail(string.Format(Properties.Resources.E011_RestoreDBFailed, Constants.Eqquery));
+            if (!da.IsExistPELRIMEXDemo())
+            {
+                if (_notifier.AskYesNo(string.Format(Properties.Resources.I007_PELRIMEXDemoNotYetInstalled, _config.SiteName), Properties.Resources.Title_Common, System.Windows.Forms.MessageBoxIcon.Question) == System.Windows.Forms.DialogResult.Yes
+                    && !CreateSQLServerDatabase(installer, da, Constants.PelrimexDemo, model))
+                    return Fail(string.Format(Properties.Resources.E011_RestoreDBFailed, Constants.PelrimexDemo));
+            }
+            else
+            {
+                installer.ExecuteScript(Path.Combine(_common.MakeValidScriptFolderPath(Constants.DBSystemName.MSSQL, true), "1_PELRIMEXDemo", "3 Update datetime fields.sql"), da);
+            }
+            if (_config.RotateMssqlCertPasswordOnUpgrade && !installer.RotateCertificatePassword(da, model))
+                return Fail("Giving the signing certificate a new password: FAILED");
+            Info("Executing scripts to upgrade to the latest version...");
+            bool upgraded = installer.ExecuteScriptsToUpgrade(_common.GetAllSubFoldersInParentFolder(_common.MakeValidUpgradeScriptFolderPath(Constants.DBSystemName.MSSQL)), da, model);
+            RunSQLServerPostInstall(da);
+            if (upgraded)
+            {
+                installer.UpdateInstalledVersion(da, version);
+                installer.UpdateControlFolderPath(da, model);
+            }
+            return upgraded;
+        }
+
+        /// <summary>Exports the signing certificate again into the copied PELRIMEXControl folder, as the form does after the copy.</summary>
+        private void ReExportSQLServerCertificate(ValraRiaSQLServerModel model)
+        {
+            Info("Re-exporting certificate after folder copy...");
+            var da = SQLServerAdmin(model);
+            string certPath = Path.Combine(Helper.NormalizePelrimexRootFolder(_config.PelrimexControlFolder), Helper.GetSetting(Constants.DestinationPELRIMEXControlFolderName), "Certificate");
+            Directory.CreateDirectory(certPath);
+            ValraRiaSQLServer.DeleteExistingCertFiles(certPath);
+            da.ExportExistingCertificate(certPath, da.GetAppSetting("Cert:SigningPassword", "<cert-signing-password>"));
         }
 
         private static void RunSQLServerPostInstall(SQLServerDataAccess da)
@@ -322,31 +386,34 @@ namespace ValraRia.Enginee
 
             var map = new ExeConfigurationFileMap { ExeConfigFilename = webConfigPath };
             System.Configuration.Configuration configuration = ConfigurationManager.OpenMappedExeConfiguration(map, ConfigurationUserLevel.None);
-            ConnectionStringSettingsCollection connectionStrings = configuration.ConnectionStrings.ConnectionStrings;
-            switch (dbType)
+            if (dbType == Constants.DBSystemName.MySQL)
             {
-                case Constants.DBSystemName.PostgreSQL:
-                    var pg = models.postgreModel;
-                    SetConnectionString(connectionStrings, Constants.PostgreSQLEQQueryEntitiesConnection,
-                        Helper.GetPostgreSQLConnectionString(pg.txtPostgreServer, pg.txtPostgrePort, Constants.Eqquery, Constants.PelrimexLogin, pg.txtPostgrePELRIMEXLoginPass), Constants.NpgsqlProvider);
-                    break;
-                case Constants.DBSystemName.MySQL:
-                    var my = models.mySQLModel;
-                    SetConnectionString(connectionStrings, Constants.MySQLEQQueryEntitiesConnection,
-                        string.Format(Constants.MySQLEQQueryEntitiesConnectionString, my.txtMySQLHostName, my.txtMySQLPort, Constants.PelrimexLogin, my.txtMySQLEQQLoginPass), Constants.EntityProvider);
-                    break;
-                default:
-                    var sql = models.sQLServerModel;
-                    SetConnectionString(connectionStrings, Constants.DefaultConnection,
-                        Helper.GetDefaultConnectionString(sql.txtSQLServer, Constants.Eqquery, Constants.PelrimexLogin, sql.txtPasswordPELRIMEXLogin), Constants.SQLServerProvider);
-                    SetConnectionString(connectionStrings, Constants.SQLServerEQQueryEntitiesConnection,
-                        Helper.GetEQQueryEntitiesConnectionString(sql.txtSQLServer, Constants.Eqquery, Constants.PelrimexLogin, sql.txtPasswordPELRIMEXLogin), Constants.SQLServerProvider);
-                    break;
+                var my = models.mySQLModel;
+                SetConnectionString(configuration.ConnectionStrings.ConnectionStrings, Constants.MySQLEQQueryEntitiesConnection,
+                    string.Format(Constants.MySQLEQQueryEntitiesConnectionString, my.txtMySQLHostName, my.txtMySQLPort, Constants.PelrimexLogin, my.txtMySQLEQQLoginPass), Constants.EntityProvider);
             }
             KeyValueConfigurationCollection appSettings = configuration.AppSettings.Settings;
             appSettings.Remove(Constants.SystemDatabaseServerType);
             appSettings.Add(Constants.SystemDatabaseServerType, dbType.ToString());
             configuration.Save(ConfigurationSaveMode.Modified);
+
+            // PostgreSQL and SQL Server: the installer's own ChangeConnectionString writes the
+            // connection strings (as PELRIMEXLogin) once the server answers the administrator.
+            var window = notifier as System.Windows.Forms.IWin32Window;
+            switch (dbType)
+            {
+                case Constants.DBSystemName.PostgreSQL:
+                    var pg = models.postgreModel;
+                    new ValraRiaPostgreSQL(new Common(notifier), notifier).ChangeConnectionString(
+                        new PostgreSQLDataAccess(PostgresConnection(pg, Constants.PostgresDatabase), window, false),
+                        Helper.GetPostgreSQLConnectionString(pg.txtPostgreServer, pg.txtPostgrePort, Constants.Eqquery, Constants.PelrimexLogin, pg.txtPostgrePELRIMEXLoginPass), webFolder);
+                    break;
+                case Constants.DBSystemName.MSSQL:
+                    var sql = models.sQLServerModel;
+                    new ValraRiaSQLServer(new Common(notifier), notifier).ChangeConnectionString(
+                        new SQLServerDataAccess(Helper.GetConnectionString(sql.txtSQLServer, Constants.MasterDatabase, sql.txtSQLServerAdmin, sql.txtPasswordSQLServerAdmin, 60), window, false), webFolder, sql);
+                    break;
+            }
             return true;
         }
 
@@ -463,11 +530,11 @@ namespace ValraRia.Enginee
             ValraRiaModels models = BuildModels();
             string version = PackageVersion();
             Info("Upgrading PELRIMEX to " + version + " on " + profile.SystemDatabaseType + "...");
-            Info("Executing scripts to upgrade to the latest version...");
             bool upgraded;
             switch (profile.SystemDatabaseType)
             {
                 case Constants.DBSystemName.PostgreSQL:
+                    Info("Executing scripts to upgrade to the latest version...");
                     var pg = models.postgreModel;
                     var pgDa = new PostgreSQLDataAccess(PostgresConnection(pg, Constants.PostgresDatabase), _window, false);
                     string eqquery = PostgresConnection(pg, Constants.Eqquery);
@@ -477,6 +544,7 @@ namespace ValraRia.Enginee
                         pgDa.UpdateVersion(version, eqquery + "CommandTimeout=30;");
                     break;
                 case Constants.DBSystemName.MySQL:
+                    Info("Executing scripts to upgrade to the latest version...");
                     var my = models.mySQLModel;
                     var myDa = new MySQLDataAccess(Helper.GetMySQLConnectionString(my.txtMySQLHostName, my.txtMySQLPort, Constants.SysDatabase, my.txtMySQLUserName, my.txtMySQLPass), _window, false);
                     var mySql = new ValraRiaMySQL(_common, _notifier);
@@ -485,17 +553,15 @@ namespace ValraRia.Enginee
                         mySql.UpdateInstalledVersion(myDa, version);
                     break;
                 default:
-                    var sql = models.sQLServerModel;
-                    var sqlDa = new SQLServerDataAccess(Helper.GetConnectionString(sql.txtSQLServer, Constants.MasterDatabase, sql.txtSQLServerAdmin, sql.txtPasswordSQLServerAdmin, 60), _window, false);
-                    var sqlServer = new ValraRiaSQLServer(_common, _notifier);
-                    upgraded = sqlServer.ExecuteScriptsToUpgrade(_common.GetAllSubFoldersInParentFolder(_common.MakeValidUpgradeScriptFolderPath(Constants.DBSystemName.MSSQL)), sqlDa, sql);
-                    RunSQLServerPostInstall(sqlDa);
-                    if (upgraded)
-                        sqlServer.UpdateInstalledVersion(sqlDa, version);
+                    upgraded = UpgradeSQLServer(models.sQLServerModel, version);
                     break;
             }
             if (!upgraded)
                 return Fail("Executing scripts to upgrade to the latest version: FAILED");
+
+            CopyControlFolder();
+            if (profile.SystemDatabaseType == Constants.DBSystemName.MSSQL)
+                ReExportSQLServerCertificate(models.sQLServerModel);
 
             _common.DeleteFolderBeforeUpgrade(_config.WebRootFolder);
             if (!CopyWebAndChangeConnectionString(profile.SystemDatabaseType, models, _config.WebRootFolder, _notifier))

@@ -597,13 +597,9 @@ namespace ValraRia.Helpers
         /// <param name="webFolder">The web folder</param>
         public void ChangeConnectionString(PostgreSQLDataAccess postgreSQLDa, string connectionString, string webFolder)
         {
-            // Maps the site root "/" to the physical web folder so that its web.config can be
-            // opened outside IIS.
-            var virDirMapping = new VirtualDirectoryMapping(webFolder, true);
-            var wcfm = new WebConfigurationFileMap();
-            wcfm.VirtualDirectories.Add("/", virDirMapping);
-
-            var configuration = WebConfigurationManager.OpenMappedWebConfiguration(wcfm, "/");
+            // The web folder's Web.config is opened outside IIS as a mapped exe configuration (the
+            // web mapping fails on Mono).
+            var configuration = ConfigurationManager.OpenMappedExeConfiguration(new ExeConfigurationFileMap { ExeConfigFilename = Path.Combine(webFolder, "Web.config") }, ConfigurationUserLevel.None);
             var connectionStringsConfg = (ConnectionStringsSection)configuration.GetSection("connectionStrings");
 
             // The web.config is changed only if the connection can be opened. A failed check

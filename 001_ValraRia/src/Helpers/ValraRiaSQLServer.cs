@@ -519,14 +519,9 @@ namespace ValraRia.Helpers
 
         public void ChangeConnectionString(SQLServerDataAccess da, string webFolder, ValraRiaSQLServerModel sQLServerModel)
         {
-            // webFolder is mapped as the site root, so the web.config in that folder is opened.
-            var vdm = new VirtualDirectoryMapping(webFolder, true);
-            var wcfm = new WebConfigurationFileMap
-            {
-                VirtualDirectories = { { "/", vdm } }
-            };
-            // load the Web.Config file
-            Configuration webConfig = WebConfigurationManager.OpenMappedWebConfiguration(wcfm, "/");
+            // The web.config in webFolder is opened as a mapped exe configuration (the web mapping
+            // fails on Mono).
+            Configuration webConfig = ConfigurationManager.OpenMappedExeConfiguration(new ExeConfigurationFileMap { ExeConfigFilename = Path.Combine(webFolder, "Web.config") }, ConfigurationUserLevel.None);
             var connStringsSection = (ConnectionStringsSection)webConfig.GetSection("connectionStrings");
             string providerName = "System.Data.SqlClient";
 
@@ -686,6 +681,51 @@ namespace ValraRia.Helpers
             var folderPath = Path.Combine(Helper.NormalizePelrimexRootFolder(sQLServerModel.txtPELRIMEXControlFolder), "PELRIMEX_Control", "SavedSQLObjects");
             da.UpdatetQQControl(sQLServerModel.txtSQLServer, folderPath, "dbo");
             da.SaveAppSetting("Control:SavedSQLObjectsFolderPath", folderPath);
+        }
+
+        /// <summary>
+        /// Upgrade with a new certificate password: the signing certificate is made again under a
+        /// new password and exported to the control folder, the password saved, the admin role's
+        /// grants and the signatures applied again, and the certificate user made again on the
+        /// client database(s), as a new EQQuery gets them.
+        /// </summary>
+        public bool RotateCertificatePassword(SQLServerDataAccess da, ValraRiaSQLServerModel sQLServerModel)
+        {
+            try
+            {
+                var certSharedFolderPath = Path.Combine(Helper.NormalizePelrimexRootFolder(sQLServerModel.txtPELRIMEXControlFolder), "PELRIMEX_Control", "Certificate");
+                var certExportFolderPath = sQLServerModel.cbSeparateDbServerChecked
+                    ? Path.Combine(sQLServerModel.txtSeparateDbLocation, "Databases", "Certificate")
+                    : certSharedFolderPath;
+                Directory.CreateDirectory(certSharedFolderPath);
+                Helper.GrantCertFolderPermissions(certSharedFolderPath);
+
+                _notifier.UpdateLogs(new Log($"[Cert] Generating the signing certificate with a new password at '{certSharedFolderPath}'..."));
+                string certPassword = GenerateSecureCertPassword();
+                DeleteExistingCertFiles(certSharedFolderPath);
+                if (!da.GenerateCertificateAndExport(certSharedFolderPath, certPassword))
+                    return false;
+                da.SaveAppSetting("Cert:SigningPassword", certPassword);
+                ApplyCertificateGrants(da);
+                ReRunEQQuerySigningScripts(da, certPassword);
+
+                if (sQLServerModel.cbSeparateDbServerChecked)
+                {
+                    PromptUserCopyCertToSeparateServer(certSharedFolderPath, certExportFolderPath);
+                }
+                if (!sQLServerModel.cbDemoChecked)
+                {
+                    da.CreateUserAndCertOnClientDb(certExportFolderPath, sQLServerModel.cbDatabaseName, certPassword, certPassword);
+                }
+                da.CreateUserAndCertOnClientDb(certExportFolderPath, "PELRIMEXDemo", certPassword, certPassword);
+                return true;
+            }
+            catch (Exception ex)
+            {
+                _notifier.ShowMessage(ex.Message, Resources.Title_Common, MessageBoxIcon.Error, isMetroUI: true);
+                _notifier.UpdateLogs(new Log(ex.Message, LogType.Error, ex.StackTrace));
+                return false;
+            }
         }
 
         private bool ValidatePELRIMEXLoginPassword(string txtPasswordPELRIMEXLogin)
