@@ -293,6 +293,8 @@ namespace WelveRio
             //// Web API routes
             config.MapHttpAttributeRoutes();
             config.MessageHandlers.Add(new Helpers.LanguageMessageHandler());
+            // Outermost, so HttpContext.Current stays set after every await below it (Mono).
+            config.MessageHandlers.Insert(0, new HttpContextFlowHandler());
 
             // Attribute routes were added first, so they are matched before this convention route.
             // Because id is optional, api/{controller} alone also matches.

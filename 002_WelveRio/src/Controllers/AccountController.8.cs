@@ -36,7 +36,7 @@ namespace WelveRio.Controllers
         /// follow the same steps; the PostgreSQL branch hands the work to AccountPostgreSQL.
         /// </summary>
         [AllowAnonymous]
-        [Route("Login")]
+        [Filters.BearerTokenRoute("Login", withBearerToken: false)]
         public async Task<IHttpActionResult> Login(LoginBindingModel model)
         {
             try

@@ -24,7 +24,7 @@ namespace WelveRio.Controllers
     {
         // POST api/v1/Account/Login
         [Authorize]
-        [Route("Login")]
+        [Filters.BearerTokenRoute("Login", withBearerToken: true)]
         public async Task<IHttpActionResult> Login()
         {
             if (!ModelState.IsValid)
