@@ -18,19 +18,20 @@ HTTP_PORT="${PELRIMEX_HTTP_PORT:-8081}"
 DB_DIR="${PELRIMEX_DB_DIR:-/tmp/pelrimex-db}"
 LOGIN_PASSWORD="${PELRIMEX_LOGIN_PASSWORD:-Login#Local1}"
 
+# Ends the process of a pid file and waits until it is gone (so its port is free again).
+stop_pid() {
+    [ -f "$1" ] || return 0
+    pid="$(cat "$1")"
+    kill "$pid" 2>/dev/null || true
+    i=0
+    while kill -0 "$pid" 2>/dev/null && [ "$i" -lt 40 ]; do sleep 0.25; i=$((i + 1)); done
+    kill -9 "$pid" 2>/dev/null || true
+    rm -f "$1"
+}
+
 stop() {
-    if [ -f "$RUN_DIR/nginx.pid" ]; then
-        kill "$(cat "$RUN_DIR/nginx.pid")" 2>/dev/null || true
-        rm -f "$RUN_DIR/nginx.pid"
-    fi
-    if [ -f "$RUN_DIR/fastcgi.pid" ]; then
-        pid="$(cat "$RUN_DIR/fastcgi.pid")"
-        kill "$pid" 2>/dev/null || true
-        i=0
-        while kill -0 "$pid" 2>/dev/null && [ "$i" -lt 20 ]; do sleep 0.5; i=$((i + 1)); done
-        kill -9 "$pid" 2>/dev/null || true
-        rm -f "$RUN_DIR/fastcgi.pid"
-    fi
+    stop_pid "$RUN_DIR/nginx.pid"
+    stop_pid "$RUN_DIR/fastcgi.pid"
     echo "Back end stopped"
 }
 

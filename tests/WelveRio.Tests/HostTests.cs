@@ -47,8 +47,8 @@ namespace WelveRio.Tests
         }
 
         [Theory]
-        [InlineData("postgres")]
         [InlineData("mariadb")]
+        [InlineData("postgres")]
         public void BackEndStartsListsDatabasesIssuesTokenAndRefusesWithoutLicence(string database)
         {
             RunStartScript(database);
@@ -82,6 +82,13 @@ namespace WelveRio.Tests
                         { "password", "not-the-password" }
                     })).Result;
                     Assert.Equal(HttpStatusCode.BadRequest, refused.StatusCode);
+
+                    // The sign-in of the login screen (Account/Login) issues a token too.
+                    HttpResponseMessage login = client.PostAsync("api/v1/Account/Login", new StringContent(
+                        "{\"UserName\":\"admin\",\"Password\":\"QuickQuery@123\",\"DatabaseId\":1}", System.Text.Encoding.UTF8, "application/json")).Result;
+                    string loginBody = login.Content.ReadAsStringAsync().Result;
+                    Assert.True(login.StatusCode == HttpStatusCode.OK, loginBody);
+                    Assert.False(string.IsNullOrEmpty((string)JObject.Parse(loginBody)["Token"]));
 
                     // Not signed in: 401 before the licence is looked at.
                     Assert.Equal(HttpStatusCode.Unauthorized, client.GetAsync("api/v1/Database/GetSettingDatabases").Result.StatusCode);
