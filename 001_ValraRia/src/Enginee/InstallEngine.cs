@@ -534,9 +534,13 @@ namespace ValraRia.Enginee
             switch (profile.SystemDatabaseType)
             {
                 case Constants.DBSystemName.PostgreSQL:
-                    Info("Executing scripts to upgrade to the latest version...");
                     var pg = models.postgreModel;
                     var pgDa = new PostgreSQLDataAccess(PostgresConnection(pg, Constants.PostgresDatabase), _window, false);
+                    // An existing PELRIMEXDemo gets its procedures script again (its tables stay).
+                    string pgDemoProcedures = Path.Combine(_common.MakeValidScriptFolderPath(Constants.DBSystemName.PostgreSQL), "1_PELRIMEXDemo", Constants.Config.PostgreSQLEQQDemoProceduresScriptFile);
+                    if (pgDa.IsExistPELRIMEXDemo(PostgresConnection(pg, Constants.PostgresDatabase)) && File.Exists(pgDemoProcedures))
+                        pgDa.RunScriptFile(string.Format(File.ReadAllText(pgDemoProcedures), pg.txtPostgreServer), PostgresConnection(pg, Constants.PelrimexDemo));
+                    Info("Executing scripts to upgrade to the latest version...");
                     string eqquery = PostgresConnection(pg, Constants.Eqquery);
                     upgraded = new ValraRiaPostgreSQL(_common, _notifier).ExecutePostgreSQLScriptsToUpgrade(
                         _common.GetAllSubFoldersInParentFolder(_common.MakeValidUpgradeScriptFolderPath(Constants.DBSystemName.PostgreSQL)), pgDa, pg, eqquery);
@@ -544,10 +548,13 @@ namespace ValraRia.Enginee
                         pgDa.UpdateVersion(version, eqquery + "CommandTimeout=30;");
                     break;
                 case Constants.DBSystemName.MySQL:
-                    Info("Executing scripts to upgrade to the latest version...");
                     var my = models.mySQLModel;
                     var myDa = new MySQLDataAccess(Helper.GetMySQLConnectionString(my.txtMySQLHostName, my.txtMySQLPort, Constants.SysDatabase, my.txtMySQLUserName, my.txtMySQLPass), _window, false);
                     var mySql = new ValraRiaMySQL(_common, _notifier);
+                    // An existing PELRIMEXDemo gets its procedures script again (its tables stay).
+                    if (myDa.IsExistPELRIMEXDemo())
+                        mySql.ExecuteScript(Path.Combine(_common.MakeValidScriptFolderPath(Constants.DBSystemName.MySQL), "1_PELRIMEXDemo", "2_PELRIMEXDemo_Procedures.sql"), myDa);
+                    Info("Executing scripts to upgrade to the latest version...");
                     upgraded = mySql.ExecuteMySqlScriptsToUpgrade(_common.GetAllSubFoldersInParentFolder(_common.MakeValidUpgradeScriptFolderPath(Constants.DBSystemName.MySQL)), myDa);
                     if (upgraded)
                         mySql.UpdateInstalledVersion(myDa, version);
