@@ -628,6 +628,7 @@ namespace ValraRia.Enginee
                 if (!string.IsNullOrEmpty(sitePath) && Directory.Exists(sitePath))
                 {
                     Info("Deleting web folder...");
+                    Helper.CheckAndKill(Path.Combine(sitePath, "bin", "rlmez1203.dll"));
                     Directory.Delete(sitePath, true);
                 }
             }
