@@ -62,6 +62,11 @@ namespace WelveRio.Tests
                     Assert.True(databases.StatusCode == HttpStatusCode.OK, databasesBody);
                     Assert.Contains("PELRIMEXDemo", databasesBody, StringComparison.OrdinalIgnoreCase);
 
+                    // The MCP desktop extension (Mcp:Enabled): anonymous, a zip.
+                    HttpResponseMessage extension = client.GetAsync("api/v1/Mcp/DownloadExtension").Result;
+                    Assert.Equal(HttpStatusCode.OK, extension.StatusCode);
+                    Assert.Equal("application/zip", extension.Content.Headers.ContentType.MediaType);
+
                     // The token endpoint, for the administrator the install scripts seed.
                     HttpResponseMessage token = client.PostAsync("Token", new FormUrlEncodedContent(new Dictionary<string, string>
                     {
