@@ -507,7 +507,7 @@ namespace WelveRio.Controllers
                             return Ok(new UserInfoCore()
                             {
                                 assignedRoles = string.Join(", ", returnModel.DefaultRolesOnCreation),
-                                assignedDatabase = string.Join(", ", _context.tQQDatabases.Where(e => returnModel.DefaultUserDatabasesOnCreation.Contains(e.DatabaseId)).Select(e => e.DatabaseName)),
+                                assignedDatabase = string.Join(", ", _context.tQQDatabases.Where(e => returnModel.DefaultUserDatabasesOnCreation.Contains(e.DatabaseId)).Select(e => e.Database)),
                                 fullPermissions = "",
                                 printGroup = "",
                                 isDeviceOrIPBinded = false,

@@ -39,8 +39,12 @@ namespace WelveRio.Models.ModelContexts.SQLServerContext
         [ForeignKey("AspNetUserId")]
         public virtual tQQAspNetUser tQQAspNetUser { get; set; }
 
-        // Used by the account code (the change-password log row); the security option table has no
-        // such columns, so they are not mapped (as on the MySQL entity).
+        // Used by the account code (user creation, the change-password log row); the security option
+        // table has no such columns, so they are not mapped (as on the MySQL entity).
+        [NotMapped]
+        public bool? RequireActivation { get; set; }
+        [NotMapped]
+        public bool? EnableLDAP { get; set; }
         [NotMapped]
         public string ActionType { get; set; }
         [NotMapped]
