@@ -1,7 +1,8 @@
 #!/bin/sh
 # Starts the back end (002_WelveRio) on this machine, the way the installer deploys it:
 #   1. the chosen database (scripts/start-databases.sh) with EQQuery and PELRIMEXDemo created from
-#      the install scripts (scripts/install-schema.sh; PELRIMEX_KEEP_SCHEMA=1 keeps an existing one),
+#      the install scripts (scripts/install-schema.sh) when EQQuery is not there yet, or anew with
+#      PELRIMEX_NEW_SCHEMA=1,
 #   2. the connection string and SystemDatabaseServerType written into 002_WelveRio/Web.config,
 #   3. the site folder 002_WelveRio (Global.asax, Web.config, bin/) served by fastcgi-mono-server4 on
 #      127.0.0.1:$PELRIMEX_FCGI_PORT behind an nginx on 127.0.0.1:$PELRIMEX_HTTP_PORT.
@@ -51,7 +52,14 @@ if [ -n "$missing" ]; then apt-get update && apt-get install -y $missing; fi
 # 1. Database and schema.
 "$ROOT/scripts/start-databases.sh" "$WHICH" >/dev/null
 . "$DB_DIR/env"
-if [ "${PELRIMEX_KEEP_SCHEMA:-0}" != "1" ]; then
+if [ "$WHICH" = postgres ]; then
+    installed="$(PGPASSWORD="$PELRIMEX_PG_PASSWORD" psql -X -tA -h "$PELRIMEX_PG_HOST" -p "$PELRIMEX_PG_PORT" -U "$PELRIMEX_PG_USER" -d postgres \
+        -c "SELECT 1 FROM pg_database WHERE datname = 'EQQuery'")"
+else
+    installed="$(mariadb -N -h "$PELRIMEX_MY_HOST" -P "$PELRIMEX_MY_PORT" -u "$PELRIMEX_MY_USER" -p"$PELRIMEX_MY_PASSWORD" \
+        -e "SELECT 1 FROM information_schema.schemata WHERE schema_name = 'eqquery'")"
+fi
+if [ "$installed" != "1" ] || [ "${PELRIMEX_NEW_SCHEMA:-0}" = "1" ]; then
     PELRIMEX_LOGIN_PASSWORD="$LOGIN_PASSWORD" "$ROOT/scripts/install-schema.sh" "$WHICH"
 fi
 

@@ -38,6 +38,8 @@ namespace WelveRio.Tests
                 RedirectStandardOutput = true,
                 RedirectStandardError = true
             };
+            // The schema anew from the install scripts, whatever an earlier run left.
+            info.EnvironmentVariables["PELRIMEX_NEW_SCHEMA"] = "1";
             using (var process = Process.Start(info))
             {
                 string output = process.StandardOutput.ReadToEndAsync().Result + process.StandardError.ReadToEnd();
