@@ -760,6 +760,120 @@ namespace WelveRio.Helpers
             }
         }
 
+        /// <summary>
+        /// CreateSecurityUser on PostgreSQL, the steps of the SQL Server branch on this schema: for the
+        /// Local provider the identity user (the request's id, else a new one) through the request's
+        /// user manager; then the requested role with the request's flags, the default roles (with
+        /// their templates' flags) and the default databases read by key, saved together and audited.
+        /// The schema has no LDAP settings, e-mail templates or notification settings, so another
+        /// provider is refused and no creation e-mail is sent.
+        /// </summary>
+        public async Task<HttpResponseMessage> CreateSecurityUserPostgreSQL(string userid, CreateSecurityUserBindingModel model)
+        {
+            if (model.IdentityProvider != "Local")
+            {
+                return new HttpResponseMessage(HttpStatusCode.NotFound)
+                {
+                    Content = new ObjectContent<System.Web.Http.HttpError>(new System.Web.Http.HttpError($"Cannot Create User with Identity Provider: {model.IdentityProvider}.  Make sure to configure LDAP settings and enable LDAP."), new System.Net.Http.Formatting.JsonMediaTypeFormatter())
+                };
+            }
+
+            var userManager = Microsoft.AspNet.Identity.Owin.OwinContextExtensions.GetUserManager<ApplicationUserManager>(HttpContext.Current.GetOwinContext());
+            var user = new AspNetUser()
+            {
+                Id = string.IsNullOrEmpty(model.UserId) ? Guid.NewGuid().ToString() : model.UserId,
+                UserName = model.UserName,
+                Email = model.Email,
+                PhoneNumber = model.PhoneNumber,
+                OwnName = string.Join(" ", new[] { model.FirstName, model.LastName }.Where(n => !string.IsNullOrEmpty(n))),
+                LockoutEnabled = true,
+                EmailConfirmed = false,
+                TwoFactorEnabled = false
+            };
+            IdentityResult created = await userManager.CreateAsync(user, model.Password);
+            if (!created.Succeeded)
+            {
+                return new HttpResponseMessage(HttpStatusCode.NotFound)
+                {
+                    Content = new ObjectContent<System.Web.Http.HttpError>(new System.Web.Http.HttpError("Create User Failed<br />" + string.Join("<br />", created.Errors)), new System.Net.Http.Formatting.JsonMediaTypeFormatter())
+                };
+            }
+
+            using (var context = new PostgreSQLEQQueryEntities())
+            {
+                context.tQQAspNetUserRoles.Add(new tQQAspNetUserRole()
+                {
+                    UserId = user.Id,
+                    RoleId = model.RoleId,
+                    UseQQ = model.UseQQ,
+                    ManageQQ = model.ManageQQ,
+                    ManageView = model.ManageView,
+                    SettingsAdmin = model.SettingsAdmin,
+                    SecurityAdmin = model.SecurityAdmin,
+                    UpdateAppData = model.UpdateAppData,
+                    ManageFunction = model.ManageFunction
+                });
+
+                SQLServer.GetTSecurityOptionsPropValue(out List<string> securityOptionsPropValue, new List<SQLServer.tQQSecurityOptionPropKeys>
+                {
+                    SQLServer.tQQSecurityOptionPropKeys.DefaultRolesOnCreation,
+                    SQLServer.tQQSecurityOptionPropKeys.DefaultUserDatabasesOnCreation
+                });
+                GetSecurityOptionViewModel returnModel = new GetSecurityOptionViewModel(securityOptionsPropValue);
+
+                foreach (var roleName in returnModel.DefaultRolesOnCreation)
+                {
+                    var role = context.tQQAspNetRoles.FirstOrDefault(e => e.Name == roleName);
+                    var template = role == null ? null : context.tQQAspNetUserRoleTemplates.FirstOrDefault(e => e.RoleID == role.Id);
+                    if (template != null && template.RoleID != model.RoleId)
+                    {
+                        context.tQQAspNetUserRoles.Add(new tQQAspNetUserRole()
+                        {
+                            UserId = user.Id,
+                            RoleId = template.RoleID,
+                            UseQQ = template.UseQQ,
+                            ManageQQ = template.ManageQQ,
+                            ManageView = template.ManageView,
+                            SettingsAdmin = template.SettingsAdmin,
+                            SecurityAdmin = template.SecurityAdmin,
+                            UpdateAppData = template.UpdateAppData,
+                            ManageFunction = template.ManageFunction
+                        });
+                    }
+                }
+
+                foreach (var databaseId in returnModel.DefaultUserDatabasesOnCreation)
+                {
+                    context.tQQUserDatabases.Add(new tQQUserDatabase() { UserId = user.Id, DatabaseId = databaseId });
+                }
+
+                if (context.SaveChanges() > 0)
+                {
+                    await AuditLoggerService.LogAdminActionAsync(userid, "CreateSecurityUser", Newtonsoft.Json.JsonConvert.SerializeObject(new
+                    {
+                        UserId = user.Id,
+                        UserRole = new { RoleId = model.RoleId, UseQQ = model.UseQQ, ManageQQ = model.ManageQQ, ManageView = model.ManageView, SettingsAdmin = model.SettingsAdmin, SecurityAdmin = model.SecurityAdmin, UpdateAppData = model.UpdateAppData, ManageFunction = model.ManageFunction }
+                    }), LicenseHelperWrapper.GetClientIPAddress());
+                }
+
+                var databaseNames = context.tQQDatabases.Where(e => returnModel.DefaultUserDatabasesOnCreation.Contains(e.DatabaseId)).Select(e => e.Database).ToList();
+                var info = new UserInfoCore()
+                {
+                    Id = user.Id,
+                    UserName = user.UserName,
+                    assignedRoles = string.Join(", ", returnModel.DefaultRolesOnCreation),
+                    assignedDatabase = string.Join(", ", databaseNames),
+                    assignedDatabaseList = string.Join(", ", databaseNames),
+                    isLDAPUser = false,
+                    isOAuthUser = false
+                };
+                return new HttpResponseMessage(HttpStatusCode.OK)
+                {
+                    Content = new ObjectContent<UserInfoCore>(info, new System.Net.Http.Formatting.JsonMediaTypeFormatter())
+                };
+            }
+        }
+
         public GetRolesViewModel GetRolesPostgreSQL(QueryModel model)
         {
             using (var context = new PostgreSQLEQQueryEntities())

@@ -252,6 +252,11 @@ namespace WelveRio.Helpers
         }
 
         /// <summary>
+        /// The empty value written to the MySQL audit columns (created_by, modified_by, deleted_by).
+        /// </summary>
+        public const string Blank = "";
+
+        /// <summary>
         /// Accounts created with the system; they are marked IsDefault and cannot be deleted.
         /// </summary>
         public static readonly List<string> DefaultUser = new List<string> { "admin" };
