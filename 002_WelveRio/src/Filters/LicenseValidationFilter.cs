@@ -1,4 +1,5 @@
 using WelveRio.Helpers;
+using WelveRio.Models.DataControllerModels;
 using log4net;
 using Newtonsoft.Json;
 using System;
@@ -122,7 +123,7 @@ namespace WelveRio.Filters
                 ? "License is invalid or not found. Please contact your administrator."
                 : error;
 
-            var payload = JsonConvert.SerializeObject(new System.Web.Http.HttpError(message));
+            var payload = JsonConvert.SerializeObject(new bb<string>(message));
             var response = actionContext.Request.CreateResponse(HttpStatusCode.Forbidden);
             // The header lets clients tell a license failure apart from other 403 responses.
             response.Headers.Add("X-License-Invalid", "true");
