@@ -569,15 +569,9 @@ namespace PELRIMEXUtility
         /// </summary>
         private void ChangeControlFolderValueInAppConfigSection(string webFolder)
         {
-            // Marking the mapping as an application root maps "/" straight to webFolder.
-            // OpenMappedWebConfiguration then reads that folder's web.config without going through
-            // IIS.
-            VirtualDirectoryMapping vdm = new VirtualDirectoryMapping(webFolder, true);
-
-            WebConfigurationFileMap wcfm = new WebConfigurationFileMap();
-            wcfm.VirtualDirectories.Add("/", vdm);
-
-            System.Configuration.Configuration webConfig = WebConfigurationManager.OpenMappedWebConfiguration(wcfm, "/");
+            // The folder's web.config is opened as a mapped configuration file, without going
+            // through IIS (Mono's OpenMappedWebConfiguration ignores the mapping and opens machine.config).
+            System.Configuration.Configuration webConfig = ConfigurationManager.OpenMappedExeConfiguration(new ExeConfigurationFileMap { ExeConfigFilename = Path.Combine(webFolder, "Web.config") }, ConfigurationUserLevel.None);
 
             string pelrimexControlFolder = installedProfile.LocationPELRIMEXControlFolder;
             // When LocationPELRIMEXControlFolder ends in a backslash, no extra slash is added. For
