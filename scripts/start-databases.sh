@@ -55,7 +55,7 @@ start_postgres() {
         echo "PostgreSQL already running on 127.0.0.1:$PG_PORT"
     else
         as_user postgres "$PG_BIN/pg_ctl" -D "$pg_data" -l "$DB_DIR/pg/server.log" -w \
-            -o "-p $PG_PORT -c listen_addresses=127.0.0.1 -k $pg_sock" start >/dev/null
+            -o "-p $PG_PORT -c listen_addresses=127.0.0.1 -k $pg_sock" start >/dev/null 3>&- 4>&- 5>&- 6>&- 7>&- 8>&- 9>&-
         echo "PostgreSQL started on 127.0.0.1:$PG_PORT"
     fi
 }
@@ -94,9 +94,10 @@ EOF
         echo "MariaDB already running on 127.0.0.1:$MY_PORT"
     else
         if [ "$(id -u)" = "0" ]; then
-            nohup mariadbd --defaults-file="$my_cnf" --user=mysql >/dev/null 2>&1 &
+            # The server keeps no descriptor of its caller open (a caller's flock lock would stay held).
+            nohup mariadbd --defaults-file="$my_cnf" --user=mysql >/dev/null 2>&1 3>&- 4>&- 5>&- 6>&- 7>&- 8>&- 9>&- &
         else
-            nohup mariadbd --defaults-file="$my_cnf" >/dev/null 2>&1 &
+            nohup mariadbd --defaults-file="$my_cnf" >/dev/null 2>&1 3>&- 4>&- 5>&- 6>&- 7>&- 8>&- 9>&- &
         fi
         i=0
         until [ -S "$my_dir/run/mysqld.sock" ] && mariadb-admin --defaults-file="$my_cnf" ping >/dev/null 2>&1; do
