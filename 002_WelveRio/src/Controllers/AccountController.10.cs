@@ -30,7 +30,7 @@ namespace WelveRio.Controllers
                     return BadRequest(ModelState);
                 }
 
-                var decryptedUserId = SecureData.Decrypt(model.UserId, "<secret-key>");
+                var decryptedUserId = SecureData.Decrypt(model.UserId, "EMAIL_ENCRYPTION_KEY_PLACEHOLDER");
                 var user = await this.UserManager.FindByIdAsync(decryptedUserId);
                 if (user == null)
                 {
@@ -109,7 +109,29 @@ namespace WelveRio.Controllers
                 }
                 else if (ConnectionSQLModel.DBSystem == Constants.DBSystemName.PostgreSQL)
                 {
-                    AccountPostgreSQL.ChangePasswordPostgreSQL(decryptedUserId);
+                    using (var context = new WelveRio.Models.ModelContexts.PostgreSQLContext.PostgreSQLEQQueryEntities())
+                    {
+                        var accountUser = context.tQQAspNetUsers.Where(a => a.Id == decryptedUserId).FirstOrDefault();
+                        if (accountUser != null)
+                        {
+                            accountUser.DefaultPassword = false;
+                            accountUser.EmailConfirmed = true;
+                            context.Entry(accountUser).State = EntityState.Modified;
+                        }
+
+                        var accountSecurity = context.tQQSecurityOptions.Where(e => e.AspNetUserId == decryptedUserId).FirstOrDefault();
+                        if (accountSecurity != null)
+                        {
+                            accountSecurity.PasswordCreatedDate = DateTime.UtcNow.Date;
+                            accountSecurity.LastModifiedDate = DateTime.UtcNow.Date;
+                            accountSecurity.RequestChangePassword = false;
+                            if (accountSecurity.PasswordEffectiveDays == 0)
+                                accountSecurity.PasswordEffectiveDays = 90;
+                            context.Entry(accountSecurity).State = EntityState.Modified;
+                        }
+
+                        context.SaveChanges();
+                    }
                 }
                 else
                 {

@@ -161,5 +161,50 @@ namespace WelveRio.Controllers
             }
         }
 
+        // Authentication Flow: Verify OTP at login (receive verification code)
+        [AllowAnonymous]
+        [Route("VerifyLoginOtp")]
+        [HttpPost]
+        public async Task<IHttpActionResult> VerifyLoginOtp(VerifyLoginOtpModel model)
+        {
+            if (!ModelState.IsValid)
+            {
+                return BadRequest(ModelState);
+            }
+
+            try
+            {
+                if (string.IsNullOrEmpty(model.UserEmail) || string.IsNullOrEmpty(model.Otp))
+                {
+                    return BadRequest("Email and OTP code are required.");
+                }
+
+                var verifyModel = new VerifyOTPBindingModel
+                {
+                    Email = model.UserEmail,
+                    Otp = model.Otp
+                };
+
+                var result = this.VerifyOTP(verifyModel) as OkNegotiatedContentResult<bool>;
+                if (result == null || !result.Content)
+                {
+                    return Ok(new BooleanViewModel(false));
+                }
+
+                // If RememberDevice is checked and config enabled, set cookie
+                if (model.RememberDevice && Helpers.MfaConfigurationHelper.MfaRememberDeviceEnabled)
+                {
+                    int rememberDeviceDays = Helpers.MfaConfigurationHelper.MfaRememberDeviceDays;
+                    this.SetDeviceVerifiedCookie(model.UserEmail, rememberDeviceDays);
+                }
+
+                return Ok(new BooleanViewModel(true));
+            }
+            catch (Exception e)
+            {
+                var errorMsg = Utility.GetAllMessages(e, "\r\nInnerException:");
+                throw new HttpResponseException(Request.CreateErrorResponse(HttpStatusCode.BadRequest, errorMsg, e));
+            }
+        }
     }
 }

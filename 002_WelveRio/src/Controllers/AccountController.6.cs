@@ -172,7 +172,7 @@ namespace WelveRio.Controllers
                 }
                 else if (ConnectionSQLModel.DBSystem == DBSystemName.PostgreSQL)
                 {
-                    result = AccountPostgreSQL.VerifyOTPPostgreSQL(model);
+                    return Ok(await AccountPostgreSQL.VerifyOTPForgotUsernamePostgreSQL(model));
                 }
                 else return ResponseMessage(Request.CreateErrorResponse(HttpStatusCode.NotFound, "Cannot identify system database type."));
 
@@ -270,7 +270,7 @@ namespace WelveRio.Controllers
                 if (!ModelState.IsValid) return BadRequest(ModelState);
 
                 string decryptedUserId = WelveRio.Helpers.SecureData.Decrypt(model.UserId,
-                    "YOUR_USER_ID_DECRYPTION_KEY");
+                    "EMAIL_ENCRYPTION_KEY_PLACEHOLDER");
 
                 if (ConnectionSQLModel.DBSystem == DBSystemName.MSSQL)
                 {
@@ -583,6 +583,10 @@ namespace WelveRio.Controllers
                     securityOptionViewModel =
                         AutoMapper.Mapper.Map<GetSecurityOptionViewModel>(tQQSecurityOption);
                 }
+            }
+            else if (ConnectionSQLModel.DBSystem == DBSystemName.PostgreSQL)
+            {
+                securityOptionViewModel = AccountPostgreSQL.GetPasswordRulesForActivationPostgreSQL(userId);
             }
 
             PasswordValidator passwordValidator = new PasswordValidator()

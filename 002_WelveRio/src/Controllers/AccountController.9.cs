@@ -45,9 +45,9 @@ namespace WelveRio.Controllers
                     throw new HttpResponseException(Request.CreateErrorResponse(HttpStatusCode.Unauthorized, msg));
                 }
 
-                // Here a false LockoutEnabled marks the account as inactive, and such a user gets
-                // 400 with no token issued.
-                if (!user.LockoutEnabled)
+                // LockoutEnabled marks the account as inactive, as in the sign-in, and such a user
+                // gets 400 with no token issued.
+                if (user.LockoutEnabled)
                 {
                     return BadRequest("User is not active and not allow to login. Please ask your administrator.");
                 }

@@ -135,7 +135,7 @@ namespace WelveRio.Controllers
 
                 string userCode = code;
                 string username = UserNameToEmail;
-                string userId = SecureData.Encrypt(id, "YOUR_ENCRYPTION_KEY");
+                string userId = SecureData.Encrypt(id, "EMAIL_ENCRYPTION_KEY_PLACEHOLDER");
                 string host = authority;
 
                 var s = !host.Contains("localhost")

@@ -1037,7 +1037,7 @@ namespace WelveRio.Helpers
                         string resetTokenUser = await UserManager.GeneratePasswordResetTokenAsync(newUser.Id);
 
                         // Encrypt user ID for the URL
-                        var uid = SecureData.Encrypt(newUser.Id, "SECURE_KEY_PLACEHOLDER");
+                        var uid = SecureData.Encrypt(newUser.Id, "EMAIL_ENCRYPTION_KEY_PLACEHOLDER");
 
                         // Build the base URL of the request
                         var requestAuthority = HttpContext.Current.Request.Url.Authority;

@@ -26,11 +26,6 @@ namespace WelveRio.Models.DataControllerModels
         /// be remembered.
         /// </summary>
         public bool RememberDevice { get; set; }
-
-        /// <summary>
-        /// Code of an authenticator app, for the TOTP variant of the second factor.
-        /// </summary>
-        public string Totp { get; set; }
     }
 
     #region User Management
