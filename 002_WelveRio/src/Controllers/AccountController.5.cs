@@ -263,85 +263,10 @@ namespace WelveRio.Controllers
         {
             try
             {
-                if (ConnectionSQLModel.DBSystem == DBSystemName.MSSQL)
+                if (ConnectionSQLModel.DBSystem == DBSystemName.MSSQL || ConnectionSQLModel.DBSystem == DBSystemName.MySQL)
                 {
-                    using (SQLServerEQQueryEntities db = new SQLServerEQQueryEntities())
-                    {
-                        var userOTPs = db.tAppUserOTPs.Where(obj => obj.email == model.Email).OrderByDescending(obj => obj.CreatedAt).ToList();
-
-                        if (userOTPs.Count > 0)
-                        {
-                            var latestOTP = userOTPs[0];
-                            if (DateTime.UtcNow.Subtract(latestOTP.CreatedAt).TotalSeconds < 180)
-                            {
-                                throw new HttpResponseException(Request.CreateErrorResponse(HttpStatusCode.InternalServerError, Error.RequestOTPTooFrequent));
-                            }
-                        }
-                        var findUser = db.tQQAspNetUsers.FirstOrDefault(e => e.Email == model.Email);
-                        if (findUser == null)
-                        {
-                            throw new HttpResponseException(Request.CreateErrorResponse(HttpStatusCode.NotFound, Error.CannotFindUserEmail));
-                        }
-
-                        var otpGeneration = new OTPHandler();
-                        string generatedOTP = otpGeneration.GenerateOTP();
-                        var otpEmailBody =
-                            $"<p>For BIM 360 PELRIMEX security purposes we need to verify that's really you. Your One-time Pin (OTP) is <b>{generatedOTP}</b>. Use this to verify your login.</p>";
-
-                        var sendgrid = new SendGrid();
-                        var response = await sendgrid.SendDefaultEmailAsync(new List<string> { model.Email }, "BIM 360 PELRIMEX OTP", otpEmailBody);
-
-                        db.tAppUserOTPs.Add(new tAppUserOTP()
-                        {
-                            email = model.Email,
-                            OTP = generatedOTP,
-                            CreatedAt = DateTime.UtcNow,
-                            ExpireAt = DateTime.UtcNow.AddSeconds(30),
-                            result = response
-                        });
-                        await db.SaveChangesAsync();
-                        return Ok();
-                    }
-                }
-                else if (ConnectionSQLModel.DBSystem == DBSystemName.MySQL)
-                {
-                    using (MySQLEQQueryEntities db = new MySQLEQQueryEntities())
-                    {
-                        var userOTPs = db.tqqappuserotps.Where(obj => obj.email == model.Email).OrderByDescending(obj => obj.CreatedAt).ToList();
-
-                        if (userOTPs.Count > 0)
-                        {
-                            var latestOTP = userOTPs[0];
-                            if (DateTime.UtcNow.Subtract(latestOTP.CreatedAt).TotalSeconds < 180)
-                            {
-                                throw new HttpResponseException(Request.CreateErrorResponse(HttpStatusCode.InternalServerError, Error.RequestOTPTooFrequent));
-                            }
-                        }
-                        var findUser = db.tqqaspnetusers.FirstOrDefault(e => e.Email == model.Email);
-                        if (findUser == null)
-                        {
-                            throw new HttpResponseException(Request.CreateErrorResponse(HttpStatusCode.NotFound, Error.CannotFindUserEmail));
-                        }
-
-                        var otpGeneration = new OTPHandler();
-                        string generatedOTP = otpGeneration.GenerateOTP();
-                        var otpEmailBody =
-                            $"<p>For BIM 360 PELRIMEX security purposes we need to verify that's really you. Your One-time Pin (OTP) is <b>{generatedOTP}</b>. Use this to verify your login.</p>";
-
-                        var sendgrid = new SendGrid();
-                        var response = await sendgrid.SendDefaultEmailAsync(new List<string> { model.Email }, "BIM 360 PELRIMEX OTP", otpEmailBody);
-
-                        db.tqqappuserotps.Add(new tqqappuserotp()
-                        {
-                            email = model.Email,
-                            OTP = generatedOTP,
-                            CreatedAt = DateTime.UtcNow,
-                            ExpireAt = DateTime.UtcNow.AddSeconds(30),
-                            result = response
-                        });
-                        await db.SaveChangesAsync();
-                        return Ok();
-                    }
+                    // VerifyOTP checks the user's own code (OTPCode), which SendOTPAsync sets and mails.
+                    return await SendOTPAsync(model);
                 }
                 else if (ConnectionSQLModel.DBSystem == DBSystemName.PostgreSQL)
                 {

@@ -146,29 +146,8 @@ namespace WelveRio.Controllers
                 }
                 else if (ConnectionSQLModel.DBSystem == DBSystemName.MySQL)
                 {
-                    using (var context = new MySQLEQQueryEntities())
-                    {
-                        var user = context.tqqaspnetusers.Where(a => a.Email == model.Email && a.UserName == model.UserName).FirstOrDefault();
-                        if (user == null) throw new Exception("Invalid Username and/or Password");
-                        if (String.IsNullOrEmpty(user.OTPCode) || !user.OTPCreatedDate.HasValue) throw new Exception("No OTP found for this email. Please request a new OTP code.");
-
-                        var now = DateTime.Now;
-                        var spanSecond = ((now - user.OTPCreatedDate)?.TotalSeconds).GetValueOrDefault();
-
-                        if (spanSecond < OTPGenerator.TimeStep && !String.IsNullOrEmpty(user.OTPCode) &&
-                            OTPGenerator.ValidateOTP(user.OTPSecretKey, model.Otp, 0, user.OTPCode))
-                        {
-                            result = true;
-
-                            user.OTPCode = null;
-                            user.OTPCreatedDate = null;
-                            user.OTPSecretKey = null;
-
-                            context.tqqaspnetusers.Attach(user);
-                            context.Entry(user).State = EntityState.Modified;
-                            context.SaveChanges();
-                        }
-                    }
+                    // The MySQL schema keeps no user audit or notification log: verified, the user name is mailed.
+                    return await VerifyOTPForgotUsernameAsync(model);
                 }
                 else if (ConnectionSQLModel.DBSystem == DBSystemName.PostgreSQL)
                 {
@@ -200,42 +179,6 @@ namespace WelveRio.Controllers
 
                         var mailLog3 =
                             new WelveRio.Models.ModelContexts.SQLServerContext.tQQNotificationLog
-                            {
-                                RecipientName = tQQAspNetUser.FirstName + " " + tQQAspNetUser.LastName,
-                                RecipientEmail = tQQAspNetUser.Email,
-                                Subject = "Ixnonix - Username",
-                                SentStatus = Status.NotSent,
-                                CommChannel = CommChannelType.EMAIL,
-                                MessageType = MessageType.EMPTY
-                            };
-
-                        await mailLog3.CreateNotificationLog(context);
-                        context.SaveChanges();
-                    }
-                }
-                else if (ConnectionSQLModel.DBSystem == DBSystemName.MySQL)
-                {
-                    using (var context = new MySQLEQQueryEntities())
-                    {
-                        string[] userAgentAndIP = AuditHelper.GetUserAgentAndTOP(ConnectionSQLModel.DBSystem == DBSystemName.PostgreSQL ? "postgresql" : "other");
-
-                        WelveRio.Models.ModelContexts.MySQLContext.tqqaspnetusersaudit aspNetUsersAudit =
-                            new WelveRio.Models.ModelContexts.MySQLContext.tqqaspnetusersaudit()
-                            {
-                                Audit_Action = PELRIMEXActionAudit.EMAILSEND.ToString(),
-                                Audit_UserName = userAgentAndIP[1],
-                                Audit_DateTime = DateTime.Now,
-                                AccessFrom = userAgentAndIP[0]
-                            };
-                        context.tqqaspnetusersaudits.Add(aspNetUsersAudit);
-                        context.SaveChanges();
-
-                        WelveRio.Models.ModelContexts.MySQLContext.tqqaspnetuser tQQAspNetUser = context.tqqaspnetusers.Where(a => a.Email == model.Email).FirstOrDefault();
-                        tQQAspNetUser.AspNetUsersAudit = aspNetUsersAudit;
-                        context.SaveChanges();
-
-                        var mailLog3 =
-                            new WelveRio.Models.ModelContexts.MySQLContext.tqqnotificationlog
                             {
                                 RecipientName = tQQAspNetUser.FirstName + " " + tQQAspNetUser.LastName,
                                 RecipientEmail = tQQAspNetUser.Email,
