@@ -38,9 +38,7 @@ namespace WelveRio.App_Start
                 .StartNow()
                 .WithSimpleSchedule(s => s.WithInterval(interval).RepeatForever())
                 .Build();
-            // Replaces a job of the same name that an earlier configuration of this process
-            // scheduled (the scheduler is one per process), so the latest container serves it.
-            return scheduler.ScheduleJob(job, new[] { trigger }, true);
+            return scheduler.ScheduleJob(job, trigger);
         }
 
         private static T Resolve<T>(IJobExecutionContext context)
