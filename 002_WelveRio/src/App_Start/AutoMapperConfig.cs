@@ -32,7 +32,7 @@ namespace WelveRio.App_Start
                     cfg.CreateMap<QueryParameterListBindingModel, SQLServer.tQQSQLExecParam>();
                     cfg.CreateMap<SQLServer.tQQAspNetRole, GetRoleViewModel>();
                     cfg.CreateMap<SQLServer.tQQAspNetRole, GetSecurityRoleViewModel>();
-                    cfg.CreateMap<SQLServer.tQQAspNetUser, GetSecurityUserViewModel>();
+                    cfg.CreateMap<SQLServer.tQQAspNetUser, GetSecurityUserViewModel>().ForMember(d => d.SecurityOptions, o => o.MapFrom(e => e.tQQSecurityOptions));
                     cfg.CreateMap<SQLServer.tQQAspNetUser, Identity.AspNetUser>();
                     cfg.CreateMap<SQLServer.tQQAspNetUser, UserInfoCore>();
                     cfg.CreateMap<SQLServer.tQQDatabase, GetDatabaseViewModel>();
@@ -67,7 +67,7 @@ namespace WelveRio.App_Start
                     cfg.CreateMap<GetQuerySortByListViewModel, MySQL.tqqsqlcreatorsortby>();
                     cfg.CreateMap<MySQL.tqqaspnetrole, GetRoleViewModel>();
                     cfg.CreateMap<MySQL.tqqaspnetrole, GetSecurityRoleViewModel>();
-                    cfg.CreateMap<MySQL.tqqaspnetuser, GetSecurityUserViewModel>();
+                    cfg.CreateMap<MySQL.tqqaspnetuser, GetSecurityUserViewModel>().ForMember(d => d.SecurityOptions, o => o.MapFrom(e => e.tqqsecurityoptions));
                     cfg.CreateMap<MySQL.tqqaspnetuser, Identity.AspNetUser>();
                     cfg.CreateMap<MySQL.tqqaspnetuser, UserInfoCore>();
                     cfg.CreateMap<MySQL.tqqdatabase, GetDatabaseViewModel>();
@@ -100,7 +100,7 @@ namespace WelveRio.App_Start
                     cfg.CreateMap<CreateUserDatabaseBindingModel, PostgreSQL.tQQUserDatabase>();
                     cfg.CreateMap<PostgreSQL.tQQAspNetRole, GetRoleViewModel>();
                     cfg.CreateMap<PostgreSQL.tQQAspNetRole, GetSecurityRoleViewModel>();
-                    cfg.CreateMap<PostgreSQL.tQQAspNetUser, GetSecurityUserViewModel>();
+                    cfg.CreateMap<PostgreSQL.tQQAspNetUser, GetSecurityUserViewModel>().ForMember(d => d.SecurityOptions, o => o.MapFrom(e => e.tQQSecurityOptions));
                     cfg.CreateMap<PostgreSQL.tQQAspNetUser, UserInfoCore>();
                     cfg.CreateMap<PostgreSQL.tQQDatabase, GetDatabaseViewModel>();
                     cfg.CreateMap<PostgreSQL.tQQJoinType, GetJoinTypeViewModel>();

@@ -79,7 +79,8 @@ namespace WelveRio.Controllers
                             Email = model.Email,
                             OwnName = model.OwnName,
                             PhoneNumber = model.PhoneNumber,
-                            LockoutEnabled = isLiceneceExceedActiveUser
+                            LockoutEnabled = isLiceneceExceedActiveUser,
+                            DefaultPassword = true // read back through Identity (UpdateSecurityStamp) before the password is set: its flag cannot be null
                         };
 
                         dbContext.tQQAspNetUsers.Add(user);
@@ -202,7 +203,8 @@ namespace WelveRio.Controllers
                             Email = model.Email,
                             OwnName = model.OwnName,
                             PhoneNumber = model.PhoneNumber,
-                            LockoutEnabled = isLiceneceExceedActiveUser
+                            LockoutEnabled = isLiceneceExceedActiveUser,
+                            DefaultPassword = true // read back through Identity (UpdateSecurityStamp) before the password is set: its flag cannot be null
                         };
 
                         dbContext.tqqaspnetusers.Add(tqqaspnetuser);

@@ -172,7 +172,7 @@ namespace WelveRio.Controllers
                     updatedObj.MaxFailedLoginCount = model.MaxFailedLoginCount;
                     updatedObj.LockOutType = model.LockOutType;
                     updatedObj.PasswordNeverExpires = model.PasswordNeverExpires;
-                    var result = UserManager.Update(updatedObj);
+                    var result = UserManager.Update(UserManager.FindById(updatedObj.Id));
                     if (result.Succeeded)
                     {
                         PELRIMEXRole role = (PELRIMEXRole)ConvertType.ToNumber(model.RoleId);
@@ -200,7 +200,7 @@ namespace WelveRio.Controllers
                                 {
                                     //role template
                                     tQQAspNetUserRoleTemplate currentTemp =
-                                            RoleTemplates.FirstOrDefault(s => s.RoleId == roleId);
+                                            db.tQQAspNetUserRoleTemplates.FirstOrDefault(s => s.RoleID == roleId);
                                     // add new template
                                     var newUserRoleTemplate = templateName;
                                     //if custom then save custom template else use default template
@@ -407,7 +407,7 @@ namespace WelveRio.Controllers
                     updatedObj.MaxFailedLoginCount = model.MaxFailedLoginCount;
                     updatedObj.LockOutType = model.LockOutType;
                     updatedObj.PasswordNeverExpires = model.PasswordNeverExpires;
-                    var result = UserManager.Update(updatedObj);
+                    var result = UserManager.Update(UserManager.FindById(updatedObj.Id));
                     if (result.Succeeded)
                     {
                         PELRIMEXRole role = (PELRIMEXRole)ConvertType.ToNumber(model.RoleId);
@@ -435,7 +435,7 @@ namespace WelveRio.Controllers
                                 {
                                     //role template
                                     tqqaspnetuserroletemplate currentTemp =
-                                            RoleTemplates.FirstOrDefault(s => s.RoleId == roleId);
+                                            db.tqqaspnetuserroletemplates.FirstOrDefault(s => s.RoleID == roleId);
                                     // add new template
                                     var newUserRoleTemplate = templateName;
                                     //if custom then save custom template else use default template
@@ -637,19 +637,21 @@ namespace WelveRio.Controllers
                 string logUserName = "";
                 try
                 {
-                    tqqaspnetuser updatedObj = null;
+                    WelveRio.Models.ModelContexts.PostgreSQLContext.tQQAspNetUser updatedObj = null;
+                    List<string> userRoleIds = null;
                     PostgreConnectionScope.DoInScope(() =>
                     {
-                        using (EQQueryPostgreSQL.PGEQQueryEntities db = new EQQueryPostgreSQL.PGEQQueryEntities())
+                        using (var db = new WelveRio.Models.ModelContexts.PostgreSQLContext.PostgreSQLEQQueryEntities())
                         {
-                            updatedObj = db.tqqaspnetusers.Where(s => s.Id == targetUserId).FirstOrDefault();
+                            updatedObj = db.tQQAspNetUsers.Where(s => s.Id == targetUserId).FirstOrDefault();
+                            userRoleIds = db.tQQAspNetUserRoles.Where(s => s.UserId == targetUserId).Select(s => s.RoleId).ToList();
                         }
                     });
 
                     bool paramPasswordNeverExpires = model.PasswordNeverExpires;
 
-                    string rolePermission = ModelEntities.RoleTemplates.Where(s => s.RoleId == updatedObj.RoleId)
-                        .Select(s => s.RolePermission).FirstOrDefault();
+                    string rolePermission = ModelEntities.RoleTemplates.Where(s => userRoleIds.Contains(s.RoleId))
+                        .Select(s => s.RolePermission).Max();
                     if (paramPasswordNeverExpires == true)
                     {
                         if (rolePermission == ((int)PELRIMEXPermissionLevel.SUPERADMIN).ToString() |

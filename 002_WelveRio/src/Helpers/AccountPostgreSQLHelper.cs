@@ -951,7 +951,8 @@ namespace WelveRio.Helpers
                     Email = model.Email,
                     OwnName = model.OwnName,
                     PhoneNumber = model.PhoneNumber,
-                    LockoutEnabled = isExceed
+                    LockoutEnabled = isExceed,
+                    DefaultPassword = true // read back through Identity (UpdateSecurityStamp) before the password is set: its flag cannot be null
                 };
                 context.tQQAspNetUsers.Add(newUser);
 
@@ -1269,6 +1270,42 @@ namespace WelveRio.Helpers
                 bool persistenceResult = context.SaveChanges() > 0;
                 result.Result = new BooleanViewModel(persistenceResult);
                 return result;
+            }
+        }
+
+        /// <summary>
+        /// The security options of UpdateSecurityUser that this schema keeps. A password that never expires is
+        /// stored as PasswordEffectiveDays -1 (the "no expiration" of UpdateUserPostgreSQL); turning it off
+        /// again takes the default setting's days. Roles change through UpdateUser and UpdateUserRole: the user
+        /// row has no single role, failed-login count or lock-out type column.
+        /// </summary>
+        public async Task<UpdateUserPostgreSQLResult> UpdateSecurityUserPostgreSQL(tQQAspNetUser updatedObj, UpdateSecurityUserBindingModel model, string targetUserId, bool passwordNeverExpires)
+        {
+            if (updatedObj == null)
+            {
+                throw new Exception(String.Format("{0} is not found.", "User"));
+            }
+
+            using (var context = new PostgreSQLEQQueryEntities())
+            {
+                var userSecurityOptions = context.tQQSecurityOptions.Where(e => e.AspNetUserId == targetUserId).FirstOrDefault();
+                if (userSecurityOptions == null)
+                {
+                    throw new Exception(String.Format("{0} is not found.", "User Security Option"));
+                }
+
+                if (passwordNeverExpires)
+                {
+                    userSecurityOptions.PasswordEffectiveDays = -1;
+                }
+                else if (userSecurityOptions.PasswordEffectiveDays == -1)
+                {
+                    userSecurityOptions.PasswordEffectiveDays = context.tQQDefaultPasswordSettings.Select(e => e.PasswordEffectiveDays).FirstOrDefault();
+                }
+                userSecurityOptions.LastModifiedDate = DateTime.UtcNow;
+
+                await context.SaveChangesAsync();
+                return new UpdateUserPostgreSQLResult { Result = new BooleanViewModel(true) };
             }
         }
 
