@@ -49,11 +49,13 @@ namespace WelveRio.Tests
             JToken user = fixture.SendOk(HttpMethod.Get, "api/v1/Account/GetUser/" + id);
             Assert.Equal("Viewer", (string)user["SecurityRoles"][0]["Name"]);
             Assert.True((bool)user["ApplyPasswordExpiration"]);
+            // With no licence installed the active-user limit counts as exceeded: the new user starts locked.
+            Assert.True((bool)user["LockoutEnabled"]);
 
             fixture.SendOk(HttpMethod.Post, "api/v1/Account/UpdateUser", new
             {
                 Id = id, UserName = "clerk", Email = "clerk@localhost", OwnName = "Clerk Two",
-                RoleIds = new[] { "4" }, DatabaseIds = new[] { 1 }, RequireLength = 8
+                LockoutEnabled = true, RoleIds = new[] { "4" }, DatabaseIds = new[] { 1 }, RequireLength = 8
             });
             user = fixture.SendOk(HttpMethod.Get, "api/v1/Account/GetUser/" + id);
             Assert.Equal("Clerk Two", (string)user["OwnName"]);
@@ -85,10 +87,6 @@ namespace WelveRio.Tests
             fixture.SendOk(HttpMethod.Post, "api/v1/Account/UpdateSecurityUser",
                 new { Id = JobFixture.AdministratorId, UserName = "admin", Email = "admin@localhost", PasswordNeverExpires = true });
             Assert.True((bool)fixture.SendOk(HttpMethod.Get, "api/v1/Account/GetUser/" + JobFixture.AdministratorId)["ApplyPasswordExpiration"]);
-
-            JToken factory = fixture.SendOk(HttpMethod.Post, "api/v1/Account/CreateFactoryUser",
-                new { Email = "factory@localhost", OwnName = "Factory", Password = "Factory#123", ConfirmPassword = "Factory#123" });
-            Assert.Equal("factory@localhost", (string)fixture.SendOk(HttpMethod.Get, "api/v1/Account/GetUser/" + (string)factory["Id"])["UserName"]);
         }
 
         [Fact]
@@ -101,8 +99,10 @@ namespace WelveRio.Tests
         [Fact]
         public void Security_admin_rules_are_kept()
         {
-            // A viewer has no SecurityAdmin role: user management refuses it.
-            string viewerKey = KeyOf(CreateUser("viewer1"));
+            // A factory user is active and has no SecurityAdmin role: user management refuses it.
+            JToken factory = fixture.SendOk(HttpMethod.Post, "api/v1/Account/CreateFactoryUser",
+                new { Email = "factory@localhost", OwnName = "Factory", Password = "Factory#123", ConfirmPassword = "Factory#123" });
+            string viewerKey = KeyOf((string)factory["Id"]);
             HttpResponseMessage refused = fixture.Send(HttpMethod.Get, "api/v1/Account/GetUsers", apiKey: viewerKey);
             Assert.Equal(HttpStatusCode.NotFound, refused.StatusCode);
             Assert.Contains("Requires role level", refused.Content.ReadAsStringAsync().Result);
@@ -111,8 +111,8 @@ namespace WelveRio.Tests
             HttpResponseMessage deleteAdmin = fixture.Send(HttpMethod.Post, "api/v1/Account/DeleteUser?id=" + JobFixture.AdministratorId, apiKey: fixture.ApiKey);
             Assert.Contains("Default User is not allowed", deleteAdmin.Content.ReadAsStringAsync().Result);
             HttpResponseMessage again = fixture.Send(HttpMethod.Post, "api/v1/Account/CreateUser",
-                new { UserName = "viewer1", Email = "other@localhost", RoleIds = new[] { "3" }, DatabaseIds = new int[0] }, fixture.ApiKey);
-            Assert.Contains("Username viewer1 is already taken", again.Content.ReadAsStringAsync().Result);
+                new { UserName = "factory@localhost", Email = "other@localhost", RoleIds = new[] { "3" }, DatabaseIds = new int[0] }, fixture.ApiKey);
+            Assert.Contains("Username factory@localhost is already taken", again.Content.ReadAsStringAsync().Result);
         }
     }
 }
