@@ -63,7 +63,7 @@ namespace WelveRio.Tests
             Assert.Equal("PELRIMEXDemo", (string)user["Databases"].Single()["Database"]);
 
             Assert.True((bool)fixture.SendOk(HttpMethod.Post, "api/v1/Account/ResetPasswordDefault", new { UserId = id })["IsSuccess"]);
-            fixture.SendOk(HttpMethod.Post, "api/v1/Account/ResendInvitation/" + id);
+            Assert.Contains("currently locked", fixture.Send(HttpMethod.Post, "api/v1/Account/ResendInvitation/" + id, apiKey: fixture.ApiKey).Content.ReadAsStringAsync().Result);
 
             Assert.True((bool)fixture.SendOk(HttpMethod.Post, "api/v1/Account/DeleteUser?id=" + id)["IsSuccess"]);
             Assert.Equal(HttpStatusCode.NotFound, fixture.Send(HttpMethod.Get, "api/v1/Account/GetUser/" + id, apiKey: fixture.ApiKey).StatusCode);
@@ -101,8 +101,9 @@ namespace WelveRio.Tests
         {
             // A factory user is active and has no SecurityAdmin role: user management refuses it.
             JToken factory = fixture.SendOk(HttpMethod.Post, "api/v1/Account/CreateFactoryUser",
-                new { Email = "factory@localhost", OwnName = "Factory", Password = "Factory#123", ConfirmPassword = "Factory#123" });
+                new { Email = "factory@local.test", OwnName = "Factory", Password = "Factory#123", ConfirmPassword = "Factory#123" });
             string viewerKey = KeyOf((string)factory["Id"]);
+            fixture.SendOk(HttpMethod.Post, "api/v1/Account/ResendInvitation/" + (string)factory["Id"]);
             HttpResponseMessage refused = fixture.Send(HttpMethod.Get, "api/v1/Account/GetUsers", apiKey: viewerKey);
             Assert.Equal(HttpStatusCode.NotFound, refused.StatusCode);
             Assert.Contains("Requires role level", refused.Content.ReadAsStringAsync().Result);
@@ -111,8 +112,8 @@ namespace WelveRio.Tests
             HttpResponseMessage deleteAdmin = fixture.Send(HttpMethod.Post, "api/v1/Account/DeleteUser?id=" + JobFixture.AdministratorId, apiKey: fixture.ApiKey);
             Assert.Contains("Default User is not allowed", deleteAdmin.Content.ReadAsStringAsync().Result);
             HttpResponseMessage again = fixture.Send(HttpMethod.Post, "api/v1/Account/CreateUser",
-                new { UserName = "factory@localhost", Email = "other@localhost", RoleIds = new[] { "3" }, DatabaseIds = new int[0] }, fixture.ApiKey);
-            Assert.Contains("Username factory@localhost is already taken", again.Content.ReadAsStringAsync().Result);
+                new { UserName = "factory@local.test", Email = "other@localhost", RoleIds = new[] { "3" }, DatabaseIds = new int[0] }, fixture.ApiKey);
+            Assert.Contains("Username factory@local.test is already taken", again.Content.ReadAsStringAsync().Result);
         }
     }
 }
