@@ -268,7 +268,7 @@ namespace WelveRio.Controllers
                         if (oldRoleId != model.RoleId)
                         {
                             string oldRoleIdtmp = oldRoleId;
-                            var temp = db.tQQAspNetUserRoleTemplates
+                            var temp = db.tQQAspNetUserRoleTemplates.AsEnumerable()
                                 .Where(s => s.UserId == targetUserId && s.RoleId == oldRoleIdtmp).FirstOrDefault();
                             if (temp != null)
                             {
@@ -372,7 +372,7 @@ namespace WelveRio.Controllers
                             AccessByDatabase = securityData.AccessByDatabase? true: false,
                             Disabled = false
                         };
-                        db.tQQUserDetails.Add(tQQUserDetail); //add
+                        if (db.tQQUserDetails.Find(tQQUserDetail.UserId) == null) db.tQQUserDetails.Add(tQQUserDetail); //add (once: the row is keyed by the user)
 
                         db.SaveChanges();
 
@@ -503,7 +503,7 @@ namespace WelveRio.Controllers
                         if (oldRoleId != model.RoleId)
                         {
                             string oldRoleIdtmp = oldRoleId;
-                            var temp = db.tqqaspnetuserroletemplates
+                            var temp = db.tqqaspnetuserroletemplates.AsEnumerable()
                                 .Where(s => s.UserId == targetUserId && s.RoleId == oldRoleIdtmp).FirstOrDefault();
                             if (temp != null)
                             {
@@ -610,7 +610,7 @@ namespace WelveRio.Controllers
                             DisabledReason = tQQRoleTemplate.DisabledReason,
                             ListCaptionRightItem = tQQRoleTemplate.ListCaptionRightItem
                         };
-                        db.tqquserdetails.Add(tQQUserDetail); //add
+                        if (db.tqquserdetails.Find(tQQUserDetail.UserId) == null) db.tqquserdetails.Add(tQQUserDetail); //add (once: the row is keyed by the user)
 
                         db.SaveChanges();
 

@@ -68,6 +68,10 @@ namespace WelveRio.Helpers
                         break;
                 }
                 modelBuilder.Entity<ApplicationUser>().HasKey(u => u.Id);
+                // The profile and sign-in members the creating actions set are not columns of the user table.
+                modelBuilder.Entity<ApplicationUser>().Ignore(u => u.FirstName).Ignore(u => u.LastName).Ignore(u => u.DateCreated)
+                    .Ignore(u => u.PasswordChangedDate).Ignore(u => u.IdentityProvider).Ignore(u => u.UserDomain)
+                    .Ignore(u => u.IsLDAPUser).Ignore(u => u.SendTowFactorMessage);
                 modelBuilder.Ignore<IdentityRole>();
                 modelBuilder.Ignore<IdentityUserRole>();
             }

@@ -83,6 +83,49 @@ CREATE TABLE tqqaspnetuserroletemplates (
     `ManageFunction` tinyint unsigned NOT NULL DEFAULT 0
 );
 
+-- The per-role user-detail switches and the per-user details Account/UpdateSecurityUser writes
+-- (tQQRoleTemplate, tQQUserDetail, tQQUserEmailPassword of the SQL Server scripts).
+CREATE TABLE tqqroletemplate (
+    `RoleId`                      varchar(128) PRIMARY KEY,
+    `ProjectNumberEnabled`        tinyint(1) NOT NULL DEFAULT false,
+    `ProjectNameEnabled`          tinyint(1) NOT NULL DEFAULT false,
+    `JobNumberEnabled`            tinyint(1) NOT NULL DEFAULT false,
+    `UserGroupEnabled`            tinyint(1) NOT NULL DEFAULT false,
+    `SalesNumberEnabled`          tinyint(1) NOT NULL DEFAULT false,
+    `CanHidePassword`             tinyint(1) NOT NULL DEFAULT false,
+    `WeeklyReportSettingEnabled`  tinyint(1) NOT NULL DEFAULT false,
+    `GeneralReportSettingEnabled` tinyint(1) NOT NULL DEFAULT false,
+    `AccessByDatabase`            tinyint(1) NOT NULL DEFAULT false,
+    `Disabled`                    tinyint(1),
+    `DisabledReason`              longtext,
+    `ListCaptionRightItem`        longtext
+);
+
+CREATE TABLE tqquserdetail (
+    `UserId`                      varchar(128) PRIMARY KEY,
+    `OwnName`                     longtext,
+    `ProjectNumberEnabled`        tinyint(1) NOT NULL DEFAULT false,
+    `ProjectNameEnabled`          tinyint(1) NOT NULL DEFAULT false,
+    `JobNumberEnabled`            tinyint(1) NOT NULL DEFAULT false,
+    `UserGroupEnabled`            tinyint(1) NOT NULL DEFAULT false,
+    `SalesNumberEnabled`          tinyint(1) NOT NULL DEFAULT false,
+    `CommentsEnabled`             tinyint(1) NOT NULL DEFAULT false,
+    `CanHidePassword`             tinyint(1) NOT NULL DEFAULT false,
+    `WeeklyReportSettingEnabled`  tinyint(1) NOT NULL DEFAULT false,
+    `GeneralReportSettingEnabled` tinyint(1) NOT NULL DEFAULT false,
+    `AccessByDatabase`            tinyint(1) NOT NULL DEFAULT false,
+    `Disabled`                    tinyint(1) NOT NULL DEFAULT false,
+    `DisabledReason`              longtext,
+    `ListCaptionRightItem`        longtext
+);
+
+CREATE TABLE tqqaspnetuserroleemailpassword (
+    `Id`        int NOT NULL AUTO_INCREMENT PRIMARY KEY,
+    `UserId`    varchar(128),
+    `Email`     varchar(256),
+    `xPassword` longtext
+);
+
 CREATE TABLE tqqsecurityoption (
     `Id`                      int NOT NULL AUTO_INCREMENT PRIMARY KEY,
     `AspNetUserId`            varchar(128),
