@@ -29,12 +29,12 @@ namespace WelveRio.Helpers
                 case Constants.DBSystemName.MSSQL:
                     using (var db = new SQLServerEQQueryEntities())
                     {
-                        return db.tQQAspNetUserRoleTemplates.FirstOrDefault(t => t.RoleName == templateName);
+                        return db.tQQAspNetUserRoleTemplates.AsEnumerable().FirstOrDefault(t => t.RoleName == templateName);
                     }
                 case Constants.DBSystemName.MySQL:
                     using (var db = new MySQLEQQueryEntities())
                     {
-                        return db.tqqaspnetuserroletemplates.FirstOrDefault(t => t.rolename == templateName);
+                        return db.tqqaspnetuserroletemplates.AsEnumerable().FirstOrDefault(t => t.rolename == templateName);
                     }
                 default:
                     return null;

@@ -8,8 +8,9 @@ namespace WelveRio.Helpers
     public static class TranslateHelper
     {
         /// <summary>
-        /// The template level of a role given by its tQQAspNetRole id (1 viewer, 2 contributor,
-        /// 3 administrator, 4 super administrator); the query-and-admin role has a custom template.
+        /// The template level of a role given by its tQQAspNetRole id: the seeded role ids are the levels
+        /// (3 viewer, 4 contributor, 5 administrator, 6 super administrator); the query-and-admin role has a
+        /// custom template.
         /// </summary>
         public static PELRIMEXPermissionLevel GetRolePermission(PELRIMEXRole role)
         {
@@ -17,19 +18,10 @@ namespace WelveRio.Helpers
             {
                 return PELRIMEXPermissionLevel.CUSTOM;
             }
-            switch ((int)role)
-            {
-                case 1:
-                    return PELRIMEXPermissionLevel.VIEWER;
-                case 2:
-                    return PELRIMEXPermissionLevel.CONTRIBUTOR;
-                case 3:
-                    return PELRIMEXPermissionLevel.ADMINISTRATOR;
-                case 4:
-                    return PELRIMEXPermissionLevel.SUPERADMIN;
-                default:
-                    return PELRIMEXPermissionLevel.None;
-            }
+            int level = (int)role;
+            return level >= (int)PELRIMEXPermissionLevel.VIEWER && level <= (int)PELRIMEXPermissionLevel.SUPERADMIN
+                ? (PELRIMEXPermissionLevel)level
+                : PELRIMEXPermissionLevel.None;
         }
     }
 }
