@@ -96,9 +96,11 @@ namespace WelveRio.Tests
         public void Login_screen_lists_and_connection_screen_defaults()
         {
             // Anonymous, as the login screen asks before anyone signs in.
-            HttpResponseMessage response = fixture.Send(HttpMethod.Get, "api/v1/Database/GetDatabases");
+            HttpResponseMessage response = fixture.Send(HttpMethod.Get, "api/v1/Database/GetDatabases?Filters="
+                + Uri.EscapeDataString("{\"FieldName\":\"Database\",\"FilterValue\":\"Demo\"}"));
             Assert.Equal(HttpStatusCode.OK, response.StatusCode);
-            JToken demo = JToken.Parse(response.Content.ReadAsStringAsync().Result)["Data"].First(d => (string)d["Database"] == "PELRIMEXDemo");
+            JToken demo = JToken.Parse(response.Content.ReadAsStringAsync().Result)["Data"].Single();
+            Assert.Equal("PELRIMEXDemo", (string)demo["Database"]);
             response = fixture.Send(HttpMethod.Get, "api/v1/Database/GetServerInstances");
             Assert.Contains(Server, response.Content.ReadAsStringAsync().Result);
 
@@ -153,7 +155,10 @@ namespace WelveRio.Tests
             string folder = (string)Sql(null, "SELECT \"SettingValue\" FROM public.\"tQQAppSettings\" WHERE \"SettingKey\" = 'Control:SavedSQLObjectsFolderPath'");
             Assert.NotEmpty(Directory.GetFiles(folder, "fqq_addtax *.sql"));
 
-            JToken listed = fixture.SendOk(HttpMethod.Get, "api/v1/ManageFunction/GetBuiltInFunctions")["Data"].Single(f => (int)f["FunctionId"] == id);
+            // Listed with the list screen's filters: name and category.
+            string filters = Uri.EscapeDataString("{\"FieldName\":\"FunctionName\",\"FilterValue\":\"addtax\"},{\"FieldName\":\"FunctionCategory\",\"FilterValue\":\"fin\"}");
+            JToken listed = fixture.SendOk(HttpMethod.Get, "api/v1/ManageFunction/GetBuiltInFunctions?Filters=" + filters)["Data"].Single();
+            Assert.Equal(id, (int)listed["FunctionId"]);
             Assert.Equal("numeric", (string)listed["ReturnType"]);
             Assert.Equal("Finance", (string)listed["Categories"][0]);
             Assert.Contains("Finance", fixture.SendOk(HttpMethod.Get, "api/v1/ManageFunction/GetFunctionCategories").ToString());

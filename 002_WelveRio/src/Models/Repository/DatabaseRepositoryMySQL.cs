@@ -453,6 +453,14 @@ namespace WelveRio.Models.Repository
                 // throws, the database row already saved stays.
                 context.SaveChanges();
 
+                // Records the tables and columns of the new database (tqqtable, tqqtablecolumn).
+                MySqlParameter[] p =
+                {
+                    new MySqlParameter { ParameterName = "@ServerInstance", Value = model.ServerInstance },
+                    new MySqlParameter { ParameterName = "@DatabaseName", Value = model.Database }
+                };
+                _executor.ExecuteNonQuery("call pQQFillOutTableInformation(@ServerInstance, @DatabaseName);", p);
+
                 return new CreateDatabaseViewModel { DatabaseId = newDatabase.DatabaseId };
             }
         }
