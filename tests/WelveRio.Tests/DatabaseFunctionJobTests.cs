@@ -209,7 +209,9 @@ namespace WelveRio.Tests
             int id = (int)fixture.SendOk(HttpMethod.Post, "api/v1/ManageFunction/CreateImportedFunction",
                 new { Data = script, IsGlobalFunction = false, UsingDatabaseId = demo, FunctionCategoryIds = new int[0] })["FunctionId"];
             JToken detail = fixture.SendOk(HttpMethod.Get, $"api/v1/ManageFunction/GetDetailImportedFunction/{id}");
-            Assert.Equal("public.\"fqq_demo_PELRIMEXDemo\"", (string)detail["FunctionName"]);
+            // Unquoted, so named as PostgreSQL folds it: the name recorded is the function's.
+            Assert.Equal("public.\"fqq_demo_pelrimexdemo\"", (string)detail["FunctionName"]);
+            Assert.Equal(1L, Sql(null, "SELECT count(*) FROM pg_proc WHERE proname = 'fqq_demo_pelrimexdemo'"));
             Assert.Equal("PELRIMEXDemo", (string)detail["SQLCatalog"]);
             Assert.Contains("Database Id is not found", Refusal(HttpMethod.Post, "api/v1/ManageFunction/CreateImportedFunction",
                 new { Data = script, IsGlobalFunction = false, UsingDatabaseId = 999, FunctionCategoryIds = new int[0] }));
@@ -220,6 +222,9 @@ namespace WelveRio.Tests
             JToken deleted = fixture.SendOk(HttpMethod.Delete, $"api/v1/ManageFunction/DeleteImportedFunction/{id}");
             Assert.False((bool)deleted["CanDelete"]);
             Assert.Equal(1, (int)deleted["UsageCount"]);
+            Sql(null, $"DELETE FROM public.\"tQQSQLFunctionRelation\" WHERE \"FunctionId\" = {id}");
+            Assert.True((bool)fixture.SendOk(HttpMethod.Delete, $"api/v1/ManageFunction/DeleteImportedFunction/{id}")["IsSuccess"]);
+            Assert.Equal(0L, Sql(null, "SELECT count(*) FROM pg_proc WHERE proname = 'fqq_demo_pelrimexdemo'"));
         }
     }
 }

@@ -542,7 +542,7 @@ namespace WelveRio.Models.Repository
                     if (selectedDb == null) throw new Exception($"{Constants.Database} Id is not found or inactive.");
 
                     var suffix = string.Format("_{0}", selectedDb.DatabaseName);
-                    functionName = (functionParser.result.HasQuotes ? technicalNameWithoutSchema : technicalNameWithoutSchema.ToLower()) + suffix;
+                    functionName = functionParser.result.HasQuotes ? technicalNameWithoutSchema + suffix : (technicalNameWithoutSchema + suffix).ToLower();
                     dbCatalog = selectedDb.DatabaseName;
                     dbSchema = selectedDb.Schema;
                     modifiedScript = true;
