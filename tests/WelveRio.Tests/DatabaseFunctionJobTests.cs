@@ -172,11 +172,18 @@ namespace WelveRio.Tests
                 Data = Script("fqq_addtax", "numeric", "RETURN p_amount * (1 + 2 * p_rate);")
             });
             Assert.Equal(150m, Sql(null, "SELECT public.fqq_addtax(100, 0.25)"));
+            // Made a database's own function: renamed after the database.
+            int demo = Convert.ToInt32(Sql(null, "SELECT \"DatabaseId\" FROM public.\"tQQDatabase\" WHERE \"Database\" = 'PELRIMEXDemo'"));
+            Assert.Equal("public.\"fqq_addtax_pelrimexdemo\"", (string)fixture.SendOk(HttpMethod.Post, "api/v1/ManageFunction/UpdateImportedFunction", new
+            {
+                FunctionId = id, IsGlobalFunction = false, UsingDatabaseId = demo, IsActive = true, FunctionCategoryIds = new[] { category }
+            })["FunctionName"]);
+            Assert.Equal(150m, Sql(null, "SELECT public.fqq_addtax_pelrimexdemo(100, 0.25)"));
             Assert.True((bool)fixture.SendOk(HttpMethod.Post, "api/v1/ManageFunction/UpdateFunctionStatus", new { FunctionId = id, IsActive = false }));
             Assert.False((bool)fixture.SendOk(HttpMethod.Get, $"api/v1/ManageFunction/GetDetailImportedFunction/{id}")["IsActive"]);
 
             Assert.True((bool)fixture.SendOk(HttpMethod.Delete, $"api/v1/ManageFunction/DeleteImportedFunction/{id}")["IsSuccess"]);
-            Assert.Equal(0L, Sql(null, "SELECT count(*) FROM pg_proc WHERE proname = 'fqq_addtax'"));
+            Assert.Equal(0L, Sql(null, "SELECT count(*) FROM pg_proc WHERE proname LIKE 'fqq_addtax%'"));
         }
 
         [Fact]
