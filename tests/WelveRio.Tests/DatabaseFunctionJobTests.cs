@@ -101,6 +101,13 @@ namespace WelveRio.Tests
             Assert.Equal(HttpStatusCode.OK, response.StatusCode);
             JToken demo = JToken.Parse(response.Content.ReadAsStringAsync().Result)["Data"].Single();
             Assert.Equal("PELRIMEXDemo", (string)demo["Database"]);
+            // Ordered for a user name: the databases that user signs in to most come first.
+            int archive = Convert.ToInt32(Sql(null, "INSERT INTO public.\"tQQDatabase\" (\"ServerInstance\", \"Database\", \"Schema\", \"IsActive\") VALUES ('127.0.0.1:54329', 'ClientArchive', 'public', false) RETURNING \"DatabaseId\""));
+            Sql(null, $"INSERT INTO public.\"tQQLoginHistory\" (\"UserId\", \"DatabaseId\") VALUES ('{JobFixture.AdministratorId}', {archive}), ('{JobFixture.AdministratorId}', {archive}), ('{JobFixture.AdministratorId}', {(int)demo["DatabaseId"]})");
+            response = fixture.Send(HttpMethod.Get, "api/v1/Database/GetDatabases?Order=" + Uri.EscapeDataString("{\"FieldName\":\"UserName\",\"Type\":\"admin\"}"));
+            Assert.Equal(new[] { "ClientArchive", "PELRIMEXDemo" }, JToken.Parse(response.Content.ReadAsStringAsync().Result)["Data"].Select(d => (string)d["Database"]).Take(2));
+            Sql(null, $"DELETE FROM public.\"tQQLoginHistory\" WHERE \"DatabaseId\" = {archive}; DELETE FROM public.\"tQQDatabase\" WHERE \"DatabaseId\" = {archive}");
+
             response = fixture.Send(HttpMethod.Get, "api/v1/Database/GetServerInstances");
             Assert.Contains(Server, response.Content.ReadAsStringAsync().Result);
 
