@@ -87,7 +87,13 @@ namespace WelveRio.Tests
             Assert.Equal(0L, Sql(null, "SELECT count(*) FROM \"ClientSales_FDW\".\"tCustomer\""));
 
             Assert.True((bool)fixture.SendOk(HttpMethod.Put, "api/v1/Database/UpdateDatabase", new { DatabaseId = id, IsActive = false, UsingDatabaseId = 1 })["IsSuccess"]);
+            // A saved query on it (its generated function reads the linked table) goes with it.
+            Sql(null, "CREATE FUNCTION public.\"qClientCount\"() RETURNS bigint LANGUAGE sql AS $$ SELECT count(*) FROM \"ClientSales_FDW\".\"tCustomer\" $$");
+            Sql(null, "INSERT INTO public.\"tQQSQLExec\" (\"SQLName\", \"SQLCatalog\", \"QuickQueryTypeKey\", \"SQLTypeKey\", \"DropStatement\") VALUES ('Client count', 'ClientSales', 1, 1, 'DROP FUNCTION public.\"qClientCount\"()')");
+
             Assert.True((bool)fixture.SendOk(HttpMethod.Post, "api/v1/Database/DeleteDatabase", new { DatabaseId = id, UsingDatabaseId = 1 })["IsSuccess"]);
+            Assert.Equal(0L, Sql(null, "SELECT count(*) FROM public.\"tQQSQLExec\" WHERE \"SQLCatalog\" = 'ClientSales'"));
+            Assert.Equal(0L, Sql(null, "SELECT count(*) FROM pg_proc WHERE proname = 'qClientCount'"));
             Assert.Equal(0L, Sql("EQQuery", $"SELECT count(*) FROM public.\"tQQTable\" WHERE \"DatabaseId\" = {id}"));
             Assert.Equal(HttpStatusCode.NotFound, fixture.Send(HttpMethod.Get, $"api/v1/Database/GetSettingDatabase/{id}", apiKey: fixture.ApiKey).StatusCode);
         }
