@@ -69,7 +69,7 @@ namespace WelveRio.Tests
         [Fact]
         public void Database_found_on_the_server_registered_and_removed()
         {
-            Sql("postgres", "DROP DATABASE IF EXISTS \"ClientSales\"");
+            Sql("postgres", "DROP DATABASE IF EXISTS \"ClientSales\" WITH (FORCE)");
             Sql("postgres", "CREATE DATABASE \"ClientSales\"");
             Sql("ClientSales", "CREATE TABLE public.\"tCustomer\" (\"CustomerId\" integer, \"Name\" varchar(40))");
             var (user, password) = Administrator();
