@@ -290,7 +290,7 @@ namespace PELRIMEXUtility
             this.MaximizeBox = false;
             this.Name = "frmRunScripts";
             this.Resizable = false;
-            this.StartPosition = FormStartPosition.CenterParent;
+            this.StartPosition = FormStartPosition.CenterScreen;
             this.Text = "Run Bundle Scripts";
             this.Load += new EventHandler(this.frmRunScripts_Load);
             this.FormClosed += new FormClosedEventHandler(this.frmRunScripts_FormClosed);
