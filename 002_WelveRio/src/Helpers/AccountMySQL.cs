@@ -24,6 +24,8 @@ namespace WelveRio.Helpers
 
             user = new ApplicationUser()
             {
+                // The id the caller keys the user's role and database rows by.
+                Id = string.IsNullOrEmpty(model.UserId) ? Guid.NewGuid().ToString() : model.UserId,
                 UserName = model.UserName,
                 Email = model.Email,
                 PhoneNumber = model.PhoneNumber,

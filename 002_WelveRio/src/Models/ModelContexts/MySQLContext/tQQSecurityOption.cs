@@ -31,11 +31,10 @@ namespace WelveRio.Models.ModelContexts.MySQLContext
         [ForeignKey("AspNetUserId")]
         public virtual tqqaspnetuser tqqaspnetuser { get; set; }
 
-        // Used by the account code; the security option table has no such columns, so they are not mapped.
-        [NotMapped]
+        // Read by Account/CreateSecurityUser's queries, so columns of the MySQL table.
         public bool? RequireActivation { get; set; }
-        [NotMapped]
         public bool? EnableLDAP { get; set; }
+        // Used by the account code; the security option table has no such columns, so they are not mapped.
         [NotMapped]
         public string ActionType { get; set; }
         [NotMapped]

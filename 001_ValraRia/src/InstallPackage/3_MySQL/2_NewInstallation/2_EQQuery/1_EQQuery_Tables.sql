@@ -139,7 +139,45 @@ CREATE TABLE tqqsecurityoption (
     `RequireUpperCase`        tinyint(1),
     `RequireNonLetterOrDigit` tinyint(1),
     `RequestChangePassword`   tinyint(1),
-    `PasswordCreatedDate`     datetime
+    `PasswordCreatedDate`     datetime,
+    `EnableLDAP`              tinyint(1),
+    `RequireActivation`       tinyint(1)
+);
+
+-- The e-mail templates and the per-user notification settings Account/CreateSecurityUser reads
+-- and writes (tQQEmailTemplate, tQQUserNotificationSetting of the SQL Server scripts).
+CREATE TABLE tqqemailtemplate (
+    `Id`            int NOT NULL AUTO_INCREMENT PRIMARY KEY,
+    `TemplateUsage` longtext,
+    `GUIDPattern`   longtext
+);
+
+CREATE TABLE tqqusernotificationsetting (
+    `GUID`                                      varchar(128) PRIMARY KEY,
+    `UserId`                                    varchar(128),
+    `EmailNotificationGUID`                     longtext,
+    `EmailNotificationUniqueGUID`               longtext,
+    `CheckExpiration`                           tinyint(1) NOT NULL DEFAULT false,
+    `CheckConcurrent`                           tinyint(1) NOT NULL DEFAULT false,
+    `ExpirationDaysFromList`                    longtext,
+    `ConcurrentNotLessThanValue`                int NOT NULL DEFAULT 0,
+    `TriggerNotificationLastExpired`            tinyint(1) NOT NULL DEFAULT false,
+    `TriggerNotificationMaintenanceExpired`     tinyint(1) NOT NULL DEFAULT false,
+    `TriggerNotificationChangePassword`         tinyint(1) NOT NULL DEFAULT false,
+    `TriggerNotificationNewUser`                tinyint(1) NOT NULL DEFAULT false,
+    `TriggerNotificationMaxNotificationReached` tinyint(1) NOT NULL DEFAULT false,
+    `TriggerNotificationPersonalDBExceedMax`    tinyint(1) NOT NULL DEFAULT false,
+    `LastLoginNotification`                     datetime NOT NULL DEFAULT CURRENT_TIMESTAMP,
+    `ReadOnly`                                  tinyint(1) NOT NULL DEFAULT false,
+    `AddedToEmailCampaign`                      tinyint(1) NOT NULL DEFAULT false,
+    `CheckOverrideCheckIfSent`                  tinyint(1) NOT NULL DEFAULT false,
+    `created_by`                                longtext,
+    `created_date`                              datetime,
+    `modified_by`                               longtext,
+    `modified_date`                             datetime,
+    `deleted_by`                                longtext,
+    `deleted_date`                              datetime,
+    `IsDeleted`                                 tinyint(1) NOT NULL DEFAULT false
 );
 
 CREATE TABLE tqqdefaultpasswordsetting (
