@@ -3,9 +3,12 @@ using System.Linq;
 using System.Net;
 using System.Net.Http;
 using System.Reflection;
+using System.Threading;
 using System.Web.Http.Dependencies;
 using Microsoft.AspNet.Identity;
 using Newtonsoft.Json.Linq;
+using Quartz;
+using Quartz.Impl;
 using WelveRio.Filters;
 using WelveRio.Helpers;
 using WelveRio.Services.IServices;
@@ -17,7 +20,9 @@ namespace WelveRio.Tests
     /// JobFixture's pipeline over the MariaDB EQQuery of install-schema.sh mariadb, for one test class's
     /// run. The one server of the process is built on PostgreSQL (App.config's SystemDatabaseServerType),
     /// so the system database is switched to MySQL here and back at the end. The API key filter, resolved
-    /// once when the server was built, checks keys with the MySQL key service meanwhile.
+    /// once when the server was built, checks keys with the MySQL key service meanwhile. The scheduler's
+    /// jobs take their services from the root container, where the audit clean-up keeps the database it
+    /// was made on: it is made on PostgreSQL first, and no job runs while MariaDB is in use.
     /// </summary>
     public class MariaDbFixture : JobFixture, IDisposable
     {
@@ -26,12 +31,19 @@ namespace WelveRio.Tests
         private readonly ApiKeyAuthenticationAttribute keyFilter;
         private readonly object previousKeyService;
         private readonly IDependencyScope scope;
+        private readonly IScheduler scheduler = StdSchedulerFactory.GetDefaultScheduler().Result;
 
         public MariaDbFixture() : base("mariadb")
         {
             MySql.Data.MySqlClient.MySqlConnection.ClearAllPools();
             keyFilter = Server.Configuration.Filters.Select(f => f.Instance).OfType<ApiKeyAuthenticationAttribute>().Single();
             previousKeyService = KeyServiceField.GetValue(keyFilter);
+            Server.Configuration.DependencyResolver.GetService(typeof(IAuditCleanupService));
+            scheduler.PauseAll().Wait();
+            while (scheduler.GetCurrentlyExecutingJobs().Result.Count > 0)
+            {
+                Thread.Sleep(100);
+            }
             ConnectionSQLModel.DBSystem = Constants.DBSystemName.MySQL;
             try
             {
@@ -52,6 +64,7 @@ namespace WelveRio.Tests
             KeyServiceField.SetValue(keyFilter, previousKeyService);
             scope?.Dispose();
             ConnectionSQLModel.DBSystem = previousSystem;
+            scheduler.ResumeAll().Wait();
         }
     }
 
