@@ -81,8 +81,9 @@ namespace PELRIMEXUtility.Tests
         [Fact]
         public void AfterRestoreDatabasesRedefinesTheRoutinesAndPointsWebConfigAtTheControlFolder()
         {
+            // The key as the installer's web package spells it, beside the site's other settings.
             File.WriteAllText(Path.Combine(UtilityEnvironment.SiteFolder, "Web.config"),
-                "<?xml version=\"1.0\" encoding=\"utf-8\"?>\n<configuration>\n  <appSettings>\n    <add key=\"PelrimexControlFolder\" value=\"C:/PELRIMEX/PELRIMEXControl/Certificate\" />\n  </appSettings>\n</configuration>\n");
+                "<?xml version=\"1.0\" encoding=\"utf-8\"?>\n<configuration>\n  <appSettings>\n    <add key=\"owin:AppStartup\" value=\"WelveRio.Startup, WelveRio\" />\n    <add key=\"PELRIMEXControlFolder\" />\n  </appSettings>\n</configuration>\n");
             UtilityEnvironment.ExecuteMySql(
                 "CREATE DATABASE IF NOT EXISTS EQQuery;" +
                 "CREATE USER IF NOT EXISTS 'PELRIMEXLogin'@'localhost' IDENTIFIED BY 'Restored#Login1';" +
@@ -94,7 +95,9 @@ namespace PELRIMEXUtility.Tests
             Assert.Equal(new[] { "Processing finished." }, messages);
             Assert.Equal("PELRIMEXLogin@%", UtilityEnvironment.QueryMySql("SELECT definer FROM information_schema.routines WHERE routine_schema = 'eqquery' AND routine_name = 'pQQUtilityTestRestored'"));
             Assert.Equal(0L, Convert.ToInt64(UtilityEnvironment.QueryMySql("SELECT COUNT(*) FROM mysql.user WHERE User = 'PELRIMEXLogin' AND Host <> '%'")));
-            Assert.Contains($"value=\"{UtilityEnvironment.ControlFolder}/PELRIMEXControl/Certificate\"", File.ReadAllText(Path.Combine(UtilityEnvironment.SiteFolder, "Web.config")));
+            string webConfig = File.ReadAllText(Path.Combine(UtilityEnvironment.SiteFolder, "Web.config"));
+            Assert.Contains($"<add key=\"PELRIMEXControlFolder\" value=\"{UtilityEnvironment.ControlFolder}/PELRIMEXControl/Certificate\" />", webConfig);
+            Assert.Contains("<add key=\"owin:AppStartup\" value=\"WelveRio.Startup, WelveRio\" />", webConfig);
             UtilityEnvironment.ExecuteMySql("DROP PROCEDURE eqquery.pQQUtilityTestRestored;");
         }
 

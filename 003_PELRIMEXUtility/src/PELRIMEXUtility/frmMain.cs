@@ -583,15 +583,18 @@ namespace PELRIMEXUtility
             // The appSettings key "PelrimexControlFolder" takes precedence. The applicationSettings
             // entry "PELRIMEXControlFolder" is only looked at when that key is absent, and the two
             // names differ in case.
-            if (webConfig.AppSettings.Settings["PelrimexControlFolder"] != null)
+            // Keys are matched without regard to case, as the .NET Framework's appSettings collection
+            // does (Mono's matches case).
+            string controlFolderKey = webConfig.AppSettings.Settings.AllKeys.FirstOrDefault(k => string.Equals(k, "PelrimexControlFolder", StringComparison.OrdinalIgnoreCase)) ?? "PelrimexControlFolder";
+            if (webConfig.AppSettings.Settings[controlFolderKey] != null)
             {
                 if (lastWackSlashIndex == pelrimexControlFolder.Length - 1)
                 {
-                    webConfig.AppSettings.Settings["PelrimexControlFolder"].Value = $@"{pelrimexControlFolder.Replace(@"\", @"/")}PELRIMEXControl/Certificate";
+                    webConfig.AppSettings.Settings[controlFolderKey].Value = $@"{pelrimexControlFolder.Replace(@"\", @"/")}PELRIMEXControl/Certificate";
                 }
                 else
                 {
-                    webConfig.AppSettings.Settings["PelrimexControlFolder"].Value = $@"{pelrimexControlFolder.Replace(@"\", @"/")}/PELRIMEXControl/Certificate";
+                    webConfig.AppSettings.Settings[controlFolderKey].Value = $@"{pelrimexControlFolder.Replace(@"\", @"/")}/PELRIMEXControl/Certificate";
                 }
             }
             else
