@@ -39,12 +39,11 @@ namespace WelveRio.Models.ModelContexts.SQLServerContext
         [ForeignKey("AspNetUserId")]
         public virtual tQQAspNetUser tQQAspNetUser { get; set; }
 
-        // Used by the account code (user creation, the change-password log row); the security option
-        // table has no such columns, so they are not mapped (as on the MySQL entity).
-        [NotMapped]
+        // Read by Account/CreateSecurityUser's queries, so columns of the table (as on the MySQL entity).
         public bool? RequireActivation { get; set; }
-        [NotMapped]
         public bool? EnableLDAP { get; set; }
+
+        // Used by the account code (the change-password log row); the table has no such columns.
         [NotMapped]
         public string ActionType { get; set; }
         [NotMapped]

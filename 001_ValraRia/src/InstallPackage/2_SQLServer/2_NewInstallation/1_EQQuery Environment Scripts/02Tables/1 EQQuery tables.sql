@@ -392,6 +392,8 @@ CREATE TABLE dbo.[tQQSecurityOption] (
     [RequireNonLetterOrDigit] BIT NULL,
     [RequestChangePassword] BIT NULL,
     [PasswordCreatedDate] DATETIME NULL,
+    [RequireActivation] BIT NULL,
+    [EnableLDAP] BIT NULL,
     CONSTRAINT [PK_tQQSecurityOption] PRIMARY KEY ([Id])
 );
 GO
