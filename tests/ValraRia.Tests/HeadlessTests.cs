@@ -81,6 +81,8 @@ namespace ValraRia.Tests
             MySqlAdminPassword = TestEnvironment.Get("PELRIMEX_MY_PASSWORD"),
             MySqlPelrimexLoginPassword = "Login#Pass1",
             MySqlDemoOnly = true,
+            PelrimexAdminEmail = "administrator@pelrimex.test",
+            PelrimexAdminPassword = "Admin#Pass1",
             PelrimexControlFolder = Path.Combine(Path.GetTempPath(), "valraria-tests", "my-control"),
             Version = version,
             SiteName = "PELRIMEX_MyTest",
@@ -136,6 +138,10 @@ namespace ValraRia.Tests
             TestEnvironment.Prepare();
             Succeeds(MariaDB("install"));
             Assert.Contains("MySQLEQQueryEntities", File.ReadAllText(Path.Combine(MariaDB("install").WebRootFolder, "Web.config")));
+            // The administrator takes the e-mail and password given to the install (an Identity v2 hash).
+            Assert.Equal("administrator@pelrimex.test", MariaDBScalar("SELECT Email FROM eqquery.tqqaspnetusers WHERE UserName = 'admin'"));
+            byte[] hash = Convert.FromBase64String((string)MariaDBScalar("SELECT PasswordHash FROM eqquery.tqqaspnetusers WHERE UserName = 'admin'"));
+            Assert.True(hash.Length == 49 && hash[0] == 0);
             using (var iis = new ServerManager())
                 Assert.NotNull(iis.Sites["PELRIMEX_MyTest"]);
 

@@ -1,11 +1,15 @@
 using System;
 using System.Collections.Generic;
 using System.Configuration;
+using System.Data;
+using System.Data.Common;
+using System.Data.SqlClient;
 using System.IO;
 using System.Linq;
 using System.Security.AccessControl;
 using System.Xml.Linq;
 using Microsoft.Win32;
+using MySql.Data.MySqlClient;
 using Npgsql;
 using ValraRia.DataAccess;
 using ValraRia.Headless;
@@ -163,7 +167,7 @@ namespace ValraRia.Enginee
                     databasesDone = InstallSQLServer(models.sQLServerModel, version);
                     break;
             }
-            if (!databasesDone)
+            if (!databasesDone || !SetAdministrator(models))
                 return false;
 
             CopyControlFolder();
@@ -256,6 +260,71 @@ namespace ValraRia.Enginee
             installer.UpdateInstalledVersion(da, version);
             installer.UpdateControlFolderPath(da, model);
             return true;
+        }
+
+        /// <summary>
+        /// The administrator the install scripts seed (user name admin) takes the e-mail and password
+        /// given to the wizard or the headless file; an empty value keeps the seeded one. The password
+        /// is stored as ASP.NET Identity hashes it (PBKDF2 with HMAC-SHA1, the v2 layout the back end reads).
+        /// </summary>
+        private bool SetAdministrator(ValraRiaModels models)
+        {
+            if (string.IsNullOrEmpty(_config.PelrimexAdminEmail) && string.IsNullOrEmpty(_config.PelrimexAdminPassword))
+                return true;
+            Info("Setting the PELRIMEX administrator...");
+            DbConnection connection;
+            string sql;
+            switch (DbType)
+            {
+                case Constants.DBSystemName.PostgreSQL:
+                    connection = new NpgsqlConnection(PostgresConnection(models.postgreModel, Constants.Eqquery));
+                    sql = "UPDATE public.\"tQQAspNetUser\" SET \"Email\" = COALESCE(@email, \"Email\"), \"PasswordHash\" = COALESCE(@hash, \"PasswordHash\") WHERE \"UserName\" = 'admin'";
+                    break;
+                case Constants.DBSystemName.MySQL:
+                    var my = models.mySQLModel;
+                    connection = new MySqlConnection(Helper.GetMySQLConnectionString(my.txtMySQLHostName, my.txtMySQLPort, Constants.Eqquery, my.txtMySQLUserName, my.txtMySQLPass));
+                    sql = "UPDATE tqqaspnetusers SET Email = COALESCE(@email, Email), PasswordHash = COALESCE(@hash, PasswordHash) WHERE UserName = 'admin'";
+                    break;
+                default:
+                    var sqlServer = models.sQLServerModel;
+                    connection = new SqlConnection(Helper.GetConnectionString(sqlServer.txtSQLServer, Constants.Eqquery, sqlServer.txtSQLServerAdmin, sqlServer.txtPasswordSQLServerAdmin, 60));
+                    sql = "UPDATE dbo.tQQAspNetUsers SET Email = COALESCE(@email, Email), PasswordHash = COALESCE(@hash, PasswordHash) WHERE UserName = 'admin'";
+                    break;
+            }
+            try
+            {
+                using (connection)
+                using (DbCommand command = connection.CreateCommand())
+                {
+                    command.CommandText = sql;
+                    foreach (var value in new[] { ("@email", _config.PelrimexAdminEmail), ("@hash", string.IsNullOrEmpty(_config.PelrimexAdminPassword) ? null : HashPassword(_config.PelrimexAdminPassword)) })
+                    {
+                        DbParameter parameter = command.CreateParameter();
+                        parameter.ParameterName = value.Item1;
+                        parameter.DbType = System.Data.DbType.String;
+                        parameter.Value = string.IsNullOrEmpty(value.Item2) ? (object)DBNull.Value : value.Item2;
+                        command.Parameters.Add(parameter);
+                    }
+                    connection.Open();
+                    command.ExecuteNonQuery();
+                }
+                return true;
+            }
+            catch (DbException ex)
+            {
+                return Fail("Setting the PELRIMEX administrator failed: " + ex.Message);
+            }
+        }
+
+        private static string HashPassword(string password)
+        {
+            using (var pbkdf2 = new System.Security.Cryptography.Rfc2898DeriveBytes(password, 16, 1000))
+            {
+                byte[] hash = new byte[49];
+                Buffer.BlockCopy(pbkdf2.Salt, 0, hash, 1, 16);
+                Buffer.BlockCopy(pbkdf2.GetBytes(32), 0, hash, 17, 32);
+                return Convert.ToBase64String(hash);
+            }
         }
 
         private SQLServerDataAccess SQLServerAdmin(ValraRiaSQLServerModel model)
