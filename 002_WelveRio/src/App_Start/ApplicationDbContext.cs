@@ -1,6 +1,9 @@
+using System.Configuration;
+using System.Data.Common;
 using System.Data.Entity;
 using WelveRio.Helpers;
 using WelveRio.Models.ModelContexts.Identity;
+using WelveRio.Models.ModelContexts.MySQLContext;
 
 namespace WelveRio
 {
@@ -19,7 +22,7 @@ namespace WelveRio
         }
 
         public ApplicationDbContext()
-            : base(ConnectionName())
+            : base(Connection(), true)
         {
         }
 
@@ -67,17 +70,19 @@ namespace WelveRio
                 .Ignore(ur => ur.tQQAspNetUser);
         }
 
-        private static string ConnectionName()
+        /// <summary>The connection to the system database in use (ConnectionSQLModel.DBSystem).</summary>
+        internal static DbConnection Connection()
         {
-            switch (ConnectionSQLModel.DBSystem)
+            // The MySQL connection string may come in the installer's Entity Framework form.
+            if (ConnectionSQLModel.DBSystem == Constants.DBSystemName.MySQL)
             {
-                case Constants.DBSystemName.PostgreSQL:
-                    return "name=PostgreSQLEQQueryEntities";
-                case Constants.DBSystemName.MySQL:
-                    return "name=MySQLEQQueryEntities";
-                default:
-                    return "name=SQLServerEQQueryEntities";
+                return MySQLEQQueryEntities.OpenConnection();
             }
+            ConnectionStringSettings setting = ConfigurationManager.ConnectionStrings[
+                ConnectionSQLModel.DBSystem == Constants.DBSystemName.PostgreSQL ? "PostgreSQLEQQueryEntities" : "SQLServerEQQueryEntities"];
+            DbConnection connection = DbProviderFactories.GetFactory(setting.ProviderName).CreateConnection();
+            connection.ConnectionString = setting.ConnectionString;
+            return connection;
         }
     }
 }

@@ -47,7 +47,7 @@ namespace WelveRio.Helpers
             }
 
             public ApplicationUserDbContext()
-                : base(ConnectionName())
+                : base(ApplicationDbContext.Connection(), true)
             {
             }
 
@@ -74,19 +74,6 @@ namespace WelveRio.Helpers
                     .Ignore(u => u.IsLDAPUser).Ignore(u => u.SendTowFactorMessage);
                 modelBuilder.Ignore<IdentityRole>();
                 modelBuilder.Ignore<IdentityUserRole>();
-            }
-
-            private static string ConnectionName()
-            {
-                switch (ConnectionSQLModel.DBSystem)
-                {
-                    case Constants.DBSystemName.PostgreSQL:
-                        return "name=PostgreSQLEQQueryEntities";
-                    case Constants.DBSystemName.MySQL:
-                        return "name=MySQLEQQueryEntities";
-                    default:
-                        return "name=SQLServerEQQueryEntities";
-                }
             }
         }
     }

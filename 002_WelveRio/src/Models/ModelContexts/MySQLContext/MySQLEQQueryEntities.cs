@@ -18,8 +18,22 @@ namespace WelveRio.Models.ModelContexts.MySQLContext
         }
 
         public MySQLEQQueryEntities()
-            : base("name=MySQLEQQueryEntities")
+            : base(OpenConnection(), true)
         {
+        }
+
+        /// <summary>
+        /// The installer writes the connection string in the Entity Framework form (metadata=...;
+        /// provider connection string='...'); this code-first context takes its store part.
+        /// </summary>
+        internal static System.Data.Common.DbConnection OpenConnection()
+        {
+            string connectionString = System.Configuration.ConfigurationManager.ConnectionStrings["MySQLEQQueryEntities"].ConnectionString;
+            if (connectionString.TrimStart().StartsWith("metadata=", StringComparison.OrdinalIgnoreCase))
+            {
+                connectionString = new System.Data.Entity.Core.EntityClient.EntityConnectionStringBuilder(connectionString).ProviderConnectionString;
+            }
+            return new MySql.Data.MySqlClient.MySqlConnection(connectionString);
         }
 
         protected override void OnModelCreating(DbModelBuilder modelBuilder)
