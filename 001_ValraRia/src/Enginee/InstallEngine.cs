@@ -464,6 +464,13 @@ namespace ValraRia.Enginee
             KeyValueConfigurationCollection appSettings = configuration.AppSettings.Settings;
             appSettings.Remove(Constants.SystemDatabaseServerType);
             appSettings.Add(Constants.SystemDatabaseServerType, dbType.ToString());
+            if (dbType == Constants.DBSystemName.MSSQL)
+            {
+                // The back end's SQL Server repositories read the exported signing certificate from
+                // <PELRIMEXControlFolder>\Certificate, the folder ReExportSQLServerCertificate writes.
+                appSettings.Remove(Constants.PELRIMEXControlFolderNameNew);
+                appSettings.Add(Constants.PELRIMEXControlFolderNameNew, Path.Combine(Helper.NormalizePelrimexRootFolder(models.sQLServerModel.txtPELRIMEXControlFolder), Helper.GetSetting(Constants.DestinationPELRIMEXControlFolderName)));
+            }
             configuration.Save(ConfigurationSaveMode.Modified);
 
             // PostgreSQL and SQL Server: the installer's own ChangeConnectionString writes the
