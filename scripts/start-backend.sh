@@ -9,6 +9,8 @@
 # It returns once GET /api/v1/Database/GetDatabases answers. Logs and pids are in $PELRIMEX_RUN_DIR.
 #
 # Usage: scripts/start-backend.sh [postgres|mariadb]     scripts/start-backend.sh stop
+#        scripts/start-backend.sh site <folder>   serves a site the installer deployed, with the Web.config it wrote
+#                                                 (steps 1 and 2 are the installer's then)
 set -eu
 
 ROOT="$(cd "$(dirname "$0")/.." && pwd)"
@@ -41,7 +43,8 @@ case "$WHICH" in
     stop) stop; exit 0 ;;
     postgres|postgresql) WHICH=postgres; DBSYSTEM=PostgreSQL ;;
     mariadb|mysql) WHICH=mariadb; DBSYSTEM=MySQL ;;
-    *) echo "usage: $0 [postgres|mariadb|stop]" >&2; exit 2 ;;
+    site) [ -d "${2:-}" ] || { echo "usage: $0 site <installed site folder>" >&2; exit 2; }; SITE="$(cd "$2" && pwd)"; DBSYSTEM="installed site" ;;
+    *) echo "usage: $0 [postgres|mariadb|stop|site <folder>]" >&2; exit 2 ;;
 esac
 
 missing=""
@@ -49,6 +52,7 @@ command -v fastcgi-mono-server4 >/dev/null 2>&1 || missing="$missing mono-fastcg
 command -v nginx >/dev/null 2>&1 || missing="$missing nginx-light"
 if [ -n "$missing" ]; then apt-get update && apt-get install -y $missing; fi
 
+if [ "$WHICH" != site ]; then
 # 1. Database and schema.
 "$ROOT/scripts/start-databases.sh" "$WHICH" >/dev/null
 . "$DB_DIR/env"
@@ -73,6 +77,7 @@ sed -i \
     -e "s|\(<add name=\"PostgreSQLEQQueryEntities\" connectionString=\"\)[^\"]*\"|\1$(sed_escape "$pg_cs")\"|" \
     -e "s|\(<add name=\"MySQLEQQueryEntities\" connectionString=\"\)[^\"]*\"|\1$(sed_escape "$my_cs")\"|" \
     "$SITE/Web.config"
+fi
 
 # 3. fastcgi-mono-server4 behind nginx.
 stop >/dev/null

@@ -2,6 +2,8 @@ using System;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
+using System.Net;
+using System.Net.Http;
 using Microsoft.Web.Administration;
 using MySql.Data.MySqlClient;
 using Newtonsoft.Json;
@@ -113,6 +115,7 @@ namespace ValraRia.Tests
             TestEnvironment.Prepare();
             Succeeds(PostgreSQL("install"));
             Assert.Contains("PostgreSQLEQQueryEntities", File.ReadAllText(Path.Combine(PostgreSQL("install").WebRootFolder, "Web.config")));
+            InstalledSiteAnswers(PostgreSQL("install").WebRootFolder);
             using (var iis = new ServerManager())
                 Assert.NotNull(iis.Sites["PELRIMEX_PgTest"]);
             Assert.Contains(HeadlessRunner.LoadProfilesFromRegistry(), p => p.SiteName == "PELRIMEX_PgTest");
@@ -142,6 +145,7 @@ namespace ValraRia.Tests
             Assert.Equal("administrator@pelrimex.test", MariaDBScalar("SELECT Email FROM eqquery.tqqaspnetusers WHERE UserName = 'admin'"));
             byte[] hash = Convert.FromBase64String((string)MariaDBScalar("SELECT PasswordHash FROM eqquery.tqqaspnetusers WHERE UserName = 'admin'"));
             Assert.True(hash.Length == 49 && hash[0] == 0);
+            InstalledSiteAnswers(MariaDB("install").WebRootFolder);
             using (var iis = new ServerManager())
                 Assert.NotNull(iis.Sites["PELRIMEX_MyTest"]);
 
@@ -155,6 +159,38 @@ namespace ValraRia.Tests
             Assert.DoesNotContain(HeadlessRunner.LoadProfilesFromRegistry(), p => p.SiteName == "PELRIMEX_MyTest");
             Assert.False(Directory.Exists(MariaDB("install").WebRootFolder));
             Assert.Equal(0L, Convert.ToInt64(MariaDBScalar("SELECT count(*) FROM information_schema.schemata WHERE schema_name IN ('eqquery','pelrimexdemo')")));
+        }
+
+        /// <summary>The back end served from the installed site folder, with the Web.config the install wrote, lists the databases.</summary>
+        private static void InstalledSiteAnswers(string webRootFolder)
+        {
+            string script = Path.Combine(SqlServerScriptTests.RepositoryRoot(), "scripts", "start-backend.sh");
+            RunScript(script, "site \"" + webRootFolder + "\"");
+            try
+            {
+                using (var client = new HttpClient())
+                {
+                    HttpResponseMessage response = client.GetAsync("http://127.0.0.1:8081/api/v1/Database/GetDatabases").Result;
+                    string body = response.Content.ReadAsStringAsync().Result;
+                    Assert.True(response.StatusCode == HttpStatusCode.OK, body);
+                    Assert.Contains("PELRIMEXDemo", body);
+                }
+            }
+            finally
+            {
+                RunScript(script, "stop");
+            }
+        }
+
+        private static void RunScript(string script, string arguments)
+        {
+            var start = new ProcessStartInfo("sh", "\"" + script + "\" " + arguments) { UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true };
+            using (Process process = Process.Start(start))
+            {
+                string output = process.StandardOutput.ReadToEndAsync().Result + process.StandardError.ReadToEnd();
+                process.WaitForExit();
+                Assert.True(process.ExitCode == 0, script + " " + arguments + ":\n" + output);
+            }
         }
 
         private static object PostgreSQLScalar(string database, string sql)

@@ -16,7 +16,7 @@ namespace ValraRia.Tests
     {
         private static readonly Regex GoLine = new Regex("\\r{0,1}\\nGO\\r{0,1}\\n{0,1}", RegexOptions.IgnoreCase | RegexOptions.Singleline);
 
-        private static string RepositoryRoot()
+        internal static string RepositoryRoot()
         {
             var dir = new DirectoryInfo(AppDomain.CurrentDomain.BaseDirectory);
             while (dir != null && !Directory.Exists(Path.Combine(dir.FullName, "003_PELRIMEXUtility")))
