@@ -107,6 +107,78 @@ namespace WelveRio.Tests
                     Assert.Equal(HttpStatusCode.Forbidden, licensed.StatusCode);
                     Assert.True(licensed.Headers.TryGetValues("X-License-Invalid", out IEnumerable<string> values));
                     Assert.Equal("true", values.Single(), ignoreCase: true);
+
+                    // The setting keys hold ':' (AppSettingKeys): the path reaches the action, whose licence is refused.
+                    request = new HttpRequestMessage(HttpMethod.Get, "api/v1/AppSettings/GetAppSetting/Control:ExpireTime");
+                    request.Headers.Authorization = new AuthenticationHeaderValue("Bearer", accessToken);
+                    licensed = client.SendAsync(request).Result;
+                    Assert.True(licensed.StatusCode == HttpStatusCode.Forbidden, licensed.Content.ReadAsStringAsync().Result);
+                    Assert.True(licensed.Headers.Contains("X-License-Invalid"));
+                }
+            }
+            finally
+            {
+                RunStartScript("stop");
+            }
+        }
+
+        [Theory]
+        [InlineData("mariadb")]
+        [InlineData("postgres")]
+        public void SecondFactorRemembersTheDeviceByItsCookie(string database)
+        {
+            RunStartScript(database);
+            try
+            {
+                // What Mfa/EnableMfa (licensed) does for a user with no device, and the e-mail the installer sets.
+                string name = database == "postgres" ? "PostgreSQLEQQueryEntities" : "MySQLEQQueryEntities";
+                string connectionString = System.Xml.Linq.XDocument.Load(Path.Combine(RepositoryRoot(), "002_WelveRio", "Web.config"))
+                    .Descendants("add").Single(a => (string)a.Attribute("name") == name).Attribute("connectionString").Value;
+                using (System.Data.Common.DbConnection connection = database == "postgres"
+                    ? (System.Data.Common.DbConnection)new Npgsql.NpgsqlConnection(connectionString)
+                    : new MySql.Data.MySqlClient.MySqlConnection(connectionString))
+                using (var command = connection.CreateCommand())
+                {
+                    connection.Open();
+                    command.CommandText = database == "postgres"
+                        ? "UPDATE \"tQQAspNetUser\" SET \"Email\" = @email, \"TwoFactorEnabled\" = TRUE WHERE \"UserName\" = 'admin'"
+                        : "UPDATE tQQAspNetUsers SET Email = @email, TwoFactorEnabled = TRUE WHERE UserName = 'admin'";
+                    var email = command.CreateParameter();
+                    email.ParameterName = "@email";
+                    email.Value = "admin@pelrimex.test";
+                    command.Parameters.Add(email);
+                    Assert.Equal(1, command.ExecuteNonQuery());
+                }
+
+                using (var mail = new LoginPasswordJobTests.MailListener())
+                using (var client = new HttpClient(new HttpClientHandler { UseCookies = false }) { BaseAddress = new Uri(BaseUrl), Timeout = TimeSpan.FromMinutes(2) })
+                {
+                    Func<string, HttpResponseMessage> login = cookie =>
+                    {
+                        var request = new HttpRequestMessage(HttpMethod.Post, "api/v1/Account/Login")
+                        {
+                            Content = new StringContent("{\"UserName\":\"admin\",\"Password\":\"QuickQuery@123\",\"DatabaseId\":1}", System.Text.Encoding.UTF8, "application/json")
+                        };
+                        if (cookie != null) request.Headers.Add("Cookie", cookie);
+                        return client.SendAsync(request).Result;
+                    };
+                    HttpResponseMessage first = login(null);
+                    Assert.True(first.StatusCode == HttpStatusCode.Accepted, first.Content.ReadAsStringAsync().Result);
+
+                    HttpResponseMessage verified = client.PostAsync("api/v1/Account/VerifyLoginOtp", new StringContent(
+                        "{\"UserEmail\":\"admin@pelrimex.test\",\"Otp\":\"" + mail.Code() + "\",\"RememberDevice\":true}", System.Text.Encoding.UTF8, "application/json")).Result;
+                    string verifiedBody = verified.Content.ReadAsStringAsync().Result;
+                    Assert.True(verified.StatusCode == HttpStatusCode.OK && (bool)JObject.Parse(verifiedBody)["IsSuccess"], verifiedBody);
+                    string setCookie = verified.Headers.GetValues("Set-Cookie").Single(c => c.StartsWith("PELRIMEXVerifiedDevice=", StringComparison.Ordinal));
+                    Assert.Contains("; HttpOnly", setCookie);
+                    Assert.Contains("; SameSite=Lax", setCookie);
+
+                    // The remembered device signs in with no second factor; without the cookie it is asked again.
+                    HttpResponseMessage remembered = login(setCookie.Split(';')[0]);
+                    string rememberedBody = remembered.Content.ReadAsStringAsync().Result;
+                    Assert.True(remembered.StatusCode == HttpStatusCode.OK, rememberedBody);
+                    Assert.False(string.IsNullOrEmpty((string)JObject.Parse(rememberedBody)["Token"]));
+                    Assert.Equal(HttpStatusCode.Accepted, login(null).StatusCode);
                 }
             }
             finally

@@ -275,7 +275,7 @@ namespace WelveRio.Tests
         }
 
         /// <summary>A mail server on the mail settings' 127.0.0.1:25 that keeps the messages it is given.</summary>
-        private sealed class MailListener : IDisposable
+        internal sealed class MailListener : IDisposable
         {
             private readonly TcpListener listener = new TcpListener(IPAddress.Loopback, 25);
             private readonly Queue<string> messages = new Queue<string>();

@@ -114,16 +114,10 @@ namespace WelveRio.Controllers
 
             string base64 = Convert.ToBase64String(protectedBytes);
 
-            System.Web.HttpCookie cookie = new System.Web.HttpCookie("PELRIMEXVerifiedDevice", base64)
-            {
-                HttpOnly = true,
-                Secure = System.Web.HttpContext.Current.Request.IsSecureConnection,
-                SameSite = System.Web.SameSiteMode.Lax,
-                Path = "/",
-                Expires = expires
-            };
-
-            System.Web.HttpContext.Current.Response.Cookies.Add(cookie);
+            // Set-Cookie 直接寫出（HttpOnly、Secure、Path、Expires、SameSite=Lax）：Mono 的 System.Web 沒有 HttpCookie.SameSite
+            System.Web.HttpContext.Current.Response.AppendHeader("Set-Cookie", "PELRIMEXVerifiedDevice=" + base64
+                + "; expires=" + expires.ToString("R", CultureInfo.InvariantCulture) + "; path=/"
+                + (System.Web.HttpContext.Current.Request.IsSecureConnection ? "; secure" : "") + "; HttpOnly; SameSite=Lax");
         }
 
         // Post api/v1/Account/VerifyLoginTotp
