@@ -499,7 +499,7 @@ namespace WelveRio.Helpers
 							{
 								DatabaseId = x.db.DatabaseId,
 								DatabaseName = x.db.Database,
-								Schema = null
+								Schema = string.Empty
 							}).ToList();
 
 					}

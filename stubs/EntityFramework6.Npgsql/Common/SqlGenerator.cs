@@ -168,13 +168,22 @@ namespace EF6Provider.Common
                     {
                         var join = (DbJoinExpression)e;
                         var left = FromItem(Relation(join.Left.Expression));
-                        var right = FromItem(Relation(join.Right.Expression));
+                        var right = Relation(join.Right.Expression);
+                        // A filtered right side is joined as its table, its filter added to ON: MariaDB's derived
+                        // tables cannot see the outer query's columns a correlated filter uses.
+                        var rightFilter = e.ExpressionKind != DbExpressionKind.FullOuterJoin && right.From != null && right.Where.Count > 0
+                            && right.GroupBy == null && right.OrderBy == null && right.Limit == null && right.Offset == null && !right.Distinct
+                            ? right.Where.Select(w => "(" + w + ")").ToList() : null;
+                        if (rightFilter == null)
+                            right = FromItem(right);
                         var element = new RecordShape();
                         element.Members.Add(new KeyValuePair<string, object>(join.Left.VariableName, left.Element));
                         element.Members.Add(new KeyValuePair<string, object>(join.Right.VariableName, right.Element));
                         variables[join.Left.VariableName] = left.Element;
                         variables[join.Right.VariableName] = right.Element;
                         var condition = Scalar(join.JoinCondition);
+                        if (rightFilter != null)
+                            condition = "(" + condition + " AND " + string.Join(" AND ", rightFilter) + ")";
                         variables.Remove(join.Left.VariableName);
                         variables.Remove(join.Right.VariableName);
                         var kind = e.ExpressionKind == DbExpressionKind.InnerJoin ? " INNER JOIN "
