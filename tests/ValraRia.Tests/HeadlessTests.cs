@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
+using System.Linq;
 using System.Net;
 using System.Net.Http;
 using Microsoft.Web.Administration;
@@ -105,9 +106,10 @@ namespace ValraRia.Tests
 
         /// <summary>
         /// I2-I5 on PostgreSQL through the headless command: install build 118 (databases, role,
-        /// Web.config, site, profile); upgrade to 119 runs the 3_Upgrade/5-2-119 scripts once (a
-        /// second upgrade does not run them again: their CREATE INDEX would fail); uninstall
-        /// removes the databases, the role, the site, its folder and the profile.
+        /// Web.config, site, profile; a build-118 schema has no index on ExpiresDate); upgrade
+        /// without Version takes the package's build, 119, and runs the 3_Upgrade/5-2-119 scripts
+        /// once (a second upgrade does not run them again); uninstall removes the databases, the
+        /// role, the site, its folder and the profile.
         /// </summary>
         [Fact]
         public void Headless_install_upgrade_and_uninstall_on_PostgreSQL()
@@ -120,10 +122,14 @@ namespace ValraRia.Tests
                 Assert.NotNull(iis.Sites["PELRIMEX_PgTest"]);
             Assert.Contains(HeadlessRunner.LoadProfilesFromRegistry(), p => p.SiteName == "PELRIMEX_PgTest");
 
-            Succeeds(PostgreSQL("upgrade", "5-2-119"));
+            PostgreSQLScalar("EQQuery", "DROP INDEX \"IX_tQQBackgroundJob_ExpiresDate\"");
+            Succeeds(PostgreSQL("upgrade", null));
             Assert.Equal("5-2-119", PostgreSQLScalar("EQQuery", "SELECT \"InstalledBuildLevel\" FROM public.\"tQQControl\" WHERE \"IsDefault\""));
+            Assert.Equal("5.2 Build 119", HeadlessRunner.LoadProfilesFromRegistry().Single(p => p.SiteName == "PELRIMEX_PgTest").AppVersion);
             Assert.Equal(1L, PostgreSQLScalar("EQQuery", "SELECT count(*) FROM pg_indexes WHERE indexname = 'IX_tQQBackgroundJob_ExpiresDate'"));
-            Succeeds(PostgreSQL("upgrade", "5-2-119"));
+            PostgreSQLScalar("EQQuery", "DROP INDEX \"IX_tQQBackgroundJob_ExpiresDate\"");
+            Succeeds(PostgreSQL("upgrade", null));
+            Assert.Equal(0L, PostgreSQLScalar("EQQuery", "SELECT count(*) FROM pg_indexes WHERE indexname = 'IX_tQQBackgroundJob_ExpiresDate'"));
 
             Succeeds(PostgreSQL("uninstall"));
             using (var iis = new ServerManager())
@@ -134,7 +140,7 @@ namespace ValraRia.Tests
             Assert.Equal(0L, PostgreSQLScalar("postgres", "SELECT count(*) FROM pg_roles WHERE rolname = 'PELRIMEXLogin'"));
         }
 
-        /// <summary>I2-I5 on MariaDB through the headless command: install build 118, upgrade to 119 (its script folder runs), uninstall.</summary>
+        /// <summary>I2-I5 on MariaDB through the headless command: install build 118, upgrade without Version to the package's 119 (its script folder runs), uninstall.</summary>
         [Fact]
         public void Headless_install_upgrade_and_uninstall_on_MariaDB()
         {
@@ -149,8 +155,10 @@ namespace ValraRia.Tests
             using (var iis = new ServerManager())
                 Assert.NotNull(iis.Sites["PELRIMEX_MyTest"]);
 
-            Succeeds(MariaDB("upgrade", "5-2-119"));
+            MariaDBScalar("DROP INDEX IX_tqqbackgroundjob_ExpiresDate ON eqquery.tqqbackgroundjob");
+            Succeeds(MariaDB("upgrade", null));
             Assert.Equal("5-2-119", MariaDBScalar("SELECT InstalledBuildLevel FROM EQQuery.tqqcontrol WHERE IsDefault = 1"));
+            Assert.Equal("5.2 Build 119", HeadlessRunner.LoadProfilesFromRegistry().Single(p => p.SiteName == "PELRIMEX_MyTest").AppVersion);
             Assert.Equal(1L, Convert.ToInt64(MariaDBScalar("SELECT count(*) FROM information_schema.statistics WHERE table_schema = 'eqquery' AND index_name = 'IX_tqqbackgroundjob_ExpiresDate'")));
 
             Succeeds(MariaDB("uninstall"));
@@ -193,7 +201,7 @@ namespace ValraRia.Tests
             }
         }
 
-        private static object PostgreSQLScalar(string database, string sql)
+        internal static object PostgreSQLScalar(string database, string sql)
         {
             var admin = PostgreSQL("install");
             using (var connection = new NpgsqlConnection($"Host={admin.PostgreServer};Port={admin.PostgrePort};Database={database};Username={admin.PostgreAdminUser};Password={admin.PostgreAdminPassword};Pooling=false"))

@@ -31,7 +31,10 @@ namespace ValraRia.Tests
             string control = TestEnvironment.TempFolder("wizard-control");
             string sitePath = Path.Combine(TestEnvironment.TempFolder("wizard-site"), "PELRIMEX_App");
             var messageBoxes = new List<string>();
+            string welcomeVersion = null;
             Exception failure = null;
+            // Started from its folder, as the program is: Welcome reads the package's version there.
+            Environment.CurrentDirectory = AppDomain.CurrentDomain.BaseDirectory;
             var thread = new Thread(() =>
             {
                 try
@@ -39,7 +42,7 @@ namespace ValraRia.Tests
                     var wizard = new frmWizard();
                     var user = new WizardUser(messageBoxes, new Func<bool>[]
                     {
-                        () => Click(wizard, 0, "_btnNext"),
+                        () => { welcomeVersion = Field<Label>(wizard, 0, "lblVersion").Text; return Click(wizard, 0, "_btnNext"); },
                         () => { Field<CheckBox>(wizard, 1, "chkAccept").Checked = true; return Click(wizard, 1, "_btnNext"); },
                         () => Click(wizard, 2, "_btnNext"),
                         () =>
@@ -92,7 +95,10 @@ namespace ValraRia.Tests
                 Assert.True(thread.Join(TimeSpan.FromMinutes(3)), "The wizard did not end; message boxes: " + string.Join(" | ", messageBoxes));
                 Assert.Null(failure);
                 Assert.Equal(new[] { "Installation Complete" }, messageBoxes);
-                Assert.Contains(HeadlessRunner.LoadProfilesFromRegistry(), p => p.SiteName == "PELRIMEX_WizardTest");
+                Assert.Equal("Version 5.2 Build 119", welcomeVersion);
+                // The package's build is recorded as installed.
+                Assert.Equal("5.2 Build 119", HeadlessRunner.LoadProfilesFromRegistry().Single(p => p.SiteName == "PELRIMEX_WizardTest").AppVersion);
+                Assert.Equal("5-2-119", HeadlessTests.PostgreSQLScalar("EQQuery", "SELECT \"InstalledBuildLevel\" FROM public.\"tQQControl\" WHERE \"IsDefault\""));
                 Assert.Contains("PostgreSQLEQQueryEntities", File.ReadAllText(Path.Combine(sitePath, "Web.config")));
                 using (var iis = new ServerManager())
                     Assert.Equal("*:8093:", iis.Sites["PELRIMEX_WizardTest"].Bindings.Single().BindingInformation);

@@ -710,6 +710,8 @@ CREATE TABLE tqqbackgroundjob (
     `CompletedDate`   datetime,
     `ExpiresDate`     datetime NOT NULL
 );
+-- Build 119: the expiry clean-up filters on ExpiresDate (3_Upgrade/5-2-119 adds it to older installs).
+CREATE INDEX IX_tqqbackgroundjob_ExpiresDate ON tqqbackgroundjob (`ExpiresDate`);
 
 -- Timestamp is filled by the database (the entity marks it computed).
 CREATE TABLE tqqauditlog (

@@ -624,6 +624,8 @@ CREATE TABLE public."tQQBackgroundJob" (
     "CompletedDate"   timestamp,
     "ExpiresDate"     timestamp NOT NULL
 );
+-- Build 119: the expiry clean-up filters on ExpiresDate (3_Upgrade/5-2-119 adds it to older installs).
+CREATE INDEX "IX_tQQBackgroundJob_ExpiresDate" ON public."tQQBackgroundJob" ("ExpiresDate");
 
 -- Timestamp is filled by the database (the entity marks it computed).
 CREATE TABLE public."tQQAuditLog" (
