@@ -148,19 +148,22 @@ namespace WelveRio.Tests
         {
             int category = (int)fixture.SendOk(HttpMethod.Post, "api/v1/ManageFunction/AddFunctionCategory", new { FunctionCategory = "mdbtext" })["FunctionCategoryId"];
             byte[] script = System.Text.Encoding.UTF8.GetBytes("CREATE FUNCTION mdb_greet(p_name VARCHAR(50)) RETURNS VARCHAR(100) DETERMINISTIC RETURN CONCAT('Hello ', p_name);");
-            fixture.SendOk(HttpMethod.Post, "api/v1/ManageFunction/CreateImportedFunction",
-                new { Data = script, IsGlobalFunction = false, UsingDatabaseId = 1, FunctionDescr = "greets", FunctionCategoryIds = new[] { category } });
-            fixture.SendOk(HttpMethod.Post, "api/v1/ManageFunction/CreateImportedFunction", new
+            int greet = (int)fixture.SendOk(HttpMethod.Post, "api/v1/ManageFunction/CreateImportedFunction",
+                new { Data = script, IsGlobalFunction = false, UsingDatabaseId = 1, FunctionDescr = "greets", FunctionCategoryIds = new[] { category } })["FunctionId"];
+            int twice = (int)fixture.SendOk(HttpMethod.Post, "api/v1/ManageFunction/CreateImportedFunction", new
             {
                 Data = System.Text.Encoding.UTF8.GetBytes("CREATE FUNCTION mdb_twice(p_value INT) RETURNS INT DETERMINISTIC RETURN p_value * 2;"),
                 IsGlobalFunction = true, FunctionCategoryIds = new int[0]
-            });
+            })["FunctionId"];
 
             string filters = Uri.EscapeDataString("{\"FieldName\":\"FunctionCategory\",\"FilterValue\":\"mdbtext\"}");
             JToken listed = fixture.SendOk(HttpMethod.Get, "api/v1/ManageFunction/GetBuiltInFunctions?Filters=" + filters)["Data"].Single();
             Assert.Equal("mdb_greet_PELRIMEXDemo", (string)listed["FunctionName"]);
             Assert.Equal("Database", (string)listed["Scope"]);
             Assert.Equal(1, (int)listed["DatabaseId"]);
+            // The routines go with them (the licence utility's After Restore redefines what EQQuery holds).
+            fixture.SendOk(HttpMethod.Delete, $"api/v1/ManageFunction/DeleteImportedFunction/{greet}");
+            fixture.SendOk(HttpMethod.Delete, $"api/v1/ManageFunction/DeleteImportedFunction/{twice}");
         }
     }
 }
