@@ -234,7 +234,7 @@ namespace ValraRia
                                                         "BEGIN " +
                                                         "Declare @sql nvarchar (500) " +
                                                         "SET @sql = 'USE master " +
-                                                        " ALTER LOGIN PELRIMEXLogin WITH PASSWORD = ''' + @Password + ''';' " +
+                                                        " ALTER LOGIN PELRIMEXLogin WITH PASSWORD = ''' + REPLACE(@Password, '''', '''''') + ''';' " +
                                                         "EXEC (@sql) " +
                                                         "IF EXISTS (SELECT name FROM master.sys.databases WHERE name = N'EQQuery') " +
                                                         "BEGIN " +
