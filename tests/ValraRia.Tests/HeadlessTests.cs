@@ -82,7 +82,8 @@ namespace ValraRia.Tests
             MySqlPort = int.Parse(TestEnvironment.Get("PELRIMEX_MY_PORT")),
             MySqlAdminUser = TestEnvironment.Get("PELRIMEX_MY_USER"),
             MySqlAdminPassword = TestEnvironment.Get("PELRIMEX_MY_PASSWORD"),
-            MySqlPelrimexLoginPassword = "Login#Pass1",
+            // A backslash is an escape in MariaDB's quoted text: the login must still get this password.
+            MySqlPelrimexLoginPassword = @"Login\Pass#1",
             MySqlDemoOnly = true,
             PelrimexAdminEmail = "administrator@pelrimex.test",
             PelrimexAdminPassword = "Admin#Pass1",

@@ -86,7 +86,7 @@ namespace ValraRia.DataAccess
         public bool CreateUser(string password, string clientDbName)
         {
             // Single quotes are doubled so the password stays inside its quoted literal.
-            string safePassword = password?.Replace("'", "''");
+            string safePassword = password?.Replace("\\", "\\\\").Replace("'", "''");
             // Backticks in the name are doubled and the name is wrapped in backticks, so "a`b"
             // becomes `a``b`.
             string safeDbName = "`" + clientDbName?.Replace("`", "``") + "`";
@@ -143,8 +143,8 @@ namespace ValraRia.DataAccess
         /// </summary>
         public bool SaveAppSetting(string key, string value)
         {
-            string safeKey = key.Replace("'", "''");
-            string safeValue = value.Replace("'", "''");
+            string safeKey = key.Replace("\\", "\\\\").Replace("'", "''");
+            string safeValue = value.Replace("\\", "\\\\").Replace("'", "''");
             // ON DUPLICATE KEY makes a repeated key overwrite its value instead of failing.
             string query = "INSERT INTO EQQuery.tqqappsettings (SettingKey, SettingValue) VALUES ('" + safeKey + "', '" + safeValue + "') " +
                             "ON DUPLICATE KEY UPDATE SettingValue = VALUES(SettingValue);";
@@ -206,8 +206,12 @@ namespace ValraRia.DataAccess
                             // The definition is read before the drop; once the routine is dropped,
                             // it cannot be read back.
                             string createProcedureStatement = createRow["Create Procedure"].ToString();
-                            //replace double quote with backtick
-                            createProcedureStatement = createProcedureStatement.Replace("\"", "`");
+                            string originalStatement = createProcedureStatement;
+                            //replace double quote with backtick when the routine was saved with ANSI_QUOTES
+                            if(createRow["sql_mode"].ToString().Contains("ANSI_QUOTES"))
+                            {
+                                createProcedureStatement = createProcedureStatement.Replace("\"", "`");
+                            }
                             //replace definer with new login name
                             createProcedureStatement = createProcedureStatement.Replace(routineDefiner, "`PELRIMEXLogin`@`%`");
                             // DELIMITER lets semicolons inside the routine body pass through, so
@@ -216,7 +220,10 @@ namespace ValraRia.DataAccess
                             //execute drop statement
                             connector.ExecuteNonQuery(dropProcedure, null, true);
                             //create procedure again
-                            connector.ExecuteScriptFile(createProcedureStatement);
+                            if(!connector.ExecuteScriptFile(createProcedureStatement))
+                            {
+                                connector.ExecuteScriptFile("USE eqquery;\r\n DELIMITER $$\r\n" + originalStatement + "$$\r\nDELIMITER ;");
+                            }
                         }
                     }
                 }
