@@ -310,6 +310,13 @@ namespace ValraRia.DataAccess
                 else
                     throw;
             }
+            finally
+            {
+                if ((connection != null) && (connection.State != ConnectionState.Closed))
+                {
+                    CloseConnection();
+                }
+            }
             return result;
         }
     }
