@@ -164,7 +164,7 @@ namespace ValraRia.DataAccess
 
             // Expiry date 30 years from today
             var expiryDate = DateTime.UtcNow.AddYears(30);
-            string expiryStr = expiryDate.ToString("yyyy-MM-dd");
+            string expiryStr = expiryDate.ToString("yyyyMMdd", System.Globalization.CultureInfo.InvariantCulture);
 
             // --- Step 1: Drop signature if exist ---
             var dropCodeSignature = @"
