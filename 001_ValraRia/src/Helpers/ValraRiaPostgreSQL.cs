@@ -316,10 +316,10 @@ namespace ValraRia.Helpers
                                     foreach (var file in files)
                                     {
                                         var script = File.ReadAllText(file);
-                                        // A failed script does not stop the loop. Only the result
-                                        // of the last file decides the return value, so an earlier
-                                        // failure can be hidden by a later success.
-                                        isSuccess = postgreSQLDa.RunScriptFile(script, connPostgreSQL);
+                                        // A failed script does not stop the loop. Any failed file
+                                        // makes the return value false, even if later files
+                                        // succeed.
+                                        isSuccess &= postgreSQLDa.RunScriptFile(script, connPostgreSQL);
                                     }
                                 }
                             }
@@ -521,9 +521,9 @@ namespace ValraRia.Helpers
 
                 // Collect client database names
                 string sql = $"SELECT \"Database\" FROM \"tQQDatabase\" WHERE \"Database\" <> 'PELRIMEXDemo';";
-                // This read connects as the model's user with the admin password stored in the
-                // installed profile, not with the password typed in the form.
-                var postgreSQLConn = Helper.GetPostgreSQLConnectionString(postgreModel.txtPostgreServer, postgreModel.txtPostgrePort, Constants.PELRIMEX.EQQuery, postgreModel.txtPostgreUser, profile.ServerAdminUserPwd);
+                // This read connects with the server and admin credentials stored in the
+                // installed profile.
+                var postgreSQLConn = Helper.GetPostgreSQLConnectionString(profile.ServerHostName, profile.Port.ToString(), Constants.PELRIMEX.EQQuery, profile.ServerAdminUser, profile.ServerAdminUserPwd);
                 List<string> databaseNames = new List<string>();
                 using (var connPostgreSQL = new NpgsqlConnection(postgreSQLConn))
                 {
