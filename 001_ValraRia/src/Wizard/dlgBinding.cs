@@ -168,9 +168,21 @@ namespace ValraRia.Wizard
       Result = candidate;
 
       // The certificate checks may rewrite Result's host or IP after the duplicate check, so the
-      // fixed binding is not checked again.
+      // fixed binding is checked again.
       if (isHttps && cert?.Value != null)
+      {
         ValidateCertBinding(cert.Value, Result);
+        if (HasBindingConflict(InstallerState.Current.SiteBindings, Result, _editIndex))
+        {
+          MessageBox.Show(
+            "An IIS binding with the same protocol, IP address, port, and host name already exists.",
+            "Validation",
+            MessageBoxButtons.OK,
+            MessageBoxIcon.Error);
+          Result = null;
+          return;
+        }
+      }
 
       DialogResult = DialogResult.OK;
       Close();
