@@ -33,7 +33,7 @@ namespace ValraRia
 
             string installPackagePath = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "InstallPackage");
 
-            Helper.AddDirectorySecurity(databasesPath, "Everyone", FileSystemRights.Read, AccessControlType.Allow);
+            Helper.AddDirectorySecurity(installPackagePath, "Everyone", FileSystemRights.Read, AccessControlType.Allow);
 
             var outer = MappingValraRiaModels();
 
@@ -339,13 +339,13 @@ namespace ValraRia
                     }
                     else {
                         UpdateLogs(new Log("Executing scripts to upgrade to the latest version: FAILED", null));
+                        return;
                     }
                 }
 
 
-                // Reached after a successful deployment in INSTALL mode. In UPGRADE mode it is
-                // also reached when the upgrade scripts return false, because that branch only
-                // logs the failure. So the installed version is written in both cases.
+                // Reached after a successful deployment in INSTALL or UPGRADE mode. A failed
+                // upgrade script run returns early, so the installed version is not written then.
                 UpdateLogs(new Log("Updating installed version...", null));
                 _installationSQLServer.UpdateInstalledVersion(_da, _latestInstalledVersion);
                 UpdateLogs(new Log("Done updating installed version.", null));
