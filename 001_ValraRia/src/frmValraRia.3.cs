@@ -28,7 +28,7 @@ namespace ValraRia
             string databasesPath = System.IO.Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Databases");
             Helper.AddDirectorySecurity(databasesPath, "Everyone", FileSystemRights.Read, AccessControlType.Allow);
             string installPackagePath = System.IO.Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "InstallPackage");
-            Helper.AddDirectorySecurity(databasesPath, "Everyone", FileSystemRights.Read, AccessControlType.Allow);
+            Helper.AddDirectorySecurity(installPackagePath, "Everyone", FileSystemRights.Read, AccessControlType.Allow);
             ValraRiaModels entries = MappingValraRiaModels();
 
             if (!_installationMySQL.ValidateMySQLDatabaseInformation(false, entries.mySQLModel))
@@ -215,10 +215,10 @@ namespace ValraRia
                     }
                     else
                     {
-                        // An upgrade script failure is only logged. Execution continues, so the
-                        // user, installed version and client data are still written as if the
-                        // upgrade succeeded.
+                        // An upgrade script failure is logged and the run stops, so the user,
+                        // installed version and client data are not written.
                         UpdateLogs(new Log("Executing scripts to upgrade to the latest version: FAILED", null));
+                        return;
                     }
                 }
 
@@ -279,7 +279,7 @@ namespace ValraRia
             string databasesPath = System.IO.Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Databases");
             Helper.AddDirectorySecurity(databasesPath, "Everyone", FileSystemRights.Read, AccessControlType.Allow);
             string installPackagePath = System.IO.Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "InstallPackage");
-            Helper.AddDirectorySecurity(databasesPath, "Everyone", FileSystemRights.Read, AccessControlType.Allow);
+            Helper.AddDirectorySecurity(installPackagePath, "Everyone", FileSystemRights.Read, AccessControlType.Allow);
 
             ValraRiaModels entries = MappingValraRiaModels();
             if (!_installationPostgreSQL.ValidatePostgreSQLDatabaseInformation(false, entries.postgreModel))
@@ -519,9 +519,9 @@ namespace ValraRia
                     }
                     else
                     {
-                        // As in the MySQL path, a failed upgrade is logged and the steps after it
-                        // still run.
+                        // As in the MySQL path, a failed upgrade is logged and the run stops.
                         UpdateLogs(new Log("Executing scripts to upgrade to the latest version: FAILED", null));
+                        return;
                     }
                 }
 
