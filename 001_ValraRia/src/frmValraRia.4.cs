@@ -508,6 +508,10 @@ namespace ValraRia
 
                 Helper.ShowMessage(Resources.I008_UninstallSuccess, Resources.Title_Common, MessageBoxButtons.OK, MessageBoxIcon.Information, this, true);
             }
+            catch (OperationCanceledException)
+            {
+                UpdateLogs(new Log("Uninstalling cancelled."));
+            }
             catch (Exception ex)
             {
                 UpdateLogs(new Log("Uninstalling failed.", LogType.Error, ex.StackTrace));
@@ -534,9 +538,9 @@ namespace ValraRia
                         Resources.Title_Common, MessageBoxButtons.YesNo, MessageBoxIcon.Warning, this, true) ==
                     DialogResult.No)
                 {
-                    // Returning here also skips the registry removal. The caller still goes on to
-                    // remove the website and the folders.
-                    return; // Cancel uninstall
+                    // Throwing here also skips the registry removal, and the caller stops before
+                    // removing the website and the folders.
+                    throw new OperationCanceledException(); // Cancel uninstall
                 }
                 connectSuccess = true;
             }
@@ -587,7 +591,7 @@ namespace ValraRia
                         Resources.Title_Common, MessageBoxButtons.YesNo, MessageBoxIcon.Warning, this, true) ==
                     DialogResult.No)
                 {
-                    return; // Cancel uninstall
+                    throw new OperationCanceledException(); // Cancel uninstall
                 }
                 connectSuccess = true;
             }
@@ -597,9 +601,9 @@ namespace ValraRia
                 // Create the _mysqlDa if not existing
                 if (_mysqlDa == null)
                 {
-                    // The host, port and credentials come from the form's text boxes, not from the
-                    // profile. An existing _mysqlDa is reused as it is.
-                    string connString =  Helper.GetMySQLConnectionString(txtMySQLHostName.Text, txtMySQLPort.Text, "sys", txtMySQLUserName.Text, txtMySQLPass.Text);
+                    // The host, port and credentials come from the profile. An existing _mysqlDa
+                    // is reused as it is.
+                    string connString =  Helper.GetMySQLConnectionString(profile.ServerHostName, profile.Port.ToString(), "sys", profile.ServerAdminUser, profile.ServerAdminUserPwd);
                     _mysqlDa = new MySQLDataAccess(connString, this, true);
                 }
 
@@ -634,17 +638,17 @@ namespace ValraRia
                         Resources.Title_Common, MessageBoxButtons.YesNo, MessageBoxIcon.Warning, this, true) ==
                     DialogResult.No)
                 {
-                    return; // Cancel uninstall
+                    throw new OperationCanceledException(); // Cancel uninstall
                 }
                 connectSuccess = true;
             }
 
             if (!connectSuccess)
             {
-                // The host, port and user are read from the form's text boxes, while the password
-                // comes from the profile. An existing _postgreSQLDa keeps its own connection, and
-                // only connectionString is passed on to the scripts.
-                string connectionString = Helper.GetPostgreSQLConnectionString(txtPostgreServer.Text, txtPostgrePort.Text, "postgres", txtPostgreUser.Text, profile.ServerAdminUserPwd);
+                // The host, port, user and password come from the profile. An existing
+                // _postgreSQLDa keeps its own connection, and only connectionString is passed on
+                // to the scripts.
+                string connectionString = Helper.GetPostgreSQLConnectionString(profile.ServerHostName, profile.Port.ToString(), "postgres", profile.ServerAdminUser, profile.ServerAdminUserPwd);
                 // Create the _postgreSQLDa if not existing
                 if (_postgreSQLDa == null)
                 {
