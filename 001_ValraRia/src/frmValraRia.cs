@@ -44,6 +44,7 @@ namespace ValraRia
         private SQLServerDataAccess _da;
         private MySQLDataAccess _mysqlDa;
         private PostgreSQLDataAccess _postgreSQLDa;
+        private string _daConString;
 
         private bool _isPELRIMEXDemoInstalledOK = false;
         private string _latestInstalledVersion = string.Empty;
@@ -404,11 +405,12 @@ namespace ValraRia
 
             string conString = Helper.GetConnectionString(hostName, databaseName, userName, password);
 
-            // The data access object is created on the first load only. Later calls reuse it
-            // rather than building a new one from the connection string.
-            if (_da == null)
+            // The data access object is created on the first load and whenever the connection
+            // string changes. Otherwise later calls reuse it.
+            if (_da == null || _daConString != conString)
             {
                 _da = new SQLServerDataAccess(conString, this, true);
+                _daConString = conString;
             }
 
             var allControls = MappingValraRiaModels();
@@ -473,8 +475,8 @@ namespace ValraRia
 
         private void txtSQLServer_TextChanged(object sender, EventArgs e)
         {
-            // Select(0, 0) collapses any text selection and moves the caret to the start.
-            txtSQLServer.Select(0, 0);
+            // Collapses any text selection and leaves the caret where it is.
+            txtSQLServer.Select(txtSQLServer.SelectionStart, 0);
             // The && checks stop at the first false one, so the connection test only runs once the
             // server, admin and password fields are all filled. The list is never loaded while the
             // demo is checked.
