@@ -183,6 +183,7 @@ namespace WelveRio.Controllers
                             // Identity lockout, and the e-mail starts unconfirmed.
                             var user = new ApplicationUser()
                             {
+                                Id = model.UserId,
                                 UserName = model.UserName,
                                 Email = model.Email,
                                 PhoneNumber = model.PhoneNumber,
@@ -202,8 +203,8 @@ namespace WelveRio.Controllers
                             // The identity user is saved here, on its own, before anything goes
                             // through _context. A later failure (such as the missing Security
                             // Setting exception) leaves this user in place without the role rows.
-                            // Those rows are keyed by model.UserId, not by the id the identity
-                            // store gives user.
+                            // Those rows are keyed by model.UserId, which is also the id given to
+                            // user.
                             IdentityResult adminuser = await ApplicationManager.UserManager.CreateAsync(user, model.Password);
 
                             if (adminuser.Succeeded == false)
@@ -444,7 +445,7 @@ namespace WelveRio.Controllers
                                         TriggerNotificationNewUser = false,
                                         TriggerNotificationMaxNotificationReached = false,
                                         TriggerNotificationPersonalDBExceedMax = false,
-                                        GUID = new Guid(guidGenerated),
+                                        GUID = string.IsNullOrEmpty(guidGenerated) ? Guid.NewGuid() : new Guid(guidGenerated),
                                         LastLoginNotification = DateTime.Now.AddDays(-1),
                                         ReadOnly = false,
                                         AddedToEmailCampaign = true,
@@ -754,7 +755,7 @@ namespace WelveRio.Controllers
                                         TriggerNotificationNewUser = false,
                                         TriggerNotificationMaxNotificationReached = false,
                                         TriggerNotificationPersonalDBExceedMax = false,
-                                        GUID = guidGenerated,
+                                        GUID = string.IsNullOrEmpty(guidGenerated) ? Guid.NewGuid().ToString() : guidGenerated,
                                         LastLoginNotification = DateTime.Now.AddDays(-1),
                                         ReadOnly = false,
                                         AddedToEmailCampaign = true,
