@@ -360,7 +360,7 @@ namespace WelveRio.Controllers
 
                         // The user must have an active link to the requested database, as in the
                         // SQL Server branch.
-                        var userDatabase = pelriMex.tqquserdatabases.Include("tQQDatabase").Where(s => s.UserId == user.Id && s.DatabaseId == model.DatabaseId).FirstOrDefault();
+                        var userDatabase = pelriMex.tqquserdatabases.Include("tqqdatabase").Where(s => s.UserId == user.Id && s.DatabaseId == model.DatabaseId).FirstOrDefault();
 
                         if (userDatabase == null || userDatabase.tqqdatabase.IsActive == false)
                         {
