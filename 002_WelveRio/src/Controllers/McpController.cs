@@ -195,6 +195,7 @@ function post(body) {
 
         const req = transport.request(options, function (res) {
             var buf = '';
+            res.setEncoding('utf8');
             res.on('data', function (chunk) { buf += chunk; });
             res.on('end', function () {
                 if (res.statusCode === 204 || buf.trim() === '') { resolve(null); return; }
