@@ -39,7 +39,7 @@ namespace WelveRio.Filters
                 {
                     // The challenge header is added only when the Authorization header is absent.
                     // The other 401 paths send no challenge.
-                    context.Response.Headers.Add("WWW-Authenticate", string.Format("Basic realm={0}", pelrimexRealm));
+                    context.Response.Headers.Add("WWW-Authenticate", string.Format("Basic realm=\"{0}\"", pelrimexRealm));
                 }
             }
             else
