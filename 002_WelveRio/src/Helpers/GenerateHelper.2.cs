@@ -465,7 +465,7 @@ namespace WelveRio.Helpers
                         {
                             if (item.FunctionArgs != null && item.FunctionArgs.Args.Any()) //With function
                                 constructedFromValue =
-                                    $"({functionSyntaxEnrollment} BETWEEN {item.FromValue.Replace("'", "''''")} AND {item.ToValue.Replace("'", "''''")} + '{SmallDateTimeRounding}')";
+                                    $"({functionSyntaxEnrollment} BETWEEN {item.FromValue.Replace("'", "''''")} AND {item.ToValue.Replace("'", "''''")} + ''{SmallDateTimeRounding}'')";
                             else
                                 constructedFromValue = "(" + whereClauseItem + "BETWEEN " +
                                                        item.FromValue.Replace("'", "''")
@@ -476,7 +476,7 @@ namespace WelveRio.Helpers
                         {
                             if (item.FunctionArgs != null && item.FunctionArgs.Args.Any()) //With function
                                 constructedFromValue =
-                                    $"({functionSyntaxEnrollment} BETWEEN {item.FromValue.Replace("'", "''''")} AND {item.ToValue.Replace("'", "''''")} + '{DateTimeRounding}')";
+                                    $"({functionSyntaxEnrollment} BETWEEN {item.FromValue.Replace("'", "''''")} AND {item.ToValue.Replace("'", "''''")} + ''{DateTimeRounding}'')";
                             else
                                 constructedFromValue = "(" + whereClauseItem + "BETWEEN " +
                                                        item.FromValue.Replace("'", "''")
@@ -1055,7 +1055,8 @@ namespace WelveRio.Helpers
                     var eqqtmp2 = "'+@" + midVarName + "+N'";
                     parameters.Add(eqqtmp2);
 
-                    if (item.ParamDataType.Contains("datetime"))
+                    if (item.ParamDataType.Contains("datetime") &&
+                        item.ParamTypeLabel.Equals(Utility.GetEnumDescription(ConditionType.IsLessThanOrEqualTo)))
                     {
                         if (item.ParamDataType.Equals("smalldatetime"))
                             update = update + "'+''''+CONVERT(NVARCHAR,(" + item.RealParamName +
@@ -1068,7 +1069,7 @@ namespace WelveRio.Helpers
                             update = update + "'+''''+CONVERT(NVARCHAR,(" + item.RealParamName +
                                      "+' 23:59:59.997') ,121)+''''+')'";
                     }
-                    else if (item.ParamDataType.Equals("date"))
+                    else if (item.ParamDataType.Contains("date"))
                     {
                         update = update + "'+''''+CONVERT(NVARCHAR," + item.RealParamName + " ,121)+''''+')'";
                     }
@@ -1358,9 +1359,9 @@ namespace WelveRio.Helpers
                              "\r\nWITH EXECUTE AS 'PELRIMEXUser'\r\n" +
                              "AS\r\nBEGIN\r\n" +
                              declaration2 + "\r\n" + paramAssign + "\r\nDECLARE @WhereConditionForROWNUM NVARCHAR(200)=N''\r\n" +
-                             "IF @RowIndex IS NOT NULL AND TRY_CAST(@RowIndex AS BIGINT) IS NULL\r\n    RAISERROR(N'Invalid @RowIndex parameter',16,1);\r\n"
-                             + "IF @RowSize IS NOT NULL AND TRY_CAST(@RowSize AS BIGINT) IS NULL\r\n    RAISERROR(N'Invalid @RowSize parameter',16,1);\r\n"
-                             + "IF @TotalRows IS NOT NULL AND TRY_CAST(@TotalRows AS BIGINT) IS NULL\r\n    RAISERROR(N'Invalid @TotalRows parameter',16,1);\r\n"
+                             "IF @RowIndex IS NOT NULL AND TRY_CAST(@RowIndex AS BIGINT) IS NULL\r\nBEGIN\r\n    RAISERROR(N'Invalid @RowIndex parameter',16,1);\r\n    RETURN;\r\nEND\r\n"
+                             + "IF @RowSize IS NOT NULL AND TRY_CAST(@RowSize AS BIGINT) IS NULL\r\nBEGIN\r\n    RAISERROR(N'Invalid @RowSize parameter',16,1);\r\n    RETURN;\r\nEND\r\n"
+                             + "IF @TotalRows IS NOT NULL AND TRY_CAST(@TotalRows AS BIGINT) IS NULL\r\nBEGIN\r\n    RAISERROR(N'Invalid @TotalRows parameter',16,1);\r\n    RETURN;\r\nEND\r\n"
                              + "IF @RowIndex IS NOT NULL AND @RowSize IS NOT NULL\r\nBEGIN\r\nSET @WhereConditionForROWNUM=N' WHERE [ROWNUM] > '+@RowIndex+' AND [ROWNUM] <= ('+REPLACE(@RowIndex,-1,0)+' +'+ @RowSize+')'\r\nEND\r\n"
                              + "IF @TotalRows IS NULL\r\nBEGIN\r\nSET @TotalRows=N' '\r\nEND\r\nELSE\r\nBEGIN\r\nSET @TotalRows=N'TOP '+@TotalRows \r\nEND\r\n"
                              + dynamicStatement +
@@ -1403,9 +1404,9 @@ namespace WelveRio.Helpers
                              "\r\nWITH EXECUTE AS 'PELRIMEXUser'\r\n" +
                              "AS\r\nBEGIN\r\n" + declaration2 + "\r\n" + paramAssign +
                              "\r\nDECLARE @WhereConditionForROWNUM NVARCHAR(200)=N''\r\n" +
-                             "IF @RowIndex IS NOT NULL AND TRY_CAST(@RowIndex AS BIGINT) IS NULL\r\n    RAISERROR(N'Invalid @RowIndex parameter',16,1);\r\n"
-                             + "IF @RowSize IS NOT NULL AND TRY_CAST(@RowSize AS BIGINT) IS NULL\r\n    RAISERROR(N'Invalid @RowSize parameter',16,1);\r\n"
-                             + "IF @TotalRows IS NOT NULL AND TRY_CAST(@TotalRows AS BIGINT) IS NULL\r\n    RAISERROR(N'Invalid @TotalRows parameter',16,1);\r\n"
+                             "IF @RowIndex IS NOT NULL AND TRY_CAST(@RowIndex AS BIGINT) IS NULL\r\nBEGIN\r\n    RAISERROR(N'Invalid @RowIndex parameter',16,1);\r\n    RETURN;\r\nEND\r\n"
+                             + "IF @RowSize IS NOT NULL AND TRY_CAST(@RowSize AS BIGINT) IS NULL\r\nBEGIN\r\n    RAISERROR(N'Invalid @RowSize parameter',16,1);\r\n    RETURN;\r\nEND\r\n"
+                             + "IF @TotalRows IS NOT NULL AND TRY_CAST(@TotalRows AS BIGINT) IS NULL\r\nBEGIN\r\n    RAISERROR(N'Invalid @TotalRows parameter',16,1);\r\n    RETURN;\r\nEND\r\n"
                              + "IF @RowIndex IS NOT NULL AND @RowSize IS NOT NULL\r\nBEGIN\r\nSET @WhereConditionForROWNUM=N' WHERE [ROWNUM] > '+@RowIndex+' AND [ROWNUM] <= ('+REPLACE(@RowIndex,-1,0)+' +'+ @RowSize+')'\r\nEND\r\n"
                              + "IF @TotalRows IS NULL\r\nBEGIN\r\nSET @TotalRows=N' '\r\nEND\r\nELSE\r\nBEGIN\r\nSET @TotalRows=N'TOP '+@TotalRows \r\nEND\r\n"
                              + dynamicStatement +
