@@ -157,7 +157,8 @@ namespace WelveRio.Helpers
                                 }
                                 else
                                 {
-                                    if (!string.IsNullOrEmpty(column.GroupingOption) && !column.GroupingOption.Equals(Utility.GetEnumDescription(Constants.GroupingOption.NONE)))
+                                    if (!string.IsNullOrEmpty(column.GroupingOption) && !column.GroupingOption.Equals(Utility.GetEnumDescription(Constants.GroupingOption.NONE))
+                                        && !column.GroupingOption.Equals(Utility.GetEnumDescription(Constants.GroupingOption.GROUPBY)) && !column.GroupingOption.Equals(Utility.GetEnumDescription(Constants.GroupingOption.WHERE)))
                                     {
                                         var outputSelectedColumnWithFunction = column.GroupingOption + "(" + queryModel.ObjectWrapperCharacter.LeftWrapper + outputSelectedColumn + queryModel.ObjectWrapperCharacter.RightWrapper + ") AS " + queryModel.ObjectWrapperCharacter.LeftWrapper + column.NewColumnName + queryModel.ObjectWrapperCharacter.RightWrapper;
                                         queryOutputColumns.Add(outputSelectedColumnWithFunction);
@@ -220,7 +221,8 @@ namespace WelveRio.Helpers
                             }
                             else
                             {
-                                if (!string.IsNullOrEmpty(column.GroupingOption) && !column.GroupingOption.Equals(Utility.GetEnumDescription(Constants.GroupingOption.NONE)))
+                                if (!string.IsNullOrEmpty(column.GroupingOption) && !column.GroupingOption.Equals(Utility.GetEnumDescription(Constants.GroupingOption.NONE))
+                                    && !column.GroupingOption.Equals(Utility.GetEnumDescription(Constants.GroupingOption.GROUPBY)) && !column.GroupingOption.Equals(Utility.GetEnumDescription(Constants.GroupingOption.WHERE)))
                                 {
                                     var outputSelectedColumnWithFunction = column.GroupingOption + "(" + column.Expression + ") AS " + queryModel.ObjectWrapperCharacter.LeftWrapper + column.NewColumnName + queryModel.ObjectWrapperCharacter.RightWrapper;
                                     queryOutputColumns.Add(outputSelectedColumnWithFunction);
@@ -507,7 +509,7 @@ namespace WelveRio.Helpers
                 }
                 else
                 {
-                    if (item.IsDataType.Contains("datetime"))
+                    if (!string.IsNullOrEmpty(item.IsDataType) && item.IsDataType.Contains("datetime"))
                     {
                         var modifiedFromValue = DateTime.ParseExact(item.FromValue.Trim(new char[] { '\'' }).Trim(), "MM/dd/yyyy", CultureInfo.InvariantCulture);
                         var fromVal = modifiedFromValue.ToString("yyyy-MM-dd HH:mm:ss.fff");
@@ -929,7 +931,7 @@ namespace WelveRio.Helpers
             {
                 var sortByColumnName = item.ColumnName;
                 var colAvail = queryModel.QuerySelectedColumnsList.Where(a => a.ColumnName.Equals(item.ColumnName) &&
-                    (string.IsNullOrEmpty(a.GroupingOption) || !a.GroupingOption.Equals(Constants.GroupingOption.WHERE)
+                    (string.IsNullOrEmpty(a.GroupingOption) || !a.GroupingOption.Equals(Utility.GetEnumDescription(Constants.GroupingOption.WHERE))
                     )).FirstOrDefault();
                 if (colAvail != null)
                 {
@@ -938,7 +940,7 @@ namespace WelveRio.Helpers
                         sortByColumnName = colAvail.NewColumnName;
                     }
                 }
-                var sortBrStm = queryModel.ObjectWrapperCharacter.LeftWrapper + item.ColumnName + queryModel.ObjectWrapperCharacter.RightWrapper + " " + item.SortType;
+                var sortBrStm = queryModel.ObjectWrapperCharacter.LeftWrapper + sortByColumnName + queryModel.ObjectWrapperCharacter.RightWrapper + " " + item.SortType;
                 querySortList.Add(sortBrStm);
             }
             queryParamNames.Add("RowIndex NVARCHAR(20)");
