@@ -12,8 +12,8 @@ namespace WelveRio.Helpers
             string dropQueryTemplate =
                 "/* Delete procedure {0} */ \r\n DROP PROCEDURE IF EXISTS `eqquery`.`{1}`;\r\n";
 
-            string finalDropQuery = string.Format(dropQueryTemplate, queryModel.ProcName,
-                queryModel.ProcName.Replace("'", "''"));
+            string finalDropQuery = string.Format(dropQueryTemplate, queryModel.ProcName.Replace("*/", "* /"),
+                queryModel.ProcName.Replace("`", "``"));
             return finalDropQuery;
         }
 
@@ -95,7 +95,7 @@ namespace WelveRio.Helpers
                         {
                             bool isReplace = false;
                             foreach (var item in viewModel.ViewSelectedColumnsList)
-                                if (item.Expression != null)
+                                if (item.Expression != null && !ReferenceEquals(item, col))
                                 {
                                     if (item.Expression.Contains(viewModel.ObjectWrapperCharacter.LeftWrapper +
                                                                  col.NewColumnName +
@@ -559,8 +559,8 @@ namespace WelveRio.Helpers
             string dropQueryTemplate =
                 "/* Delete view {0} */ \r\n DROP VIEW IF EXISTS \"public\".\"{1}\";\r\n";
 
-            string finalDropQuery = string.Format(dropQueryTemplate, viewModel.SQLName,
-                viewModel.SQLName.Replace("'", "''"));
+            string finalDropQuery = string.Format(dropQueryTemplate, viewModel.SQLName.Replace("*/", "* /"),
+                viewModel.SQLName.Replace("\"", "\"\""));
             return finalDropQuery;
         }
 
