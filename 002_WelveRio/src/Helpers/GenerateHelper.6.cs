@@ -54,8 +54,8 @@ namespace WelveRio.Helpers
                             {
                                 if ((v_item.IsDataType.Contains("int")) && (v_item.GroupingOption.Equals(Utility.GetEnumDescription(GroupingOption.AVG)) || v_item.GroupingOption.Equals(Utility.GetEnumDescription(GroupingOption.SUM))))
                                 {
-                                    //sum(cast(annualsalary as unsigned integer)) AS "Total",
-                                    string v_tempQuery = v_item.GroupingOption + "(CAST(" + queryModel.ObjectWrapperCharacter.LeftWrapper + v_item.ColumnName + queryModel.ObjectWrapperCharacter.RightWrapper + "  AS UNSIGNED INTEGER)) AS " + queryModel.ObjectWrapperCharacter.LeftWrapper + v_item.NewColumnName + queryModel.ObjectWrapperCharacter.RightWrapper;
+                                    //sum(cast(annualsalary as bigint)) AS "Total",
+                                    string v_tempQuery = v_item.GroupingOption + "(CAST(" + queryModel.ObjectWrapperCharacter.LeftWrapper + v_item.ColumnName + queryModel.ObjectWrapperCharacter.RightWrapper + "  AS BIGINT)) AS " + queryModel.ObjectWrapperCharacter.LeftWrapper + v_item.NewColumnName + queryModel.ObjectWrapperCharacter.RightWrapper;
                                     v_selectColumnList.Add(v_tempQuery);
                                 }
                                 else
@@ -77,7 +77,7 @@ namespace WelveRio.Helpers
                             {
                                 if ((v_item.IsDataType.Contains("int")) && (v_item.GroupingOption.Equals(Utility.GetEnumDescription(GroupingOption.AVG)) || v_item.GroupingOption.Equals(Utility.GetEnumDescription(GroupingOption.SUM))))
                                 {
-                                    string v_tempQuery = v_item.GroupingOption + "(CAST(" + queryModel.ObjectWrapperCharacter.LeftWrapper + v_item.ColumnName + queryModel.ObjectWrapperCharacter.RightWrapper + "  AS UNSIGNED INTEGER)) AS " + queryModel.ObjectWrapperCharacter.LeftWrapper + v_item.ColumnName + queryModel.ObjectWrapperCharacter.RightWrapper;
+                                    string v_tempQuery = v_item.GroupingOption + "(CAST(" + queryModel.ObjectWrapperCharacter.LeftWrapper + v_item.ColumnName + queryModel.ObjectWrapperCharacter.RightWrapper + "  AS BIGINT)) AS " + queryModel.ObjectWrapperCharacter.LeftWrapper + v_item.ColumnName + queryModel.ObjectWrapperCharacter.RightWrapper;
                                     v_selectColumnList.Add(v_tempQuery);
                                 }
                                 else
@@ -214,7 +214,7 @@ namespace WelveRio.Helpers
                                 }
                                 else
                                 {
-                                    if ((!string.IsNullOrEmpty(v_item.GroupingOption)) && (!v_item.GroupingOption.Equals(Utility.GetEnumDescription(GroupingOption.NONE))))
+                                    if ((!string.IsNullOrEmpty(v_item.GroupingOption)) && (!v_item.GroupingOption.Equals(Utility.GetEnumDescription(GroupingOption.NONE))) && (!v_item.GroupingOption.Equals(Utility.GetEnumDescription(GroupingOption.GROUPBY))))
                                     {
                                         string v_exprQueryAgg = v_item.GroupingOption + "(" + v_item.Expression + ") AS " + queryModel.ObjectWrapperCharacter.LeftWrapper + v_item.NewColumnName + queryModel.ObjectWrapperCharacter.RightWrapper;
                                         v_selectColumnList.Add(v_exprQueryAgg);
@@ -929,7 +929,7 @@ namespace WelveRio.Helpers
                     }
                 }
 
-                string v_tempAggSortBy = queryModel.ObjectWrapperCharacter.LeftWrapper + item.ColumnName + queryModel.ObjectWrapperCharacter.RightWrapper + " " + item.SortType;
+                string v_tempAggSortBy = queryModel.ObjectWrapperCharacter.LeftWrapper + tempSortBy + queryModel.ObjectWrapperCharacter.RightWrapper + " " + item.SortType;
                 v_sortsByList.Add(v_tempAggSortBy);
             }
             #endregion
