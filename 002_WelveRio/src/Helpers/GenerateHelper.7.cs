@@ -318,10 +318,13 @@ CREATE FUNCTION ""public"".""{0}""
                 logger.Debug($"Is Numeric Type: {isNumeric}");
             }
 
-            if (isNumeric)
+            // As for a query constant: surrounding quotes are dropped and a comma-separated list of
+            // numbers stays numeric; any other text is quoted below.
+            string numericText = System.Text.RegularExpressions.Regex.Replace(value, @"^'|'$", "");
+            if (isNumeric && numericText.Split(',').All(p => decimal.TryParse(p.Trim(), out _)))
             {
-                if (logger.IsDebugEnabled) logger.Debug($"Returning numeric value without quotes: {value}");
-                return value;
+                if (logger.IsDebugEnabled) logger.Debug($"Returning numeric value without quotes: {numericText}");
+                return numericText;
             }
 
             // For string types, wrap in single quotes
