@@ -28,6 +28,7 @@ namespace WelveRio.Helpers
                 {
                     if (!string.IsNullOrEmpty(sColumn.NewColumnName))
                     {
+                        var shouldRestart = false;
                         // Replace expression
                         foreach (var col in viewModel.ViewSelectedColumnsList)
                         {
@@ -37,7 +38,15 @@ namespace WelveRio.Helpers
                                 !col.Expression.Contains("." + viewModel.ObjectWrapperCharacter.LeftWrapper + sColumn.NewColumnName + viewModel.ObjectWrapperCharacter.RightWrapper)) // [TableName].[NewColumnName]
                             {
                                 col.Expression = col.Expression.Replace(viewModel.ObjectWrapperCharacter.LeftWrapper + sColumn.NewColumnName + viewModel.ObjectWrapperCharacter.RightWrapper, viewModel.ObjectWrapperCharacter.LeftWrapper + sColumn.TableAlias + "].[" + sColumn.ColumnName + viewModel.ObjectWrapperCharacter.RightWrapper);
+                                shouldRestart = true;
                             }
+                        }
+
+                        if (shouldRestart)
+                        {
+                            i = -1;
+                            selectedColumns.Clear();
+                            continue;
                         }
 
                         if (sColumn.IsDataType.Equals("text"))
@@ -72,10 +81,12 @@ namespace WelveRio.Helpers
                         if (!string.IsNullOrEmpty(sColumn.Expression))
                         {
                             var shouldRestart = false;
+                            var reintroducesAlias = sColumn.Expression.Contains(viewModel.ObjectWrapperCharacter.LeftWrapper + sColumn.NewColumnName + viewModel.ObjectWrapperCharacter.RightWrapper) &&
+                                !sColumn.Expression.Contains("." + viewModel.ObjectWrapperCharacter.LeftWrapper + sColumn.NewColumnName + viewModel.ObjectWrapperCharacter.RightWrapper);
                             // Replace expression
                             foreach (var col in viewModel.ViewSelectedColumnsList)
                             {
-                                if (col.Expression == null) continue;
+                                if (col.Expression == null || reintroducesAlias) continue;
 
                                 if (col.Expression.Contains(viewModel.ObjectWrapperCharacter.LeftWrapper + sColumn.NewColumnName + viewModel.ObjectWrapperCharacter.RightWrapper) &&
                                     !col.Expression.Contains("." + viewModel.ObjectWrapperCharacter.LeftWrapper + sColumn.NewColumnName + viewModel.ObjectWrapperCharacter.RightWrapper)) // [TableName].[NewColumnName]
