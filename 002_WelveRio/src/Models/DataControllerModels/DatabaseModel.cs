@@ -151,7 +151,8 @@ namespace WelveRio.Models.DataControllerModels
         {
             get
             {
-                string getConnStr = GetConnectionString();
+                string fullConnStr = GetConnectionString();
+                string getConnStr = GetProviderConnectionString(fullConnStr) ?? fullConnStr;
 
                 switch (ConnectionSQLModel.DBSystem)
                 {
@@ -176,7 +177,8 @@ namespace WelveRio.Models.DataControllerModels
         {
             get
             {
-                string getConnStr = GetConnectionString();
+                string fullConnStr = GetConnectionString();
+                string getConnStr = GetProviderConnectionString(fullConnStr) ?? fullConnStr;
 
                 switch (ConnectionSQLModel.DBSystem)
                 {
