@@ -909,9 +909,11 @@ namespace WelveRio.Models.Repository
                     var fromObjectName = queryToAdd.FromObjectName.Replace(checkSourceDBId.Database, checkTargetDBId.Database);
                     var statusId = queryToAdd.StatusId;
 
-                    // Looked up by ProcName alone, across all catalogs. A matching query is
-                    // overwritten and its SQLExecId reused.
-                    var targetQuery = context.tQQSQLExecs.AsNoTracking().FirstOrDefault(s => s.ProcName == procName);
+                    // Looked up by ProcName within the target catalog, never the source query
+                    // itself. A matching query is overwritten and its SQLExecId reused.
+                    var targetQuery = context.tQQSQLExecs.AsNoTracking().FirstOrDefault(s => s.ProcName == procName
+                                                                                            && s.SQLCatalog == checkTargetDBId.Database
+                                                                                            && s.SQLExecId != sourceQueryId);
 
                     using (var trans = context.Database.BeginTransaction())
 
