@@ -84,10 +84,10 @@ namespace WelveRio.Models.Repository
                             var objQuerySource = objQueryToMake.Where(a => a.SQLExecId == listQuerySource[i].SQLExecId).FirstOrDefault();
                             if (objQuerySource == null)
                             {
-                                var copiedQuery = context.tqqsqlexecs.AsNoTracking().Where(s => s.ProcName == procName).FirstOrDefault();
+                                var copiedQuery = listQueryTarget[listHashTarget.IndexOf(Utility.GenerateChecksumFromSQLQuery(listQuerySource[i].CreateSegment))];
                                 log.AppendLine($"Copying query {listQuerySource[i].ProcName} to {procName} [{i + 1}/{listQuerySource.Count()}]: SKIPPED - ALREADY EXISTS");
                                 // A skipped query maps to the id of the target query that has the
-                                // rewritten ProcName.
+                                // same CreateSegment checksum.
                                 queryMapping.Add(sourceQueryId, copiedQuery.SQLExecId);
                                 continue;
                             }
@@ -407,6 +407,10 @@ namespace WelveRio.Models.Repository
                             // Disposing the uncommitted transaction rolls back the deletions and
                             // inserts made for this query only. Earlier queries stay committed.
                             transaction.Dispose();
+                            foreach (var entry in context.ChangeTracker.Entries().ToList())
+                            {
+                                entry.State = EntityState.Detached;
+                            }
                             log.AppendLine($"Copying query {listQuerySource[i].ProcName} to {procName} [{i + 1}/{listQuerySource.Count()}]: FAILED");
                             log.AppendLine($"Error detail: {ex.Message}");
                             // A failed query maps to null, and the loop goes on with the next
