@@ -347,6 +347,8 @@ namespace WelveRio.Models.Repository
                             // Conditions are copied after columns and tables because they refer to
                             // both.
                             var listONewViewCondition = postgreSQLEQQueryEntities.tQQSQLViewConditions.AsNoTracking().Where(s => s.SQLViewId == viewIdSource).ToList();
+                            Dictionary<int, int> dicViewCondition = new Dictionary<int, int>();
+                            var listOldViewConditionIdSource = listONewViewCondition.Select(s => s.SQLViewConditionId).ToList();
                             for (int l = 0; l < listONewViewCondition.Count; l++)
                             {
                                 listONewViewCondition[l].SQLViewId = viewToAdd.SQLViewId;
@@ -367,6 +369,10 @@ namespace WelveRio.Models.Repository
 
                             postgreSQLEQQueryEntities.tQQSQLViewConditions.AddRange(listONewViewCondition);
                             postgreSQLEQQueryEntities.SaveChanges();
+                            for (int l = 0; l < listOldViewConditionIdSource.Count; l++)
+                            {
+                                dicViewCondition.Add(listOldViewConditionIdSource[l], listONewViewCondition[l].SQLViewConditionId);
+                            }
                             #endregion Insert SQL View Condition
 
                             #region Insert SQL View Join Column
@@ -425,9 +431,10 @@ namespace WelveRio.Models.Repository
                                                                  && v.SQLViewId == originalFunctionRelation.SQLViewId
                                                                  && v.SQLViewConditionId == originalFunctionRelation.SQLViewConditionId);
 
-                                        var matchingCondition = viewToAdd.tQQSQLViewConditions.FirstOrDefault(c => c.SQLViewConditionId == originalViewCondition?.SQLViewConditionId);
-
-                                        newConditionId = matchingCondition?.SQLViewConditionId;
+                                        if (originalViewCondition != null && dicViewCondition.ContainsKey(originalViewCondition.SQLViewConditionId))
+                                        {
+                                            newConditionId = dicViewCondition[originalViewCondition.SQLViewConditionId];
+                                        }
                                     }
 
                                     // Map SQLViewColumnId from old to new
@@ -441,9 +448,10 @@ namespace WelveRio.Models.Repository
                                                                  && c.SQLViewId == originalFunctionRelation.SQLViewId
                                                                  && c.SQLViewColumnId == originalFunctionRelation.SQLViewColumnId);
 
-                                        var matchingColumn = viewToAdd.tQQSQLViewColumns.FirstOrDefault(c => c.SQLViewColumnId == originalViewColumn?.SQLViewColumnId);
-
-                                        newColumnId = matchingColumn?.SQLViewColumnId;
+                                        if (originalViewColumn != null && dicViewColumn.ContainsKey(originalViewColumn.SQLViewColumnId))
+                                        {
+                                            newColumnId = dicViewColumn[originalViewColumn.SQLViewColumnId];
+                                        }
                                     }
 
                                     // Handle ArgsJson Mapping
@@ -604,6 +612,10 @@ namespace WelveRio.Models.Repository
                             // Disposing the uncommitted transaction rolls back every row written
                             // for this view, including the deletions of the old children.
                             tran.Dispose();
+                            foreach (var entry in postgreSQLEQQueryEntities.ChangeTracker.Entries().ToList())
+                            {
+                                entry.State = EntityState.Detached;
+                            }
                             log.AppendLine($"Copying view {viewToAdd.SQLName} to {viewSQLName} [{++viewIndex}/{listsourceViews.Count()}]: FAILED");
                             log.AppendLine(String.Format("Error detail: {0}", ex.Message));
                             _log.Error(String.Format("Error in copying view {0}", viewToAdd.SQLName), ex);
