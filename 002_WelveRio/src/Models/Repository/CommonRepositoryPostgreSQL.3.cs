@@ -63,9 +63,9 @@ namespace WelveRio.Models.Repository
                 IEnumerable<string> querySourceProcName = listQuerySource.Select(s => s.ProcName);
                 IEnumerable<string> queryTargetProcName = listQueryTarget.Select(s => s.ProcName);
                 // With Overwrite every source query is processed. Without it, only queries whose
-                // unrenamed ProcName is absent from the target catalog's ProcNames are processed;
+                // renamed ProcName is absent from the target catalog's ProcNames are processed;
                 // the rest are logged as skipped below.
-                List<tQQSQLExec> listQueryEffective = model.Overwrite ? listQuerySource : listQuerySource.Where(s => !queryTargetProcName.Contains(s.ProcName)).ToList();
+                List<tQQSQLExec> listQueryEffective = model.Overwrite ? listQuerySource : listQuerySource.Where(s => !queryTargetProcName.Contains(s.ProcName.Replace(checkSourceDBId.Database, checkTargetDBId.Database))).ToList();
 
                 // Counts queries to add or overwrite, not all source queries; the progress counter
                 // below runs over the whole source list.
@@ -82,19 +82,19 @@ namespace WelveRio.Models.Repository
                     string procName = listQuerySource[i].ProcName.Replace(checkSourceDBId.Database, checkTargetDBId.Database);
                     string fromObjectName = listQuerySource[i].FromObjectName.Replace(checkSourceDBId.Database, checkTargetDBId.Database);
 
-                    // Looks up the renamed ProcName in every catalog, not only the target's. A hit
+                    // Looks up the renamed ProcName in the target catalog only. A hit
                     // decides whether the clone updates that row or inserts a new one.
-                    tQQSQLExec checkExisting = dbContext.tQQSQLExecs.AsNoTracking().Where(s => s.ProcName == procName).FirstOrDefault();
+                    tQQSQLExec checkExisting = dbContext.tQQSQLExecs.AsNoTracking().Where(s => s.ProcName == procName && s.SQLCatalog == checkTargetDBId.Database).FirstOrDefault();
 
                     var trx = dbContext.Database.BeginTransaction();
                     try
                     {
-                        // Matched on the original, unrenamed ProcName, because that is the key
-                        // listQueryEffective was filtered on.
+                        // Matched on the original, unrenamed ProcName, which the entries of
+                        // listQueryEffective still carry at this point.
                         var foundQueryTarget = listQueryEffective.Where(s => s.ProcName == listQuerySource[i].ProcName).FirstOrDefault();
                         if (foundQueryTarget == null)
                         {
-                            var existingQueryTarget = dbContext.tQQSQLExecs.AsNoTracking().Where(s => s.ProcName == procName).FirstOrDefault();
+                            var existingQueryTarget = dbContext.tQQSQLExecs.AsNoTracking().Where(s => s.ProcName == procName && s.SQLCatalog == checkTargetDBId.Database).FirstOrDefault();
                             log.AppendLine(string.Format("Copying query {0} to {1} [{2}/{3}]: SKIPPED - ALREADY EXISTS",
                                 listQuerySource[i].ProcName, procName, (i + 1), listQuerySource.Count()));
                             // A skipped query still maps to the target query that has its renamed
@@ -394,9 +394,13 @@ namespace WelveRio.Models.Repository
                     catch (Exception ex)
                     {
                         // Disposing the transaction without a commit rolls back this query's
-                        // partial writes. The tracked entities stay in the shared context, though,
-                        // and can be saved by the next SaveChanges call.
+                        // partial writes. The tracked entities are detached from the shared context,
+                        // so the next SaveChanges call does not save them.
                         trx.Dispose();
+                        foreach (var entry in dbContext.ChangeTracker.Entries().ToList())
+                        {
+                            entry.State = EntityState.Detached;
+                        }
 
                         log.AppendLine(string.Format("Copying query {0} to {1} [{2}/{3}]: FAILED",
                              listQuerySource[i].ProcName, procName, (i + 1), listQuerySource.Count()));
