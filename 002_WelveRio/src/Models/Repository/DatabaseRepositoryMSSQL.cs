@@ -780,7 +780,7 @@ IF NOT EXISTS (SELECT 1 FROM sys.database_permissions perm
                     sQLServerEQQueryEntities.tQQDatabases.Add(newDatabase);
                     sQLServerEQQueryEntities.SaveChanges();
 
-                    var targetDatabase = sQLServerEQQueryEntities.tQQDatabases.FirstOrDefault(db => db.Database == model.Database);
+                    var targetDatabase = newDatabase;
 
                     //Add QQUser login and mapping so that we don't need Certificate.
                     try
