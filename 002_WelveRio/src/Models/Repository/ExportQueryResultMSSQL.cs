@@ -115,7 +115,7 @@ namespace WelveRio.Models.Repository
                 // With no worksheet configured, the sheet takes the command name and no template
                 // path is set, so any stored template is ignored.
                 twoLevelExportInfo.WorksheetToPopulate = tSQLExecData.WorksheetToPopulate ?? model.CommandName;
-                if (tSQLExecData.WorksheetToPopulate != null)
+                if (tSQLExecData.WorksheetToPopulate != null && tSQLExecData.ExcelTemplateToUse != null)
                 {
                     twoLevelExportInfo.ExcelTemplateToUse = Path.Combine(savedSQLObjectsFolderPath, tSQLExecData.ExcelTemplateToUse);
                 }
@@ -272,7 +272,7 @@ namespace WelveRio.Models.Repository
                 excelTemplateToUse = tSQLExecData.ExcelTemplateToUse;
                 excelExportInfo.SQLExecId = tSQLExecData.SQLExecId;
                 excelExportInfo.WorksheetToPopulate = tSQLExecData.WorksheetToPopulate ?? model.CommandName;
-                if (tSQLExecData.WorksheetToPopulate != null)
+                if (tSQLExecData.WorksheetToPopulate != null && tSQLExecData.ExcelTemplateToUse != null)
                 {
                     excelExportInfo.ExcelTemplateToUse = Path.Combine(savedSQLObjectsFolderPath, tSQLExecData.ExcelTemplateToUse);
                 }
