@@ -63,7 +63,7 @@ namespace WelveRio.Models.Repository
                 exportInfo.SQLExecId = sqlExec.SQLExecId;
                 exportInfo.CollectionId = sqlExec.CollectionId;
                 exportInfo.WorksheetToPopulate = sqlExec.WorksheetToPopulate ?? model.CommandName;
-                if (sqlExec.WorksheetToPopulate != null)
+                if (sqlExec.WorksheetToPopulate != null && sqlExec.ExcelTemplateToUse != null)
                 {
                     exportInfo.ExcelTemplateToUse = Path.Combine(savedSQLObjectsFolderPath, sqlExec.ExcelTemplateToUse);
                 }
@@ -202,7 +202,7 @@ namespace WelveRio.Models.Repository
                 excelTemplateToUse = sqlExec.ExcelTemplateToUse;
                 exportInfo.SQLExecId = sqlExec.SQLExecId;
                 exportInfo.WorksheetToPopulate = sqlExec.WorksheetToPopulate ?? model.CommandName;
-                if (sqlExec.WorksheetToPopulate != null)
+                if (sqlExec.WorksheetToPopulate != null && sqlExec.ExcelTemplateToUse != null)
                 {
                     exportInfo.ExcelTemplateToUse = Path.Combine(savedSQLObjectsFolderPath, sqlExec.ExcelTemplateToUse);
                 }
