@@ -1026,7 +1026,27 @@ namespace WelveRio.Models.Repository
                         cleanedScript = FormatSqlScript(cleanedScript);
 
                         _log.Info($"Executing updated function script for FunctionId {function.FunctionId} with name {finalFunctionName}. Script (sanitized): {cleanedScript}");
-                        _executor.ExecuteNonQuery(cleanedScript);
+                        try
+                        {
+                            _executor.ExecuteNonQuery(cleanedScript);
+                        }
+                        catch
+                        {
+                            // Re-create the previous definition so the stored record still points to an existing function
+                            var previousSyntax = function.tQQSQLFunctionSyntaxs.FirstOrDefault(f => f.DatabaseType == "SQLServer");
+                            if (previousSyntax != null && !string.IsNullOrWhiteSpace(previousSyntax.FunctionContent))
+                            {
+                                try
+                                {
+                                    _executor.ExecuteNonQuery(ReplaceFunctionNameInScript(previousSyntax.FunctionContent, function.FunctionName));
+                                }
+                                catch (Exception restoreEx)
+                                {
+                                    _log.Error($"Failed to re-create previous function dbo.{function.FunctionName}. Exception: {restoreEx}");
+                                }
+                            }
+                            throw;
+                        }
 
                         // Re-apply signature with certificate after DROP/CREATE (signature is lost on DROP)
                         if (!string.IsNullOrEmpty(targetSQLCatalog))
@@ -1434,9 +1454,19 @@ namespace WelveRio.Models.Repository
             
             int indentLevel = 0;
             
+            bool inLiteral = false;
             foreach (var originalLine in lines)
             {
-                var line = originalLine.Trim();
+                // Lines that continue a multi-line string literal are kept exactly as written
+                if (inLiteral)
+                {
+                    inLiteral = EndsInsideLiteral(originalLine, true);
+                    formattedLines.AppendLine(originalLine);
+                    continue;
+                }
+
+                inLiteral = EndsInsideLiteral(originalLine, false);
+                var line = inLiteral ? originalLine.TrimStart() : originalLine.Trim();
                 
                 // Skip completely empty lines
                 if (string.IsNullOrWhiteSpace(line))
@@ -1451,7 +1481,7 @@ namespace WelveRio.Models.Repository
                 if (!isCommentLine)
                 {
                     line = System.Text.RegularExpressions.Regex.Replace(line, 
-                        @"\b(CREATE|FUNCTION|RETURNS|AS|BEGIN|END|RETURN|DECLARE|SET|IF|ELSE|WHILE|SELECT|FROM|WHERE|AND|OR|JOIN|LEFT|RIGHT|INNER|OUTER|ON|GROUP|ORDER|BY|HAVING|CASE|WHEN|THEN|VARCHAR|INT|DECIMAL|DATETIME|BIT|NVARCHAR|CHAR|BIGINT|SMALLINT|TINYINT|FLOAT|REAL|MONEY|NUMERIC|DATE|TIME|UNIQUEIDENTIFIER|XML|TEXT|NTEXT)\b",
+                        @"(?<=^[^']*(?:'[^']*'[^']*)*)\b(CREATE|FUNCTION|RETURNS|AS|BEGIN|END|RETURN|DECLARE|SET|IF|ELSE|WHILE|SELECT|FROM|WHERE|AND|OR|JOIN|LEFT|RIGHT|INNER|OUTER|ON|GROUP|ORDER|BY|HAVING|CASE|WHEN|THEN|VARCHAR|INT|DECIMAL|DATETIME|BIT|NVARCHAR|CHAR|BIGINT|SMALLINT|TINYINT|FLOAT|REAL|MONEY|NUMERIC|DATE|TIME|UNIQUEIDENTIFIER|XML|TEXT|NTEXT)\b",
                         m => m.Value.ToUpper(), 
                         System.Text.RegularExpressions.RegexOptions.IgnoreCase);
                 }
@@ -1474,6 +1504,19 @@ namespace WelveRio.Models.Repository
             }
             
             return formattedLines.ToString().TrimEnd();
+        }
+
+        /// <summary>
+        /// Determine whether a line ends inside a string literal, given the state at its start
+        /// </summary>
+        private static bool EndsInsideLiteral(string line, bool inLiteral)
+        {
+            for (int i = 0; i < line.Length; i++)
+            {
+                if (!inLiteral && line[i] == '-' && i + 1 < line.Length && line[i + 1] == '-') break;
+                if (line[i] == '\'') inLiteral = !inLiteral;
+            }
+            return inLiteral;
         }
 
         /// <summary>
