@@ -167,13 +167,20 @@ namespace WelveRio.Tests
             Assert.Equal(125m, Sql(null, "SELECT public.fqq_addtax(100, 0.25)"));
             string folder = (string)Sql(null, "SELECT \"SettingValue\" FROM public.\"tQQAppSettings\" WHERE \"SettingKey\" = 'Control:SavedSQLObjectsFolderPath'");
             Assert.NotEmpty(Directory.GetFiles(folder, "fqq_addtax *.sql"));
+            // Keywords are capitalised outside quoted text only.
+            int label = (int)fixture.SendOk(HttpMethod.Post, "api/v1/ManageFunction/CreateImportedFunction",
+                new { Data = Script("fqq_label", "text", "RETURN 'rate or fee';"), IsGlobalFunction = true, FunctionCategoryIds = new int[0] })["FunctionId"];
+            Assert.Equal("rate or fee", Sql(null, "SELECT public.fqq_label(1, 1)"));
+            Assert.True((bool)fixture.SendOk(HttpMethod.Delete, $"api/v1/ManageFunction/DeleteImportedFunction/{label}")["IsSuccess"]);
 
-            // Listed with the list screen's filters: name and category.
+            // Listed with the list screen's filters: name and category, beside an overload of the same name.
+            Sql(null, "CREATE FUNCTION public.fqq_addtax(p_amount integer) RETURNS numeric LANGUAGE sql AS $$ SELECT p_amount * 1.0 $$");
             string filters = Uri.EscapeDataString("{\"FieldName\":\"FunctionName\",\"FilterValue\":\"addtax\"},{\"FieldName\":\"FunctionCategory\",\"FilterValue\":\"fin\"}");
             JToken listed = fixture.SendOk(HttpMethod.Get, "api/v1/ManageFunction/GetBuiltInFunctions?Filters=" + filters)["Data"].Single();
             Assert.Equal(id, (int)listed["FunctionId"]);
             Assert.Equal("numeric", (string)listed["ReturnType"]);
             Assert.Equal("Finance", (string)listed["Categories"][0]);
+            Sql(null, "DROP FUNCTION public.fqq_addtax(integer)");
             Assert.Contains("Finance", fixture.SendOk(HttpMethod.Get, "api/v1/ManageFunction/GetFunctionCategories").ToString());
             JToken detail = fixture.SendOk(HttpMethod.Get, $"api/v1/ManageFunction/GetDetailImportedFunction/{id}");
             Assert.Equal(new[] { "p_amount", "p_rate" }, detail["FunctionArguments"].Select(a => (string)a["ParameterName"]));

@@ -397,7 +397,7 @@ namespace WelveRio.Models.Repository
             sql = string.Format(sql, inClause);
             for (int i = 0; i < functionNames.Count; i++) parameters.Add(functionNames[i]);
             var result = _executor.ExecuteRawQuery<FunctionReturnTypeResult>(sql, parameters.ToArray());
-            var returnTypeMap = result.ToDictionary(x => x.FunctionName, x => x.ReturnType);
+            var returnTypeMap = result.GroupBy(x => x.FunctionName).ToDictionary(g => g.Key, g => g.First().ReturnType);
             foreach (var x in listData)
             {
                 if (returnTypeMap.TryGetValue(x.FunctionName, out var returnType))
@@ -541,7 +541,7 @@ namespace WelveRio.Models.Repository
                     var selectedDb = authorizedDatabases.FirstOrDefault(s => s.DatabaseId == model.UsingDatabaseId);
                     if (selectedDb == null) throw new Exception($"{Constants.Database} Id is not found or inactive.");
 
-                    var suffix = string.Format("_{0}", selectedDb.DatabaseName);
+                    var suffix = string.Format("_{0}", Regex.Replace(selectedDb.DatabaseName, @"[^\w]", "_"));
                     functionName = functionParser.result.HasQuotes ? technicalNameWithoutSchema + suffix : (technicalNameWithoutSchema + suffix).ToLower();
                     dbCatalog = selectedDb.DatabaseName;
                     dbSchema = selectedDb.Schema;
@@ -1252,10 +1252,19 @@ namespace WelveRio.Models.Repository
             var lines = formatted.Split(new[] { "\r\n", "\r", "\n" }, StringSplitOptions.None);
             var builder = new System.Text.StringBuilder();
             int indent = 0;
+            bool inLiteral = false;
 
             foreach (var rawLine in lines)
             {
-                var trimmed = rawLine.Trim();
+                if (inLiteral)
+                {
+                    builder.AppendLine(rawLine);
+                    inLiteral = EndsInsideLiteral(rawLine, true);
+                    continue;
+                }
+
+                var endsInLiteral = EndsInsideLiteral(rawLine, false);
+                var trimmed = endsInLiteral ? rawLine.TrimStart() : rawLine.Trim();
                 if (string.IsNullOrWhiteSpace(trimmed))
                 {
                     continue;
@@ -1264,7 +1273,7 @@ namespace WelveRio.Models.Repository
                 var isComment = trimmed.StartsWith("--") || trimmed.StartsWith("/*");
                 if (!isComment)
                 {
-                    trimmed = Regex.Replace(trimmed, @"\b(CREATE|OR|REPLACE|FUNCTION|RETURNS|LANGUAGE|PLPGSQL|IMMUTABLE|STABLE|VOLATILE|STRICT|SECURITY|DEFINER|INVOKER|AS|BEGIN|END|RETURN|DECLARE|IF|THEN|ELSE|ELSIF|WHILE|LOOP|FOR|FOREACH|CASE|WHEN|SELECT|FROM|WHERE|AND|OR|JOIN|LEFT|RIGHT|INNER|OUTER|FULL|ON|GROUP|ORDER|BY|HAVING|SMALLINT|INTEGER|BIGINT|DECIMAL|NUMERIC|REAL|FLOAT|DOUBLE|PRECISION|SERIAL|BIGSERIAL|CHAR|VARCHAR|TEXT|CITEXT|UUID|DATE|TIME|TIMESTAMP|INTERVAL|BOOLEAN|BOOL|JSON|JSONB|BYTEA)\b", m => m.Value.ToUpper(), RegexOptions.IgnoreCase);
+                    trimmed = Regex.Replace(trimmed, @"'(?:[^']|'')*'?|""[^""]*""?|\b(CREATE|OR|REPLACE|FUNCTION|RETURNS|LANGUAGE|PLPGSQL|IMMUTABLE|STABLE|VOLATILE|STRICT|SECURITY|DEFINER|INVOKER|AS|BEGIN|END|RETURN|DECLARE|IF|THEN|ELSE|ELSIF|WHILE|LOOP|FOR|FOREACH|CASE|WHEN|SELECT|FROM|WHERE|AND|OR|JOIN|LEFT|RIGHT|INNER|OUTER|FULL|ON|GROUP|ORDER|BY|HAVING|SMALLINT|INTEGER|BIGINT|DECIMAL|NUMERIC|REAL|FLOAT|DOUBLE|PRECISION|SERIAL|BIGSERIAL|CHAR|VARCHAR|TEXT|CITEXT|UUID|DATE|TIME|TIMESTAMP|INTERVAL|BOOLEAN|BOOL|JSON|JSONB|BYTEA)\b", m => m.Groups[1].Success ? m.Value.ToUpper() : m.Value, RegexOptions.IgnoreCase);
                 }
 
                 if (!isComment && Regex.IsMatch(trimmed, @"^\s*\bEND\b", RegexOptions.IgnoreCase))
@@ -1278,9 +1287,26 @@ namespace WelveRio.Models.Repository
                 {
                     indent++;
                 }
+
+                inLiteral = endsInLiteral;
             }
 
             return builder.ToString().TrimEnd();
+        }
+
+        private static bool EndsInsideLiteral(string line, bool inString)
+        {
+            bool inIdent = false;
+            for (int i = 0; i < line.Length; i++)
+            {
+                var c = line[i];
+                if (inString) { if (c == '\'') inString = false; continue; }
+                if (inIdent) { if (c == '"') inIdent = false; continue; }
+                if (c == '\'') inString = true;
+                else if (c == '"') inIdent = true;
+                else if (c == '-' && i + 1 < line.Length && line[i + 1] == '-') break;
+            }
+            return inString;
         }
 
         private string ExtractDescriptionFromScript(string script)
