@@ -301,7 +301,7 @@ namespace WelveRio.Models.Repository
                             {
                                 execParam.ParamType = pType.ConditionTypeDesc;
                             }
-                            execParam.ParamLabel = execParam.ColumnName + " " + pType.Label;
+                            execParam.ParamLabel = execParam.ColumnName + " " + paramType;
                             if (!model.QueryParametersList[j].ParamType.Equals(Utility.GetEnumDescription(Constants.ConditionType.IsNullOrNotNull)))
                             {
 
