@@ -92,9 +92,9 @@ namespace WelveRio.Models.Repository
                 }
 
                 // The old template file is removed whenever the stored name changes, including
-                // when it is cleared because HasFormattedTemplate is off. This runs before the
-                // name-uniqueness check and before SaveChanges, so the file is already gone if
-                // either of those later fails.
+                // when it is cleared because HasFormattedTemplate is off. Its path is resolved
+                // here, but the file is deleted only after SaveChanges succeeds.
+                string oldTemplateFilePath = null;
                 if (!String.IsNullOrEmpty(existingObj.ExcelTemplateToUse) && existingObj.ExcelTemplateToUse != updatedObj.ExcelTemplateToUse)
                 {
                     //Clean up old physical excel template
@@ -109,18 +109,7 @@ namespace WelveRio.Models.Repository
                         var filePath = GetPathInFolder(excelTemplateFolderPath, existingObj.ExcelTemplateToUse);
                         // A null path means the stored name resolves outside the template folder,
                         // so no delete is attempted for it.
-                        if (filePath != null && System.IO.File.Exists(filePath))
-                        {
-                            try
-                            {
-                                //Remove old file
-                                System.IO.File.Delete(filePath);
-                            }
-                            catch
-                            {
-                                //do nothing
-                            }
-                        }
+                        oldTemplateFilePath = filePath;
                     }
                 }
 
@@ -176,6 +165,19 @@ namespace WelveRio.Models.Repository
                 db.Entry(updatedObj).State = System.Data.Entity.EntityState.Modified;
                 // The success flag is true only when at least one row was written.
                 iResult.IsSuccess = db.SaveChanges() > 0;
+
+                if (iResult.IsSuccess && oldTemplateFilePath != null && System.IO.File.Exists(oldTemplateFilePath))
+                {
+                    try
+                    {
+                        //Remove old file
+                        System.IO.File.Delete(oldTemplateFilePath);
+                    }
+                    catch
+                    {
+                        //do nothing
+                    }
+                }
 
                 var finalStatus = db.tQQStatus.Where(a => a.StatusId == updatedObj.StatusId).Select(a => a.StatusDescription).FirstOrDefault();
                 iResult.QueryStatus = finalStatus;
