@@ -219,9 +219,9 @@ namespace WelveRio.Models.Repository
                     throw new Exception("Database Id is not found or inactive.");
                 }
 
-                string strQuery = @"select COLUMN_NAME as ColumnName,DATA_TYPE as ISDataType,CHARACTER_MAXIMUM_LENGTH as ISMaxChar from INFORMATION_SCHEMA.COLUMNS where TABLE_NAME = @Table";
+                string strQuery = @"select COLUMN_NAME as ColumnName,DATA_TYPE as ISDataType,CHARACTER_MAXIMUM_LENGTH as ISMaxChar from INFORMATION_SCHEMA.COLUMNS where TABLE_NAME = @Table and TABLE_SCHEMA in (DATABASE(), @Schema)";
 
-                MySqlParameter[] param = new MySqlParameter[] { new MySqlParameter() { ParameterName = "@Table", Value = model.FromObjectName, Direction= ParameterDirection.Input } };
+                MySqlParameter[] param = new MySqlParameter[] { new MySqlParameter() { ParameterName = "@Table", Value = model.FromObjectName, Direction= ParameterDirection.Input }, new MySqlParameter() { ParameterName = "@Schema", Value = dbObj.Database, Direction = ParameterDirection.Input } };
                 List<GetQueryViewColumnViewModel> viewInfo = _executor.ExecuteRawQuery<GetQueryViewColumnViewModel>(strQuery, param);
 
                 QueryViewToUseViewModel qsvm = new QueryViewToUseViewModel()
