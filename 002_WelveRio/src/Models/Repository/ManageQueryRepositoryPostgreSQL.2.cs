@@ -60,7 +60,8 @@ namespace WelveRio.Models.Repository
 
                 var updatedObj = Mapper.Map<tQQSQLExec>(model);
 
-                var updateQueryAlready = context.tQQSQLExecs.AsNoTracking().Include(e => e.tQQSQLCreatorColumns).FirstOrDefault(s => s.SQLExecId == model.SQLExecId);
+                var updateQueryAlready = context.tQQSQLExecs.AsNoTracking().Include(e => e.tQQSQLCreatorColumns).FirstOrDefault(s => s.SQLExecId == model.SQLExecId
+                    && s.SQLCatalog == tQQDatabase.Database);
 
                 if (updateQueryAlready == null)
                 {
@@ -93,32 +94,6 @@ namespace WelveRio.Models.Repository
                     updatedObj.WorksheetToPopulate = null;
                     updatedObj.ExcelTemplateToUse = null;
                     updatedObj.FirstDataColumn = null;
-                }
-
-                //If template had changed, then delete template old excel file.
-                if (!string.IsNullOrEmpty(updateQueryAlready.ExcelTemplateToUse)
-                    && updateQueryAlready.ExcelTemplateToUse != updatedObj.ExcelTemplateToUse)
-                {
-                    if (!string.IsNullOrEmpty(excelTemplateFolderPath))
-                    {
-                        if (!Directory.Exists(excelTemplateFolderPath))
-                        {
-                            Directory.CreateDirectory(excelTemplateFolderPath);
-                        }
-
-                        var oldTemplatePath = Path.Combine(excelTemplateFolderPath, updateQueryAlready.ExcelTemplateToUse);
-
-                        if (IsPathInsideFolder(excelTemplateFolderPath, oldTemplatePath) && File.Exists(oldTemplatePath))
-                        {
-                            try
-                            {
-                                File.Delete(oldTemplatePath);
-                            }
-                            catch 
-                            { 
-                            }
-                        }
-                    }
                 }
 
                 var queryModelForCompareProcName = context.tQQSQLExecs.FirstOrDefault(a => a.ProcName == updatedObj.ProcName && a.SQLExecId != updatedObj.SQLExecId);
@@ -166,6 +141,33 @@ namespace WelveRio.Models.Repository
                 result.IsSuccess = context.SaveChanges() > 0;
 
                 result.QueryStatus = context.tQQStatuses.Where(a => a.StatusId == updatedObj.StatusId).Select(a => a.StatusDescription).FirstOrDefault();
+
+                //If template had changed, then delete template old excel file.
+                if (result.IsSuccess == true
+                    && !string.IsNullOrEmpty(updateQueryAlready.ExcelTemplateToUse)
+                    && updateQueryAlready.ExcelTemplateToUse != updatedObj.ExcelTemplateToUse)
+                {
+                    if (!string.IsNullOrEmpty(excelTemplateFolderPath))
+                    {
+                        if (!Directory.Exists(excelTemplateFolderPath))
+                        {
+                            Directory.CreateDirectory(excelTemplateFolderPath);
+                        }
+
+                        var oldTemplatePath = Path.Combine(excelTemplateFolderPath, updateQueryAlready.ExcelTemplateToUse);
+
+                        if (IsPathInsideFolder(excelTemplateFolderPath, oldTemplatePath) && File.Exists(oldTemplatePath))
+                        {
+                            try
+                            {
+                                File.Delete(oldTemplatePath);
+                            }
+                            catch 
+                            { 
+                            }
+                        }
+                    }
+                }
 
                 if (result.IsSuccess == true && model.ExcelTemplateToUseBase64 != null)
                 {
@@ -303,7 +305,8 @@ namespace WelveRio.Models.Repository
                     throw new Exception("Database Id is not found or inactive.");
                 }
 
-                var queryData = context.tQQSQLExecs.Where(s => s.SQLExecId == model.SQLExecId);
+                var queryData = context.tQQSQLExecs.Where(s => s.SQLExecId == model.SQLExecId
+                    && s.SQLCatalog == tQQDatabase.Database);
 
                 if (queryData == null)
                 {
