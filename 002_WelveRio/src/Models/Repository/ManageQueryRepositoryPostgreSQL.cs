@@ -408,10 +408,9 @@ namespace WelveRio.Models.Repository
                             {
                                 execCntrParamObj.ParamType = conditionModel.ConditionTypeDesc;
                             }
-                            // conditionModel is not null-checked here. A ParamType with no
-                            // tQQConditionTypes row throws at this line. For example, it builds
-                            // "City Equals".
-                            execCntrParamObj.ParamLabel = execCntrParamObj.ColumnName + " " + conditionModel.Label;
+                            // The label uses the incoming ParamType, which equals the matched
+                            // row's Label when one exists. For example, it builds "City Equals".
+                            execCntrParamObj.ParamLabel = execCntrParamObj.ColumnName + " " + paramType;
 
                             //Retrieve data type
                             if (!model.QueryParametersList[nCntr].ParamType.Equals(Utility.GetEnumDescription(Constants.ConditionType.IsNullOrNotNull)))
