@@ -236,7 +236,7 @@ namespace WelveRio.Models.Repository
                         // Active views are already in the list from the step above. Only a
                         // non-active one is added, which keeps the exec's current view selectable
                         // without listing it twice.
-                        if (view.StatusId == null || view.StatusId != sttActive.StatusId)
+                        if (sttActive == null || view.StatusId == null || view.StatusId != sttActive.StatusId)
                         {
                             var tempResult = Mapper.Map<ViewToUseViewModel>(view);
                             tempResult.ViewStatus = context.tqqstatus.Where(a => a.StatusId == view.StatusId).Select(a => a.StatusDescription).FirstOrDefault();
