@@ -96,6 +96,8 @@ namespace WelveRio.Models.Repository
                             listUpdatedIDs.Add(obj.SQLViewConditionId);
                             context.tqqsqlviewconditions.Attach(obj);
                             context.Entry(obj).State = EntityState.Modified;
+                            context.Entry(obj).Property(p => p.CreatedBy).IsModified = false;
+                            context.Entry(obj).Property(p => p.DateCreated).IsModified = false;
                         }
                     }
                 }
@@ -229,6 +231,8 @@ namespace WelveRio.Models.Repository
                             listUpdatedIDs.Add(obj.SQLViewColumnId);
                             context.tqqsqlviewcolumns.Attach(obj);
                             context.Entry(obj).State = EntityState.Modified;
+                            context.Entry(obj).Property(p => p.CreatedBy).IsModified = false;
+                            context.Entry(obj).Property(p => p.DateCreated).IsModified = false;
                         }
                     }
 
