@@ -370,7 +370,7 @@ namespace WelveRio.Models.Repository
 
                     var listData = _context.Database.SqlQuery<GetViewSelectedTableColumnListViewModel>(spName, param).ToList();
                     viewActItem.ViewSelectedTablesList.Add(row);
-                    viewActItem.ViewSelectedTablesList[i + 1].Columns = listData;
+                    viewActItem.ViewSelectedTablesList[viewActItem.ViewSelectedTablesList.Count - 1].Columns = listData;
 
                 }
 
