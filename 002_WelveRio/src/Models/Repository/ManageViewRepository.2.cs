@@ -365,8 +365,8 @@ namespace WelveRio.Models.Repository
                 List<string> result = new List<string>();
                 for (int x = 0; x < rs.Length; x++)
                 {
-                    // A name that appears in two or more slots is never added by the check below.
-                    // It can reach the result only as the first entry added inside the inner loop.
+                    // A name that appears in two or more slots is added by the check below only
+                    // when it is not already in the result.
                     bool isValue = false;
                     if (rs[x] != null)
                     {
@@ -390,9 +390,9 @@ namespace WelveRio.Models.Repository
                             }
                         }
                     }
-                    if (!isValue && !(x == buffIndex))
+                    if (!(x == buffIndex))
                     {
-                        if (!String.IsNullOrEmpty(rs[x]))
+                        if (!String.IsNullOrEmpty(rs[x]) && !(isValue && result.Contains(rs[x].Trim())))
                             result.Add(rs[x].Trim());
                     }
                 }
