@@ -182,6 +182,7 @@ namespace WelveRio.Models.Repository
                                 }
                             }
 
+                            var transaction = db.Database.BeginTransaction();
                             string quotedViewName = "[dbo].[" + view.SQLName.Replace("]", "]]") + "]";
                             db.Database.ExecuteSqlCommand(string.Format("IF  EXISTS (SELECT * FROM sys.views WHERE object_id = OBJECT_ID(@p0)) DROP VIEW {0}", quotedViewName), quotedViewName);
 
@@ -223,6 +224,8 @@ namespace WelveRio.Models.Repository
                                     db.Database.ExecuteSqlCommand(line);
                                 }
                             }
+
+                            transaction.Commit();
 
                             viewModel.IsSuccess = true;
                             viewModel.ViewStatus = status.StatusDescription;
@@ -364,6 +367,7 @@ namespace WelveRio.Models.Repository
                             view.ChangedBy = usr.UserName;
                         }
 
+                        var transaction = db.Database.BeginTransaction();
                         db.tQQSQLViews.Add(view);
                         db.SaveChanges();
 
@@ -377,6 +381,8 @@ namespace WelveRio.Models.Repository
                                 db.Database.ExecuteSqlCommand(line);
                             }
                         }
+
+                        transaction.Commit();
 
                         createModel.SQLViewId = view.SQLViewId;
                     }
