@@ -341,7 +341,7 @@ namespace WelveRio.Models.Repository
                     }
 
                     updateViewViewModel.ViewSelectedTablesList.Add(item);
-                    updateViewViewModel.ViewSelectedTablesList[i + 1].Columns = listViewColumns;
+                    updateViewViewModel.ViewSelectedTablesList[updateViewViewModel.ViewSelectedTablesList.Count - 1].Columns = listViewColumns;
                 }
 
                 var selectedTableListAdding = model.ViewSelectedColumnsList.Select(f => Mapper.Map<tQQSQLViewColumn>(f)).Where(r => listUpdatedIDs.Any(a => a == r.SQLViewTableId) || r.SQLViewTableId == 0).ToList();
@@ -376,7 +376,7 @@ namespace WelveRio.Models.Repository
                         updateViewViewModel.ViewConditionsList[i].IsDataType = col.ISDataType;
                     }
 
-                    int viewTableId = obj.ViewConditionsList[i].SQLViewTableId;
+                    int viewTableId = updateViewViewModel.ViewConditionsList[i].SQLViewTableId;
                     var viewTb = context.tQQSQLViewTables.Where(s => s.SQLViewTableId == viewTableId).FirstOrDefault();
                     if (viewTb != null)
                     {
