@@ -192,7 +192,7 @@ namespace WelveRio.Models.Repository
         public string ExtractSelectQuery(string sql)
         {
             // Regex: phá»§ tá»« CREATE VIEW ... AS ... SELECT ... cho Ä‘áº¿n trÆ°á»›c dáº¥u ; hoáº·c --
-            string pattern = @"(?i)CREATE\s+VIEW[\s\S]+?\s+AS\s+([\s\S]+?SELECT[\s\S]+?)(?=\s*;|\s*--|\s*$)";
+            string pattern = @"(?i)CREATE\s+VIEW[\s\S]+?\s+AS\s+([\s\S]*?SELECT[\s\S]+?)(?=\s*;|\s*--|\s*$)";
             var match = System.Text.RegularExpressions.Regex.Match(sql, pattern);
             if (match.Success)
             {
