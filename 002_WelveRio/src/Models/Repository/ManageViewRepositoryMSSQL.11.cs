@@ -445,7 +445,7 @@ namespace WelveRio.Models.Repository
 
                     var tableColumns = _executor.ExecuteStoredProcedure<GetViewSelectedTableColumnListViewModel>(spGetListOfColumnsString, spGetListOfColumnsParam);
                     viewMapping.ViewSelectedTablesList.Add(viewSelectedTableList);
-                    viewMapping.ViewSelectedTablesList[i+1].Columns = tableColumns;
+                    viewSelectedTableList.Columns = tableColumns;
                 }
 
                 //Get Query Using View List
