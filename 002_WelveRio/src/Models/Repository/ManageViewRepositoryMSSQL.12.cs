@@ -375,10 +375,14 @@ namespace WelveRio.Models.Repository
 
                     // One argument is made per stored parameter, in stored order. Supplied infos
                     // are matched by ParameterOrder: the first match wins, and an info with no
-                    // matching order is ignored.
+                    // matching order is ignored. A stored parameter without an info is refused.
                     foreach (var funcParam in function.tQQSQLFunctionParameters)
                     {
                         var paramInfo = argBindingModel.FunctionParamInfos.FirstOrDefault(f => f.ParameterOrder == funcParam.ParameterOrder);
+                        if (paramInfo == null)
+                        {
+                            throw new Exception(string.Format("Parameter info for '{0}' (order {1}) is not provided.", funcParam.ParameterName, funcParam.ParameterOrder));
+                        }
                         // Only the exact, case-sensitive text "Constant" marks a constant.
                         bool isConstant = paramInfo.ParameterType == "Constant";
 
