@@ -77,7 +77,7 @@ namespace WelveRio.Models.Repository
                 }
 
                 // The first non-null entry is always added once. Any later entry is added only if
-                // its value occurs nowhere else in the array.
+                // its value occurs nowhere earlier in the array.
                 int indexOfSetItem = -1;
                 List<string> items = new List<string>();
                 for (int i = 0; i < databases.Length; i++)
@@ -89,7 +89,7 @@ namespace WelveRio.Models.Repository
                         {
                             if (databases[j] != null)
                             {
-                                if (i != j && databases[i].Trim().Equals(databases[j].Trim()))
+                                if (j < i && databases[i].Trim().Equals(databases[j].Trim()))
                                     addItem = true;
                                 else if (items.Count == 0)
                                 {
@@ -185,7 +185,7 @@ namespace WelveRio.Models.Repository
             {
                 List<string> list = GetViewsModel(item).Select((v) => v.ColumnName).ToList<string>();
                 var set2 = new HashSet<string>(list);
-                if (!set.SequenceEqual(set2))
+                if (!set.SetEquals(set2))
                 {
                     return false;
                 }
