@@ -88,7 +88,7 @@ namespace WelveRio.Models.Repository
                         importedView.ViewName = r.Replace(importedView.SQLName, "");
 
                         // replace all "_databasename" occurence regardless of their letter cases (upper/lowercase)
-                        Regex rdb = new Regex($"_[{checkdatabase.Database}]+$", RegexOptions.IgnoreCase);
+                        Regex rdb = new Regex($"_{Regex.Escape(checkdatabase.Database)}$", RegexOptions.IgnoreCase);
                         importedView.ViewName = rdb.Replace(importedView.ViewName, "");
 
                         // change all "_" (underscore) to " " (space)
@@ -127,12 +127,21 @@ namespace WelveRio.Models.Repository
                         // execute string query
                         var parametrized = new Regex("^\\s*\\bGO\\b", RegexOptions.IgnoreCase | RegexOptions.Multiline);
                         var createScripts = parametrized.Split(query);
-                        foreach (string script in createScripts)
+                        try
                         {
-                            if ((script.Length > 0) && (!string.IsNullOrEmpty(script.Trim())))
+                            foreach (string script in createScripts)
                             {
-                                _executor.ExecuteNonQuery(script);
+                                if ((script.Length > 0) && (!string.IsNullOrEmpty(script.Trim())))
+                                {
+                                    _executor.ExecuteNonQuery(script);
+                                }
                             }
+                        }
+                        catch
+                        {
+                            db.tQQSQLViews.Remove(importedView);
+                            db.SaveChanges();
+                            throw;
                         }
 
                         created.SQLViewId = importedView.SQLViewId;
