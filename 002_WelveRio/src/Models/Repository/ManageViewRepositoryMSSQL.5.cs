@@ -38,7 +38,7 @@ namespace WelveRio.Models.Repository
                     throw new Exception("Database Id is not found or inactive.");
                 }
 
-                var views = context.tQQSQLViews.Include("tQQSQLViewColumns").Include("tQQSQLViewConditions").Include("tQQSQLViewJoinColumns").Include("tQQSQLViewTables").Where(s => s.SQLViewId == model.SQLViewId).FirstOrDefault();
+                var views = context.tQQSQLViews.Include("tQQSQLViewColumns").Include("tQQSQLViewConditions").Include("tQQSQLViewJoinColumns").Include("tQQSQLViewTables").Where(s => s.SQLViewId == model.SQLViewId && s.SQLCatalog == tQQDatabase.Database && s.SQLSchema == tQQDatabase.Schema).FirstOrDefault();
                 if (views == null)
                 {
                     throw new Exception(string.Format("{0} is not found.", "View"));
