@@ -204,6 +204,7 @@ namespace WelveRio.Models.Repository
                     throw new Exception(string.Format("{0} is not found.", "View"));
                 }
                 var result = new BooleanViewModel(false);
+                g.ChangedBy = u.UserName;
                 g.DateLastChanged = DateTime.Now;
 
                 // A view counts as fully saved only with at least one table and at least one
