@@ -129,6 +129,11 @@ namespace WelveRio.Models.Repository
 
                         if (condition.SQLViewConditionId == 0)
                         {
+                            if (condition.SQLViewId != model.SQLViewId)
+                            {
+                                throw new Exception(string.Format("{0} is not found.", "View"));
+                            }
+
                             // An id of 0 from the client means none and is stored as null.
                             // HasFunction follows the stored FunctionId, not the submitted flag.
                             // For example, FunctionId 0 becomes null and HasFunction false.
