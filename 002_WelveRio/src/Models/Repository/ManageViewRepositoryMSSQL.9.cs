@@ -308,8 +308,8 @@ namespace WelveRio.Models.Repository
                                 new SqlParameter{ParameterName = "@table", Value =  viewTable.Table, Direction=ParameterDirection.Input},
                         };
                     var columns = _executor.ExecuteStoredProcedure<GetViewSelectedTableColumnListViewModel>(storedSpColumns, spParamsColumns);
+                    viewTable.Columns = columns;
                     returnModel.ViewSelectedTablesList.Add(viewTable);
-                    returnModel.ViewSelectedTablesList[j + 1].Columns = columns;
                 }
 
                 //Return View Columns
