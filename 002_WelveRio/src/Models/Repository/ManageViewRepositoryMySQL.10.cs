@@ -502,7 +502,7 @@ namespace WelveRio.Models.Repository
                     };
                     var ds2 = _executor.ExecuteStoredProcedure<GetViewSelectedTableColumnListViewModel>(spColString, mySqlColParameters);
                     res.ViewSelectedTablesList.Add(ds);
-                    res.ViewSelectedTablesList[i + 1].Columns = ds2;
+                    ds.Columns = ds2;
                 }
                 #endregion
 
