@@ -327,6 +327,8 @@ namespace WelveRio.Models.Repository
                         // Request parameters are paired with stored ones by ParameterOrder, and
                         // the first match wins on duplicates.
                         var paramType = argBindingModel.FunctionParamInfos.FirstOrDefault(f => f.ParameterOrder == funcParam.ParameterOrder);
+                        if (paramType == null)
+                            throw new Exception(string.Format("Parameter info for '{0}' (order {1}) is not provided.", funcParam.ParameterName, funcParam.ParameterOrder));
                         
                         // The comparison is exact, so only "Constant" in that casing clears the
                         // column fields and keeps ConstantValue.
