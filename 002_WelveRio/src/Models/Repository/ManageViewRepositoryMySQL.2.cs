@@ -99,9 +99,9 @@ namespace WelveRio.Models.Repository
                             if (outPut[j] != null)
                             {
                                 // Comparison is ordinal and case-sensitive on trimmed text. An
-                                // entry whose text occurs at another index is flagged and is not
+                                // entry whose text occurs at an earlier index is flagged and is not
                                 // added by the check below.
-                                if (i != j && (outPut[i].Trim().Equals(outPut[j].Trim())))
+                                if (j < i && (outPut[i].Trim().Equals(outPut[j].Trim())))
                                     isDuplicated = true;
                                 else if (noDuplicateResult.Count == 0)
                                 {
@@ -204,8 +204,8 @@ namespace WelveRio.Models.Repository
                 return false;
 
             var firstColNames = GetViewsModel(viewIds.First()).Select(v => v.ColumnName).ToList();
-            // Duplicate names collapse in the set. SequenceEqual then compares the sets in
-            // enumeration order.
+            // Duplicate names collapse in the set. SetEquals then compares the sets regardless
+            // of order.
             var firstColSet = new HashSet<string>(firstColNames);
 
             foreach (var viewId in viewIds.Skip(1))
@@ -213,7 +213,7 @@ namespace WelveRio.Models.Repository
                 var colNames = GetViewsModel(viewId).Select(v => v.ColumnName).ToList();
                 var colSet = new HashSet<string>(colNames);
 
-                if (!firstColSet.SequenceEqual(colSet))
+                if (!firstColSet.SetEquals(colSet))
                     return false;
             }
 
