@@ -228,12 +228,28 @@ namespace WelveRio.Models.Repository
                             _executor.ExecuteNonQuery(string.Format("DROP VIEW IF EXISTS `EQQuery`.`{0}`", (updateView.SQLName ?? string.Empty).Replace("`", "``")));
                             var qs = new Regex(@"^\s*\b;\b", RegexOptions.IgnoreCase | RegexOptions.Multiline);
                             var subQueries = qs.Split(inputSQlScript);
-                            foreach (var subQry in subQueries)
+                            try
                             {
-                                if (subQry.Length > 0 && !string.IsNullOrEmpty(subQry.Trim()))
+                                foreach (var subQry in subQueries)
                                 {
-                                    _executor.ExecuteNonQuery(subQry);
+                                    if (subQry.Length > 0 && !string.IsNullOrEmpty(subQry.Trim()))
+                                    {
+                                        _executor.ExecuteNonQuery(subQry);
+                                    }
                                 }
+                            }
+                            catch
+                            {
+                                // restore the previous view from its stored script
+                                _executor.ExecuteNonQuery(string.Format("DROP VIEW IF EXISTS `EQQuery`.`{0}`", (parserHelper.result.TechnicalImportedViewName ?? string.Empty).Replace("`", "``")));
+                                foreach (var oldQry in qs.Split(updateView.ViewContent ?? string.Empty))
+                                {
+                                    if (oldQry.Length > 0 && !string.IsNullOrEmpty(oldQry.Trim()))
+                                    {
+                                        _executor.ExecuteNonQuery(oldQry);
+                                    }
+                                }
+                                throw;
                             }
 
                             updateView.SQLName = parserHelper.result.TechnicalImportedViewName;
