@@ -52,7 +52,7 @@ namespace WelveRio.Models.Repository
                         .Include("tQQSQLViewConditions")
                         .Include("tQQSQLViewJoinColumns")
                         .Include("tQQSQLViewTables")
-                        .FirstOrDefault(s => s.SQLViewId == model.SQLViewId);
+                        .FirstOrDefault(s => s.SQLViewId == model.SQLViewId && s.SQLCatalog == databaseExists.Database);
 
                 if (sqlViewExists == null)
                 {
