@@ -470,7 +470,7 @@ namespace WelveRio.Models.Repository
 
                     var column = _executor.ExecuteStoredProcedure<GetViewSelectedTableColumnListViewModel>(getColumnOfTable, spParams2);
                     result.ViewSelectedTablesList.Add(table);
-                    result.ViewSelectedTablesList[i + 1].Columns = column;
+                    result.ViewSelectedTablesList[result.ViewSelectedTablesList.Count - 1].Columns = column;
                 }
                 #endregion
 
