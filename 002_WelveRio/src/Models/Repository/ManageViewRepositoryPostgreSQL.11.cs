@@ -508,10 +508,9 @@ namespace WelveRio.Models.Repository
 
                     //Thêm thông tin bảng vào SelectTableList               
                     data.ViewSelectedTablesList.Add(tableInfo);
-                    // Only correct when exactly one controlling table was added above; with zero
-                    // or several, i + 1 points at the wrong entry or past the end of the list. The
-                    // entry just added sits at ControllingCount + i.
-                    data.ViewSelectedTablesList[i + 1].Columns = columnList;
+                    // The entry just added is tableInfo itself, so its columns are set on it
+                    // directly, whatever the number of controlling tables added above.
+                    tableInfo.Columns = columnList;
                 }
                 #endregion
 
