@@ -28,7 +28,7 @@ namespace WelveRio.Models.Repository
 
             using (var pelrimexEntities = _postgreSQLEQQDbContext.Create())
             {
-                var user = pelrimexEntities.tQQAspNetUsers.FirstOrDefault();
+                var user = pelrimexEntities.tQQAspNetUsers.FirstOrDefault(u => u.Id == userId && !u.LockoutEnabled);
 
                 if (user == null) { throw new Exception("User Id is not found or inactive."); }
 
@@ -283,6 +283,7 @@ namespace WelveRio.Models.Repository
                     foreach (var funcParam in functionParams.tQQSQLFunctionParameters)
                     {
                         var paramInfo = argBindingModel.FunctionParamInfos.FirstOrDefault(f => f.ParameterOrder == funcParam.ParameterOrder);
+                        if (paramInfo == null) { throw new Exception(string.Format("Parameter info for '{0}' (order {1}) is not provided.", funcParam.ParameterName, funcParam.ParameterOrder)); }
 
                         bool isConstant = paramInfo.ParameterType == "Constant";
 
