@@ -78,12 +78,12 @@ namespace WelveRio.Models.Repository
                     if (isValid)
                     {
                         // A JOIN hit can span an earlier "join" keyword; only the text after the
-                        // last such keyword position found is kept, lowercased.
+                        // last such keyword position found is kept, in its original case.
                         int indexJoin = toCheck[i + matchFrom.Count].ToLower().IndexOf("join");
 
                         if (indexJoin != -1)
                         {
-                            string v = toCheck[i + matchFrom.Count].ToLower().Substring(indexJoin + "join".Length);
+                            string v = toCheck[i + matchFrom.Count].Substring(indexJoin + "join".Length).Trim().Trim('"');
                             toCheck[i + matchFrom.Count] = v;
                         }
                     }
@@ -102,10 +102,9 @@ namespace WelveRio.Models.Repository
                         {
                             if (toCheck[j] != null)
                             {
-                                // A name that appears in more than one slot is marked as duplicate
-                                // and is not added by the final check; only the first-entry branch
-                                // can add such a name.
-                                if (i != j && toCheck[i].Trim().Equals(toCheck[j].Trim())) isExists = true;
+                                // A name that already appears in an earlier slot is marked as
+                                // duplicate and is not added again by the final check.
+                                if (j < i && toCheck[i].Trim().Equals(toCheck[j].Trim())) isExists = true;
                                 else if (retVal.Count == 0)
                                 {
                                     retVal.Add(toCheck[i].Trim());
