@@ -35,7 +35,7 @@ namespace WelveRio.Models.Repository
                 {
                     throw new Exception("Database Id is not found or inactive.");
                 }
-                var obj = context.tQQSQLViews.Include(v => v.tQQSQLViewColumns).Include(v => v.tQQSQLViewConditions).Include(v => v.tQQSQLViewJoinColumns).Include(v => v.tQQSQLViewTables).FirstOrDefault(s => s.SQLViewId == model.Id);
+                var obj = context.tQQSQLViews.Include(v => v.tQQSQLViewColumns).Include(v => v.tQQSQLViewConditions).Include(v => v.tQQSQLViewJoinColumns).Include(v => v.tQQSQLViewTables).FirstOrDefault(s => s.SQLViewId == model.Id && s.SQLCatalog == checkDB.Database);
                 if (obj == null)
                 {
                     throw new Exception(string.Format("{0} is not found.", "View"));
@@ -106,7 +106,7 @@ namespace WelveRio.Models.Repository
                 {
                     throw new Exception("Database Id is not found or inactive.");
                 }
-                var obj = context.tQQSQLViews.AsNoTracking().Include(v => v.tQQSQLViewColumns).Include(v => v.tQQSQLViewConditions).Include(v => v.tQQSQLViewJoinColumns).Include(v => v.tQQSQLViewTables).FirstOrDefault(s => s.SQLViewId == model.SQLViewId);
+                var obj = context.tQQSQLViews.AsNoTracking().Include(v => v.tQQSQLViewColumns).Include(v => v.tQQSQLViewConditions).Include(v => v.tQQSQLViewJoinColumns).Include(v => v.tQQSQLViewTables).FirstOrDefault(s => s.SQLViewId == model.SQLViewId && s.SQLCatalog == checkDB.Database);
 
                 if (obj == null)
                 {
