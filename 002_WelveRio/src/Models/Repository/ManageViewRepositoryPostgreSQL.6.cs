@@ -37,7 +37,7 @@ namespace WelveRio.Models.Repository
                     throw new Exception("Database Id is not found or inactive.");
                 }
 
-                var viewResult = db.tQQSQLViews.Where(s => s.SQLViewId == model.SQLViewId);
+                var viewResult = db.tQQSQLViews.Where(s => s.SQLViewId == model.SQLViewId && s.SQLCatalog == database.Database);
                 if (viewResult == null)
                 {
                     throw new Exception(string.Format("{0} is not found.", "View"));
@@ -107,7 +107,7 @@ namespace WelveRio.Models.Repository
                     throw new Exception("Database Id is not found or inactive.");
                 }
 
-                var viewResult = db.tQQSQLViews.Where(s => s.SQLViewId == model.SQLViewId);
+                var viewResult = db.tQQSQLViews.Where(s => s.SQLViewId == model.SQLViewId && s.SQLCatalog == database.Database);
                 if (viewResult == null)
                 {
                     throw new Exception(string.Format("{0} is not found.", "View"));
@@ -177,7 +177,7 @@ namespace WelveRio.Models.Repository
                     throw new Exception("Database Id is not found or inactive.");
                 }
 
-                var viewResult = db.tQQSQLViews.Where(s => s.SQLViewId == model.SQLViewId);
+                var viewResult = db.tQQSQLViews.Where(s => s.SQLViewId == model.SQLViewId && s.SQLCatalog == database.Database);
                 if (viewResult == null)
                 {
                     throw new Exception(string.Format("{0} is not found.", "View"));
@@ -267,7 +267,7 @@ namespace WelveRio.Models.Repository
                     throw new Exception("Database Id is not found or inactive.");
                 }
 
-                var viewResult = db.tQQSQLViews.Where(s => s.SQLViewId == model.SQLViewId);
+                var viewResult = db.tQQSQLViews.Where(s => s.SQLViewId == model.SQLViewId && s.SQLCatalog == database.Database);
                 if (viewResult == null)
                 {
                     throw new Exception(string.Format("{0} is not found.", "View"));
