@@ -177,7 +177,7 @@ namespace WelveRio.Models.Repository
                     // update tQQSQLFunctionRelation
                     foreach (var item in model.ViewSelectedColumnsList)
                     {
-                        if (item.HasFunction == true && item.SQLViewColumnId == 0)
+                        if (item.HasFunction == true && item.FunctionId != null && item.SQLViewColumnId == 0)
                         {
                             // A new column has no id in the request, so it is found by view and
                             // NewColumnName; the first match wins when names repeat. If none is
@@ -302,6 +302,10 @@ namespace WelveRio.Models.Repository
                 foreach (var item in model.ViewSelectedColumnsList.Where(c => c.HasFunction == true))
                 {
                     var updateCol = viewDetail.ViewSelectedColumnsList.FirstOrDefault(c => c.NewColumnName == item.NewColumnName);
+                    if (updateCol == null)
+                    {
+                        continue;
+                    }
                     updateCol.FunctionCategoryIds = item.FunctionCategoryIds;
                     updateCol.FunctionParamInfos = item.FunctionParamInfos;
                 }
