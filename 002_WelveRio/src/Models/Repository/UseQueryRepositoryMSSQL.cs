@@ -345,7 +345,7 @@ namespace WelveRio.Models.Repository
                         }
                     }
 
-                    cmd.CommandText = model.CommandName;
+                    cmd.CommandText = dto.ProcName;
                     cmd.CommandType = CommandType.StoredProcedure;
                     cmd.CommandTimeout = 0;
 
@@ -359,7 +359,7 @@ namespace WelveRio.Models.Repository
                         checkCmd.CommandText = checkParamQuery;
                         var procNameParam = checkCmd.CreateParameter();
                         procNameParam.ParameterName = "@ProcName";
-                        procNameParam.Value = model.CommandName;
+                        procNameParam.Value = dto.ProcName;
                         checkCmd.Parameters.Add(procNameParam);
 
                         bool hasIsEpilogueParam = (int)checkCmd.ExecuteScalar() > 0;
