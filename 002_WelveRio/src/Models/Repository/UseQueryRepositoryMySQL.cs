@@ -99,7 +99,7 @@ namespace WelveRio.Models.Repository
                 // Check caller having enough privilege to use PELRIMEX as usual OR not
                 var targetRole = Constants.PELRIMEXRole.UseQQ;
                 var targetPermissionLevel = Constants.PELRIMEXPermissionLevel.Use;
-                var isInRole = _utilityWrapper.VerifyUserRole(userId, targetRole, targetPermissionLevel);
+                var isInRole = userId == "anonymous" || _utilityWrapper.VerifyUserRole(userId, targetRole, targetPermissionLevel);
                 if (!isInRole)
                 {
                     var exceptionMessage = string.Format("Requires role level '{0} - {1}' for this action.", Utility.GetEnumDescription(targetRole), targetPermissionLevel.ToString());
@@ -112,7 +112,7 @@ namespace WelveRio.Models.Repository
             {
                 if (userId == "anonymous")
                 {
-                    return await ExecuteQueryMySQL(model, userId, cancellationToken);
+                    throw;
                 }
                 else
                 {
