@@ -337,6 +337,11 @@ namespace WelveRio.Models.Repository
                     throw new Exception("Query is inactive.");
                 }
 
+                if (!string.Equals(qqSQLExec.ProcName, model.CommandName, StringComparison.Ordinal))
+                {
+                    throw new Exception(string.Format("{0} is not found.", "Query"));
+                }
+
                 List<string> getParams = this._postgreSQLHelper.GetFunctionParameters(model.CommandName);
                 //Check isEpilog parameter to use from web
                 PELRIMEXRole targetRole = PELRIMEXRole.UpdateAppData;
