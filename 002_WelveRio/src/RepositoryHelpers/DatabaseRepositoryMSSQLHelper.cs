@@ -37,7 +37,17 @@ namespace WelveRio.RepositoryHelpers
                 
                 // Connection Timeout is in seconds. With Encrypt and TrustServerCertificate, the
                 // link is encrypted but the server certificate chain is not validated.
-                connectionStr = "Data Source=" + server + ";Initial Catalog=" + database + ";User ID=" + userid + ";Password=" + password+" ;Persist Security Info=True;Connection Timeout=60;TrustServerCertificate=True;Encrypt=True;";
+                connectionStr = new SqlConnectionStringBuilder
+                {
+                    DataSource = server ?? string.Empty,
+                    InitialCatalog = database ?? string.Empty,
+                    UserID = userid ?? string.Empty,
+                    Password = password ?? string.Empty,
+                    PersistSecurityInfo = true,
+                    ConnectTimeout = 60,
+                    TrustServerCertificate = true,
+                    Encrypt = true
+                }.ConnectionString;
                 providerName = "System.Data.SqlClient";
                 
                 // The settings name is only a label. Every helper reads the connection string back
