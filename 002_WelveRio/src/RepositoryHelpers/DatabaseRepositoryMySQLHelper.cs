@@ -127,10 +127,10 @@ namespace WelveRio.RepositoryHelpers
                         cmd.Parameters.AddWithValue("@name", lookupDatabaseName);
                         var result = cmd.ExecuteScalar();
 
-                        // For the core database, a row named eqquery raises the core-database
+                        // For the core database, any letter case raises the core-database
                         // error. For any other name, no row (a null result) raises "does not
                         // exist".
-                        if (string.Equals(result as string, expectedDatabase))
+                        if (isEqQueryTarget || string.Equals(result as string, expectedDatabase))
                         {
                             throw new Exception(errorMessage);
                         }
