@@ -180,7 +180,9 @@ namespace WelveRio.RepositoryHelpers
             try
             {
                 var query = "SELECT SCHEMA_NAME FROM INFORMATION_SCHEMA.SCHEMATA WHERE SCHEMA_NAME = @name";
-                return ExecuteQuery(connectionStringSettings, query, schema);
+                var targetBuilder = new NpgsqlConnectionStringBuilder(connectionStringSettings.ConnectionString) { Database = targetDatabase };
+                var targetSettings = new ConnectionStringSettings(connectionStringSettings.Name, targetBuilder.ConnectionString, connectionStringSettings.ProviderName);
+                return ExecuteQuery(targetSettings, query, schema);
             }
             catch
             {
