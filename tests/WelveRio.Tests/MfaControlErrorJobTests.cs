@@ -52,6 +52,8 @@ namespace WelveRio.Tests
         [Fact]
         public void Authenticator_enrolled_with_its_TOTP_code_after_a_wrong_code_is_refused()
         {
+            // A setup left unfinished stays pending beside the device enrolled after it.
+            string abandoned = (string)fixture.SendOk(HttpMethod.Post, "api/v1/Mfa/SetupAuthenticator")["DeviceId"];
             JToken setup = fixture.SendOk(HttpMethod.Post, "api/v1/Mfa/SetupAuthenticator");
             string deviceId = (string)setup["DeviceId"], secret = (string)setup["SecretKey"];
             Assert.StartsWith("data:image/png;base64,iVBOR", (string)setup["QrCodeDataUri"]);
@@ -67,6 +69,7 @@ namespace WelveRio.Tests
             Assert.True((bool)fixture.SendOk(HttpMethod.Post, "api/v1/Mfa/VerifyAuthenticator", new { Code = code, DeviceId = deviceId })["IsSuccess"]);
             JToken status = fixture.SendOk(HttpMethod.Get, "api/v1/Mfa/Status");
             Assert.True((bool)status["IsMfaEnabled"] && (bool)status["IsAuthenticatorVerified"]);
+            fixture.SendOk(HttpMethod.Post, "api/v1/Mfa/RemoveDevice/" + abandoned);
             // A verified device is no longer pending.
             Assert.Equal(HttpStatusCode.NotFound, fixture.Send(HttpMethod.Get, "api/v1/Mfa/ResumePendingDevice/" + deviceId, apiKey: fixture.ApiKey).StatusCode);
 

@@ -328,7 +328,9 @@ namespace WelveRio.RepositoryHelpers
 
             // Check for TOTP device
             var totpDevice = _context.tQQMfaDevices
-                .FirstOrDefault(d => d.UserId == userId && d.DeviceType == "TOTP" && d.IsActive);
+                .Where(d => d.UserId == userId && d.DeviceType == "TOTP" && d.IsActive)
+                .OrderByDescending(d => d.IsVerified)
+                .FirstOrDefault();
 
             if (totpDevice != null)
             {
