@@ -448,8 +448,9 @@ namespace WelveRio.Services
                     // If the row was dismissed, cleared or expired while the export ran, the
                     // result is dropped; a file already written for it stays on disk.
                     if (j == null) return;
-                    // This overwrites whatever status the row holds, including Cancelled set by
-                    // CancelJob while the export was running.
+                    // A row cancelled by CancelJob while the export was running keeps its
+                    // Cancelled status, and any file written for it is removed.
+                    if (j.Status == "Cancelled") { CleanupJobFile(filePath); return; }
                     j.Status = status;
                     j.FilePath = filePath;
                     j.FileName = fileName;
@@ -634,6 +635,7 @@ namespace WelveRio.Services
                     var j = ctx.tqqbackgroundjobs.Find(id);
                     // A row removed during the export leaves its result unrecorded.
                     if (j == null) return;
+                    if (j.Status == "Cancelled") { CleanupJobFile(filePath); return; }
                     j.Status = status;
                     j.FilePath = filePath;
                     j.FileName = fileName;
@@ -813,6 +815,7 @@ namespace WelveRio.Services
                     var j = ctx.tQQBackgroundJobs.Find(id);
                     // A row removed during the export leaves its result unrecorded.
                     if (j == null) return;
+                    if (j.Status == "Cancelled") { CleanupJobFile(filePath); return; }
                     j.Status = status;
                     j.FilePath = filePath;
                     j.FileName = fileName;
