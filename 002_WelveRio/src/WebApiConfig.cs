@@ -277,6 +277,7 @@ namespace WelveRio
             }
             catch
             {
+                throw;
             }
 
             // Message handlers run in the order added, with the first outermost. This handler sees
