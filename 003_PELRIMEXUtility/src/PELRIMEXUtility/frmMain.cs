@@ -401,7 +401,7 @@ namespace PELRIMEXUtility
                             {
                                 new SqlParameter("@Password", SqlDbType.NVarChar) { Value = installedProfile.PELRIMEXLoginPwd }
                             };
-                            sqlDataAccess.ExecuteNonQuery(sqlScript, parameters, false);
+                            sqlDataAccess.ExecuteNonQuery(sqlScript, parameters, true);
                             break;
                         case "2 Create Certificate and User on Client Database separately.sql":
                             List<SqlParameter> parameters2 = new List<SqlParameter>()
@@ -409,7 +409,7 @@ namespace PELRIMEXUtility
                                 new SqlParameter("@TargetDatabaseName", SqlDbType.NVarChar) { Value = installedProfile.DatabaseName },
                                 new SqlParameter("@CertificatePath", SqlDbType.NVarChar) { Value = $@"{Path.Combine(installedProfile.LocationPELRIMEXControlFolder, $@"PELRIMEXControl\Certificate")}" },
                             };
-                            sqlDataAccess.ExecuteNonQuery(sqlScript, parameters2, false);
+                            sqlDataAccess.ExecuteNonQuery(sqlScript, parameters2, true);
                             break;
                         case "4 Update some fields in tQQControl table - Update parameters.sql":
                             
@@ -418,13 +418,16 @@ namespace PELRIMEXUtility
                                 new SqlParameter("@ServerName", SqlDbType.NVarChar) { Value = installedProfile.ServerHostName },
                                 new SqlParameter("@SavedSQLObjectsPath", SqlDbType.NVarChar) { Value = $@"{Path.Combine(installedProfile.LocationPELRIMEXControlFolder, $@"PELRIMEXControl\SavedSQLObjects")}" }
                             };
-                            sqlDataAccess.ExecuteNonQuery(sqlScript, parameters3, false);
+                            sqlDataAccess.ExecuteNonQuery(sqlScript, parameters3, true);
                             break;
                         default:
-                            sqlDataAccess.ExecuteNonQuery(sqlScript, null, false);
+                            sqlDataAccess.ExecuteNonQuery(sqlScript, null, true);
                             break;
                     }
-                } catch { }
+                } catch (Exception ex)
+                {
+                    ValraRia.Helper.ShowMessage($"{fileName}: " + (ex.Message.EndsWith(".") ? ex.Message : ex.Message + "."), Properties.Resources.I002CommonTitle, MessageBoxButtons.OK, MessageBoxIcon.Error, this, true);
+                }
             };
         }
 
