@@ -163,6 +163,7 @@ public class McpGatewayService
             {
                 if (paramsNode == null) return requestBody;
                 var args = paramsNode["arguments"] as JsonObject;
+                if (args == null) paramsNode["arguments"] = args = new JsonObject();
                 if (args != null && !args.ContainsKey("apiKey"))
                 {
                     args["apiKey"] = JsonValue.Create(apiKey);

@@ -83,6 +83,9 @@ public sealed class McpGatewayTests : IDisposable
 
         var databases = await CallToolAsync("list_databases", "{}");
         Assert.Equal("PELRIMEXDemo", databases.GetProperty("items")[0].GetProperty("database").GetString());
+        // A call without "arguments" still takes the header's key.
+        var withoutArguments = await PostAsync("tools/call", """{"name":"list_databases"}""");
+        Assert.Equal("PELRIMEXDemo", withoutArguments.GetProperty("result").GetProperty("structuredContent").GetProperty("items")[0].GetProperty("database").GetString());
         Assert.DoesNotContain("SQLServerPassword", databases.GetRawText());
 
         var queries = await CallToolAsync("list_queries", """{"page":2,"pageSize":5}""");
