@@ -120,9 +120,9 @@ namespace ValraRia.Helpers
                                     foreach (var sqlFilePath in sqlFilePaths)
                                     {
                                         string updatedContent = SubstituteCertPassword(File.ReadAllText(sqlFilePath), installCertPassword);
-                                        // result keeps only the last script's outcome; a failure
-                                        // in an earlier script is overwritten.
-                                        result = da.ExecuteScriptFile(updatedContent, showMessage: true);
+                                        // Any failed script makes result false, even if later
+                                        // scripts succeed.
+                                        result &= da.ExecuteScriptFile(updatedContent, showMessage: true);
 
                                         // After a script that mentions this procedure, the
                                         // environment is set up again using the folder SQL Server
