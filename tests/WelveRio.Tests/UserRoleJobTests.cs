@@ -61,6 +61,12 @@ namespace WelveRio.Tests
             Assert.Equal("Clerk Two", (string)user["OwnName"]);
             Assert.Equal("Contributor", (string)user["SecurityRoles"].Single()["Name"]);
             Assert.Equal("PELRIMEXDemo", (string)user["Databases"].Single()["Database"]);
+            // A new temporary password whose e-mail cannot be sent (no mail server listens here) is refused.
+            Assert.Contains("could not be sent", fixture.Send(HttpMethod.Post, "api/v1/Account/UpdateUser", new
+            {
+                Id = id, UserName = "clerk", Email = "clerk@localhost", OwnName = "Clerk Two", ResetDefaultPassword = true,
+                LockoutEnabled = true, RoleIds = new[] { "4" }, DatabaseIds = new[] { 1 }, RequireLength = 8
+            }, apiKey: fixture.ApiKey).Content.ReadAsStringAsync().Result);
 
             Assert.True((bool)fixture.SendOk(HttpMethod.Post, "api/v1/Account/ResetPasswordDefault", new { UserId = id })["IsSuccess"]);
             Assert.Contains("currently locked", fixture.Send(HttpMethod.Post, "api/v1/Account/ResendInvitation/" + id, apiKey: fixture.ApiKey).Content.ReadAsStringAsync().Result);
