@@ -875,7 +875,8 @@ namespace WelveRio.Helpers
                     var queryTemplate = realParamName;
                     generateQueryPortalParamUpdateList.Add(queryTemplate);
 
-                    if (item.ParamDataType.Equals("datetime"))
+                    if (item.ParamDataType.Equals("datetime") &&
+                        item.ParamTypeLabel.Equals(Utility.GetEnumDescription(Constants.ConditionType.IsLessThanOrEqualTo)))
                     {
                         outputString = outputString + "',N'''',CONCAT(DATE_FORMAT(" + item.RealParamName + ",'%Y-%m-%d'),N' 23:59:59.997'),'''',')');";
                     }

@@ -870,7 +870,7 @@ namespace WelveRio.Helpers
                     string variableParamString = tempParamName;
                     v_queryVarList.Add(variableParamString);
 
-                    if (item.ParamDataType.Equals("timestamp"))
+                    if (item.ParamDataType.Equals("timestamp") && item.ParamTypeLabel.Equals(Utility.GetEnumDescription(ConditionType.IsLessThanOrEqualTo)))
                         tempQueryMethod += "'||''''|| TO_CHAR(" + item.RealParamName + ",'YYYY-MM-DD')||' 23:59:59.997'||''''||')';";
                     else if  (item.ParamDataType.Equals("date"))
                         tempQueryMethod += "'||''''||TO_CHAR(" + item.RealParamName + " ,'YYYY-MM-DD')||''''||')';";
