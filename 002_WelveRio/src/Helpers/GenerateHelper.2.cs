@@ -211,7 +211,9 @@ namespace WelveRio.Helpers
                                 else
                                 {
                                     if (!string.IsNullOrEmpty(item.GroupingOption) &&
-                                        !item.GroupingOption.Equals(Utility.GetEnumDescription(GroupingOption.NONE)))
+                                        !item.GroupingOption.Equals(Utility.GetEnumDescription(GroupingOption.NONE)) &&
+                                        !item.GroupingOption.Equals(Utility.GetEnumDescription(GroupingOption.GROUPBY)) &&
+                                        !item.GroupingOption.Equals(Utility.GetEnumDescription(GroupingOption.WHERE)))
                                     {
                                         var col = item.GroupingOption + "([" + realParam + "]) AS [" + item.NewColumnName +
                                                   queryModel.ObjectWrapperCharacter.RightWrapper;
@@ -287,7 +289,9 @@ namespace WelveRio.Helpers
                             else
                             {
                                 if (!string.IsNullOrEmpty(item.GroupingOption) &&
-                                    !item.GroupingOption.Equals(Utility.GetEnumDescription(GroupingOption.NONE)))
+                                    !item.GroupingOption.Equals(Utility.GetEnumDescription(GroupingOption.NONE)) &&
+                                    !item.GroupingOption.Equals(Utility.GetEnumDescription(GroupingOption.GROUPBY)) &&
+                                    !item.GroupingOption.Equals(Utility.GetEnumDescription(GroupingOption.WHERE)))
                                 {
                                     var col = item.GroupingOption + "(" + item.Expression + ") AS [" +
                                               item.NewColumnName + queryModel.ObjectWrapperCharacter.RightWrapper;
@@ -1125,8 +1129,8 @@ namespace WelveRio.Helpers
                 var colName = item.ColumnName;
                 var col = queryModel.QuerySelectedColumnsList.Where(a =>
                     a.ColumnName.Equals(item.ColumnName) && (string.IsNullOrEmpty(a.GroupingOption) ||
-                                                             !a.GroupingOption.Equals(Constants.GroupingOption
-                                                                 .WHERE))).FirstOrDefault();
+                                                             !a.GroupingOption.Equals(Utility.GetEnumDescription(Constants.GroupingOption
+                                                                 .WHERE)))).FirstOrDefault();
                 if (col != null)
                 {
                     if (!string.IsNullOrEmpty(col.NewColumnName))

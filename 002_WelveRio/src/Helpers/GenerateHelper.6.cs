@@ -152,7 +152,7 @@ namespace WelveRio.Helpers
                                     else
                                     {
 
-                                        if ((!string.IsNullOrEmpty(v_item.GroupingOption)) && (!v_item.GroupingOption.Equals(Utility.GetEnumDescription(GroupingOption.NONE))))
+                                        if ((!string.IsNullOrEmpty(v_item.GroupingOption)) && (!v_item.GroupingOption.Equals(Utility.GetEnumDescription(GroupingOption.NONE))) && (!v_item.GroupingOption.Equals(Utility.GetEnumDescription(GroupingOption.GROUPBY))) && (!v_item.GroupingOption.Equals(Utility.GetEnumDescription(GroupingOption.WHERE))))
                                         {
                                             string v_tempunaryAggOperator = v_item.GroupingOption + "(" + queryModel.ObjectWrapperCharacter.LeftWrapper + v_tempunaryOperator + queryModel.ObjectWrapperCharacter.RightWrapper + ") AS " + queryModel.ObjectWrapperCharacter.LeftWrapper + v_item.NewColumnName + queryModel.ObjectWrapperCharacter.RightWrapper;
                                             v_selectColumnList.Add(v_tempunaryAggOperator);
@@ -214,7 +214,7 @@ namespace WelveRio.Helpers
                                 }
                                 else
                                 {
-                                    if ((!string.IsNullOrEmpty(v_item.GroupingOption)) && (!v_item.GroupingOption.Equals(Utility.GetEnumDescription(GroupingOption.NONE))) && (!v_item.GroupingOption.Equals(Utility.GetEnumDescription(GroupingOption.GROUPBY))))
+                                    if ((!string.IsNullOrEmpty(v_item.GroupingOption)) && (!v_item.GroupingOption.Equals(Utility.GetEnumDescription(GroupingOption.NONE))) && (!v_item.GroupingOption.Equals(Utility.GetEnumDescription(GroupingOption.GROUPBY))) && (!v_item.GroupingOption.Equals(Utility.GetEnumDescription(GroupingOption.WHERE))))
                                     {
                                         string v_exprQueryAgg = v_item.GroupingOption + "(" + v_item.Expression + ") AS " + queryModel.ObjectWrapperCharacter.LeftWrapper + v_item.NewColumnName + queryModel.ObjectWrapperCharacter.RightWrapper;
                                         v_selectColumnList.Add(v_exprQueryAgg);
@@ -920,7 +920,7 @@ namespace WelveRio.Helpers
             {
                 var tempSortBy = item.ColumnName;
 
-                var newViewCol = queryModel.QuerySelectedColumnsList.Where(a => a.ColumnName.Equals(item.ColumnName) && (string.IsNullOrEmpty(a.GroupingOption) || !a.GroupingOption.Equals(GroupingOption.WHERE))).FirstOrDefault();
+                var newViewCol = queryModel.QuerySelectedColumnsList.Where(a => a.ColumnName.Equals(item.ColumnName) && (string.IsNullOrEmpty(a.GroupingOption) || !a.GroupingOption.Equals(Utility.GetEnumDescription(GroupingOption.WHERE)))).FirstOrDefault();
                 if (newViewCol != null)
                 {
                     if (!string.IsNullOrEmpty(newViewCol.NewColumnName))
