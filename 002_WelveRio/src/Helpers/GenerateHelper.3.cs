@@ -51,6 +51,7 @@ namespace WelveRio.Helpers
                 {
                     if (!String.IsNullOrEmpty(queryViewColumn.ColumnName) && !String.IsNullOrEmpty(queryViewColumn.NewColumnName))
                     {
+                        bool refreshLoop = false;
                         foreach (GetViewColumnListViewModel viewColumn in viewModel.ViewSelectedColumnsList)
                         {
                             if (viewColumn.Expression != null)
@@ -59,8 +60,16 @@ namespace WelveRio.Helpers
                                     !viewColumn.Expression.Contains("." + viewModel.ObjectWrapperCharacter.RightWrapper + queryViewColumn.NewColumnName + viewModel.ObjectWrapperCharacter.RightWrapper))
                                 {
                                     viewColumn.Expression = viewColumn.Expression.Replace(viewModel.ObjectWrapperCharacter.LeftWrapper + queryViewColumn.NewColumnName + viewModel.ObjectWrapperCharacter.RightWrapper, viewModel.ObjectWrapperCharacter.LeftWrapper + queryViewColumn.TableAlias + viewModel.ObjectWrapperCharacter.RightWrapper + "." + viewModel.ObjectWrapperCharacter.LeftWrapper + queryViewColumn.ColumnName + viewModel.ObjectWrapperCharacter.RightWrapper);
+                                    refreshLoop = true;
                                 }
                             }
+                        }
+                        // A computed column taken before this one still names the alias: start again.
+                        if (refreshLoop)
+                        {
+                            j = -1;
+                            ColumnsList.Clear();
+                            continue;
                         }
                         string enumerateColumn = viewModel.ObjectWrapperCharacter.LeftWrapper + queryViewColumn.TableAlias + viewModel.ObjectWrapperCharacter.RightWrapper + "." + viewModel.ObjectWrapperCharacter.LeftWrapper + queryViewColumn.ColumnName + viewModel.ObjectWrapperCharacter.RightWrapper + " AS " + viewModel.ObjectWrapperCharacter.LeftWrapper + queryViewColumn.NewColumnName + viewModel.ObjectWrapperCharacter.RightWrapper;
                         ColumnsList.Add(enumerateColumn);
@@ -77,7 +86,7 @@ namespace WelveRio.Helpers
                             bool refreshLoop = false;
                             foreach (GetViewColumnListViewModel viewColumn in viewModel.ViewSelectedColumnsList)
                             {
-                                if (viewColumn.Expression != null)
+                                if (viewColumn.Expression != null && !ReferenceEquals(viewColumn, queryViewColumn))
                                 {
                                     if (viewColumn.Expression.Contains(viewModel.ObjectWrapperCharacter.LeftWrapper + queryViewColumn.NewColumnName + viewModel.ObjectWrapperCharacter.RightWrapper) &&
                                         !viewColumn.Expression.Contains("." + viewModel.ObjectWrapperCharacter.RightWrapper + queryViewColumn.NewColumnName + viewModel.ObjectWrapperCharacter.RightWrapper))
@@ -103,7 +112,7 @@ namespace WelveRio.Helpers
                             bool refreshLoop = false;
                             foreach (GetViewColumnListViewModel viewColumn in viewModel.ViewSelectedColumnsList)
                             {
-                                if (viewColumn.Expression != null)
+                                if (viewColumn.Expression != null && !ReferenceEquals(viewColumn, queryViewColumn))
                                 {
                                     if (viewColumn.Expression.Contains(viewModel.ObjectWrapperCharacter.LeftWrapper + queryViewColumn.NewColumnName + viewModel.ObjectWrapperCharacter.RightWrapper) &&
                                         !viewColumn.Expression.Contains("." + viewModel.ObjectWrapperCharacter.RightWrapper + queryViewColumn.NewColumnName + viewModel.ObjectWrapperCharacter.RightWrapper))
@@ -441,7 +450,7 @@ namespace WelveRio.Helpers
         public static string GenerateMySQLDroppedViewSegment(GetCreatedViewDetailViewModel viewModel)
         {
             string droppedViewModel = "/* Delete view {0} */ \r\n DROP VIEW IF EXISTS `eqquery`.`{1}`;\r\n";
-            return String.Format(droppedViewModel, viewModel.SQLName, viewModel.SQLName.Replace("'", "''"));
+            return String.Format(droppedViewModel, viewModel.SQLName.Replace("*/", "* /"), viewModel.SQLName.Replace("`", "``"));
         }
         public static string GenerateMySQLCreatedViewSegment(GetCreatedViewDetailViewModel viewModel)
         {

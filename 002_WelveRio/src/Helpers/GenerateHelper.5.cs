@@ -47,6 +47,7 @@ namespace WelveRio.Helpers
                     {
                         if (!string.IsNullOrEmpty(col.NewColumnName))
                         {
+                            bool isReplace = false;
                             foreach (var item in viewModel.ViewSelectedColumnsList)
                                 if (item.Expression != null)
                                 {
@@ -64,8 +65,17 @@ namespace WelveRio.Helpers
                                             viewModel.ObjectWrapperCharacter.RightWrapper + "." +
                                             viewModel.ObjectWrapperCharacter.LeftWrapper + col.ColumnName +
                                             viewModel.ObjectWrapperCharacter.RightWrapper);
+                                        isReplace = true;
                                     }
                                 }
+
+                            // A computed column taken before this one still names the alias: start again.
+                            if (isReplace)
+                            {
+                                cnt = -1;
+                                ViewSelectedColumnsList.Clear();
+                                continue;
+                            }
 
                             var SelectedColumnStatement = viewModel.ObjectWrapperCharacter.LeftWrapper +
                                                           col.TableAlias +
