@@ -72,7 +72,7 @@ namespace WelveRio.Models.Repository
                 // AsNoTracking matters because updatedObj, which has the same key, is attached
                 // below. EF throws when a second instance with a tracked key is attached.
                 var existingObj = connection.tQQSQLViews.AsNoTracking()
-                    .Where(s => s.SQLViewId == updatedObj.SQLViewId && s.SQLViewId == model.SQLViewId && s.DatabaseId == model.DatabaseId)
+                    .Where(s => s.SQLViewId == updatedObj.SQLViewId && s.SQLViewId == model.SQLViewId && s.SQLCatalog == database.Database && s.SQLSchema == database.Schema)
                     .FirstOrDefault();
 
                 if (existingObj == null)

@@ -32,7 +32,7 @@ namespace WelveRio.Models.Repository
 
                 //Update View
                 var updatedObj = Mapper.Map<tQQSQLView>(model);
-                var oldObjExists = db.tQQSQLViews.Any(s => s.SQLViewId == updatedObj.SQLViewId && s.DatabaseId == model.DatabaseId);
+                var oldObjExists = db.tQQSQLViews.Any(s => s.SQLViewId == updatedObj.SQLViewId && s.SQLCatalog == currentDatabase.Database && s.SQLSchema == currentDatabase.Schema);
                 if (!oldObjExists)
                 {
                     throw new Exception(String.Format("{0} is not found.", "View"));
