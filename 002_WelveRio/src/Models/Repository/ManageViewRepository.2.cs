@@ -610,9 +610,8 @@ namespace WelveRio.Models.Repository
                     var view = sql.tQQSQLViews.Where(a => a.SQLName.Equals(query.FromObjectName)).FirstOrDefault();
                     if (view != null)
                     {
-                        // If no "Active" status row exists, sttActive is null and this line
-                        // throws.
-                        if (view.StatusId != sttActive.StatusId)
+                        // If no "Active" status row exists, the view counts as not active.
+                        if (sttActive == null || view.StatusId != sttActive.StatusId)
                         {
                             var viewModel = AutoMapper.Mapper.Map<ViewToUseViewModel>(view);
                             viewModel.ViewStatus = sql.tQQStatus.Where(a => a.StatusId == view.StatusId).Select(a => a.StatusDescription).FirstOrDefault();

@@ -54,7 +54,7 @@ namespace WelveRio.Models.Repository
                     var view = ctx.tQQSQLViews.Where(a => a.SQLName.Equals(query.FromObjectName)).FirstOrDefault();
                     if (view != null)
                     {
-                        if (view.StatusId != sttActive.StatusId)
+                        if (sttActive == null || view.StatusId != sttActive.StatusId)
                         {
                             var viewVm = AutoMapper.Mapper.Map<ViewToUseViewModel>(view);
                             viewVm.ViewStatus = ctx.tQQStatus.Where(a => a.StatusId == view.StatusId).Select(a => a.StatusDescription).FirstOrDefault();

@@ -52,7 +52,7 @@ namespace WelveRio.Models.Repository
                 if (query != null)
                 {
                     var view = context.tqqsqlviews.Where(a => a.SQLName.Equals(query.FromObjectName)).FirstOrDefault();
-                    if (view != null && view.StatusId != sttActive.StatusId)
+                    if (view != null && (sttActive == null || view.StatusId != sttActive.StatusId))
                     {
                         var viewToUseViewModel = Mapper.Map<ViewToUseViewModel>(view);
                         viewToUseViewModel.ViewStatus = context.tqqstatus.Where(a => a.StatusId == view.StatusId).Select(a => a.StatusDescription).FirstOrDefault();

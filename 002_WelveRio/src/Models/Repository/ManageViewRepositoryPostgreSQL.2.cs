@@ -308,7 +308,7 @@ namespace WelveRio.Models.Repository
                     if (view != null)
                     {
                         // make sure it not active
-                        if (view.StatusId != sttActive.StatusId)
+                        if (sttActive == null || view.StatusId != sttActive.StatusId)
                         {
                             var viewVM = Mapper.Map<ViewToUseViewModel>(view);
                             viewVM.ViewStatus = ctx.tQQStatuses.Where(a => a.StatusId == view.StatusId).Select(a => a.StatusDescription).FirstOrDefault();
