@@ -79,6 +79,8 @@ namespace WelveRio.Models.Repository
                             updatedColumnIDs.Add(viewColumnInfo.SQLViewColumnId);
                             context.tQQSQLViewColumns.Attach(viewColumnInfo);
                             context.Entry(viewColumnInfo).State = EntityState.Modified;
+                            context.Entry(viewColumnInfo).Property(p => p.CreatedBy).IsModified = false;
+                            context.Entry(viewColumnInfo).Property(p => p.DateCreated).IsModified = false;
                         }
                     }
 

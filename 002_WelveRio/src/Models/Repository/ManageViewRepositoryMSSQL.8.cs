@@ -171,6 +171,8 @@ namespace WelveRio.Models.Repository
                             listUpdatedIDs.Add(condition.SQLViewConditionId);
                             connection.tQQSQLViewConditions.Attach(condition);
                             connection.Entry(condition).State = EntityState.Modified;
+                            connection.Entry(condition).Property(p => p.CreatedBy).IsModified = false;
+                            connection.Entry(condition).Property(p => p.DateCreated).IsModified = false;
                         }
 
                         // Track the mapping between condition and its view model for FunctionRelation processing

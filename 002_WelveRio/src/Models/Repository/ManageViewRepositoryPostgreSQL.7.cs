@@ -123,6 +123,8 @@ namespace WelveRio.Models.Repository
                             listUpdatedIDs.Add(updatedConditionObj.SQLViewConditionId);
                             context.tQQSQLViewConditions.Attach(updatedConditionObj);
                             context.Entry(updatedConditionObj).State = EntityState.Modified;
+                            context.Entry(updatedConditionObj).Property(p => p.CreatedBy).IsModified = false;
+                            context.Entry(updatedConditionObj).Property(p => p.DateCreated).IsModified = false;
                         }
                         savedConditionPairs.Add(new Tuple<tQQSQLViewCondition, ViewConditionListBindingModel>(updatedConditionObj, conditionObjForUpdate));
                     }

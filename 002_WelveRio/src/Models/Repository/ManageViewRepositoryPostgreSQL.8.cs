@@ -157,6 +157,8 @@ namespace WelveRio.Models.Repository
                             listUpdatedIDs.Add(viewColumnObj.SQLViewColumnId);
                             context.tQQSQLViewColumns.Attach(viewColumnObj);
                             context.Entry(viewColumnObj).State = System.Data.Entity.EntityState.Modified;
+                            context.Entry(viewColumnObj).Property(p => p.CreatedBy).IsModified = false;
+                            context.Entry(viewColumnObj).Property(p => p.DateCreated).IsModified = false;
                         }
                         #endregion
                     }
