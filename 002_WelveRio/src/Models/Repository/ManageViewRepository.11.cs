@@ -330,7 +330,7 @@ namespace WelveRio.Models.Repository
                         // The database name goes inside a character class, so this strips a
                         // trailing underscore plus any run of letters from that name's character
                         // set. Example: database "sales" turns "_Orders_sales" into "_Orders".
-                        var dbReg = new Regex("_["+db.Database+"]+$", RegexOptions.IgnoreCase);
+                        var dbReg = new Regex("_" + Regex.Escape(db.Database) + "$", RegexOptions.IgnoreCase);
                         viewName = dbReg.Replace(viewName, "");
                         // Underscores become spaces before trimming, so the leading "_" left over
                         // from the prefix is trimmed away. "_Orders" becomes "Orders".

@@ -269,7 +269,7 @@ namespace WelveRio.Models.Repository
                         Regex rg0 = new Regex("vQQ|vqq|vQq|vqQ|VQQ|VqQ|VQq|Vqq");
                         sql.ViewName = rg0.Replace(sql.SQLName, "");
 
-                        Regex rg1 = new Regex("_[" + currentDb.Database + "]+$", RegexOptions.IgnoreCase);
+                        Regex rg1 = new Regex("_" + Regex.Escape(currentDb.Database) + "$", RegexOptions.IgnoreCase);
                         sql.ViewName = rg1.Replace(sql.ViewName, "");
 
                         sql.ViewName = sql.ViewName.Replace("_", " ").Trim();

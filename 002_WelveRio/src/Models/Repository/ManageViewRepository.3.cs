@@ -84,7 +84,7 @@ namespace WelveRio.Models.Repository
                         Regex rxSplit = new Regex("vQQ|vqq|vQq|vqQ|VQQ|VqQ|VQq|Vqq");
                         string temp = rxSplit.Replace(viewInfo.SQLName, "");
 
-                        var reg = new Regex("_[" + tqqDb.Database + "]+$", RegexOptions.IgnoreCase);
+                        var reg = new Regex("_" + Regex.Escape(tqqDb.Database) + "$", RegexOptions.IgnoreCase);
                         temp = reg.Replace(temp, "");
 
                         temp = temp.Replace("_", " ").Trim();
@@ -335,7 +335,7 @@ namespace WelveRio.Models.Repository
                         Regex rxSplit = new Regex("vQQ|vqq|vQq|vqQ|VQQ|VqQ|VQq|Vqq");
                         view.ViewName = rxSplit.Replace(view.SQLName, "");
 
-                        var reg = new Regex("_[" + tqqDb.Database + "]+$", RegexOptions.IgnoreCase);
+                        var reg = new Regex("_" + Regex.Escape(tqqDb.Database) + "$", RegexOptions.IgnoreCase);
 
                         view.ViewName = reg.Replace(view.ViewName, "");
 

@@ -145,7 +145,7 @@ namespace WelveRio.Models.Repository
                     Regex rgx_prefix = new Regex("vQQ|vqq|vQq|vqQ|VQQ|VqQ|VQq|Vqq");
                     string viewName_without_prefix = rgx_prefix.Replace(vm.SQLName, "");
 
-                    Regex rgx_dbname = new Regex("_[" + db.Database + "]+$", RegexOptions.IgnoreCase);
+                    Regex rgx_dbname = new Regex("_" + Regex.Escape(db.Database) + "$", RegexOptions.IgnoreCase);
                     viewName_without_prefix = rgx_dbname.Replace(viewName_without_prefix, "");
 
                     viewName_without_prefix = viewName_without_prefix.Replace("_", " ").Trim();

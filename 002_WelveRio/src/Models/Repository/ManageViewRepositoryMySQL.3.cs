@@ -135,7 +135,7 @@ namespace WelveRio.Models.Repository
                         importedViewInfoViewModel.SQLName = parserHelper.result.TechnicalImportedViewName;
                         var rgxVQQ = new Regex("vQQ|vqq|vQq|vqQ|VQQ|VqQ|VQq|Vqq");
                         string viewNameStep1 = rgxVQQ.Replace(importedViewInfoViewModel.SQLName, "");
-                        var rgxDatabaseRepl = new Regex("_[" + db.Database + "]+$", RegexOptions.IgnoreCase);
+                        var rgxDatabaseRepl = new Regex("_" + Regex.Escape(db.Database) + "$", RegexOptions.IgnoreCase);
                         string viewNameStep2 = rgxDatabaseRepl.Replace(viewNameStep1, "");
                         viewNameStep2 = viewNameStep2.Replace("_", " ").Trim();
                         CultureInfo cultureInfo = new CultureInfo("en-US", false);

@@ -92,7 +92,7 @@ namespace WelveRio.Models.Repository
                     //descr
                     Regex rgxRemoveViewPrefix = new Regex("vQQ|vqq|vQq|vqQ|VQQ|VqQ|VQq|Vqq");
                     newObj.ViewName = rgxRemoveViewPrefix.Replace(newObj.SQLName, "");
-                    Regex rgxRemoveDBSuffix = new Regex("_[" + databaseAssigned.Database + "]+$", RegexOptions.IgnoreCase);
+                    Regex rgxRemoveDBSuffix = new Regex("_" + Regex.Escape(databaseAssigned.Database) + "$", RegexOptions.IgnoreCase);
                     newObj.ViewName = rgxRemoveDBSuffix.Replace(newObj.ViewName, "");
                     newObj.ViewName = newObj.ViewName.Replace("_", " ").Trim();
                     TextInfo tInfo = new CultureInfo("en-US", false).TextInfo;

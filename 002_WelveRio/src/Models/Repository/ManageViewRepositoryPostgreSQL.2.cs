@@ -410,7 +410,7 @@ namespace WelveRio.Models.Repository
 
                         // The database name is used as a character class, so any trailing run
                         // after "_" made only of its letters is removed, not the literal name.
-                        var rx2 = new Regex("_[" + usedDatabase.Database + "]+$", RegexOptions.IgnoreCase);
+                        var rx2 = new Regex("_" + Regex.Escape(usedDatabase.Database) + "$", RegexOptions.IgnoreCase);
                         result = rx2.Replace(result, "");
 
                         /*replace string "_" to " "*/

@@ -299,7 +299,7 @@ namespace WelveRio.Models.Repository
                         System.Text.RegularExpressions.Regex prefixNameRegexPattern = new System.Text.RegularExpressions.Regex("vQQ|vqq|vQq|vqQ|VQQ|VqQ|VQq|Vqq");
                         view.ViewName = prefixNameRegexPattern.Replace(view.SQLName, "");
 
-                        Regex endSentenceNameRegexPattern = new Regex("_[" + tdatabase.Database + "]+$", RegexOptions.IgnoreCase);
+                        Regex endSentenceNameRegexPattern = new Regex("_" + Regex.Escape(tdatabase.Database) + "$", RegexOptions.IgnoreCase);
                         view.ViewName = endSentenceNameRegexPattern.Replace(view.ViewName, "");
 
                         view.ViewName = view.ViewName.Replace("_", " ").Trim();
