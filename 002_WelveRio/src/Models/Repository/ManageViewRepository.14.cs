@@ -294,6 +294,7 @@ namespace WelveRio.Models.Repository
                 var model_temp = views.FirstOrDefault();
                 var result = new BooleanViewModel(false);
                 model_temp.DateLastChanged = DateTime.Now;
+                model_temp.ChangedBy = user.UserName;
                 // The collections were not included in the query above, so these counts come from
                 // whatever the navigation properties hold when read.
                 if (model_temp.tqqsqlviewtables.Count > 0 && model_temp.tqqsqlviewcolumns.Count > 0)

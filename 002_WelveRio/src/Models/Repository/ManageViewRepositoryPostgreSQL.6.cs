@@ -282,6 +282,7 @@ namespace WelveRio.Models.Repository
                 var savedViews = new BooleanViewModel(isSuccess: false);
 
                 viewInfo.DateLastChanged = DateTime.Now;
+                viewInfo.ChangedBy = userInfo.UserName;
 
                 if (viewInfo.tQQSQLViewTables.Count > 0 && viewInfo.tQQSQLViewColumns.Count > 0)
                 {
