@@ -79,6 +79,11 @@ namespace WelveRio.Models.Repository
 
                         if (obj.SQLViewConditionId == 0)
                         {
+                            if (obj.SQLViewId != model.SQLViewId)
+                            {
+                                throw new Exception(string.Format("{0} is not found.", "View"));
+                            }
+
                             obj.SQLViewTableId = obj.SQLViewTableId == 0 ? null : obj.SQLViewTableId;
                             obj.TableColumnId = obj.TableColumnId == 0 ? null : obj.TableColumnId;
                             obj.DateLastChanged = DateTime.Now;

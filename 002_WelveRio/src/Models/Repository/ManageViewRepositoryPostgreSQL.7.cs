@@ -102,6 +102,11 @@ namespace WelveRio.Models.Repository
                         updatedFunctionConditions.Add(conditionObjForUpdate);
                         if (updatedConditionObj.SQLViewConditionId == 0)
                         {
+                            if (updatedConditionObj.SQLViewId != model.SQLViewId)
+                            {
+                                throw new Exception(string.Format("{0} is not found.", "View"));
+                            }
+
                             updatedConditionObj.SQLViewTableId = updatedConditionObj.SQLViewTableId != 0 ? updatedConditionObj.SQLViewTableId : null;
                             updatedConditionObj.TableColumnId = updatedConditionObj.TableColumnId != 0 ? updatedConditionObj.TableColumnId : null;
                             updatedConditionObj.FunctionId = updatedConditionObj.FunctionId != 0 ? updatedConditionObj.FunctionId : null;
