@@ -121,12 +121,28 @@ namespace WelveRio.Models.Repository
                             //If yes then go ahead. 
                             Regex trimmingMysqlRegexStatement = new Regex(@"^\s*\b;\b", RegexOptions.IgnoreCase | RegexOptions.Multiline);
                             var splitMysqlStatements = trimmingMysqlRegexStatement.Split(utf8EncodedScript);
-                            foreach (var splitStatement in splitMysqlStatements)
+                            try
                             {
-                                if (splitStatement.Length > 0 && !string.IsNullOrEmpty(splitStatement.Trim()))
+                                foreach (var splitStatement in splitMysqlStatements)
                                 {
-                                    _executor.ExecuteNonQuery(splitStatement);
+                                    if (splitStatement.Length > 0 && !string.IsNullOrEmpty(splitStatement.Trim()))
+                                    {
+                                        _executor.ExecuteNonQuery(splitStatement);
+                                    }
                                 }
+                            }
+                            catch
+                            {
+                                // restore the previous view from its stored script
+                                _executor.ExecuteNonQuery(string.Format("DROP VIEW IF EXISTS public.\"{0}\"", (helper.result.TechnicalImportedViewName ?? string.Empty).Replace("\"", "\"\"")));
+                                foreach (var oldStatement in trimmingMysqlRegexStatement.Split(view.ViewContent ?? string.Empty))
+                                {
+                                    if (oldStatement.Length > 0 && !string.IsNullOrEmpty(oldStatement.Trim()))
+                                    {
+                                        _executor.ExecuteNonQuery(oldStatement);
+                                    }
+                                }
+                                throw;
                             }
 
 
