@@ -800,6 +800,10 @@ namespace WelveRio.Models.Repository
                             // Rolls back every catalog change for this view. DDL batches already
                             // run through the executor are not covered by this rollback.
                             trans.Dispose();
+                            foreach (var entry in context.ChangeTracker.Entries().ToList())
+                            {
+                                entry.State = EntityState.Detached;
+                            }
 
                             log.AppendLine(string.Format("Copying view {0} to {1} [{2}/{3}]: FAILED"
 
@@ -1235,6 +1239,10 @@ namespace WelveRio.Models.Repository
                         {
 
                             trans.Dispose();
+                            foreach (var entry in context.ChangeTracker.Entries().ToList())
+                            {
+                                entry.State = EntityState.Detached;
+                            }
 
                             log.AppendLine(string.Format("Copying query {0} to {1} [{2}/{3}]: FAILED", sourceProcName, procName, ++c, listQuerySource.Count()));
 
