@@ -82,7 +82,7 @@ namespace WelveRio.Models.Repository
 
                 // The template path is set only when a worksheet name is saved; the fallback to
                 // the command name above does not enable a template.
-                if (testResult.WorksheetToPopulate != null)
+                if (testResult.WorksheetToPopulate != null && testResult.ExcelTemplateToUse != null)
                 {
                     export.ExcelTemplateToUse = Path.Combine(sqlObjFolder, testResult.ExcelTemplateToUse);
                 }
@@ -272,7 +272,7 @@ namespace WelveRio.Models.Repository
 
                 // The template path is set only when a worksheet name is saved; the fallback to
                 // the command name above does not enable a template.
-                if (testResult.WorksheetToPopulate != null)
+                if (testResult.WorksheetToPopulate != null && testResult.ExcelTemplateToUse != null)
                 {
                     export.ExcelTemplateToUse = Path.Combine(sqlObjFolder, testResult.ExcelTemplateToUse);
                 }
