@@ -52,7 +52,7 @@ namespace WelveRio.Models.Repository
                 // The existing row is read untracked so that updatedObj, built from the model with
                 // the same key, can later be attached without the context already tracking a
                 // second instance.
-                var existingObj = db.tQQSQLExecs.Include("tQQSQLCreatorColumns").Where(s => s.SQLExecId == model.SQLExecId).AsNoTracking().FirstOrDefault();
+                var existingObj = db.tQQSQLExecs.Include("tQQSQLCreatorColumns").Where(s => s.SQLExecId == model.SQLExecId && s.SQLCatalog == databaseInfo.Database).AsNoTracking().FirstOrDefault();
                 if (existingObj == null)
                 {
                     throw new Exception(String.Format("{0} is not found.", "Query"));
@@ -353,7 +353,7 @@ namespace WelveRio.Models.Repository
 
                 // Where returns a query object, never null, so the real not-found test is the
                 // FirstOrDefault result below.
-                var queryToUpdate = db.tQQSQLExecs.Where(s => s.SQLExecId == model.SQLExecId);
+                var queryToUpdate = db.tQQSQLExecs.Where(s => s.SQLExecId == model.SQLExecId && s.SQLCatalog == targetDatabaseInfo.Database);
                 if (queryToUpdate == null)
                 {
                     throw new Exception(String.Format("{0} is not found.", "Query"));
@@ -405,7 +405,7 @@ namespace WelveRio.Models.Repository
                     throw new Exception("Database Id is not found or inactive.");
                 }
 
-                var queryToUpdate = db.tQQSQLExecs.Where(s => s.SQLExecId == model.SQLExecId);
+                var queryToUpdate = db.tQQSQLExecs.Where(s => s.SQLExecId == model.SQLExecId && s.SQLCatalog == targetDatabaseInfo.Database);
                 if (queryToUpdate == null)
                 {
                     throw new Exception(String.Format("{0} is not found.", "Query"));

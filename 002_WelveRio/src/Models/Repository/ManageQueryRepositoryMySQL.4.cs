@@ -80,7 +80,7 @@ namespace WelveRio.Models.Repository
                 var updatedObj = Mapper.Map<tqqsqlexec>(model);
                 // Loaded without tracking so this copy does not clash when the mapped object with
                 // the same key is attached further down.
-                var currentObj = context.tqqsqlexecs.AsNoTracking().Include("tqqsqlcreatorcolumns").Where(s => s.SQLExecId == model.SQLExecId).FirstOrDefault();
+                var currentObj = context.tqqsqlexecs.AsNoTracking().Include("tqqsqlcreatorcolumns").Where(s => s.SQLExecId == model.SQLExecId && s.SQLCatalog == tqqdatabase.Database).FirstOrDefault();
                 if (currentObj == null)
                 {
                     throw new Exception(string.Format("{0} is not found.", "Query"));
@@ -336,7 +336,7 @@ namespace WelveRio.Models.Repository
                     throw new Exception("Database Id is not found or inactive.");
                 }
 
-                var record = context.tqqsqlexecs.Where(s => s.SQLExecId == model.SQLExecId);
+                var record = context.tqqsqlexecs.Where(s => s.SQLExecId == model.SQLExecId && s.SQLCatalog == tqqdatabase.Database);
                 // Where never returns null, so only the FirstOrDefault check below can report a
                 // missing query.
                 if (record == null)

@@ -358,7 +358,7 @@ namespace WelveRio.Models.Repository
                     throw new Exception("Database Id is not found or inactive.");
                 }
 
-                var queryData = context.tQQSQLExecs.Where(s => s.SQLExecId == model.SQLExecId);
+                var queryData = context.tQQSQLExecs.Where(s => s.SQLExecId == model.SQLExecId && s.SQLCatalog == tQQDatabase.Database);
 
                 if (queryData == null)
                 {
