@@ -120,6 +120,13 @@ namespace WelveRio.Models.Repository
                     updatedObj.FirstDataColumn = null;
                 }
 
+                // Check name
+                var queryObj = context.tqqsqlexecs.Where(a => (a.ProcName == updatedObj.ProcName) && (a.SQLExecId != updatedObj.SQLExecId)).FirstOrDefault();
+                if (queryObj != null)
+                {
+                    throw new Exception("Query name is in used.");
+                }
+
                 // Remove old excel template file
                 if (!string.IsNullOrEmpty(currentObj.ExcelTemplateToUse) && currentObj.ExcelTemplateToUse != updatedObj.ExcelTemplateToUse)
                 {
@@ -143,13 +150,6 @@ namespace WelveRio.Models.Repository
                     }
                 }
 
-
-                // Check name
-                var queryObj = context.tqqsqlexecs.Where(a => (a.ProcName == updatedObj.ProcName) && (a.SQLExecId != updatedObj.SQLExecId)).FirstOrDefault();
-                if (queryObj != null)
-                {
-                    throw new Exception("Query name is in used.");
-                }
 
                 // get username
                 var aspnetuser = context.tqqaspnetusers.Where(a => a.Id == userId).FirstOrDefault();
