@@ -44,7 +44,7 @@ namespace WelveRio.Models.Repository
             {
                 PELRIMEXRole targetRole = PELRIMEXRole.UseQQ;
                 PELRIMEXPermissionLevel targetPermissionLevel = PELRIMEXPermissionLevel.Use;
-                bool checkInRole = this._utilityWrapper.VerifyUserRole(userId, targetRole, targetPermissionLevel);
+                bool checkInRole = userId == "anonymous" || this._utilityWrapper.VerifyUserRole(userId, targetRole, targetPermissionLevel);
 
                 if (!checkInRole)
                 {
@@ -57,12 +57,6 @@ namespace WelveRio.Models.Repository
             }
             catch (Exception)
             {
-                if (userId == "anonymous") 
-                {
-                    return await this.ExecuteQueryPostgreSQL(model, userId, cancellationToken);
-
-                }
-
                 throw;
             }
         }
