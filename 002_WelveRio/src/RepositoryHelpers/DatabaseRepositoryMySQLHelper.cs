@@ -36,7 +36,7 @@ namespace WelveRio.RepositoryHelpers
                 string mySqlPort = serverParts.Length > 1 ? serverParts[1] : string.Empty;
                 // The connection always opens the EQQuery database. The database argument only
                 // labels the settings.
-                connectionStr = string.Format("server={0};port={1};user id={2};password={3};persistsecurityinfo=True;database=EQQuery;", mySqlHost, mySqlPort, userid, password);
+                connectionStr = new MySqlConnectionStringBuilder { Server = mySqlHost, Port = uint.TryParse(mySqlPort, out var mySqlPortNumber) ? mySqlPortNumber : 3306u, UserID = userid, Password = password, PersistSecurityInfo = true, Database = "EQQuery" }.ConnectionString;
                 providerName = "MySql.Data.MySqlClient";
 
                 var connectionStringSettings = new ConnectionStringSettings(database, connectionStr, providerName);
@@ -106,7 +106,7 @@ namespace WelveRio.RepositoryHelpers
             try
             {
                 // server and port arrive already separated here, unlike in ExecuteCertificate.
-                string connectionStr = "server=" + server + ";port=" + port + ";user id=" + userid + ";password=" + password + ";persistsecurityinfo=True;database=EQQuery;";
+                string connectionStr = new MySqlConnectionStringBuilder { Server = server, Port = uint.TryParse(port, out var portNumber) ? portNumber : 3306u, UserID = userid, Password = password, PersistSecurityInfo = true, Database = "EQQuery" }.ConnectionString;
                 ConnectionStringSettings connectionStringSettings = new ConnectionStringSettings(database, connectionStr, "MySql.Data.MySqlClient");
 
                 using (var connection = new MySqlConnection(connectionStringSettings.ToString()))

@@ -56,7 +56,7 @@ namespace WelveRio.RepositoryHelpers
                 string pgPort = serverParts.Length > 1 ? serverParts[1] : string.Empty;
                 // The connection always opens EQQuery. The database argument only labels the
                 // settings.
-                connectionStr = string.Format("Host={0};Port={1};Username={2};Password={3};Database=EQQuery", pgHost, pgPort, userid, password);
+                connectionStr = new NpgsqlConnectionStringBuilder { Host = pgHost, Port = int.TryParse(pgPort, out var pgPortNumber) ? pgPortNumber : 5432, Username = userid, Password = password, Database = "EQQuery" }.ConnectionString;
                 providerName = "Npgsql";
 
                 var connectionStringSettings = new ConnectionStringSettings(database, connectionStr, providerName);
@@ -103,7 +103,7 @@ namespace WelveRio.RepositoryHelpers
         {
             try
             {
-                string connectionStr = string.Format("Host={0};Port={1};Username={2};Password={3};Database=EQQuery", server, port, userid, password);
+                string connectionStr = new NpgsqlConnectionStringBuilder { Host = server, Port = int.TryParse(port, out var portNumber) ? portNumber : 5432, Username = userid, Password = password, Database = "EQQuery" }.ConnectionString;
                 ConnectionStringSettings connectionStringSettings = new ConnectionStringSettings(database, connectionStr, "Npgsql");
 
                 using (var connection = new NpgsqlConnection(connectionStringSettings.ToString()))
