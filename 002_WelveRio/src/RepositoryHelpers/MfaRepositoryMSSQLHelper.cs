@@ -308,9 +308,8 @@ namespace WelveRio.RepositoryHelpers
                 isMfaEnabled = user.TwoFactorEnabled;
             }
 
-            // No order is given. With several active TOTP devices, the database decides which one
-            // sets IsAuthenticatorVerified.
-            var authenticatorDevice = _context.tQQMfaDevices.FirstOrDefault(d => d.UserId == userId && d.DeviceType == "TOTP" && d.IsActive);
+            // With several active TOTP devices, a verified one sets IsAuthenticatorVerified.
+            var authenticatorDevice = _context.tQQMfaDevices.Where(d => d.UserId == userId && d.DeviceType == "TOTP" && d.IsActive).OrderByDescending(d => d.IsVerified).FirstOrDefault();
 
             if (authenticatorDevice != null)
             {

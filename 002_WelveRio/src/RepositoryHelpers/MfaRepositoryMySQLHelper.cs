@@ -303,7 +303,9 @@ namespace WelveRio.RepositoryHelpers
             }
 
             var authenticatorDevice = _context.tqqmfadevices
-                .FirstOrDefault(d => d.UserId == userId && d.DeviceType == "TOTP" && d.IsActive);
+                .Where(d => d.UserId == userId && d.DeviceType == "TOTP" && d.IsActive)
+                .OrderByDescending(d => d.IsVerified)
+                .FirstOrDefault();
 
             if (authenticatorDevice != null)
             {
