@@ -39,7 +39,7 @@ namespace WelveRio.Models.Repository
                 // source rows.
                 var view = dbContext.tqqsqlviews.AsNoTracking().Include("tQQSQLViewColumns").Include("tQQSQLViewConditions")
                                                                 .Include("tQQSQLViewJoinColumns").Include("tQQSQLViewTables")
-                                                                .Where(s => s.SQLViewId == model.SQLViewId).FirstOrDefault();
+                                                                .Where(s => s.SQLViewId == model.SQLViewId && s.SQLCatalog == database.Database).FirstOrDefault();
                 if (view == null)
                 {
                     throw new Exception(String.Format("{0} is not found.", "View"));
@@ -101,7 +101,7 @@ namespace WelveRio.Models.Repository
                 {
                     throw new Exception("Database Id is not found or inactive.");
                 }
-                var views = dbContext.tqqsqlviews.Where(s => s.SQLViewId == model.SQLViewId);
+                var views = dbContext.tqqsqlviews.Where(s => s.SQLViewId == model.SQLViewId && s.SQLCatalog == database.Database);
                 if (views == null || !views.Any())
                 {
                     throw new Exception(String.Format("{0} is not found.", "View"));
@@ -160,7 +160,7 @@ namespace WelveRio.Models.Repository
                 {
                     throw new Exception("Database Id is not found or inactive.");
                 }
-                var views = dbContext.tqqsqlviews.Where(s => s.SQLViewId == model.SQLViewId);
+                var views = dbContext.tqqsqlviews.Where(s => s.SQLViewId == model.SQLViewId && s.SQLCatalog == database.Database);
                 if (views == null || !views.Any())
                 {
                     throw new Exception(String.Format("{0} is not found.", "View"));
@@ -211,7 +211,7 @@ namespace WelveRio.Models.Repository
                 {
                     throw new Exception("Database Id is not found or inactive.");
                 }
-                var views = dbContext.tqqsqlviews.Where(s => s.SQLViewId == model.SQLViewId);
+                var views = dbContext.tqqsqlviews.Where(s => s.SQLViewId == model.SQLViewId && s.SQLCatalog == database.Database);
                 if (views == null || !views.Any())
                 {
                     throw new Exception(String.Format("{0} is not found.", "View"));
@@ -286,7 +286,7 @@ namespace WelveRio.Models.Repository
                 {
                     throw new Exception("Database Id is not found or inactive.");
                 }
-                var views = dbContext.tqqsqlviews.Where(s => s.SQLViewId == model.SQLViewId);
+                var views = dbContext.tqqsqlviews.Where(s => s.SQLViewId == model.SQLViewId && s.SQLCatalog == database.Database);
                 if (views == null || !views.Any())
                 {
                     throw new Exception(String.Format("{0} is not found.", "View"));

@@ -228,7 +228,7 @@ namespace WelveRio.Models.Repository
                     throw new Exception("Database Id is not found or inactive.");
                 }
 
-                var updatedObj = db.tQQSQLViews.Where(s => s.SQLViewId == model.SQLViewId);
+                var updatedObj = db.tQQSQLViews.Where(s => s.SQLViewId == model.SQLViewId && s.SQLCatalog == db1.Database && s.SQLSchema == db1.Schema);
                 if (updatedObj == null)
                 {
                     throw new Exception(string.Format("{0} is not found.", "View"));

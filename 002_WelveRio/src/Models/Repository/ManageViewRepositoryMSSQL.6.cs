@@ -27,7 +27,7 @@ namespace WelveRio.Models.Repository
 
                 var checkDB = context.tQQDatabases.Where(s => s.DatabaseId == model.DatabaseId && s.IsActive).FirstOrDefault();
                 if (checkDB == null) throw new Exception("Database Id is not found or inactive.");
-                var obj = context.tQQSQLViews.Include("tQQSQLViewColumns").Include("tQQSQLViewConditions").Include("tQQSQLViewJoinColumns").Include("tQQSQLViewTables").Where(s => s.SQLViewId == model.Id).FirstOrDefault();
+                var obj = context.tQQSQLViews.Include("tQQSQLViewColumns").Include("tQQSQLViewConditions").Include("tQQSQLViewJoinColumns").Include("tQQSQLViewTables").Where(s => s.SQLViewId == model.Id && s.SQLCatalog == checkDB.Database && s.SQLSchema == checkDB.Schema).FirstOrDefault();
                 if (obj == null) throw new Exception(string.Format("{0} is not found.", "View"));
                 using (var cmd = context.Database.Connection.CreateCommand())
                 {
@@ -76,7 +76,7 @@ namespace WelveRio.Models.Repository
 
                 var checkDB = context.tQQDatabases.Where(s => s.DatabaseId == model.DatabaseId && s.IsActive).FirstOrDefault();
                 if (checkDB == null) throw new Exception("Database Id is not found or inactive.");
-                var obj = context.tQQSQLViews.AsNoTracking().Include("tQQSQLViewColumns").Include("tQQSQLViewConditions").Include("tQQSQLViewJoinColumns").Include("tQQSQLViewTables").Where(s => s.SQLViewId == model.SQLViewId).FirstOrDefault();
+                var obj = context.tQQSQLViews.AsNoTracking().Include("tQQSQLViewColumns").Include("tQQSQLViewConditions").Include("tQQSQLViewJoinColumns").Include("tQQSQLViewTables").Where(s => s.SQLViewId == model.SQLViewId && s.SQLCatalog == checkDB.Database && s.SQLSchema == checkDB.Schema).FirstOrDefault();
                 if (obj == null) throw new Exception(string.Format("{0} is not found.", "View"));
                 var functionRelations = context.tQQSQLFunctionRelations.Where(fr => fr.SQLViewId == model.SQLViewId).ToList();
                 obj.ViewName = GetCloneViewName(obj.ViewName, obj.SQLName);
@@ -259,7 +259,7 @@ namespace WelveRio.Models.Repository
 
                 var checkDB = context.tQQDatabases.Where(s => s.DatabaseId == model.DatabaseId && s.IsActive).FirstOrDefault();
                 if (checkDB == null) throw new Exception("Database Id is not found or inactive.");
-                var query = context.tQQSQLViews.Where(s => s.SQLViewId == model.SQLViewId);
+                var query = context.tQQSQLViews.Where(s => s.SQLViewId == model.SQLViewId && s.SQLCatalog == checkDB.Database && s.SQLSchema == checkDB.Schema);
                 if (query == null) throw new Exception(string.Format("{0} is not found.", "View"));
                 var obj = query.FirstOrDefault();
                 if (obj == null) throw new Exception(string.Format("{0} is not found.", "View"));

@@ -39,7 +39,7 @@ namespace WelveRio.Models.Repository
                     throw new Exception("Database Id is not found or inactive.");
                 }
 
-                var vSQLView = c.tQQSQLViews.Where(s => s.SQLViewId == model.SQLViewId);
+                var vSQLView = c.tQQSQLViews.Where(s => s.SQLViewId == model.SQLViewId && s.SQLCatalog == d.Database && s.SQLSchema == d.Schema);
                 if (vSQLView == null)
                 {
                     throw new Exception(string.Format("{0} is not found.", "View"));
@@ -108,7 +108,7 @@ namespace WelveRio.Models.Repository
                     throw new Exception("Database Id is not found or inactive.");
                 }
 
-                var vSQLView = c.tQQSQLViews.Where(s => s.SQLViewId == model.SQLViewId);
+                var vSQLView = c.tQQSQLViews.Where(s => s.SQLViewId == model.SQLViewId && s.SQLCatalog == d.Database && s.SQLSchema == d.Schema);
                 if (vSQLView == null)
                 {
                     throw new Exception(string.Format("{0} is not found.", "View"));
@@ -192,7 +192,7 @@ namespace WelveRio.Models.Repository
                     throw new Exception("Database Id is not found or inactive.");
                 }
 
-                var vSQLView = c.tQQSQLViews.Where(s => s.SQLViewId == model.SQLViewId);
+                var vSQLView = c.tQQSQLViews.Where(s => s.SQLViewId == model.SQLViewId && s.SQLCatalog == d.Database && s.SQLSchema == d.Schema);
                 if (vSQLView == null)
                 {
                     throw new Exception(string.Format("{0} is not found.", "View"));

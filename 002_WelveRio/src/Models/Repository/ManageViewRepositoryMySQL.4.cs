@@ -214,7 +214,7 @@ namespace WelveRio.Models.Repository
                     throw new Exception("Database Id is not found or inactive.");
                 }
 
-                IQueryable<tqqsqlview> lstUpdatedViews = context.tqqsqlviews.Where(s => s.SQLViewId == model.SQLViewId);
+                IQueryable<tqqsqlview> lstUpdatedViews = context.tqqsqlviews.Where(s => s.SQLViewId == model.SQLViewId && s.SQLCatalog == updatedDBObj.Database);
 
                 if (lstUpdatedViews == null)
                 {

@@ -35,7 +35,7 @@ namespace WelveRio.Models.Repository
                     .Include("tQQSQLViewConditions")
                     .Include("tQQSQLViewJoinColumns")
                     .Include("tQQSQLViewTables")
-                    .Where(s => s.SQLViewId == model.Id).FirstOrDefault();
+                    .Where(s => s.SQLViewId == model.Id && s.SQLCatalog == checkDB.Database).FirstOrDefault();
                 if (obj == null)
                     throw new Exception(string.Format("{0} is not found.", "View"));
 
@@ -96,7 +96,7 @@ namespace WelveRio.Models.Repository
                     .Include("tQQSQLViewConditions")
                     .Include("tQQSQLViewJoinColumns")
                     .Include("tQQSQLViewTables")
-                    .Where(s => s.SQLViewId == model.SQLViewId).FirstOrDefault();
+                    .Where(s => s.SQLViewId == model.SQLViewId && s.SQLCatalog == checkDB.Database).FirstOrDefault();
 
                 if (obj == null)
                     throw new Exception(string.Format("{0} is not found.", "View"));
@@ -310,7 +310,7 @@ namespace WelveRio.Models.Repository
                 if (checkDB == null)
                     throw new Exception("Database Id is not found or inactive.");
 
-                var obj = context.tqqsqlviews.Where(s => s.SQLViewId == model.SQLViewId);
+                var obj = context.tqqsqlviews.Where(s => s.SQLViewId == model.SQLViewId && s.SQLCatalog == checkDB.Database);
                 if (obj == null)
                     throw new Exception(string.Format("{0} is not found.", "View"));
 
