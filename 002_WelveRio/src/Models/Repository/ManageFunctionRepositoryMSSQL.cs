@@ -644,7 +644,7 @@ namespace WelveRio.Models.Repository
                     if (selectedDatabase == null)
                         throw new Exception("Database Id is not found or inactive.");
 
-                    functionNameForDb = $"{clearFunctionName}_{selectedDatabase.DatabaseName}";
+                    functionNameForDb = $"{clearFunctionName}_{Regex.Replace(selectedDatabase.DatabaseName, @"[^\w]", "_")}";
                     sqlCatalog = selectedDatabase.DatabaseName;
                     sqlSchema = selectedDatabase.Schema;
                     isDatabaseScoped = true;

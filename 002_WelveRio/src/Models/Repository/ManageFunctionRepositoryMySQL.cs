@@ -580,7 +580,7 @@ namespace WelveRio.Models.Repository
                     var selectedDb = selectedDatabase.FirstOrDefault(s => s.DatabaseId == model.UsingDatabaseId);
                     if (selectedDb == null) throw new Exception("Database Id is not found or inactive.");
 
-                    string conSuffix_Name = $"_{selectedDb.DatabaseName}";
+                    string conSuffix_Name = $"_{Regex.Replace(selectedDb.DatabaseName, @"[^\w]", "_")}";
                     functionName_Name = (parser.result.HasBacktick ? functionNameWithoutSchema : functionNameWithoutSchema.ToLower()) + conSuffix_Name;
                     catalog_Name = selectedDb.DatabaseName;
                     schema_Name = selectedDb.Schema;
@@ -1232,8 +1232,8 @@ namespace WelveRio.Models.Repository
                     // Only for non-comment lines
                     trimmed = Regex.Replace(
                         trimmed,
-                        @"\b(CREATE|FUNCTION|DEFINER|RETURNS|DETERMINISTIC|READS|SQL|DATA|BEGIN|END|RETURN|DECLARE|SET|IF|THEN|ELSE|ELSEIF|WHILE|DO|LOOP|REPEAT|UNTIL|CASE|WHEN|SELECT|FROM|WHERE|AND|OR|JOIN|LEFT|RIGHT|INNER|OUTER|ON|GROUP|ORDER|BY|HAVING|VARCHAR|INT|INTEGER|DECIMAL|DATETIME|DATE|TIME|TIMESTAMP|FLOAT|DOUBLE|CHAR|TEXT|BIGINT|SMALLINT|TINYINT|BOOLEAN|JSON|BLOB|BINARY|ENUM|SET)\b",
-                        m => m.Value.ToUpper(),
+                        @"'(?:[^'\\]|''|\\.)*'?|""(?:[^""\\]|""""|\\.)*""?|\b(CREATE|FUNCTION|DEFINER|RETURNS|DETERMINISTIC|READS|SQL|DATA|BEGIN|END|RETURN|DECLARE|SET|IF|THEN|ELSE|ELSEIF|WHILE|DO|LOOP|REPEAT|UNTIL|CASE|WHEN|SELECT|FROM|WHERE|AND|OR|JOIN|LEFT|RIGHT|INNER|OUTER|ON|GROUP|ORDER|BY|HAVING|VARCHAR|INT|INTEGER|DECIMAL|DATETIME|DATE|TIME|TIMESTAMP|FLOAT|DOUBLE|CHAR|TEXT|BIGINT|SMALLINT|TINYINT|BOOLEAN|JSON|BLOB|BINARY|ENUM|SET)\b",
+                        m => m.Groups[1].Success ? m.Value.ToUpper() : m.Value,
                         RegexOptions.IgnoreCase
                     );
                 }
