@@ -6,7 +6,7 @@ using System.Linq;
 using System.Windows.Forms;
 using MetroFramework.Forms;
 using ValraRia.DataAccess;
-using ValraRia.Enginee;
+using ValraRia.Engine;
 using ValraRia.Helpers;
 using ValraRia.Model;
 using ValraRia.Properties;

@@ -6,7 +6,7 @@ using System.Windows.Forms;
 using Microsoft.Win32;
 using Newtonsoft.Json;
 using ValraRia.DataAccess;
-using ValraRia.Enginee;
+using ValraRia.Engine;
 using ValraRia.Model;
 
 namespace ValraRia.Headless

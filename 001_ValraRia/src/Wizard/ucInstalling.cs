@@ -1,4 +1,4 @@
-using ValraRia.Enginee;
+using ValraRia.Engine;
 using ValraRia.Headless;
 using ValraRia.Model;
 using System;

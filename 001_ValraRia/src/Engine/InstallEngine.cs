@@ -16,7 +16,7 @@ using ValraRia.Headless;
 using ValraRia.Helpers;
 using ValraRia.Model;
 
-namespace ValraRia.Enginee
+namespace ValraRia.Engine
 {
     /// <summary>
     /// The install, upgrade and uninstall jobs that HeadlessRunner drives, for SQL Server, MySQL
