@@ -134,7 +134,7 @@ namespace ValraRia.Headless
                 // ObjectCreationHandling.Replace.
                 BindingType = "http",
                 IpAddress   = "*",
-                Port        = 8081,
+                Port        = Constants.defaultHttpPort,
                 HostName    = ""
             }
         };

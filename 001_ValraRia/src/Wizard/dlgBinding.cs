@@ -108,7 +108,7 @@ namespace ValraRia.Wizard
     {
       var isHttps = _cboType.SelectedItem?.ToString() == "https";
       // Every type change resets the port to the default, discarding a typed port.
-      _txtPort.Text = isHttps ? "443" : "8081";
+      _txtPort.Text = (isHttps ? Constants.defaultHttpsPort : Constants.defaultHttpPort).ToString();
       _pnlSsl.Visible = isHttps;
       if (isHttps) PopulateCertificates();
     }

@@ -218,7 +218,7 @@ namespace ValraRia.Wizard
             if (string.IsNullOrWhiteSpace(s.AppPoolName)) s.AppPoolName = "None";
             if (string.IsNullOrWhiteSpace(s.SitePath)) s.SitePath = System.IO.Path.Combine(@"C:\PELRIMEX", "PELRIMEX_App");
             // Zero means "not set" here; a port from IIS or the user is kept as it is.
-            if (s.SitePort == 0) s.SitePort = 8081;
+            if (s.SitePort == 0) s.SitePort = Constants.defaultHttpPort;
         }
 
         private void LoadFromState()
@@ -235,7 +235,7 @@ namespace ValraRia.Wizard
                 _cboAppPool.Text = InstallerState.Current.AppPoolName;
                 _txtPath.Text = InstallerState.Current.SitePath;
                 // Shows 8081 for a zero or negative port without writing it into state.
-                _txtPort.Text = InstallerState.Current.SitePort > 0 ? InstallerState.Current.SitePort.ToString() : "8081";
+                _txtPort.Text = InstallerState.Current.SitePort > 0 ? InstallerState.Current.SitePort.ToString() : Constants.defaultHttpPort.ToString();
                 _txtHostname.Text = InstallerState.Current.SiteHostName;
                 RefreshBindingGrid();
             }
