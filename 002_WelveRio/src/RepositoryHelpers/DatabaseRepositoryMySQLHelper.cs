@@ -116,7 +116,6 @@ namespace WelveRio.RepositoryHelpers
                     // Initialize Command Object
                     using (MySqlCommand cmd = connection.CreateCommand())
                     {
-                        //Start issue 2574
                         bool isEqQueryTarget = database.Equals("eqquery", StringComparison.OrdinalIgnoreCase);
                         string lookupDatabaseName = isEqQueryTarget ? "eqquery" : database;
                         string errorMessage = isEqQueryTarget ? "This database cannot being added because it is core database of the application." : "Database does not exist. Please check it again.";
@@ -134,7 +133,6 @@ namespace WelveRio.RepositoryHelpers
                         {
                             throw new Exception(errorMessage);
                         }
-                        //End issue 2574
 
                         cmd.Parameters.Clear();
                         // Names cannot be parameters, so backticks are doubled. For example, a`b

@@ -113,7 +113,6 @@ namespace WelveRio.RepositoryHelpers
                     // Initialize Command Object
                     using (var cmd = connection.CreateCommand())
                     {
-                        //Start issue 2574
                         bool isEqQueryTarget = database.Equals("EQQuery");
                         string errorMessage = isEqQueryTarget ? "This database cannot being added because it is core database of the application." : "Database does not exist. Please check it again.";
                         string expectedDatabase = isEqQueryTarget ? "EQQuery" : null;
@@ -129,7 +128,6 @@ namespace WelveRio.RepositoryHelpers
                         {
                             throw new Exception(errorMessage);
                         }
-                        //End issue 2574
 
                         const string schema = "public";
                         cmd.Parameters.Clear();

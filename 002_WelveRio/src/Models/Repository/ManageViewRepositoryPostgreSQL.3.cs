@@ -85,7 +85,7 @@ namespace WelveRio.Models.Repository
                             throw new Exception("This technical name already exists on either database or view management table.");
                         }
 
-                        //[DEFECT-198]: If the new updated file has different view name compare to the old view record, we should ensure the old view is not using by any query.
+                        //If the new updated file has different view name compare to the old view record, we should ensure the old view is not using by any query.
                         //Otherwise, the query will be broken.
                         //If the old technial view name and new technical name is not the same name, this might be a problem.
                         if (helper.result.TechnicalImportedViewName.ToLower().Equals(view.SQLName.ToLower()) == false)
@@ -104,7 +104,7 @@ namespace WelveRio.Models.Repository
                         //check if there is no other database allow to create views
                         if (tdatabase != null)
                         {
-                            //[Defect-159]: Ensure there is no other database except from UsingDatabaseId that can create object.
+                            //Ensure there is no other database except from UsingDatabaseId that can create object.
                             //Search agaist the parse server script if there is others database that can create script.
                             List<string> foundCatalogNames = GetDatabaseNames(utf8EncodedScript);
                             foreach (string catalog in foundCatalogNames)
@@ -115,7 +115,7 @@ namespace WelveRio.Models.Repository
                                 }
                             }
 
-                            //IMPORTANT: must drop the old excel view first, then create new one. DEFECT-134
+                            //IMPORTANT: must drop the old excel view first, then create new one.
                             _executor.ExecuteNonQuery(string.Format("DROP VIEW IF EXISTS public.\"{0}\"", view.SQLName.Replace("\"", "\"\"")));
 
                             //If yes then go ahead. 
@@ -150,7 +150,7 @@ namespace WelveRio.Models.Repository
                             view.ViewName = model.ViewName;
                             view.ViewContent = utf8EncodedScript;
                             view.SQLCatalog = tdatabase.Database;
-                            view.SQLSchema = tdatabase.Schema;  //NOTE: should change to public schema if other schemas are not allow. DEFECT-134
+                            view.SQLSchema = tdatabase.Schema;  //NOTE: should change to public schema if other schemas are not allow.
                             view.SourceServerName = tdatabase.ServerInstance;
                             view.SQLTip = model.ViewTip;
                             view.SQLComment = model.ViewDescr;
@@ -283,7 +283,7 @@ namespace WelveRio.Models.Repository
                     if (tdatabase != null)
                     {
                         //check if there is no other database allow to create views
-                        //[Defect-159]: Ensure there is no other database except from UsingDatabaseId that can create object.
+                        //Ensure there is no other database except from UsingDatabaseId that can create object.
                         //Search agaist the parse server script if there is others database that can create script.
                         List<string> foundCatalogNames = GetDatabaseNames(utf8EncodedScript);
                         foreach (string catalog in foundCatalogNames)
@@ -324,7 +324,7 @@ namespace WelveRio.Models.Repository
   
                         view.ViewContent = utf8EncodedScript;
                         view.SQLCatalog = tdatabase.Database;
-                        view.SQLSchema = tdatabase.Schema;  //NOTE: should change to public schema if other schemas are not allow. DEFECT-134
+                        view.SQLSchema = tdatabase.Schema;  //NOTE: should change to public schema if other schemas are not allow.
                         view.SourceServerName = tdatabase.ServerInstance;
                         view.SQLTip = model.ViewTip;
                         view.SQLComment = model.ViewDescr;
