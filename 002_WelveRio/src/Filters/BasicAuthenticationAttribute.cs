@@ -121,7 +121,7 @@ namespace WelveRio.Filters
                     checkPasswordResult == PasswordVerificationResult.SuccessRehashNeeded)
                 {
                     DateTimeOffset currentUtc = new SystemClock().UtcNow;
-                    var expiredTokenAtSetting = AppSettingsHelper.GetSettingAsInt(AppSettingKey.Control_ExpireTime, (int)Settings.Default.DefaultExpireTime);
+                    var expiredTokenAtSetting = AppSettingsHelper.GetSettingAsInt(AppSettingKey.Control_ExpireTime, Settings.Default.DefaultExpireTime);
                     // GetValueOrDefault gives 0 when the setting is null, making expiredTokenAt
                     // equal to now.
                     DateTimeOffset expiredTokenAt = currentUtc.AddMinutes(expiredTokenAtSetting.GetValueOrDefault());
