@@ -177,8 +177,7 @@ namespace WelveRio.Controllers
                             throw new Exception(String.Format("{0} is not found.", "Role"));
                         }
                         var result = Mapper.Map<GetRoleViewModel>(data);
-                        var ret = result;
-                        return Ok(ret);
+                        return Ok(result);
                     }
                 }
                 else if (ConnectionSQLModel.DBSystem == Constants.DBSystemName.MySQL)
@@ -192,8 +191,7 @@ namespace WelveRio.Controllers
                             throw new Exception(String.Format("{0} is not found.", "Role"));
                         }
                         var result = Mapper.Map<GetRoleViewModel>(data);
-                        var ret = result;
-                        return Ok(ret);
+                        return Ok(result);
                     }
                 }
 
