@@ -114,9 +114,8 @@ namespace WelveRio.Controllers
             }
             catch (Exception ex)
             {
-                var ret = ex;
-                string strError = Utility.GetAllMessages(ret, "\r\nInnerException:");
-                throw new HttpResponseException(Request.CreateErrorResponse(HttpStatusCode.NotFound, strError, ret));
+                string strError = Utility.GetAllMessages(ex, "\r\nInnerException:");
+                throw new HttpResponseException(Request.CreateErrorResponse(HttpStatusCode.NotFound, strError, ex));
             }
         }
 
@@ -222,9 +221,8 @@ namespace WelveRio.Controllers
             }
             catch (Exception ex)
             {
-                var ret = ex;
-                string strError = Utility.GetAllMessages(ret, "\r\nInnerException:");
-                throw new HttpResponseException(Request.CreateErrorResponse(HttpStatusCode.NotFound, strError, ret));
+                string strError = Utility.GetAllMessages(ex, "\r\nInnerException:");
+                throw new HttpResponseException(Request.CreateErrorResponse(HttpStatusCode.NotFound, strError, ex));
             }
         }
 
@@ -316,9 +314,8 @@ namespace WelveRio.Controllers
             }
             catch (Exception ex)
             {
-                var ret = ex;
-                string strError = Utility.GetAllMessages(ret, "\r\nInnerException:");
-                throw new HttpResponseException(Request.CreateErrorResponse(HttpStatusCode.NotFound, strError, ret));
+                string strError = Utility.GetAllMessages(ex, "\r\nInnerException:");
+                throw new HttpResponseException(Request.CreateErrorResponse(HttpStatusCode.NotFound, strError, ex));
             }
         }
     }
