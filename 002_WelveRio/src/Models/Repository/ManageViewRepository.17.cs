@@ -240,11 +240,10 @@ namespace WelveRio.Models.Repository
                     param[3].Value = model.IsRightTable;
                     param[3].Direction = ParameterDirection.Input;
 
-                    var param1 = param;
                     // ToList runs the call while the context is still open. Deferring it past the
                     // using block would fail on a disposed context. Result columns map to
                     // properties by name.
-                    var list = ctx.Database.SqlQuery<GetColumnForTableDefineOnClauseViewModel>(sql, param1).ToList();
+                    var list = ctx.Database.SqlQuery<GetColumnForTableDefineOnClauseViewModel>(sql, param).ToList();
                     output.Columns = list;
                     output.ItemIndex = model.ItemIndex;
                 }
@@ -309,8 +308,7 @@ namespace WelveRio.Models.Repository
                         param[4].Direction = ParameterDirection.Input;
 
 
-                        var param1 = param;
-                        var list = ctx.Database.SqlQuery<GetOnClauseRelationshipViewModel>(sql, param1).ToList();
+                        var list = ctx.Database.SqlQuery<GetOnClauseRelationshipViewModel>(sql, param).ToList();
                         output.OnClauses = list;
                     }
                     output.TableIndex = model.TableIndex;
