@@ -1076,9 +1076,7 @@ namespace WelveRio.Helpers
                 logger.Debug(v_query);
             }
 
-            string v_finalResult = v_query;
-
-            return v_finalResult;
+            return v_query;
         }
         #endregion
     }
