@@ -211,8 +211,7 @@ namespace WelveRio.Models.Repository
                 }
                 // Mapping goes through the static AutoMapper Mapper, which needs a configured map
                 // from tQQPermission to GetPermissionViewModel.
-                var model = Mapper.Map<GetPermissionViewModel>(permission);
-                return model;
+                return Mapper.Map<GetPermissionViewModel>(permission);
             }
         }
     }
