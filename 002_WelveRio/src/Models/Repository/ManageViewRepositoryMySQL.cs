@@ -440,8 +440,7 @@ namespace WelveRio.Models.Repository
             try
             {
                 var dateTimeFormat = "MM/dd/yyyy HH:mm:ss";
-                ViewResultViewModel rs = await GetTestViewResult(model, userId, cancellationToken, dateTimeFormat);
-                return rs;
+                return await GetTestViewResult(model, userId, cancellationToken, dateTimeFormat);
             }
             catch (Exception e)
             {
