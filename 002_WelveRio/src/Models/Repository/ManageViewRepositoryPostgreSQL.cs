@@ -405,9 +405,7 @@ namespace WelveRio.Models.Repository
                 // example, 5 March 2021 at 14:07:09 becomes "03/05/2021 14:07:09".
                 string dateTimeFormat = "MM/dd/yyyy HH:mm:ss";
 
-                var rs = await GetTestViewResult(model, userId, cancellationToken, dateTimeFormat);
-
-                return rs;
+                return await GetTestViewResult(model, userId, cancellationToken, dateTimeFormat);
             }
             catch (Exception)
             {
