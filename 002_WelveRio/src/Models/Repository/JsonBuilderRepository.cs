@@ -27,9 +27,7 @@ namespace WelveRio.Models.Repository
         {
             if (ConnectionSQLModel.DBSystem == Constants.DBSystemName.MSSQL)
             {
-                var result = await ExecuteQueryMSSQL(model, userId, rowSizeStr, queryLogCode, rowIndexStr, cancellation);
-
-                return result;
+                return await ExecuteQueryMSSQL(model, userId, rowSizeStr, queryLogCode, rowIndexStr, cancellation);
             }
             else if (ConnectionSQLModel.DBSystem == Constants.DBSystemName.MySQL)
             {
@@ -139,9 +137,7 @@ namespace WelveRio.Models.Repository
 
         public List<GetQueryParameterViewModel> GetQueryParameters(string queryName, string userId)
         {
-            var rsList = _useQueryRepository.GetQueryParameters(queryName, userId);
-
-            return rsList;
+            return _useQueryRepository.GetQueryParameters(queryName, userId);
         }
 
         private void StoreQueryResultTotalItems(ExportQueryResultBindingModel paramModel, int totalItems, string newQueryLogCode)
