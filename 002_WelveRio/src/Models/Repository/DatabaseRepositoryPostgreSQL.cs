@@ -878,9 +878,7 @@ namespace WelveRio.Models.Repository
                     pgConnection.Open();
                     // True when at least one row matches; the reader is not disposed here and is
                     // closed only with the connection.
-                    bool success = pgCommand.ExecuteReader().HasRows; ;
-
-                    return success;
+                    return pgCommand.ExecuteReader().HasRows;
                 }
             }
         }
