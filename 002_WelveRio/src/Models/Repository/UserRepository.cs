@@ -177,8 +177,7 @@ namespace WelveRio.Models.Repository
 
                 // Needs an AutoMapper map from the SQL Server entity to AspNetUser to be
                 // configured before this runs.
-                var user = Mapper.Map<AspNetUser>(userFromDB);
-                return user;
+                return Mapper.Map<AspNetUser>(userFromDB);
             }
         }
 
@@ -190,8 +189,7 @@ namespace WelveRio.Models.Repository
                 if (userFromDB == null)
                     throw new Exception("User not found");
 
-                var user = Mapper.Map<AspNetUser>(userFromDB);
-                return user;
+                return Mapper.Map<AspNetUser>(userFromDB);
             }
         }
         private bool IsInRoleMySQL(string userId, string roleName)
@@ -239,8 +237,7 @@ namespace WelveRio.Models.Repository
                 if (userFromDB == null)
                     throw new Exception("User not found");
 
-                var user = Mapper.Map<AspNetUser>(userFromDB);
-                return user;
+                return Mapper.Map<AspNetUser>(userFromDB);
             }
         }
 
@@ -252,8 +249,7 @@ namespace WelveRio.Models.Repository
                 if (userFromDB == null)
                     throw new Exception("User not found");
 
-                var user = Mapper.Map<AspNetUser>(userFromDB);
-                return user;
+                return Mapper.Map<AspNetUser>(userFromDB);
             }
         }
     }
