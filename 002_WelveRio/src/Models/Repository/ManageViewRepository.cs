@@ -536,8 +536,7 @@ namespace WelveRio.Models.Repository
                 // and the exported text agree.
                 string dateTimeFormat = "MM/dd/yyyy HH:mm:ss";
                 
-                ViewResultViewModel rs = await GetTestViewResult(model, userId, cancellationToken, dateTimeFormat);
-                return rs;
+                return await GetTestViewResult(model, userId, cancellationToken, dateTimeFormat);
             }
             catch (Exception ex)
             {
