@@ -202,8 +202,7 @@ namespace WelveRio.Models.Repository
                     throw new Exception(string.Format("{0} is not found.", "Permission"));
                 }
 
-                var function = AutoMapper.Mapper.Map<GetPermissionViewModel>(dbFunction);
-                return function;
+                return AutoMapper.Mapper.Map<GetPermissionViewModel>(dbFunction);
             }
         }
 
@@ -307,8 +306,7 @@ namespace WelveRio.Models.Repository
                     throw new Exception(string.Format("{0} is not found.", "Permission"));
                 }
 
-                var function = AutoMapper.Mapper.Map<GetPermissionViewModel>(dbFunction);
-                return function;
+                return AutoMapper.Mapper.Map<GetPermissionViewModel>(dbFunction);
             }
         }
 
