@@ -77,8 +77,7 @@ namespace WelveRio.Models.Repository
                     throw new Exception(exceptionMessage);
                 }
 
-                var rs = this.GetManageViewsMSSQL(model, userId);
-                return rs;
+                return this.GetManageViewsMSSQL(model, userId);
             }
             catch (Exception)
             {
@@ -106,8 +105,7 @@ namespace WelveRio.Models.Repository
                     throw new Exception(exceptionMessage);
                 }
 
-                var rs = this.GetDetailCreatedViewMSSQL(id, model, userId);
-                return rs;
+                return this.GetDetailCreatedViewMSSQL(id, model, userId);
             }
             catch (Exception)
             {
@@ -133,8 +131,7 @@ namespace WelveRio.Models.Repository
                     throw new Exception(exceptionMessage);
                 }
 
-                var rs = this.GetDetailImportedViewMSSQL(id, model, userId);
-                return rs;
+                return this.GetDetailImportedViewMSSQL(id, model, userId);
             }
             catch (Exception)
             {
@@ -161,8 +158,7 @@ namespace WelveRio.Models.Repository
                     throw new Exception(exceptionMessage);
                 }
 
-                var rs = this.GetOnClausesForTableMSSQL(model, userId);
-                return rs;
+                return this.GetOnClausesForTableMSSQL(model, userId);
             }
             catch (Exception)
             {
@@ -188,8 +184,7 @@ namespace WelveRio.Models.Repository
                     throw new Exception(exceptionMessage);
                 }
 
-                var rs = this.GetColumnsForTableDefineClauseMSSQL(model, userId);
-                return rs;
+                return this.GetColumnsForTableDefineClauseMSSQL(model, userId);
             }
             catch (Exception)
             {
@@ -215,8 +210,7 @@ namespace WelveRio.Models.Repository
                     throw new Exception(exceptionMessage);
                 }
 
-                var rs = this.CreateBasicInformationMSSQL(model, userId);
-                return rs;
+                return this.CreateBasicInformationMSSQL(model, userId);
             }
             catch (Exception)
             {
@@ -243,8 +237,7 @@ namespace WelveRio.Models.Repository
                     throw new Exception(exceptionMessage);
                 }
 
-                var rs = this.UpdateBasicInformationMSSQL(model, userId);
-                return rs;
+                return this.UpdateBasicInformationMSSQL(model, userId);
             }
             catch (Exception)
             {
@@ -267,8 +260,7 @@ namespace WelveRio.Models.Repository
                     throw new Exception(exceptionMessage);
                 }
 
-                var rs = this.UpdateTableListMSSQL(model, userId);
-                return rs;
+                return this.UpdateTableListMSSQL(model, userId);
             }
             catch (Exception)
             {
@@ -291,8 +283,7 @@ namespace WelveRio.Models.Repository
                     throw new Exception(exceptionMessage);
                 }
 
-                var rs = new ManageViewRepository().UpdateColumnListMSSQL(model, userId);
-                return rs;
+                return new ManageViewRepository().UpdateColumnListMSSQL(model, userId);
             }
             catch (Exception)
             {
@@ -315,8 +306,7 @@ namespace WelveRio.Models.Repository
                     throw new Exception(exceptionMessage);
                 }
 
-                var rs = this.UpdateConditionListMSSQL(model, userId);
-                return rs;
+                return this.UpdateConditionListMSSQL(model, userId);
             }
             catch (Exception)
             {
@@ -341,8 +331,7 @@ namespace WelveRio.Models.Repository
                     throw new Exception(exceptionMessage);
                 }
 
-                var rs = this.SaveAllViewMSSQL(model, userId);
-                return rs;
+                return this.SaveAllViewMSSQL(model, userId);
             }
             catch (Exception)
             {
@@ -369,8 +358,7 @@ namespace WelveRio.Models.Repository
                     throw new Exception(exceptionMessage);
                 }
 
-                var rs = this.ActivateViewMSSQL(model, userId);
-                return rs;
+                return this.ActivateViewMSSQL(model, userId);
             }
             catch (Exception)
             {
@@ -392,8 +380,7 @@ namespace WelveRio.Models.Repository
                     throw new Exception(exceptionMessage);
                 }
 
-                var rs = this.InactivateViewMSSQL(model, userId);
-                return rs;
+                return this.InactivateViewMSSQL(model, userId);
             }
             catch (Exception)
             {
@@ -416,8 +403,7 @@ namespace WelveRio.Models.Repository
                     throw new Exception(exceptionMessage);
                 }
 
-                var rs = this.VoidViewMSSQL(model, userId);
-                return rs;
+                return this.VoidViewMSSQL(model, userId);
             }
             catch (Exception)
             {
@@ -441,8 +427,7 @@ namespace WelveRio.Models.Repository
                     throw new Exception(exceptionMessage);
                 }
 
-                var rs = this.CloneViewMSSQL(model, userId);
-                return rs;
+                return this.CloneViewMSSQL(model, userId);
             }
             catch (Exception)
             {
@@ -468,8 +453,7 @@ namespace WelveRio.Models.Repository
                     throw new Exception(exceptionMessage);
                 }
 
-                var rs = await this.GetTestViewResultMSSQL(model, userId, cancellationToken, formatDateTime);
-                return rs;
+                return await this.GetTestViewResultMSSQL(model, userId, cancellationToken, formatDateTime);
             }
             catch (Exception)
             {
@@ -484,9 +468,7 @@ namespace WelveRio.Models.Repository
                 // This is a .NET custom format: MM is month, mm is minutes, HH is the 24-hour
                 // clock. A time of 2:07:09 PM renders as 14:07:09 after the month/day/year part.
                 string dateTimeFormat = "MM/dd/yyyy HH:mm:ss";
-                var rs = await this.GetTestViewResult(model, userId, cancellationToken, dateTimeFormat);
-
-                return rs;
+                return await this.GetTestViewResult(model, userId, cancellationToken, dateTimeFormat);
             }
             catch (Exception)
             {
@@ -605,8 +587,7 @@ namespace WelveRio.Models.Repository
                     throw new Exception(exceptionMessage);
                 }
 
-                var rs = this.GenerateViewMSSQL(model, userId);
-                return rs;
+                return this.GenerateViewMSSQL(model, userId);
             }
             catch (Exception)
             {
@@ -627,8 +608,7 @@ namespace WelveRio.Models.Repository
                     throw new Exception(exceptionMessage);
                 }
 
-                var rs = this.UpdateViewStatusMSSQL(model, userId);
-                return rs;
+                return this.UpdateViewStatusMSSQL(model, userId);
             }
             catch (Exception)
             {
@@ -649,8 +629,7 @@ namespace WelveRio.Models.Repository
                     throw new Exception(exceptionMessage);
                 }
 
-                var rs = this.CheckDefineClauseDataTypeMSSQL(model, userId);
-                return rs;
+                return this.CheckDefineClauseDataTypeMSSQL(model, userId);
             }
             catch (Exception)
             {
@@ -671,8 +650,7 @@ namespace WelveRio.Models.Repository
                     throw new Exception(exceptionMessage);
                 }
 
-                var rs = this.CreateImportedViewMSSQL(model, userId);
-                return rs;
+                return this.CreateImportedViewMSSQL(model, userId);
             }
             catch (Exception)
             {
@@ -693,9 +671,7 @@ namespace WelveRio.Models.Repository
                     throw new Exception(exceptionMessage);
                 }
 
-                var rs = this.UpdateImportedViewMSSQL(model, userId);
-
-                return rs;
+                return this.UpdateImportedViewMSSQL(model, userId);
             }
             catch (Exception)
             {
@@ -717,8 +693,7 @@ namespace WelveRio.Models.Repository
                     throw new Exception(exceptionMessage);
                 }
 
-                var rs = this.GetImportViewInfoFromUploadFileMSSQL(model, userId);
-                return rs;
+                return this.GetImportViewInfoFromUploadFileMSSQL(model, userId);
             }
             catch (Exception)
             {
@@ -743,8 +718,7 @@ namespace WelveRio.Models.Repository
                     throw new Exception(exceptionMessage);
                 }
 
-                var rs = this.GetViewsToUseMSSQL(model, sqlExecId, userId);
-                return rs;
+                return this.GetViewsToUseMSSQL(model, sqlExecId, userId);
             }
             catch (Exception)
             {
