@@ -152,9 +152,7 @@ namespace WelveRio.RepositoryHelpers
                     con.Open();
                     // Only the presence of a row matters. The reader closes when the connection is
                     // disposed.
-                    bool result = cmd.ExecuteReader().HasRows;
-
-                    return result;
+                    return cmd.ExecuteReader().HasRows;
                 }
             }
         }
