@@ -206,9 +206,7 @@ namespace WelveRio.RepositoryHelpers
                     cmd.Parameters.AddWithValue("@name", (object)name ?? DBNull.Value);
                     con.Open();
                     // Only the presence of a row matters. The reader closes with the connection.
-                    bool result = cmd.ExecuteReader().HasRows;
-
-                    return result;
+                    return cmd.ExecuteReader().HasRows;
                 }
             }
         }
