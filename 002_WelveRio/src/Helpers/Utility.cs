@@ -158,8 +158,7 @@ namespace WelveRio.Helpers
 			{
 				strList.Add(string.Format("{0} {1}", orders[i].FieldName, orders[i].Type));
 			}
-			var returnString = string.Join(",", strList);
-			return returnString;
+			return string.Join(",", strList);
 		}
 
 		public static string SplitYearFromDate(DateTime date)
