@@ -21,10 +21,10 @@ namespace WelveRio.Models.Repository
         /// </summary>
         private BooleanViewModel InactivateViewMSSQL(UpdateViewStatusBindingModel model, string userId)
         {
-            using (SQLServerEQQueryEntities c = _sQLServerPELRIMEXDbContext.Create())
+            using (SQLServerEQQueryEntities context = _sQLServerPELRIMEXDbContext.Create())
             {
-                tQQAspNetUser u = c.tQQAspNetUsers.Where(s => s.Id == userId && s.LockoutEnabled == false).FirstOrDefault();
-                if (u == null)
+                tQQAspNetUser user = context.tQQAspNetUsers.Where(s => s.Id == userId && s.LockoutEnabled == false).FirstOrDefault();
+                if (user == null)
                 {
                     throw new Exception("User Id is not found or inactive.");
                 }
@@ -33,20 +33,20 @@ namespace WelveRio.Models.Repository
                 // the database assignment is checked.
                 EnsureDatabaseAssignment(userId, model.DatabaseId);
 
-                tQQDatabase d = c.tQQDatabases.Where(s => s.DatabaseId == model.DatabaseId && s.IsActive == true).FirstOrDefault();
-                if (d == null)
+                tQQDatabase database = context.tQQDatabases.Where(s => s.DatabaseId == model.DatabaseId && s.IsActive == true).FirstOrDefault();
+                if (database == null)
                 {
                     throw new Exception("Database Id is not found or inactive.");
                 }
 
-                var vSQLView = c.tQQSQLViews.Where(s => s.SQLViewId == model.SQLViewId && s.SQLCatalog == d.Database && s.SQLSchema == d.Schema);
+                var vSQLView = context.tQQSQLViews.Where(s => s.SQLViewId == model.SQLViewId && s.SQLCatalog == database.Database && s.SQLSchema == database.Schema);
                 if (vSQLView == null)
                 {
                     throw new Exception(string.Format("{0} is not found.", "View"));
                 }
 
-                tQQSQLView g = vSQLView.FirstOrDefault();
-                if (g == null)
+                tQQSQLView view = vSQLView.FirstOrDefault();
+                if (view == null)
                 {
                     throw new Exception(string.Format("{0} is not found.", "View"));
                 }
@@ -55,15 +55,15 @@ namespace WelveRio.Models.Repository
                 // Status rows are matched by their description text against the enum description,
                 // so the status table's descriptions must match the enum descriptions exactly.
                 var sttStrAct = Utility.GetEnumDescription(Constants.Status.Active);
-                var tQQStatuAcViewModel = c.tQQStatus.Where(a => a.StatusDescription == sttStrAct).FirstOrDefault();
-                if (tQQStatuAcViewModel != null)
-                    if (g.StatusId == tQQStatuAcViewModel.StatusId)
+                var activeStatus = context.tQQStatus.Where(a => a.StatusDescription == sttStrAct).FirstOrDefault();
+                if (activeStatus != null)
+                    if (view.StatusId == activeStatus.StatusId)
                     {
                         var sttStr = Utility.GetEnumDescription(Constants.Status.Inactive);
-                        var tQQStatuViewModel = c.tQQStatus.Where(a => a.StatusDescription == sttStr).FirstOrDefault();
-                        if (tQQStatuViewModel != null)
+                        var inactiveStatus = context.tQQStatus.Where(a => a.StatusDescription == sttStr).FirstOrDefault();
+                        if (inactiveStatus != null)
                         {
-                            g.StatusId = tQQStatuViewModel.StatusId;
+                            view.StatusId = inactiveStatus.StatusId;
                         }
                     }
                     else
@@ -72,15 +72,15 @@ namespace WelveRio.Models.Repository
                         return result;
                     }
                 // These audit fields are written on every path that reaches SaveChanges.
-                g.ChangedBy = u.UserName;
-                g.DateLastChanged = DateTime.Now;
-                c.tQQSQLViews.Attach(g);
+                view.ChangedBy = user.UserName;
+                view.DateLastChanged = DateTime.Now;
+                context.tQQSQLViews.Attach(view);
                 // Marking the whole entity Modified makes Entity Framework write every scalar
                 // column, not only the ones changed above.
-                c.Entry(g).State = EntityState.Modified;
+                context.Entry(view).State = EntityState.Modified;
                 // SaveChanges returns the number of rows affected, so success means at least one
                 // row was written.
-                result.IsSuccess = c.SaveChanges() > 0;
+                result.IsSuccess = context.SaveChanges() > 0;
                 return result;
             }
         }
@@ -92,56 +92,56 @@ namespace WelveRio.Models.Repository
         /// </summary>
         private BooleanViewModel ActivateViewMSSQL(UpdateViewStatusBindingModel model, string userId)
         {
-            using (SQLServerEQQueryEntities c = _sQLServerPELRIMEXDbContext.Create())
+            using (SQLServerEQQueryEntities context = _sQLServerPELRIMEXDbContext.Create())
             {
-                tQQAspNetUser u = c.tQQAspNetUsers.Where(s => s.Id == userId && s.LockoutEnabled == false).FirstOrDefault();
-                if (u == null)
+                tQQAspNetUser user = context.tQQAspNetUsers.Where(s => s.Id == userId && s.LockoutEnabled == false).FirstOrDefault();
+                if (user == null)
                 {
                     throw new Exception("User Id is not found or inactive.");
                 }
 
                 EnsureDatabaseAssignment(userId, model.DatabaseId);
 
-                tQQDatabase d = c.tQQDatabases.Where(s => s.DatabaseId == model.DatabaseId && s.IsActive == true).FirstOrDefault();
+                tQQDatabase d = context.tQQDatabases.Where(s => s.DatabaseId == model.DatabaseId && s.IsActive == true).FirstOrDefault();
                 if (d == null)
                 {
                     throw new Exception("Database Id is not found or inactive.");
                 }
 
-                var vSQLView = c.tQQSQLViews.Where(s => s.SQLViewId == model.SQLViewId && s.SQLCatalog == d.Database && s.SQLSchema == d.Schema);
+                var vSQLView = context.tQQSQLViews.Where(s => s.SQLViewId == model.SQLViewId && s.SQLCatalog == d.Database && s.SQLSchema == d.Schema);
                 if (vSQLView == null)
                 {
                     throw new Exception(string.Format("{0} is not found.", "View"));
                 }
 
-                tQQSQLView g = vSQLView.FirstOrDefault();
-                if (g == null)
+                tQQSQLView view = vSQLView.FirstOrDefault();
+                if (view == null)
                 {
                     throw new Exception(string.Format("{0} is not found.", "View"));
                 }
                 var result = new BooleanViewModel(false);
 
                 var sttStrGen = Utility.GetEnumDescription(Constants.Status.Generated);
-                var tQQStatuGeViewModel = c.tQQStatus.Where(a => a.StatusDescription == sttStrGen).FirstOrDefault();
+                var generatedStatus = context.tQQStatus.Where(a => a.StatusDescription == sttStrGen).FirstOrDefault();
                 
                 var sttStrInact = Utility.GetEnumDescription(Constants.Status.Inactive);
-                var tQQStatuInViewModel = c.tQQStatus.Where(a => a.StatusDescription == sttStrInact).FirstOrDefault();
+                var inactiveStatus = context.tQQStatus.Where(a => a.StatusDescription == sttStrInact).FirstOrDefault();
 
                 var sttStrAllSaved = Utility.GetEnumDescription(Constants.Status.AllSaved);
-                var tQQStatuAsViewModel = c.tQQStatus.Where(a => a.StatusDescription == sttStrAllSaved).FirstOrDefault();
+                var allSavedStatus = context.tQQStatus.Where(a => a.StatusDescription == sttStrAllSaved).FirstOrDefault();
 
                 var sttStrInProcess = Utility.GetEnumDescription(Constants.Status.InProcess);
-                var tQQStatuInpViewModel = c.tQQStatus.Where(a => a.StatusDescription == sttStrInProcess).FirstOrDefault();
+                var inProcessStatus = context.tQQStatus.Where(a => a.StatusDescription == sttStrInProcess).FirstOrDefault();
 
                 // Because && binds tighter than ||, created views may be activated from Generated
                 // or Inactive. Other views may be activated from InProcess, AllSaved or Inactive.
-                if (tQQStatuGeViewModel != null && tQQStatuInViewModel != null)
-                    if ((g.StatusId == tQQStatuGeViewModel.StatusId || g.StatusId == tQQStatuInViewModel.StatusId) && g.IsCreatedView == true ||
-                        (g.IsCreatedView != true && (g.StatusId == tQQStatuInpViewModel.StatusId || g.StatusId == tQQStatuAsViewModel.StatusId || g.StatusId == tQQStatuInViewModel.StatusId)))
+                if (generatedStatus != null && inactiveStatus != null)
+                    if ((view.StatusId == generatedStatus.StatusId || view.StatusId == inactiveStatus.StatusId) && view.IsCreatedView == true ||
+                        (view.IsCreatedView != true && (view.StatusId == inProcessStatus.StatusId || view.StatusId == allSavedStatus.StatusId || view.StatusId == inactiveStatus.StatusId)))
                     {
                         var sttStr = Utility.GetEnumDescription(Constants.Status.Active);
-                        var tQQStatuViewModel = c.tQQStatus.Where(a => a.StatusDescription == sttStr).FirstOrDefault();
-                        if (tQQStatuViewModel != null)
+                        var activeStatus = context.tQQStatus.Where(a => a.StatusDescription == sttStr).FirstOrDefault();
+                        if (activeStatus != null)
                         {
                             // The licence is checked only once the transition is allowed, and
                             // before StatusId is assigned. An exceeded limit therefore throws with
@@ -152,7 +152,7 @@ namespace WelveRio.Models.Repository
                             {
                                 throw new Exception("Number of active views is exceeded license limitation.");
                             }
-                            g.StatusId = tQQStatuViewModel.StatusId;
+                            view.StatusId = activeStatus.StatusId;
                         }
                     }
                     else
@@ -161,11 +161,11 @@ namespace WelveRio.Models.Repository
                         return result;
                     }
 
-                g.ChangedBy = u.UserName;
-                g.DateLastChanged = DateTime.Now;
-                c.tQQSQLViews.Attach(g);
-                c.Entry(g).State = EntityState.Modified;
-                result.IsSuccess = c.SaveChanges() > 0;
+                view.ChangedBy = user.UserName;
+                view.DateLastChanged = DateTime.Now;
+                context.tQQSQLViews.Attach(view);
+                context.Entry(view).State = EntityState.Modified;
+                result.IsSuccess = context.SaveChanges() > 0;
                 return result;
             }
         }
@@ -176,56 +176,56 @@ namespace WelveRio.Models.Repository
         /// </summary>
         private BooleanViewModel SaveAllViewMSSQL(UpdateViewStatusBindingModel model, string userId)
         {
-            using (SQLServerEQQueryEntities c = _sQLServerPELRIMEXDbContext.Create())
+            using (SQLServerEQQueryEntities context = _sQLServerPELRIMEXDbContext.Create())
             {
-                tQQAspNetUser u = c.tQQAspNetUsers.Where(s => s.Id == userId && s.LockoutEnabled == false).FirstOrDefault();
-                if (u == null)
+                tQQAspNetUser user = context.tQQAspNetUsers.Where(s => s.Id == userId && s.LockoutEnabled == false).FirstOrDefault();
+                if (user == null)
                 {
                     throw new Exception("User Id is not found or inactive.");
                 }
 
                 EnsureDatabaseAssignment(userId, model.DatabaseId);
 
-                tQQDatabase d = c.tQQDatabases.Where(s => s.DatabaseId == model.DatabaseId && s.IsActive == true).FirstOrDefault();
-                if (d == null)
+                tQQDatabase database = context.tQQDatabases.Where(s => s.DatabaseId == model.DatabaseId && s.IsActive == true).FirstOrDefault();
+                if (database == null)
                 {
                     throw new Exception("Database Id is not found or inactive.");
                 }
 
-                var vSQLView = c.tQQSQLViews.Where(s => s.SQLViewId == model.SQLViewId && s.SQLCatalog == d.Database && s.SQLSchema == d.Schema);
+                var vSQLView = context.tQQSQLViews.Where(s => s.SQLViewId == model.SQLViewId && s.SQLCatalog == database.Database && s.SQLSchema == database.Schema);
                 if (vSQLView == null)
                 {
                     throw new Exception(string.Format("{0} is not found.", "View"));
                 }
 
-                tQQSQLView g = vSQLView.FirstOrDefault();
-                if (g == null)
+                tQQSQLView view = vSQLView.FirstOrDefault();
+                if (view == null)
                 {
                     throw new Exception(string.Format("{0} is not found.", "View"));
                 }
                 var result = new BooleanViewModel(false);
-                g.ChangedBy = u.UserName;
-                g.DateLastChanged = DateTime.Now;
+                view.ChangedBy = user.UserName;
+                view.DateLastChanged = DateTime.Now;
 
                 // A view counts as fully saved only with at least one table and at least one
                 // column. For example, 3 tables and 0 columns still gives InProcess.
-                if (g.tQQSQLViewTables.Count > 0 && g.tQQSQLViewColumns.Count > 0)
+                if (view.tQQSQLViewTables.Count > 0 && view.tQQSQLViewColumns.Count > 0)
                 {
                     var sttStr = Utility.GetEnumDescription(Constants.Status.AllSaved);
-                    var tQQStatuViewModel = c.tQQStatus.Where(a => a.StatusDescription == sttStr).FirstOrDefault();
-                    if (tQQStatuViewModel != null)
-                        g.StatusId = tQQStatuViewModel.StatusId;
+                    var newStatus = context.tQQStatus.Where(a => a.StatusDescription == sttStr).FirstOrDefault();
+                    if (newStatus != null)
+                        view.StatusId = newStatus.StatusId;
                 }
                 else
                 {
                     var sttStr = Utility.GetEnumDescription(Constants.Status.InProcess);
-                    var tQQStatuViewModel = c.tQQStatus.Where(a => a.StatusDescription == sttStr).FirstOrDefault();
-                    if (tQQStatuViewModel != null)
-                        g.StatusId = tQQStatuViewModel.StatusId;
+                    var newStatus = context.tQQStatus.Where(a => a.StatusDescription == sttStr).FirstOrDefault();
+                    if (newStatus != null)
+                        view.StatusId = newStatus.StatusId;
                 }
-                c.tQQSQLViews.Attach(g);
-                c.Entry(g).State = EntityState.Modified;
-                result.IsSuccess = c.SaveChanges() > 0;
+                context.tQQSQLViews.Attach(view);
+                context.Entry(view).State = EntityState.Modified;
+                result.IsSuccess = context.SaveChanges() > 0;
                 return result;
             }
         }
