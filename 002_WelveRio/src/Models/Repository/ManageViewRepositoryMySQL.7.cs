@@ -90,59 +90,59 @@ namespace WelveRio.Models.Repository
                 #region Save Controlling Table
                 foreach (var tableItem in model.ViewControllingTableList)
                 {
-                    var uType = Mapper.Map<tqqsqlviewtable>(tableItem);
+                    var viewTable = Mapper.Map<tqqsqlviewtable>(tableItem);
                     // An ID of 0 marks a new view table. It is inserted only when a table with
                     // that name exists in the chosen database; otherwise it is skipped without
                     // error.
-                    if (uType.SQLViewTableId == 0)
+                    if (viewTable.SQLViewTableId == 0)
                     {
-                        var t = dbContext.tqqtables.Where(s => s.TableName == tableItem.TableName && s.DatabaseId == model.DatabaseId).FirstOrDefault();
-                        if (t != null)
+                        var tableEntity = dbContext.tqqtables.Where(s => s.TableName == tableItem.TableName && s.DatabaseId == model.DatabaseId).FirstOrDefault();
+                        if (tableEntity != null)
                         {
-                            uType.TableId = t.TableId;
-                            uType.DateLastChanged = DateTime.Now;
-                            uType.DateCreated = DateTime.Now;
-                            uType.CreatedBy = userInfo.UserName;
-                            uType.ChangedBy = userInfo.UserName;
+                            viewTable.TableId = tableEntity.TableId;
+                            viewTable.DateLastChanged = DateTime.Now;
+                            viewTable.DateCreated = DateTime.Now;
+                            viewTable.CreatedBy = userInfo.UserName;
+                            viewTable.ChangedBy = userInfo.UserName;
                             // New controlling tables always get OrderIndex 1. New dependent tables
                             // keep whatever OrderIndex was mapped from the model.
-                            uType.OrderIndex = 1;
-                            dbContext.tqqsqlviewtables.Add(uType);
+                            viewTable.OrderIndex = 1;
+                            dbContext.tqqsqlviewtables.Add(viewTable);
                         }
                     }
                     else
                     {
-                        uType.DateLastChanged = DateTime.Now;
-                        uType.ChangedBy = userInfo.UserName;
-                        listUpdatedIDs.Add(uType.SQLViewTableId);
-                        dbContext.tqqsqlviewtables.Attach(uType);
-                        dbContext.Entry(uType).State = EntityState.Modified;
+                        viewTable.DateLastChanged = DateTime.Now;
+                        viewTable.ChangedBy = userInfo.UserName;
+                        listUpdatedIDs.Add(viewTable.SQLViewTableId);
+                        dbContext.tqqsqlviewtables.Attach(viewTable);
+                        dbContext.Entry(viewTable).State = EntityState.Modified;
                     }
                 }
 
                 foreach (var tableItem in model.ViewDependentTableList)
                 {
-                    var uType = Mapper.Map<tqqsqlviewtable>(tableItem);
-                    if (uType.SQLViewTableId == 0)
+                    var viewTable = Mapper.Map<tqqsqlviewtable>(tableItem);
+                    if (viewTable.SQLViewTableId == 0)
                     {
-                        var t = dbContext.tqqtables.Where(s => s.TableName == tableItem.TableName && s.DatabaseId == model.DatabaseId).FirstOrDefault();
-                        if (t != null)
+                        var tableEntity = dbContext.tqqtables.Where(s => s.TableName == tableItem.TableName && s.DatabaseId == model.DatabaseId).FirstOrDefault();
+                        if (tableEntity != null)
                         {
-                            uType.TableId = t.TableId;
-                            uType.DateLastChanged = DateTime.Now;
-                            uType.DateCreated = DateTime.Now;
-                            uType.CreatedBy = userInfo.UserName;
-                            uType.ChangedBy = userInfo.UserName;
-                            dbContext.tqqsqlviewtables.Add(uType);
+                            viewTable.TableId = tableEntity.TableId;
+                            viewTable.DateLastChanged = DateTime.Now;
+                            viewTable.DateCreated = DateTime.Now;
+                            viewTable.CreatedBy = userInfo.UserName;
+                            viewTable.ChangedBy = userInfo.UserName;
+                            dbContext.tqqsqlviewtables.Add(viewTable);
                         }
                     }
                     else
                     {
-                        uType.DateLastChanged = DateTime.Now;
-                        uType.ChangedBy = userInfo.UserName;
-                        listUpdatedIDs.Add(uType.SQLViewTableId);
-                        dbContext.tqqsqlviewtables.Attach(uType);
-                        dbContext.Entry(uType).State = EntityState.Modified;
+                        viewTable.DateLastChanged = DateTime.Now;
+                        viewTable.ChangedBy = userInfo.UserName;
+                        listUpdatedIDs.Add(viewTable.SQLViewTableId);
+                        dbContext.tqqsqlviewtables.Attach(viewTable);
+                        dbContext.Entry(viewTable).State = EntityState.Modified;
                     }
                 }
                 #endregion
@@ -184,9 +184,9 @@ namespace WelveRio.Models.Repository
                 #region Join Column
                 if (model.ViewDependentTableList.Count > 0)
                 {
-                    foreach (var sp in model.ViewDependentTableList)
+                    foreach (var dependentTable in model.ViewDependentTableList)
                     {
-                        foreach (var joinCol in sp.JoinColumn)
+                        foreach (var joinCol in dependentTable.JoinColumn)
                         {
                             var joinItem = Mapper.Map<tqqsqlviewjoincolumn>(joinCol);
                             // The ID is forced to 0 so every submitted join column is inserted as
@@ -255,13 +255,13 @@ namespace WelveRio.Models.Repository
                 }
                 var item = Mapper.Map<GetCreatedViewDetailViewModel>(savedView);
 
-                var t1 = savedView.tqqsqlviewtables.Where(s => s.IsControllingTable == true).AsEnumerable();
-                item.ViewControllingTableList = t1.Select(f => Mapper.Map<GetViewTableListViewModel>(f)).ToList();
+                var controllingTables = savedView.tqqsqlviewtables.Where(s => s.IsControllingTable == true).AsEnumerable();
+                item.ViewControllingTableList = controllingTables.Select(f => Mapper.Map<GetViewTableListViewModel>(f)).ToList();
 
                 // Dependent tables are ordered by DateLastChanged. That order decides which tables
                 // each one is searched against in the relationship loop below.
-                var t2 = savedView.tqqsqlviewtables.Where(s => s.IsControllingTable == false).OrderBy(a => a.DateLastChanged).AsEnumerable();
-                item.ViewDependentTableList = t2.Select(f => Mapper.Map<GetViewTableListViewModel>(f)).ToList();
+                var dependentTables = savedView.tqqsqlviewtables.Where(s => s.IsControllingTable == false).OrderBy(a => a.DateLastChanged).AsEnumerable();
+                item.ViewDependentTableList = dependentTables.Select(f => Mapper.Map<GetViewTableListViewModel>(f)).ToList();
 
                 List<string> tableNameList = new List<string>();
                 List<string> tableAliasList = new List<string>();
@@ -272,10 +272,10 @@ namespace WelveRio.Models.Repository
                 for (int i = 0; i < item.ViewControllingTableList.Count; i++)
                 {
                     var tableId = item.ViewControllingTableList[i].TableId;
-                    var t = dbContext.tqqtables.Where(s => s.TableId == tableId).FirstOrDefault();
-                    if (t != null)
+                    var tableEntity = dbContext.tqqtables.Where(s => s.TableId == tableId).FirstOrDefault();
+                    if (tableEntity != null)
                     {
-                        item.ViewControllingTableList[i].TableName = t.TableName;
+                        item.ViewControllingTableList[i].TableName = tableEntity.TableName;
                         // Names are wrapped as N'name' and later joined with commas, for example
                         // N'orders',N'customers'. Aliases are joined unquoted, for example o,c.
                         tableNameList.Add($"N'{item.ViewControllingTableList[i].TableName}'");
@@ -288,13 +288,13 @@ namespace WelveRio.Models.Repository
                 for (int i = 0; i < item.ViewDependentTableList.Count; i++)
                 {
                     var tableId = item.ViewDependentTableList[i].TableId;
-                    var t = dbContext.tqqtables.Where(s => s.TableId == tableId).FirstOrDefault();
-                    if (t != null)
+                    var tableEntity = dbContext.tqqtables.Where(s => s.TableId == tableId).FirstOrDefault();
+                    if (tableEntity != null)
                     {
-                        item.ViewDependentTableList[i].TableName = t.TableName;
+                        item.ViewDependentTableList[i].TableName = tableEntity.TableName;
 
                         var targetTable = $"N'{item.ViewDependentTableList[i].TableName}'";
-                        var a1 = $"{item.ViewDependentTableList[i].TableAlias}";
+                        var targetAlias = $"{item.ViewDependentTableList[i].TableAlias}";
 
                         // If the database row is not found, OnClauses is left unset for this
                         // table.
@@ -318,7 +318,7 @@ namespace WelveRio.Models.Repository
                                 new MySqlParameter
                                 {
                                     ParameterName = "@targetAlias",
-                                    Value = a1,
+                                    Value = targetAlias,
                                     Direction = ParameterDirection.Input
                                 },
                                 new MySqlParameter
@@ -354,40 +354,40 @@ namespace WelveRio.Models.Repository
                         // column names and the join type label for display. Any ID that is not
                         // found leaves its field as mapped.
                         var itemId = item.ViewDependentTableList[i].JoinColumn[j].LeftViewTableId;
-                        var tf = dbContext.tqqsqlviewtables.Where(s => s.SQLViewTableId == itemId).FirstOrDefault();
-                        if (tf != null)
+                        var joinViewTable = dbContext.tqqsqlviewtables.Where(s => s.SQLViewTableId == itemId).FirstOrDefault();
+                        if (joinViewTable != null)
                         {
-                            item.ViewDependentTableList[i].JoinColumn[j].LeftTableAlias = tf.TableAlias;
-                            item.ViewDependentTableList[i].JoinColumn[j].LeftTableName = tf.tqqtable.TableName;
+                            item.ViewDependentTableList[i].JoinColumn[j].LeftTableAlias = joinViewTable.TableAlias;
+                            item.ViewDependentTableList[i].JoinColumn[j].LeftTableName = joinViewTable.tqqtable.TableName;
                         }
 
                         itemId = item.ViewDependentTableList[i].JoinColumn[j].RightViewTableId;
-                        tf = dbContext.tqqsqlviewtables.Where(s => s.SQLViewTableId == itemId).FirstOrDefault();
-                        if (tf != null)
+                        joinViewTable = dbContext.tqqsqlviewtables.Where(s => s.SQLViewTableId == itemId).FirstOrDefault();
+                        if (joinViewTable != null)
                         {
-                            item.ViewDependentTableList[i].JoinColumn[j].RightTableAlias = tf.TableAlias;
-                            item.ViewDependentTableList[i].JoinColumn[j].RightTableName = tf.tqqtable.TableName;
+                            item.ViewDependentTableList[i].JoinColumn[j].RightTableAlias = joinViewTable.TableAlias;
+                            item.ViewDependentTableList[i].JoinColumn[j].RightTableName = joinViewTable.tqqtable.TableName;
                         }
 
                         itemId = item.ViewDependentTableList[i].JoinColumn[j].LeftTableColumnId;
-                        var tc = dbContext.tqqtablecolumns.Where(s => s.TableColumnId == itemId).FirstOrDefault();
-                        if (tc != null)
+                        var tableColumn = dbContext.tqqtablecolumns.Where(s => s.TableColumnId == itemId).FirstOrDefault();
+                        if (tableColumn != null)
                         {
-                            item.ViewDependentTableList[i].JoinColumn[j].LeftColumnName = tc.ColumnName;
+                            item.ViewDependentTableList[i].JoinColumn[j].LeftColumnName = tableColumn.ColumnName;
                         }
 
                         itemId = item.ViewDependentTableList[i].JoinColumn[j].RightTableColumnId;
-                        tc = dbContext.tqqtablecolumns.Where(s => s.TableColumnId == itemId).FirstOrDefault();
-                        if (tc != null)
+                        tableColumn = dbContext.tqqtablecolumns.Where(s => s.TableColumnId == itemId).FirstOrDefault();
+                        if (tableColumn != null)
                         {
-                            item.ViewDependentTableList[i].JoinColumn[j].RightColumnName = tc.ColumnName;
+                            item.ViewDependentTableList[i].JoinColumn[j].RightColumnName = tableColumn.ColumnName;
                         }
 
                         itemId = item.ViewDependentTableList[i].JoinColumn[j].JoinTypeId;
-                        var jt = dbContext.tqqjointypes.Where(s => s.JoinTypeId == itemId).FirstOrDefault();
-                        if (jt != null)
+                        var joinType = dbContext.tqqjointypes.Where(s => s.JoinTypeId == itemId).FirstOrDefault();
+                        if (joinType != null)
                         {
-                            item.ViewDependentTableList[i].JoinColumn[j].JoinType = jt.JoinTypeDescription;
+                            item.ViewDependentTableList[i].JoinColumn[j].JoinType = joinType.JoinTypeDescription;
                         }
                     }
                 }
@@ -404,10 +404,10 @@ namespace WelveRio.Models.Repository
                 for (int i = 0; i < item.ViewControllingTableList.Count; i++)
                 {
                     var tableId = item.ViewControllingTableList[i].TableId;
-                    var t = dbContext.tqqtables.Where(s => s.TableId == tableId).FirstOrDefault();
-                    if (t != null)
+                    var tableEntity = dbContext.tqqtables.Where(s => s.TableId == tableId).FirstOrDefault();
+                    if (tableEntity != null)
                     {
-                        item.ViewControllingTableList[i].TableName = t.TableName;
+                        item.ViewControllingTableList[i].TableName = tableEntity.TableName;
                     }
 
                     var table = new GetViewSelectedTableListViewModel();
@@ -441,10 +441,10 @@ namespace WelveRio.Models.Repository
                 for (int i = 0; i < item.ViewDependentTableList.Count; i++)
                 {
                     var tableId = item.ViewDependentTableList[i].TableId;
-                    var t = dbContext.tqqtables.Where(s => s.TableId == tableId).FirstOrDefault();
-                    if (t != null)
+                    var tableEntity = dbContext.tqqtables.Where(s => s.TableId == tableId).FirstOrDefault();
+                    if (tableEntity != null)
                     {
-                        item.ViewDependentTableList[i].TableName = t.TableName;
+                        item.ViewDependentTableList[i].TableName = tableEntity.TableName;
                     }
 
                     var table = new GetViewSelectedTableListViewModel();
@@ -477,26 +477,26 @@ namespace WelveRio.Models.Repository
                 #region Selected Columns
                 // Selected columns come from the submitted model, not from the database. Only
                 // columns whose view table was kept, or whose SQLViewTableId is 0, are returned.
-                var c = model.ViewSelectedColumnsList.Select(f => Mapper.Map<tqqsqlviewcolumn>(f)).Where(
+                var selectedColumns = model.ViewSelectedColumnsList.Select(f => Mapper.Map<tqqsqlviewcolumn>(f)).Where(
                           r => listUpdatedIDs.Any(a => a == r.SQLViewTableId) || r.SQLViewTableId == 0).ToList();
 
-                result.ViewSelectedColumnsList = c.Select(f => Mapper.Map<GetViewColumnListViewModel>(f)).ToList();
+                result.ViewSelectedColumnsList = selectedColumns.Select(f => Mapper.Map<GetViewColumnListViewModel>(f)).ToList();
 
                 for (int i = 0; i < result.ViewSelectedColumnsList.Count; i++)
                 {
                     var viewTableId = result.ViewSelectedColumnsList[i].SQLViewTableId;
-                    var vt = dbContext.tqqsqlviewtables.Where(s => s.SQLViewTableId == viewTableId).FirstOrDefault();
-                    if (vt != null)
+                    var viewTable = dbContext.tqqsqlviewtables.Where(s => s.SQLViewTableId == viewTableId).FirstOrDefault();
+                    if (viewTable != null)
                     {
-                        result.ViewSelectedColumnsList[i].TableAlias = vt.TableAlias;
+                        result.ViewSelectedColumnsList[i].TableAlias = viewTable.TableAlias;
                     }
 
                     var columnId = result.ViewSelectedColumnsList[i].TableColumnId;
-                    var cname = dbContext.tqqtablecolumns.Where(s => s.TableColumnId == columnId).FirstOrDefault();
-                    if (cname != null)
+                    var tableColumn = dbContext.tqqtablecolumns.Where(s => s.TableColumnId == columnId).FirstOrDefault();
+                    if (tableColumn != null)
                     {
-                        result.ViewSelectedColumnsList[i].ColumnName = cname.ColumnName;
-                        result.ViewSelectedColumnsList[i].IsDataType = cname.ISDataType;
+                        result.ViewSelectedColumnsList[i].ColumnName = tableColumn.ColumnName;
+                        result.ViewSelectedColumnsList[i].IsDataType = tableColumn.ISDataType;
                     }
                 }
                 #endregion
@@ -504,32 +504,32 @@ namespace WelveRio.Models.Repository
                 #region Selected Conditions
                 // Conditions are filtered the same way as selected columns. Conditions tied to a
                 // deleted view table are dropped from the response.
-                var h = model.ViewConditionsList.Select(f => Mapper.Map<tqqsqlviewcondition>(f)).Where(
+                var selectedConditions = model.ViewConditionsList.Select(f => Mapper.Map<tqqsqlviewcondition>(f)).Where(
                          r => listUpdatedIDs.Any(a => a == r.SQLViewTableId) || r.SQLViewTableId == 0).ToList();
 
-                result.ViewConditionsList = h.Select(f => Mapper.Map<GetViewConditionListViewModel>(f)).ToList();
+                result.ViewConditionsList = selectedConditions.Select(f => Mapper.Map<GetViewConditionListViewModel>(f)).ToList();
 
                 for (int i = 0; i < result.ViewConditionsList.Count; i++)
                 {
                     var columnId = result.ViewConditionsList[i].TableColumnId;
-                    var cname = dbContext.tqqtablecolumns.Where(s => s.TableColumnId == columnId).FirstOrDefault();
-                    if (cname != null)
+                    var tableColumn = dbContext.tqqtablecolumns.Where(s => s.TableColumnId == columnId).FirstOrDefault();
+                    if (tableColumn != null)
                     {
-                        result.ViewConditionsList[i].ColumnName = cname.ColumnName;
-                        result.ViewConditionsList[i].IsDataType = cname.ISDataType;
+                        result.ViewConditionsList[i].ColumnName = tableColumn.ColumnName;
+                        result.ViewConditionsList[i].IsDataType = tableColumn.ISDataType;
                     }
                     var viewTableId = result.ViewConditionsList[i].SQLViewTableId;
-                    var vt = dbContext.tqqsqlviewtables.Where(s => s.SQLViewTableId == viewTableId).FirstOrDefault();
-                    if (vt != null)
+                    var viewTable = dbContext.tqqsqlviewtables.Where(s => s.SQLViewTableId == viewTableId).FirstOrDefault();
+                    if (viewTable != null)
                     {
-                        result.ViewConditionsList[i].TableAlias = vt.TableAlias;
+                        result.ViewConditionsList[i].TableAlias = viewTable.TableAlias;
                     }
 
                     var conditionTypeId = result.ViewConditionsList[i].ConditionTypeId;
-                    var ct = dbContext.tqqconditiontypes.Where(s => s.ConditionTypeId == conditionTypeId).FirstOrDefault();
-                    if (ct != null)
+                    var conditionType = dbContext.tqqconditiontypes.Where(s => s.ConditionTypeId == conditionTypeId).FirstOrDefault();
+                    if (conditionType != null)
                     {
-                        result.ViewConditionsList[i].ConditionType = ct.Label;
+                        result.ViewConditionsList[i].ConditionType = conditionType.Label;
                     }
                 }
                 #endregion
