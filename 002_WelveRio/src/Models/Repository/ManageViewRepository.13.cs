@@ -91,136 +91,136 @@ namespace WelveRio.Models.Repository
                     .Select(f => Mapper.Map<GetViewTableListViewModel>(f))
                     .ToList();
 
-                var list = obj.tqqsqlviewtables.Where(s => s.IsControllingTable == false).OrderBy(a => a.OrderIndex)
+                var dependentTables = obj.tqqsqlviewtables.Where(s => s.IsControllingTable == false).OrderBy(a => a.OrderIndex)
                     .AsEnumerable();
 
-                rs.ViewDependentTableList = list.Select(f => Mapper.Map<GetViewTableListViewModel>(f)).ToList();
+                rs.ViewDependentTableList = dependentTables.Select(f => Mapper.Map<GetViewTableListViewModel>(f)).ToList();
 
                 // One query per entry. An id with no match leaves the mapped name as it was.
                 for (int i = 0; i < rs.ViewControllingTableList.Count; i++)
                 {
-                    var ct = rs.ViewControllingTableList[i].TableId;
-                    var t = context.tqqtables.Where(s => s.TableId == ct).FirstOrDefault();
-                    if (t != null)
+                    var tableId = rs.ViewControllingTableList[i].TableId;
+                    var table = context.tqqtables.Where(s => s.TableId == tableId).FirstOrDefault();
+                    if (table != null)
                     {
-                        rs.ViewControllingTableList[i].TableName = t.TableName;
+                        rs.ViewControllingTableList[i].TableName = table.TableName;
                     }
                 }
 
                 for (int i = 0; i < rs.ViewDependentTableList.Count; i++)
                 {
-                    var ct = rs.ViewDependentTableList[i].TableId;
-                    var t = context.tqqtables.Where(s => s.TableId == ct).FirstOrDefault();
-                    if (t != null)
+                    var tableId = rs.ViewDependentTableList[i].TableId;
+                    var table = context.tqqtables.Where(s => s.TableId == tableId).FirstOrDefault();
+                    if (table != null)
                     {
-                        rs.ViewDependentTableList[i].TableName = t.TableName;
+                        rs.ViewDependentTableList[i].TableName = table.TableName;
                     }
 
                     // Fills in both sides of each join: table alias and name, column name and join
                     // type text. Any lookup that finds nothing leaves that field unchanged.
                     for (int j = 0; j < rs.ViewDependentTableList[i].JoinColumn.Count; j++)
                     {
-                        var lst = rs.ViewDependentTableList[i].JoinColumn[j].LeftViewTableId;
-                        var lvt = context.tqqsqlviewtables.Where(s => s.SQLViewTableId == lst).FirstOrDefault();
-                        if (lvt != null)
+                        var leftViewTableId = rs.ViewDependentTableList[i].JoinColumn[j].LeftViewTableId;
+                        var leftViewTable = context.tqqsqlviewtables.Where(s => s.SQLViewTableId == leftViewTableId).FirstOrDefault();
+                        if (leftViewTable != null)
                         {
-                            rs.ViewDependentTableList[i].JoinColumn[j].LeftTableAlias = lvt.TableAlias;
-                            rs.ViewDependentTableList[i].JoinColumn[j].LeftTableName = lvt.tqqtable.TableName;
+                            rs.ViewDependentTableList[i].JoinColumn[j].LeftTableAlias = leftViewTable.TableAlias;
+                            rs.ViewDependentTableList[i].JoinColumn[j].LeftTableName = leftViewTable.tqqtable.TableName;
                         }
 
-                        var rst = rs.ViewDependentTableList[i].JoinColumn[j].RightViewTableId;
-                        var rvt = context.tqqsqlviewtables.Where(s => s.SQLViewTableId == rst).FirstOrDefault();
-                        if (rvt != null)
+                        var rightViewTableId = rs.ViewDependentTableList[i].JoinColumn[j].RightViewTableId;
+                        var rightViewTable = context.tqqsqlviewtables.Where(s => s.SQLViewTableId == rightViewTableId).FirstOrDefault();
+                        if (rightViewTable != null)
                         {
-                            rs.ViewDependentTableList[i].JoinColumn[j].RightTableAlias = rvt.TableAlias;
-                            rs.ViewDependentTableList[i].JoinColumn[j].RightTableName = rvt.tqqtable.TableName;
+                            rs.ViewDependentTableList[i].JoinColumn[j].RightTableAlias = rightViewTable.TableAlias;
+                            rs.ViewDependentTableList[i].JoinColumn[j].RightTableName = rightViewTable.tqqtable.TableName;
                         }
 
                         //Left Column
-                        var lsc = rs.ViewDependentTableList[i].JoinColumn[j].LeftTableColumnId;
-                        var lvc = context.tqqtablecolumns.Where(s => s.TableColumnId == lsc).FirstOrDefault();
-                        if (lvc != null)
+                        var leftColumnId = rs.ViewDependentTableList[i].JoinColumn[j].LeftTableColumnId;
+                        var leftColumn = context.tqqtablecolumns.Where(s => s.TableColumnId == leftColumnId).FirstOrDefault();
+                        if (leftColumn != null)
                         {
-                            rs.ViewDependentTableList[i].JoinColumn[j].LeftColumnName = lvc.ColumnName;
+                            rs.ViewDependentTableList[i].JoinColumn[j].LeftColumnName = leftColumn.ColumnName;
                         }
 
                         //Right Column
-                        var rsc = rs.ViewDependentTableList[i].JoinColumn[j].RightTableColumnId;
-                        var rvc = context.tqqtablecolumns.Where(s => s.TableColumnId == rsc).FirstOrDefault();
-                        if (rvc != null)
+                        var rightColumnId = rs.ViewDependentTableList[i].JoinColumn[j].RightTableColumnId;
+                        var rightColumn = context.tqqtablecolumns.Where(s => s.TableColumnId == rightColumnId).FirstOrDefault();
+                        if (rightColumn != null)
                         {
-                            rs.ViewDependentTableList[i].JoinColumn[j].RightColumnName = rvc.ColumnName;
+                            rs.ViewDependentTableList[i].JoinColumn[j].RightColumnName = rightColumn.ColumnName;
                         }
 
-                        var jtc = rs.ViewDependentTableList[i].JoinColumn[j].JoinTypeId;
+                        var joinTypeId = rs.ViewDependentTableList[i].JoinColumn[j].JoinTypeId;
 
-                        var jt = context.tqqjointypes.Where(s => s.JoinTypeId == jtc).FirstOrDefault();
-                        if (jt != null)
+                        var joinType = context.tqqjointypes.Where(s => s.JoinTypeId == joinTypeId).FirstOrDefault();
+                        if (joinType != null)
                         {
-                            rs.ViewDependentTableList[i].JoinColumn[j].JoinType = jt.JoinTypeDescription;
+                            rs.ViewDependentTableList[i].JoinColumn[j].JoinType = joinType.JoinTypeDescription;
                         }
                     }
                 }
 
                 for (int i = 0; i < rs.ViewSelectedColumnsList.Count; i++)
                 {
-                    var vt = rs.ViewSelectedColumnsList[i].SQLViewTableId;
-                    var t = context.tqqsqlviewtables.Where(s => s.SQLViewTableId == vt).FirstOrDefault();
-                    if (t != null)
+                    var viewTableId = rs.ViewSelectedColumnsList[i].SQLViewTableId;
+                    var viewTable = context.tqqsqlviewtables.Where(s => s.SQLViewTableId == viewTableId).FirstOrDefault();
+                    if (viewTable != null)
                     {
-                        rs.ViewSelectedColumnsList[i].TableAlias = t.TableAlias;
+                        rs.ViewSelectedColumnsList[i].TableAlias = viewTable.TableAlias;
                     }
 
-                    var tc = rs.ViewSelectedColumnsList[i].TableColumnId;
+                    var columnId = rs.ViewSelectedColumnsList[i].TableColumnId;
 
-                    var tco = context.tqqtablecolumns.Where(s => s.TableColumnId == tc).FirstOrDefault();
-                    if (tco != null)
+                    var column = context.tqqtablecolumns.Where(s => s.TableColumnId == columnId).FirstOrDefault();
+                    if (column != null)
                     {
-                        rs.ViewSelectedColumnsList[i].ColumnName = tco.ColumnName;
-                        rs.ViewSelectedColumnsList[i].IsDataType = tco.ISDataType;
+                        rs.ViewSelectedColumnsList[i].ColumnName = column.ColumnName;
+                        rs.ViewSelectedColumnsList[i].IsDataType = column.ISDataType;
                     }
                 }
 
                 for (int i = 0; i < rs.ViewConditionsList.Count; i++)
                 {
-                    var vt = rs.ViewConditionsList[i].SQLViewTableId;
-                    var t = context.tqqsqlviewtables.Where(s => s.SQLViewTableId == vt).FirstOrDefault();
-                    if (t != null)
+                    var viewTableId = rs.ViewConditionsList[i].SQLViewTableId;
+                    var viewTable = context.tqqsqlviewtables.Where(s => s.SQLViewTableId == viewTableId).FirstOrDefault();
+                    if (viewTable != null)
                     {
-                        rs.ViewConditionsList[i].TableAlias = t.TableAlias;
+                        rs.ViewConditionsList[i].TableAlias = viewTable.TableAlias;
                     }
 
-                    var tc = rs.ViewConditionsList[i].TableColumnId;
+                    var columnId = rs.ViewConditionsList[i].TableColumnId;
 
-                    var tco = context.tqqtablecolumns.Where(s => s.TableColumnId == tc).FirstOrDefault();
-                    if (tco != null)
+                    var column = context.tqqtablecolumns.Where(s => s.TableColumnId == columnId).FirstOrDefault();
+                    if (column != null)
                     {
-                        rs.ViewConditionsList[i].ColumnName = tco.ColumnName;
-                        rs.ViewConditionsList[i].IsDataType = tco.ISDataType;
+                        rs.ViewConditionsList[i].ColumnName = column.ColumnName;
+                        rs.ViewConditionsList[i].IsDataType = column.ISDataType;
                     }
 
-                    var ct = rs.ViewConditionsList[i].ConditionTypeId;
+                    var conditionTypeId = rs.ViewConditionsList[i].ConditionTypeId;
 
-                    var ctype = context.tqqconditiontypes.Where(s => s.ConditionTypeId == ct).FirstOrDefault();
-                    if (ctype != null)
+                    var conditionType = context.tqqconditiontypes.Where(s => s.ConditionTypeId == conditionTypeId).FirstOrDefault();
+                    if (conditionType != null)
                     {
-                        rs.ViewConditionsList[i].ConditionType = ctype.Label;
-                        rs.ViewConditionsList[i].ConditionTypeDesc = ctype.ConditionTypeDesc;
+                        rs.ViewConditionsList[i].ConditionType = conditionType.Label;
+                        rs.ViewConditionsList[i].ConditionTypeDesc = conditionType.ConditionTypeDesc;
                     }
                 }
 
                 // The generator reads the resolved names, so all lookups above must finish first.
-                var vg = new ViewGenerator(rs, Constants.DBSystemName.MySQL);
+                var viewGenerator = new ViewGenerator(rs, Constants.DBSystemName.MySQL);
                 // The drop runs before the create so an existing view of the same name is
                 // replaced. Both run before the row is updated, so if either throws, the status
                 // and script are not saved and no file is written.
-                context.Database.ExecuteSqlCommand(vg.DropSegment);
+                context.Database.ExecuteSqlCommand(viewGenerator.DropSegment);
 
-                context.Database.ExecuteSqlCommand(vg.CreateSegment);
+                context.Database.ExecuteSqlCommand(viewGenerator.CreateSegment);
 
                 // The stored and saved script holds the drop, the ansi segment and the create, in
                 // that order, so running it again recreates the view.
-                var sqlViewContent = vg.DropSegment + vg.AnsiiSegment + vg.CreateSegment;
+                var sqlViewContent = viewGenerator.DropSegment + viewGenerator.AnsiiSegment + viewGenerator.CreateSegment;
 
                 var sttStr = Utility.GetEnumDescription(Constants.Status.Generated);
                 var stt = context.tqqstatus
@@ -232,8 +232,8 @@ namespace WelveRio.Models.Repository
                 {
                     obj.StatusId = stt.StatusId;
                     obj.ViewContent = sqlViewContent;
-                    obj.DropStatement = vg.DropSegment;
-                    obj.CreateSegment = vg.CreateSegment;
+                    obj.DropStatement = viewGenerator.DropSegment;
+                    obj.CreateSegment = viewGenerator.CreateSegment;
 
                     context.tqqsqlviews.Attach(obj);
 
