@@ -226,8 +226,8 @@ namespace WelveRio.Models.Repository
                             }
 
                             _executor.ExecuteNonQuery(string.Format("DROP VIEW IF EXISTS `EQQuery`.`{0}`", (updateView.SQLName ?? string.Empty).Replace("`", "``")));
-                            var qs = new Regex(@"^\s*\b;\b", RegexOptions.IgnoreCase | RegexOptions.Multiline);
-                            var subQueries = qs.Split(inputSQlScript);
+                            var statementSplitRegex = new Regex(@"^\s*\b;\b", RegexOptions.IgnoreCase | RegexOptions.Multiline);
+                            var subQueries = statementSplitRegex.Split(inputSQlScript);
                             try
                             {
                                 foreach (var subQry in subQueries)
@@ -242,7 +242,7 @@ namespace WelveRio.Models.Repository
                             {
                                 // restore the previous view from its stored script
                                 _executor.ExecuteNonQuery(string.Format("DROP VIEW IF EXISTS `EQQuery`.`{0}`", (parserHelper.result.TechnicalImportedViewName ?? string.Empty).Replace("`", "``")));
-                                foreach (var oldQry in qs.Split(updateView.ViewContent ?? string.Empty))
+                                foreach (var oldQry in statementSplitRegex.Split(updateView.ViewContent ?? string.Empty))
                                 {
                                     if (oldQry.Length > 0 && !string.IsNullOrEmpty(oldQry.Trim()))
                                     {
@@ -263,16 +263,16 @@ namespace WelveRio.Models.Repository
                             updateView.DateLastChanged = DateTime.Now;
                             updateView.IsCreatedView = false;
                             string sttStr = Utility.GetEnumDescription(Constants.Status.AllSaved);
-                            var vt = context.tqqstatus.Where(a => a.StatusDescription == sttStr).FirstOrDefault();
-                            if (vt != null)
+                            var allSavedStatus = context.tqqstatus.Where(a => a.StatusDescription == sttStr).FirstOrDefault();
+                            if (allSavedStatus != null)
                             {
-                                updateView.StatusId = vt.StatusId;
+                                updateView.StatusId = allSavedStatus.StatusId;
                             }
 
-                            var nu = context.tqqaspnetusers.Where(a => a.Id == userId).FirstOrDefault();
-                            if (nu != null)
+                            var currentUser = context.tqqaspnetusers.Where(a => a.Id == userId).FirstOrDefault();
+                            if (currentUser != null)
                             {
-                                updateView.ChangedBy = nu.UserName;
+                                updateView.ChangedBy = currentUser.UserName;
                             }
 
                             context.tqqsqlviews.Attach(updateView);
@@ -280,7 +280,7 @@ namespace WelveRio.Models.Repository
                             context.SaveChanges();
 
                             importedViewInfoViewModel.IsSuccess = true;
-                            importedViewInfoViewModel.ViewStatus = vt.StatusDescription;
+                            importedViewInfoViewModel.ViewStatus = allSavedStatus.StatusDescription;
                             importedViewInfoViewModel.ViewContent = updateView.ViewContent;
 
                         }
@@ -293,16 +293,16 @@ namespace WelveRio.Models.Repository
                     updateView.SQLComment = model.ViewDescr;
                     updateView.DateLastChanged = DateTime.Now;
                     string sttStr = Utility.GetEnumDescription(Constants.Status.AllSaved);
-                    var vt = context.tqqstatus.Where(a => a.StatusDescription == sttStr).FirstOrDefault();
-                    if (vt != null)
+                    var allSavedStatus = context.tqqstatus.Where(a => a.StatusDescription == sttStr).FirstOrDefault();
+                    if (allSavedStatus != null)
                     {
-                        updateView.StatusId = vt.StatusId;
+                        updateView.StatusId = allSavedStatus.StatusId;
                     }
 
-                    var nu = context.tqqaspnetusers.Where(a => a.Id == userId).FirstOrDefault();
-                    if (nu != null)
+                    var currentUser = context.tqqaspnetusers.Where(a => a.Id == userId).FirstOrDefault();
+                    if (currentUser != null)
                     {
-                        updateView.ChangedBy = nu.UserName;
+                        updateView.ChangedBy = currentUser.UserName;
                     }
 
                     context.tqqsqlviews.Attach(updateView);
@@ -310,7 +310,7 @@ namespace WelveRio.Models.Repository
                     context.SaveChanges();
 
                     importedViewInfoViewModel.IsSuccess = true;
-                    importedViewInfoViewModel.ViewStatus = vt.StatusDescription;
+                    importedViewInfoViewModel.ViewStatus = allSavedStatus.StatusDescription;
                 }
 
                 return importedViewInfoViewModel;
