@@ -119,11 +119,11 @@ namespace WelveRio.Models.Repository
                             _executor.ExecuteNonQuery(string.Format("DROP VIEW IF EXISTS public.\"{0}\"", view.SQLName.Replace("\"", "\"\"")));
 
                             //If yes then go ahead. 
-                            Regex trimmingMysqlRegexStatement = new Regex(@"^\s*\b;\b", RegexOptions.IgnoreCase | RegexOptions.Multiline);
-                            var splitMysqlStatements = trimmingMysqlRegexStatement.Split(utf8EncodedScript);
+                            Regex statementSplitRegex = new Regex(@"^\s*\b;\b", RegexOptions.IgnoreCase | RegexOptions.Multiline);
+                            var statements = statementSplitRegex.Split(utf8EncodedScript);
                             try
                             {
-                                foreach (var splitStatement in splitMysqlStatements)
+                                foreach (var splitStatement in statements)
                                 {
                                     if (splitStatement.Length > 0 && !string.IsNullOrEmpty(splitStatement.Trim()))
                                     {
@@ -135,7 +135,7 @@ namespace WelveRio.Models.Repository
                             {
                                 // restore the previous view from its stored script
                                 _executor.ExecuteNonQuery(string.Format("DROP VIEW IF EXISTS public.\"{0}\"", (helper.result.TechnicalImportedViewName ?? string.Empty).Replace("\"", "\"\"")));
-                                foreach (var oldStatement in trimmingMysqlRegexStatement.Split(view.ViewContent ?? string.Empty))
+                                foreach (var oldStatement in statementSplitRegex.Split(view.ViewContent ?? string.Empty))
                                 {
                                     if (oldStatement.Length > 0 && !string.IsNullOrEmpty(oldStatement.Trim()))
                                     {
