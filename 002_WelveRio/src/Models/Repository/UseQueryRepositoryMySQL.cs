@@ -517,13 +517,13 @@ namespace WelveRio.Models.Repository
 
         private GetUseQueriesViewModel GetQueriesMySQL(QueryModel model, string userId)
         {
-            using (var dto = _mySQLEQQDbContext.Create())
+            using (var context = _mySQLEQQDbContext.Create())
             {
-                var activeTypeKeys = dto.tqqtypequeries
+                var activeTypeKeys = context.tqqtypequeries
                     .Where(q => q.IsActive == true)
                     .Select(q => q.QuickQueryTypeKey)
                     .ToList();
-                var query = dto.tqqsqlexecs.Where(e => activeTypeKeys.Contains(e.QuickQueryTypeKey) && e.StatusId == 128).AsQueryable();
+                var query = context.tqqsqlexecs.Where(e => activeTypeKeys.Contains(e.QuickQueryTypeKey) && e.StatusId == 128).AsQueryable();
 
                 if (model.Order != null)
                 {
@@ -547,11 +547,11 @@ namespace WelveRio.Models.Repository
                                 int dbId;
                                 int.TryParse(filt.FilterValue, out dbId);
 
-                                var db = dto.tqqdatabases.Where(s => s.DatabaseId == dbId).FirstOrDefault();
+                                var db = context.tqqdatabases.Where(s => s.DatabaseId == dbId).FirstOrDefault();
                                 if (db != null)
                                 {
-                                    var ww = string.Format("SQLCatalog = \"{0}\"", db.Database);
-                                    wheres.Add(ww);
+                                    var catalogFilter = string.Format("SQLCatalog = \"{0}\"", db.Database);
+                                    wheres.Add(catalogFilter);
                                 }
 
                             }
@@ -591,11 +591,11 @@ namespace WelveRio.Models.Repository
 
                 var rawData = query.AsEnumerable().ToList();
                 var data = rawData.Select(f => AutoMapper.Mapper.Map<GetUseQueryViewModel>(f)).ToList();
-                var dbs = dto.tqqdatabases.ToList();
+                var dbs = context.tqqdatabases.ToList();
                 for (var i = 0; i < rawData.Count; i++)
                 {
                     var typeKey = data[i].QuickQueryTypeKey;
-                    var typeObj = dto.tqqtypequeries.FirstOrDefault(a => a.QuickQueryTypeKey == typeKey);
+                    var typeObj = context.tqqtypequeries.FirstOrDefault(a => a.QuickQueryTypeKey == typeKey);
                     data[i].QueryType = typeObj != null ? typeObj.QuickQueryType : string.Empty;
                     var db = dbs.FirstOrDefault(d => d.Database == rawData[i].SQLCatalog);
                     data[i].DatabaseId = db?.DatabaseId;
@@ -615,12 +615,12 @@ namespace WelveRio.Models.Repository
 
         private List<GetQueryParameterViewModel> GetQueryParametersMySQLAsync(string queryName, string userId)
         {
-            using (var dto = _mySQLEQQDbContext.Create())
+            using (var context = _mySQLEQQDbContext.Create())
             {
-                var queryObjTemp = dto.tqqsqlexecs.Where(s => s.ProcName == queryName).FirstOrDefault();
+                var queryObjTemp = context.tqqsqlexecs.Where(s => s.ProcName == queryName).FirstOrDefault();
                 if (queryObjTemp == null) throw new Exception(string.Format("{0} is not found.", "Query"));
 
-                var queryObj = dto.tqqsqlexecs.Include("tQQSQLExecParams").Where(s => s.SQLExecId == queryObjTemp.SQLExecId).FirstOrDefault();
+                var queryObj = context.tqqsqlexecs.Include("tQQSQLExecParams").Where(s => s.SQLExecId == queryObjTemp.SQLExecId).FirstOrDefault();
                 if (queryObj == null) throw new Exception(string.Format("{0} is not found.", "Query"));
                 if (queryObj.StatusId.Value != 128) throw new Exception("Query is inactive.");
 
@@ -628,7 +628,7 @@ namespace WelveRio.Models.Repository
                 result.Params = result.Params.OrderBy(a => a.ParamSeq).ToList();
                 foreach (var item in result.Params)
                 {
-                    var paramTypeObj = dto.tqqconditiontypes.Where(a => a.ConditionTypeDesc.Equals(item.ParamType)).FirstOrDefault();
+                    var paramTypeObj = context.tqqconditiontypes.Where(a => a.ConditionTypeDesc.Equals(item.ParamType)).FirstOrDefault();
                     if (paramTypeObj != null)
                     {
                         item.ParamTypeLabel = paramTypeObj.Label;
