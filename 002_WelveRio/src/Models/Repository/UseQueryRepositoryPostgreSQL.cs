@@ -436,95 +436,95 @@ namespace WelveRio.Models.Repository
 
         private GetUseQueryDetailViewModel GetQueryDetailPostgreSQLAsync(int key, string userId)
         {
-            using (PostgreSQLEQQueryEntities dto = _postgreSQLEQQDbContext.Create())
+            using (PostgreSQLEQQueryEntities context = _postgreSQLEQQDbContext.Create())
             {
-                tQQSQLExec qqSQLExecs = dto.tQQSQLExecs.Include(e => e.tQQSQLExecParams).FirstOrDefault(s => s.SQLExecId == key);
-                if (qqSQLExecs == null)
+                tQQSQLExec sqlExec = context.tQQSQLExecs.Include(e => e.tQQSQLExecParams).FirstOrDefault(s => s.SQLExecId == key);
+                if (sqlExec == null)
                 {
                     throw new Exception(string.Format("{0} is not found.", "Query"));
                 }
-                if (qqSQLExecs.StatusId.Value != 128)
+                if (sqlExec.StatusId.Value != 128)
                 {
                     throw new Exception("Query is inactive.");
                 }
-                var x = Mapper.Map<GetUseQueryDetailViewModel>(qqSQLExecs);
+                var detail = Mapper.Map<GetUseQueryDetailViewModel>(sqlExec);
 
 
-                x.Params = x.Params.OrderBy(a => a.ParamSeq).ToList();
+                detail.Params = detail.Params.OrderBy(a => a.ParamSeq).ToList();
 
-                foreach (var item in x.Params)
+                foreach (var item in detail.Params)
                 {
-                    var cond = dto.tQQConditionTypes.FirstOrDefault(a => a.ConditionTypeDesc.Equals(item.ParamType));
+                    var cond = context.tQQConditionTypes.FirstOrDefault(a => a.ConditionTypeDesc.Equals(item.ParamType));
                     if (cond != null)
                     {
                         item.ParamTypeLabel = cond.Label;
                     }
                 }
 
-                if (!string.IsNullOrEmpty(qqSQLExecs.SQLCatalog))
+                if (!string.IsNullOrEmpty(sqlExec.SQLCatalog))
                 {
-                    var dtbs = dto.tQQDatabases.FirstOrDefault(d => d.Database == qqSQLExecs.SQLCatalog && d.IsActive == true);
-                    if (dtbs != null)
+                    var database = context.tQQDatabases.FirstOrDefault(d => d.Database == sqlExec.SQLCatalog && d.IsActive == true);
+                    if (database != null)
                     {
-                        x.DatabaseId = dtbs.DatabaseId;
+                        detail.DatabaseId = database.DatabaseId;
                     }
                 }
 
-                var view = dto.tQQSQLViews.FirstOrDefault(a => a.SQLName.Equals(qqSQLExecs.FromObjectName));
+                var view = context.tQQSQLViews.FirstOrDefault(a => a.SQLName.Equals(sqlExec.FromObjectName));
 
                 if (view != null)
                 {
-                    var sttAct = dto.tQQStatuses.FirstOrDefault(a => a.StatusId == view.StatusId);
+                    var sttAct = context.tQQStatuses.FirstOrDefault(a => a.StatusId == view.StatusId);
                     if (sttAct != null)
                     {
-                        x.ViewStatus = sttAct.StatusDescription;
+                        detail.ViewStatus = sttAct.StatusDescription;
                     }
                 }
 
-                x.EpilogueBreakDown = GenerateHelper.BreakDownEpilogue(qqSQLExecs.Epilogue);
-                x.EpilogueBreakDown.IsValidApplicationURL = Utility.IsValidURL(x.EpilogueBreakDown.ApplicationURL);
-                x.EpilogueBreakDown.IsValidApplicationURLFallback = Utility.IsValidURL(x.EpilogueBreakDown.ApplicationURLFallback);
+                detail.EpilogueBreakDown = GenerateHelper.BreakDownEpilogue(sqlExec.Epilogue);
+                detail.EpilogueBreakDown.IsValidApplicationURL = Utility.IsValidURL(detail.EpilogueBreakDown.ApplicationURL);
+                detail.EpilogueBreakDown.IsValidApplicationURLFallback = Utility.IsValidURL(detail.EpilogueBreakDown.ApplicationURLFallback);
 
                 //Excel Template to Use
-                x.ExcelTemplateToUseExist = false;
-                x.HasUploadedTemplate = !string.IsNullOrEmpty(qqSQLExecs.ExcelTemplateToUse);
-                if (!string.IsNullOrEmpty(qqSQLExecs.ExcelTemplateToUse))
+                detail.ExcelTemplateToUseExist = false;
+                detail.HasUploadedTemplate = !string.IsNullOrEmpty(sqlExec.ExcelTemplateToUse);
+                if (!string.IsNullOrEmpty(sqlExec.ExcelTemplateToUse))
                 {
                     string sqlObjectsDir = AppSettingsHelper.GetSetting(AppSettingKey.Control_SavedSQLObjectsFolderPath, "");
                     if (!string.IsNullOrEmpty(sqlObjectsDir))
                     {
-                        string excelTemplateFilePath = System.IO.Path.Combine(sqlObjectsDir, qqSQLExecs.ExcelTemplateToUse);
+                        string excelTemplateFilePath = System.IO.Path.Combine(sqlObjectsDir, sqlExec.ExcelTemplateToUse);
 
                         //Check that the file exists on the server.
-                        x.ExcelTemplateToUseExist = System.IO.File.Exists(excelTemplateFilePath);
+                        detail.ExcelTemplateToUseExist = System.IO.File.Exists(excelTemplateFilePath);
                     }
                 }
 
-                if (!string.IsNullOrEmpty(qqSQLExecs.ExtraSettingsJson))
+                if (!string.IsNullOrEmpty(sqlExec.ExtraSettingsJson))
                 {
-                    var extra = Newtonsoft.Json.JsonConvert.DeserializeObject<QueryExtraSettings>(qqSQLExecs.ExtraSettingsJson);
+                    var extra = Newtonsoft.Json.JsonConvert.DeserializeObject<QueryExtraSettings>(sqlExec.ExtraSettingsJson);
                     if (extra != null)
                     {
-                        x.ResultOptionEnabled = extra.ResultOptionEnabled;
-                        x.DefaultExportFormat = extra.DefaultExportFormat;
+                        detail.ResultOptionEnabled = extra.ResultOptionEnabled;
+                        detail.DefaultExportFormat = extra.DefaultExportFormat;
                     }
                 }
 
-                return x;
+                return detail;
             }
         }
 
         private GetUseQueriesViewModel GetQueriesPostgreSQL(QueryModel model, string userId)
         {
-            using (PostgreSQLEQQueryEntities dto = _postgreSQLEQQDbContext.Create())
+            using (PostgreSQLEQQueryEntities context = _postgreSQLEQQDbContext.Create())
             {
                 // Get Type Keys from tQQTypeQuery where IsActive == true
-                var activeTypeKeys = dto.tQQTypeQueries
+                var activeTypeKeys = context.tQQTypeQueries
                     .Where(q => q.IsActive == true)
                     .Select(q => q.QuickQueryTypeKey)
                     .ToList();
 
-                var rawDataQueryable = dto.tQQSQLExecs
+                var rawDataQueryable = context.tQQSQLExecs
                     .Where(e => activeTypeKeys.Contains(e.QuickQueryTypeKey) && e.StatusId == 128)
                     .AsQueryable();
 
@@ -552,7 +552,7 @@ namespace WelveRio.Models.Repository
                                 {
                                     int dbId;
                                     int.TryParse(tblFilter.FilterValue, out dbId);
-                                    var dbName = dto.tQQDatabases.FirstOrDefault(s => s.DatabaseId == dbId);
+                                    var dbName = context.tQQDatabases.FirstOrDefault(s => s.DatabaseId == dbId);
                                     if (dbName != null)
                                     {
                                         string whereClauseDbName = string.Format("SQLCatalog = \"{0}\"", dbName.Database);
@@ -600,18 +600,18 @@ namespace WelveRio.Models.Repository
                 List<tQQSQLExec> rawData = rawDataQueryable.AsEnumerable().ToList();
                 List<GetUseQueryViewModel> formData = rawData.Select(f => Mapper.Map<GetUseQueryViewModel>(f)).ToList();
 
-                List<tQQDatabase> dbVals = dto.tQQDatabases.ToList();
+                List<tQQDatabase> dbVals = context.tQQDatabases.ToList();
 
                 for (int r = 0; r < rawData.Count; r++)
                 {
                     int typeKey = formData[r].QuickQueryTypeKey;
-                    var val = dto.tQQTypeQueries.FirstOrDefault(a => a.QuickQueryTypeKey == typeKey);
+                    var val = context.tQQTypeQueries.FirstOrDefault(a => a.QuickQueryTypeKey == typeKey);
                     formData[r].QueryType = val != null ? val.QuickQueryType : string.Empty;
 
-                    var dBase = dbVals.FirstOrDefault(d => d.Database == rawData[r].SQLCatalog);
+                    var database = dbVals.FirstOrDefault(d => d.Database == rawData[r].SQLCatalog);
 
-                    formData[r].DatabaseId = dBase?.DatabaseId;
-                    formData[r].DatabaseName = dBase?.Database;
+                    formData[r].DatabaseId = database?.DatabaseId;
+                    formData[r].DatabaseName = database?.Database;
                 }
 
                 //return
@@ -627,25 +627,25 @@ namespace WelveRio.Models.Repository
 
         private List<GetQueryParameterViewModel> GetQueryParametersPostgreSQLAsync(string queryName, string userId)
         {
-            using (PostgreSQLEQQueryEntities dto = _postgreSQLEQQDbContext.Create())
+            using (PostgreSQLEQQueryEntities context = _postgreSQLEQQDbContext.Create())
             {
-                tQQSQLExec qqSQLExec = dto.tQQSQLExecs.FirstOrDefault(s => s.ProcName == queryName);
+                tQQSQLExec qqSQLExec = context.tQQSQLExecs.FirstOrDefault(s => s.ProcName == queryName);
                 if (qqSQLExec == null) throw new Exception(string.Format("{0} is not found.", "Query"));
-                tQQSQLExec qqSQLExecs = dto.tQQSQLExecs.Include(e => e.tQQSQLExecParams).FirstOrDefault(s => s.SQLExecId == qqSQLExec.SQLExecId);
-                if (qqSQLExecs == null) throw new Exception(string.Format("{0} is not found.", "Query"));
+                tQQSQLExec sqlExecWithParams = context.tQQSQLExecs.Include(e => e.tQQSQLExecParams).FirstOrDefault(s => s.SQLExecId == qqSQLExec.SQLExecId);
+                if (sqlExecWithParams == null) throw new Exception(string.Format("{0} is not found.", "Query"));
                 
-                if (qqSQLExecs.StatusId.Value != 128) throw new Exception("Query is inactive.");
-                var x = Mapper.Map<GetUseQueryDetailViewModel>(qqSQLExecs);
-                x.Params = x.Params.OrderBy(a => a.ParamSeq).ToList();
-                foreach (var item in x.Params)
+                if (sqlExecWithParams.StatusId.Value != 128) throw new Exception("Query is inactive.");
+                var detail = Mapper.Map<GetUseQueryDetailViewModel>(sqlExecWithParams);
+                detail.Params = detail.Params.OrderBy(a => a.ParamSeq).ToList();
+                foreach (var item in detail.Params)
                 {
-                    var cond = dto.tQQConditionTypes.FirstOrDefault(a => a.ConditionTypeDesc.Equals(item.ParamType));
+                    var cond = context.tQQConditionTypes.FirstOrDefault(a => a.ConditionTypeDesc.Equals(item.ParamType));
                     if (cond != null)
                     {
                         item.ParamTypeLabel = cond.Label;
                     }
                 }
-                return x.Params;
+                return detail.Params;
             }
         }
 
