@@ -106,7 +106,7 @@ namespace WelveRio.Models.Repository
                 {
                     throw new Exception(String.Format("{0} is not found.", "View"));
                 }
-                var model_temp = views.FirstOrDefault();
+                var view = views.FirstOrDefault();
                 var result = new BooleanViewModel(false);
                 string sttStrProcess = Utility.GetEnumDescription(Constants.Status.InProcess);
                 var statusInProcess = dbContext.tqqstatus.Where(a => a.StatusDescription == sttStrProcess).FirstOrDefault();
@@ -116,13 +116,13 @@ namespace WelveRio.Models.Repository
                 {
                     // This relies on the numeric order of status ids: any status id at or above
                     // InProcess's may be voided.
-                    if (model_temp.StatusId >= statusInProcess.StatusId)
+                    if (view.StatusId >= statusInProcess.StatusId)
                     {
                         string sttStr = Utility.GetEnumDescription(Constants.Status.Void);
                         var status = dbContext.tqqstatus.Where(a => a.StatusDescription == sttStr).FirstOrDefault();
                         if (status != null)
                         {
-                            model_temp.StatusId = status.StatusId;
+                            view.StatusId = status.StatusId;
                         }
                     }
                     else
@@ -131,13 +131,13 @@ namespace WelveRio.Models.Repository
                         return result;
                     }
                 }
-                model_temp.ChangedBy = user.UserName;
-                model_temp.DateLastChanged = DateTime.Now;
+                view.ChangedBy = user.UserName;
+                view.DateLastChanged = DateTime.Now;
                 // The entity is already tracked by this context. Marking it Modified writes every
                 // column, and because DateLastChanged was just set, SaveChanges normally reports
                 // at least one row.
-                dbContext.tqqsqlviews.Attach(model_temp);
-                dbContext.Entry(model_temp).State = EntityState.Modified;
+                dbContext.tqqsqlviews.Attach(view);
+                dbContext.Entry(view).State = EntityState.Modified;
                 result.IsSuccess = dbContext.SaveChanges() > 0;
                 return result;
             }
@@ -165,19 +165,19 @@ namespace WelveRio.Models.Repository
                 {
                     throw new Exception(String.Format("{0} is not found.", "View"));
                 }
-                var model_temp = views.FirstOrDefault();
+                var view = views.FirstOrDefault();
                 var result = new BooleanViewModel(false);
                 string sttStrAct = Utility.GetEnumDescription(Constants.Status.Active);
                 var statusActive = dbContext.tqqstatus.Where(a => a.StatusDescription == sttStrAct).FirstOrDefault();
                 if (statusActive != null)
                 {
-                    if (model_temp.StatusId == statusActive.StatusId)
+                    if (view.StatusId == statusActive.StatusId)
                     {
                         string sttStr = Utility.GetEnumDescription(Constants.Status.Inactive);
                         var status = dbContext.tqqstatus.Where(a => a.StatusDescription == sttStr).FirstOrDefault();
                         if (status != null)
                         {
-                            model_temp.StatusId = status.StatusId;
+                            view.StatusId = status.StatusId;
                         }
                     }
                     else
@@ -186,10 +186,10 @@ namespace WelveRio.Models.Repository
                         return result;
                     }
                 }
-                model_temp.ChangedBy = user.UserName;
-                model_temp.DateLastChanged = DateTime.Now;
-                dbContext.tqqsqlviews.Attach(model_temp);
-                dbContext.Entry(model_temp).State = EntityState.Modified;
+                view.ChangedBy = user.UserName;
+                view.DateLastChanged = DateTime.Now;
+                dbContext.tqqsqlviews.Attach(view);
+                dbContext.Entry(view).State = EntityState.Modified;
                 result.IsSuccess = dbContext.SaveChanges() > 0;
                 return result;
             }
@@ -216,7 +216,7 @@ namespace WelveRio.Models.Repository
                 {
                     throw new Exception(String.Format("{0} is not found.", "View"));
                 }
-                var model_temp = views.FirstOrDefault();
+                var view = views.FirstOrDefault();
                 var result = new BooleanViewModel(false);
                 string sttStrGen = Utility.GetEnumDescription(Constants.Status.Generated);
                 var statusGenerated = dbContext.tqqstatus.Where(a => a.StatusDescription == sttStrGen).FirstOrDefault();
@@ -233,11 +233,11 @@ namespace WelveRio.Models.Repository
                     // Created views may be activated from Generated or Inactive. Other views may
                     // be activated from InProcess, AllSaved or Inactive. Anything else returns
                     // false unsaved.
-                    if (((model_temp.StatusId == statusGenerated.StatusId || model_temp.StatusId == statusInactive.StatusId)
-                        && model_temp.IsCreatedView == true)
-                        || (model_temp.IsCreatedView != true
-                        && (model_temp.StatusId == statusInProcess.StatusId || model_temp.StatusId == statusAllSaved.StatusId
-                        || model_temp.StatusId == statusInactive.StatusId)))
+                    if (((view.StatusId == statusGenerated.StatusId || view.StatusId == statusInactive.StatusId)
+                        && view.IsCreatedView == true)
+                        || (view.IsCreatedView != true
+                        && (view.StatusId == statusInProcess.StatusId || view.StatusId == statusAllSaved.StatusId
+                        || view.StatusId == statusInactive.StatusId)))
                     {
                         string sttStr = Utility.GetEnumDescription(Constants.Status.Active);
                         var status = dbContext.tqqstatus.Where(a => a.StatusDescription == sttStr).FirstOrDefault();
@@ -251,7 +251,7 @@ namespace WelveRio.Models.Repository
                             {
                                 throw new Exception("Number of active views is exceeded license limitation.");
                             }
-                            model_temp.StatusId = status.StatusId;
+                            view.StatusId = status.StatusId;
                         }
                     }
                     else
@@ -260,10 +260,10 @@ namespace WelveRio.Models.Repository
                         return result;
                     }
                 }
-                model_temp.ChangedBy = user.UserName;
-                model_temp.DateLastChanged = DateTime.Now;
-                dbContext.tqqsqlviews.Attach(model_temp);
-                dbContext.Entry(model_temp).State = EntityState.Modified;
+                view.ChangedBy = user.UserName;
+                view.DateLastChanged = DateTime.Now;
+                dbContext.tqqsqlviews.Attach(view);
+                dbContext.Entry(view).State = EntityState.Modified;
                 result.IsSuccess = dbContext.SaveChanges() > 0;
                 return result;
             }
@@ -291,19 +291,19 @@ namespace WelveRio.Models.Repository
                 {
                     throw new Exception(String.Format("{0} is not found.", "View"));
                 }
-                var model_temp = views.FirstOrDefault();
+                var view = views.FirstOrDefault();
                 var result = new BooleanViewModel(false);
-                model_temp.DateLastChanged = DateTime.Now;
-                model_temp.ChangedBy = user.UserName;
+                view.DateLastChanged = DateTime.Now;
+                view.ChangedBy = user.UserName;
                 // The collections were not included in the query above, so these counts come from
                 // whatever the navigation properties hold when read.
-                if (model_temp.tqqsqlviewtables.Count > 0 && model_temp.tqqsqlviewcolumns.Count > 0)
+                if (view.tqqsqlviewtables.Count > 0 && view.tqqsqlviewcolumns.Count > 0)
                 {
                     string sttStr = Utility.GetEnumDescription(Constants.Status.AllSaved);
                     var status = dbContext.tqqstatus.Where(a => a.StatusDescription == sttStr).FirstOrDefault();
                     if (status != null)
                     {
-                        model_temp.StatusId = status.StatusId;
+                        view.StatusId = status.StatusId;
                     }
                 }
                 else
@@ -312,11 +312,11 @@ namespace WelveRio.Models.Repository
                     var status = dbContext.tqqstatus.Where(a => a.StatusDescription == sttStr).FirstOrDefault();
                     if (status != null)
                     {
-                        model_temp.StatusId = status.StatusId;
+                        view.StatusId = status.StatusId;
                     }
                 }
-                dbContext.tqqsqlviews.Attach(model_temp);
-                dbContext.Entry(model_temp).State = EntityState.Modified;
+                dbContext.tqqsqlviews.Attach(view);
+                dbContext.Entry(view).State = EntityState.Modified;
                 result.IsSuccess = dbContext.SaveChanges() > 0;
                 return result;
             }
