@@ -65,10 +65,10 @@ namespace WelveRio.Models.Repository
                     var table = Mapper.Map<tQQSQLViewTable>(item);
                     if (table.SQLViewTableId == 0)
                     {
-                        var krtable = context.tQQTables.Where(s => s.TableName == item.TableName).FirstOrDefault();
-                        if (krtable != null)
+                        var sourceTable = context.tQQTables.Where(s => s.TableName == item.TableName).FirstOrDefault();
+                        if (sourceTable != null)
                         {
-                            table.TableId = krtable.TableId;
+                            table.TableId = sourceTable.TableId;
 
                             table.DateLastChanged = DateTime.Now;
                             table.DateCreated = DateTime.Now;
@@ -93,10 +93,10 @@ namespace WelveRio.Models.Repository
                     var table = Mapper.Map<tQQSQLViewTable>(item);
                     if (table.SQLViewTableId == 0)
                     {
-                        var krtable = context.tQQTables.Where(s => s.TableName == item.TableName).FirstOrDefault();
-                        if (krtable != null)
+                        var sourceTable = context.tQQTables.Where(s => s.TableName == item.TableName).FirstOrDefault();
+                        if (sourceTable != null)
                         {
-                            table.TableId = krtable.TableId;
+                            table.TableId = sourceTable.TableId;
 
                             table.DateLastChanged = DateTime.Now;
                             table.DateCreated = DateTime.Now;
@@ -175,18 +175,18 @@ namespace WelveRio.Models.Repository
 
                 #region Get Result
                 UpdateViewTablesListViewModel updateViewViewModel = new UpdateViewTablesListViewModel();
-                var objr = context.tQQSQLViews
+                var savedView = context.tQQSQLViews
                     .Include("tQQSQLViewColumns")
                     .Include("tQQSQLViewConditions")
                     .Include("tQQSQLViewJoinColumns")
                     .Include("tQQSQLViewTables").Where(s => s.SQLViewId == model.SQLViewId).FirstOrDefault();
-                if (objr == null)
+                if (savedView == null)
                     throw new Exception(string.Format("{0} is not found.", "View"));
 
-                GetCreatedViewDetailViewModel obj = Mapper.Map<GetCreatedViewDetailViewModel>(objr);
-                var tablesControl = objr.tQQSQLViewTables.Where(s => s.IsControllingTable == true).AsEnumerable();
+                GetCreatedViewDetailViewModel obj = Mapper.Map<GetCreatedViewDetailViewModel>(savedView);
+                var tablesControl = savedView.tQQSQLViewTables.Where(s => s.IsControllingTable == true).AsEnumerable();
                 obj.ViewControllingTableList = tablesControl.Select(f => Mapper.Map<GetViewTableListViewModel>(f)).ToList();
-                var tablesDependent = objr.tQQSQLViewTables.Where(s => s.IsControllingTable == false).OrderBy(a => a.DateLastChanged).AsEnumerable();
+                var tablesDependent = savedView.tQQSQLViewTables.Where(s => s.IsControllingTable == false).OrderBy(a => a.DateLastChanged).AsEnumerable();
                 obj.ViewDependentTableList = tablesDependent.Select(f => Mapper.Map<GetViewTableListViewModel>(f)).ToList();
 
                 List<string> TablesToFilter = new List<string>();
@@ -390,7 +390,7 @@ namespace WelveRio.Models.Repository
                         updateViewViewModel.ViewConditionsList[i].ConditionType = type.Label;
                     }
                 }
-                updateViewViewModel.ViewStatus = objr.tQQStatu.StatusDescription;
+                updateViewViewModel.ViewStatus = savedView.tQQStatu.StatusDescription;
 
                 return updateViewViewModel;
                 #endregion
