@@ -33,8 +33,8 @@ namespace WelveRio.Models.Repository
                 }
 
                 var updatedObj = Mapper.Map<WelveRio.Models.ModelContexts.SQLServerContext.tQQSQLView>(model);
-                var srp = context.tQQSQLViews.Where(s => s.SQLViewId == updatedObj.SQLViewId);
-                if (srp == null)
+                var matchingViews = context.tQQSQLViews.Where(s => s.SQLViewId == updatedObj.SQLViewId);
+                if (matchingViews == null)
                 {
                     throw new Exception(String.Format("{0} is not found.", "View"));
                 }
