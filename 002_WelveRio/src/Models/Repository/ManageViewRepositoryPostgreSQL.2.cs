@@ -368,17 +368,17 @@ namespace WelveRio.Models.Repository
                     {
                         throw new Exception(string.Format("Technical name of this view exceeds limit length {0}. Please shorten your view name.", 64));
                     }
-                    var viewevals = ctx.tQQSQLViews.Where(a => a.SQLName.Equals(parserHelper.result.TechnicalImportedViewName));
+                    var duplicateViews = ctx.tQQSQLViews.Where(a => a.SQLName.Equals(parserHelper.result.TechnicalImportedViewName));
 
                     // When editing an existing view, its own row is left out of the duplicate
                     // check so that re-importing it under the same name passes.
                     if (model.SqlViewId > 0) 
                     {
-                        viewevals = ctx.tQQSQLViews.Where(a => a.SQLName.Equals(parserHelper.result.TechnicalImportedViewName) && a.SQLViewId != model.SqlViewId);
+                        duplicateViews = ctx.tQQSQLViews.Where(a => a.SQLName.Equals(parserHelper.result.TechnicalImportedViewName) && a.SQLViewId != model.SqlViewId);
                     }
 
 
-                    if (viewevals.Count() > 0)
+                    if (duplicateViews.Count() > 0)
                     {
                         throw new Exception("This technical name already exists on either database or view management table.");
                     }
