@@ -1144,11 +1144,10 @@ IF NOT EXISTS (SELECT 1 FROM sys.database_permissions perm
         {
             using (SqlConnection con = new SqlConnection(stringSettings.ToString()))
             {
-                using (SqlCommand c = new SqlCommand(query, con))
+                using (SqlCommand cmd = new SqlCommand(query, con))
                 {
                     con.Open();
-                    var hasRows = c.ExecuteReader().HasRows;
-                    return hasRows;
+                    return cmd.ExecuteReader().HasRows;
                 }
             }
         }
@@ -1164,16 +1163,16 @@ IF NOT EXISTS (SELECT 1 FROM sys.database_permissions perm
         {
             using (SqlConnection con = new SqlConnection(connectionStringSettings.ToString()))
             {
-                using (SqlCommand c = new SqlCommand(spCertificate, con))
+                using (SqlCommand cmd = new SqlCommand(spCertificate, con))
                 {
-                    c.CommandType = CommandType.StoredProcedure;
-                    c.Parameters.Add("@TargetDatabaseName", SqlDbType.NVarChar).Value = targetDatabase;
-                    c.Parameters.Add("@CertificatePath", SqlDbType.NVarChar).Value = path;
-                    c.Parameters.Add("@DecryptionPassword", SqlDbType.NVarChar).Value = certPassword;
-                    c.Parameters.Add("@EncryptionPassword", SqlDbType.NVarChar).Value = certPassword;
+                    cmd.CommandType = CommandType.StoredProcedure;
+                    cmd.Parameters.Add("@TargetDatabaseName", SqlDbType.NVarChar).Value = targetDatabase;
+                    cmd.Parameters.Add("@CertificatePath", SqlDbType.NVarChar).Value = path;
+                    cmd.Parameters.Add("@DecryptionPassword", SqlDbType.NVarChar).Value = certPassword;
+                    cmd.Parameters.Add("@EncryptionPassword", SqlDbType.NVarChar).Value = certPassword;
 
                     con.Open();
-                    c.ExecuteNonQuery();
+                    cmd.ExecuteNonQuery();
                 }
             }
         }
@@ -1188,11 +1187,11 @@ IF NOT EXISTS (SELECT 1 FROM sys.database_permissions perm
         {
             using (SqlConnection con = new SqlConnection(connectionStringSettings.ToString()))
             {
-                using (SqlCommand c = new SqlCommand($"USE [{targetDatabase?.Replace("]", "]]")}] GRANT SELECT ON SCHEMA::[{schema?.Replace("]", "]]")}] TO QQCertUser ;", con))
+                using (SqlCommand cmd = new SqlCommand($"USE [{targetDatabase?.Replace("]", "]]")}] GRANT SELECT ON SCHEMA::[{schema?.Replace("]", "]]")}] TO QQCertUser ;", con))
                 {
-                    c.CommandType = CommandType.Text;
+                    cmd.CommandType = CommandType.Text;
                     con.Open();
-                    c.ExecuteNonQuery();
+                    cmd.ExecuteNonQuery();
                 }
             }
         }
