@@ -47,8 +47,8 @@ namespace WelveRio.Controllers
                 var isRoleValid = Utility.VerifyUserRole(currentUserId, requiredRole, requiredLevel);
                 if (!isRoleValid)
                 {
-                    var ex2 = $"Requires role level '{Utility.GetEnumDescription(requiredRole)} - {requiredLevel.ToString()}' for this action.";
-                    throw new Exception(ex2);
+                    var exceptionMessage = $"Requires role level '{Utility.GetEnumDescription(requiredRole)} - {requiredLevel.ToString()}' for this action.";
+                    throw new Exception(exceptionMessage);
                 }
 
                 string Email = null;
@@ -138,12 +138,12 @@ namespace WelveRio.Controllers
                 string userId = SecureData.Encrypt(id, "EMAIL_ENCRYPTION_KEY_PLACEHOLDER");
                 string host = authority;
 
-                var s = !host.Contains("localhost")
+                var httpsSuffix = !host.Contains("localhost")
                         && !host.StartsWith("192.168.")
                         && isSecureConnection ? "s" : "";
-                string protocol = $"http{s}";
-                var URL = $"{protocol}://{host}";
-                var code_without_java_script = $"{URL}/#!/setpassword?userId={HttpUtility.UrlEncode(userId)}&token={HttpUtility.UrlEncode(userCode)}";
+                string protocol = $"http{httpsSuffix}";
+                var baseUrl = $"{protocol}://{host}";
+                var setPasswordUrl = $"{baseUrl}/#!/setpassword?userId={HttpUtility.UrlEncode(userId)}&token={HttpUtility.UrlEncode(userCode)}";
 
                 EmailService emailService = new EmailService();
                 IdentityMessage message = new IdentityMessage()
@@ -162,7 +162,7 @@ namespace WelveRio.Controllers
                         "PELRIMEX Support",
                         OwnName,
                         UserNameToEmail,
-                        code_without_java_script,
+                        setPasswordUrl,
                         "Quick Query Web App")
                 };
 
@@ -179,9 +179,8 @@ namespace WelveRio.Controllers
             }
             catch (Exception ex)
             {
-                var exception = ex;
-                string allMessages = Utility.GetAllMessages(exception, "\r\nInnerException:");
-                throw new HttpResponseException(Request.CreateErrorResponse(HttpStatusCode.NotFound, allMessages, exception));
+                string allMessages = Utility.GetAllMessages(ex, "\r\nInnerException:");
+                throw new HttpResponseException(Request.CreateErrorResponse(HttpStatusCode.NotFound, allMessages, ex));
             }
         }
     }
