@@ -204,10 +204,10 @@ namespace WelveRio.Controllers
                             // Entities are mapped first because the loop below looks up related
                             // rows by the mapped user's Id.
                             users = new List<GetSecurityUserViewModel>();
-                            List<tqqaspnetuser> ru = mySQLUsers.ToList();
-                            foreach (tqqaspnetuser f in ru)
+                            List<tqqaspnetuser> mySQLUserList = mySQLUsers.ToList();
+                            foreach (tqqaspnetuser mySQLUser in mySQLUserList)
                             {
-                                users.Add(Mapper.Map<GetSecurityUserViewModel>(f));
+                                users.Add(Mapper.Map<GetSecurityUserViewModel>(mySQLUser));
                             };
 
                             foreach (GetSecurityUserViewModel user in users)
