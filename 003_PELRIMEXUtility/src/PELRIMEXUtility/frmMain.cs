@@ -312,10 +312,10 @@ namespace PELRIMEXUtility
         /// </summary>
         public void SetFocusBack(string buttonId)
         {
-            Control[] c = Controls.Find(buttonId, true);
-            if (c != null && c.Length > 0)
+            Control[] matches = Controls.Find(buttonId, true);
+            if (matches != null && matches.Length > 0)
             {
-                var button = c[0] as MetroButton;
+                var button = matches[0] as MetroButton;
                 button.Focus();
             }
         }
