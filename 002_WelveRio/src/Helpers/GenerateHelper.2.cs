@@ -65,37 +65,32 @@ namespace WelveRio.Helpers
                                     if (item.GroupingOption.Equals(Utility.GetEnumDescription(GroupingOption.AVG)) ||
                                         item.GroupingOption.Equals(Utility.GetEnumDescription(GroupingOption.SUM)))
                                     {
-                                        var _2 = item.GroupingOption + "(CAST([" + item.ColumnName + "]  AS BIGINT)) AS [" +
-                                                 item.NewColumnName + queryModel.ObjectWrapperCharacter.RightWrapper;
-                                        selectClause.Add(_2);
+                                        selectClause.Add(item.GroupingOption + "(CAST([" + item.ColumnName + "]  AS BIGINT)) AS [" +
+                                                 item.NewColumnName + queryModel.ObjectWrapperCharacter.RightWrapper);
                                     }
                                     else
                                     {
-                                        var _2 = item.GroupingOption + "([" + item.ColumnName + "]) AS [" +
-                                                 item.NewColumnName + queryModel.ObjectWrapperCharacter.RightWrapper;
-                                        selectClause.Add(_2);
+                                        selectClause.Add(item.GroupingOption + "([" + item.ColumnName + "]) AS [" +
+                                                 item.NewColumnName + queryModel.ObjectWrapperCharacter.RightWrapper);
                                     }
                                 }
                                 else
                                 {
-                                    var _2 = item.GroupingOption + "([" + item.ColumnName + "]) AS [" +
-                                             item.NewColumnName + queryModel.ObjectWrapperCharacter.RightWrapper;
-                                    selectClause.Add(_2);
+                                    selectClause.Add(item.GroupingOption + "([" + item.ColumnName + "]) AS [" +
+                                             item.NewColumnName + queryModel.ObjectWrapperCharacter.RightWrapper);
                                 }
                             }
                             else
                             {
                                 if (item.IsDataType.Equals("text"))
                                 {
-                                    var _2 = "CAST([" + item.ColumnName + "]  AS NVARCHAR(MAX)) AS [" +
-                                             item.NewColumnName + queryModel.ObjectWrapperCharacter.RightWrapper;
-                                    selectClause.Add(_2);
+                                    selectClause.Add("CAST([" + item.ColumnName + "]  AS NVARCHAR(MAX)) AS [" +
+                                             item.NewColumnName + queryModel.ObjectWrapperCharacter.RightWrapper);
                                 }
                                 else
                                 {
-                                    var _2 = queryModel.ObjectWrapperCharacter.LeftWrapper + item.ColumnName + "] AS [" +
-                                             item.NewColumnName + queryModel.ObjectWrapperCharacter.RightWrapper;
-                                    selectClause.Add(_2);
+                                    selectClause.Add(queryModel.ObjectWrapperCharacter.LeftWrapper + item.ColumnName + "] AS [" +
+                                             item.NewColumnName + queryModel.ObjectWrapperCharacter.RightWrapper);
                                 }
                             }
                         }
@@ -109,37 +104,32 @@ namespace WelveRio.Helpers
                                     if (item.GroupingOption.Equals(Utility.GetEnumDescription(GroupingOption.AVG)) ||
                                         item.GroupingOption.Equals(Utility.GetEnumDescription(GroupingOption.SUM)))
                                     {
-                                        var _2 = item.GroupingOption + "(CAST([" + item.ColumnName + "]  AS BIGINT)) AS [" +
-                                                 item.ColumnName + queryModel.ObjectWrapperCharacter.RightWrapper;
-                                        selectClause.Add(_2);
+                                        selectClause.Add(item.GroupingOption + "(CAST([" + item.ColumnName + "]  AS BIGINT)) AS [" +
+                                                 item.ColumnName + queryModel.ObjectWrapperCharacter.RightWrapper);
                                     }
                                     else
                                     {
-                                        var _2 = item.GroupingOption + "([" + item.ColumnName + "]) AS [" +
-                                                 item.ColumnName + queryModel.ObjectWrapperCharacter.RightWrapper;
-                                        selectClause.Add(_2);
+                                        selectClause.Add(item.GroupingOption + "([" + item.ColumnName + "]) AS [" +
+                                                 item.ColumnName + queryModel.ObjectWrapperCharacter.RightWrapper);
                                     }
                                 }
                                 else
                                 {
-                                    var _2 = item.GroupingOption + "([" + item.ColumnName + "]) AS [" + item.ColumnName +
-                                             queryModel.ObjectWrapperCharacter.RightWrapper;
-                                    selectClause.Add(_2);
+                                    selectClause.Add(item.GroupingOption + "([" + item.ColumnName + "]) AS [" + item.ColumnName +
+                                             queryModel.ObjectWrapperCharacter.RightWrapper);
                                 }
                             }
                             else
                             {
                                 if (item.IsDataType.Equals("text"))
                                 {
-                                    var _2 = "CAST([" + item.ColumnName + "]  AS NVARCHAR(MAX)) AS [" + item.ColumnName +
-                                             queryModel.ObjectWrapperCharacter.RightWrapper;
-                                    selectClause.Add(_2);
+                                    selectClause.Add("CAST([" + item.ColumnName + "]  AS NVARCHAR(MAX)) AS [" + item.ColumnName +
+                                             queryModel.ObjectWrapperCharacter.RightWrapper);
                                 }
                                 else
                                 {
-                                    var _2 = queryModel.ObjectWrapperCharacter.LeftWrapper + item.ColumnName +
-                                             queryModel.ObjectWrapperCharacter.RightWrapper;
-                                    selectClause.Add(_2);
+                                    selectClause.Add(queryModel.ObjectWrapperCharacter.LeftWrapper + item.ColumnName +
+                                             queryModel.ObjectWrapperCharacter.RightWrapper);
                                 }
                             }
                         }
@@ -152,8 +142,7 @@ namespace WelveRio.Helpers
                                 {
                                     if (item.IsDataType.Equals("text"))
                                     {
-                                        var _2 = "CAST([" + item.ColumnName + "]  AS NVARCHAR(MAX))";
-                                        groupByClause.Add(_2);
+                                        groupByClause.Add("CAST([" + item.ColumnName + "]  AS NVARCHAR(MAX))");
                                     }
                                     else
                                     {
@@ -317,8 +306,7 @@ namespace WelveRio.Helpers
                             {
                                 if (item.IsDataType.Equals("text"))
                                 {
-                                    var _2 = "CAST([" + item.ColumnName + "]  AS NVARCHAR(MAX))";
-                                    groupByClause.Add(_2);
+                                    groupByClause.Add("CAST([" + item.ColumnName + "]  AS NVARCHAR(MAX))");
                                 }
                                 else
                                 {
@@ -336,15 +324,13 @@ namespace WelveRio.Helpers
             //From clause
             if (breakdownEpilogue.IsOpenApplicationPage && !string.IsNullOrEmpty(breakdownEpilogue.RecordSource))
             {
-                var _1 = queryModel.ObjectWrapperCharacter.LeftWrapper + breakdownEpilogue.RecordSource +
-                         queryModel.ObjectWrapperCharacter.RightWrapper;
-                fromClause.Add(_1);
+                fromClause.Add(queryModel.ObjectWrapperCharacter.LeftWrapper + breakdownEpilogue.RecordSource +
+                         queryModel.ObjectWrapperCharacter.RightWrapper);
             }
             else
             {
-                var _1 = "[EQQuery].[" + queryModel.SQLSchema + "].[" + queryModel.FromObjectName +
-                         queryModel.ObjectWrapperCharacter.RightWrapper;
-                fromClause.Add(_1);
+                fromClause.Add("[EQQuery].[" + queryModel.SQLSchema + "].[" + queryModel.FromObjectName +
+                         queryModel.ObjectWrapperCharacter.RightWrapper);
             }
 
             #region Debug logging
@@ -725,8 +711,7 @@ namespace WelveRio.Helpers
                     }
                 }
 
-                var v = "DECLARE @" + midVarName + " NVARCHAR(1000)=''";
-                declaration.Add(v);
+                declaration.Add("DECLARE @" + midVarName + " NVARCHAR(1000)=''");
 
                 if (item.ParamDataType.Equals(Constants.NewColumnDataType.Nvarchar.ToString()) ||
                     item.IsDataType.Equals("text"))
@@ -742,8 +727,7 @@ namespace WelveRio.Helpers
                     else
                         update = "SET @" + midVarName + "= N'AND (" + realColName + item.ParamType +
                                  " (";
-                    var eqqtmp2 = "'+@" + midVarName + "+N'";
-                    parameters.Add(eqqtmp2);
+                    parameters.Add("'+@" + midVarName + "+N'");
                     var list =
                         queryModel.QueryParametersExecList
                             .Where(a => a.ColumnName == item.ColumnName && a.CreatorSeq == item.CreatorSeq &&
@@ -771,9 +755,8 @@ namespace WelveRio.Helpers
                         if (i2.ParamDataType.Equals(Constants.NewColumnDataType.Nvarchar.ToString()) ||
                             i2.IsDataType.Equals("text"))
                             i2.ParamDataType = "Nvarchar(max)";
-                        var test = i2.RealParamName + " " + i2.ParamDataType +
-                                   (!i2.IsRequired ? "= NULL" : string.Empty);
-                        procedureParameters.Add(test);
+                        procedureParameters.Add(i2.RealParamName + " " + i2.ParamDataType +
+                                   (!i2.IsRequired ? "= NULL" : string.Empty));
 
                         i = i2.ParamSeq - 1;
                     }
@@ -794,12 +777,10 @@ namespace WelveRio.Helpers
                     else
                         update = "SET @" + midVarName + "= N'AND (" + realColName + item.ParamType;
 
-                    var test = item.RealParamName + " " + item.ParamDataType +
-                               (!item.IsRequired ? "= NULL" : string.Empty);
-                    procedureParameters.Add(test);
+                    procedureParameters.Add(item.RealParamName + " " + item.ParamDataType +
+                               (!item.IsRequired ? "= NULL" : string.Empty));
 
-                    var eqqtmp2 = "'+@" + midVarName + "+N'";
-                    parameters.Add(eqqtmp2);
+                    parameters.Add("'+@" + midVarName + "+N'");
 
                     update = update + " '+" + item.RealParamName + "+')'";
                     var isnullCheckStatement = "IF " + item.RealParamName +
@@ -818,8 +799,7 @@ namespace WelveRio.Helpers
                     else
                         update = "SET @" + midVarName + "= N'AND (" + realColName +
                                  "BETWEEN ";
-                    var eqqtmp2 = "'+@" + midVarName + "+N'";
-                    parameters.Add(eqqtmp2);
+                    parameters.Add("'+@" + midVarName + "+N'");
 
                     var list =
                         queryModel.QueryParametersExecList
@@ -907,9 +887,8 @@ namespace WelveRio.Helpers
                         if (i2.ParamDataType.Equals(Constants.NewColumnDataType.Nvarchar.ToString()) ||
                             i2.IsDataType.Equals("text"))
                             i2.ParamDataType = "Nvarchar(max)";
-                        var test = i2.RealParamName + " " + i2.ParamDataType +
-                                   (!i2.IsRequired ? "= NULL" : string.Empty);
-                        procedureParameters.Add(test);
+                        procedureParameters.Add(i2.RealParamName + " " + i2.ParamDataType +
+                                   (!i2.IsRequired ? "= NULL" : string.Empty));
 
                         i = i2.ParamSeq - 1;
                     }
@@ -938,12 +917,10 @@ namespace WelveRio.Helpers
                     else
                         update = "SET @" + midVarName + "= N'AND (" + realColName + paramtype +
                                  ")'";
-                    var test = item.RealParamName + " " + item.ParamDataType +
-                               (!item.IsRequired ? "= NULL" : string.Empty);
-                    procedureParameters.Add(test);
+                    procedureParameters.Add(item.RealParamName + " " + item.ParamDataType +
+                               (!item.IsRequired ? "= NULL" : string.Empty));
 
-                    var eqqtmp2 = "'+@" + midVarName + "+N'";
-                    parameters.Add(eqqtmp2);
+                    parameters.Add("'+@" + midVarName + "+N'");
 
                     var isnullCheckStatement = "IF " + item.RealParamName +
                                                " IS NULL \r\nBEGIN\r\nSET @" +
@@ -997,12 +974,10 @@ namespace WelveRio.Helpers
                     else
                         update = "SET @" + midVarName + "= N'AND (" + realColName;
 
-                    var test = item.RealParamName + " " + item.ParamDataType +
-                               (!item.IsRequired ? "= NULL" : string.Empty);
-                    procedureParameters.Add(test);
+                    procedureParameters.Add(item.RealParamName + " " + item.ParamDataType +
+                               (!item.IsRequired ? "= NULL" : string.Empty));
 
-                    var eqqtmp2 = "'+@" + midVarName + "+N'";
-                    parameters.Add(eqqtmp2);
+                    parameters.Add("'+@" + midVarName + "+N'");
 
                     if (item.ParamDataType.Contains("datetime"))
                     {
@@ -1052,12 +1027,10 @@ namespace WelveRio.Helpers
                     else
                         update = "SET @" + midVarName + "= N'AND (" + realColName + item.ParamType;
 
-                    var test = item.RealParamName + " " + item.ParamDataType +
-                               (!item.IsRequired ? "= NULL" : string.Empty);
-                    procedureParameters.Add(test);
+                    procedureParameters.Add(item.RealParamName + " " + item.ParamDataType +
+                               (!item.IsRequired ? "= NULL" : string.Empty));
 
-                    var eqqtmp2 = "'+@" + midVarName + "+N'";
-                    parameters.Add(eqqtmp2);
+                    parameters.Add("'+@" + midVarName + "+N'");
 
                     if (item.ParamDataType.Contains("datetime") &&
                         item.ParamTypeLabel.Equals(Utility.GetEnumDescription(ConditionType.IsLessThanOrEqualTo)))
@@ -1099,12 +1072,10 @@ namespace WelveRio.Helpers
                     else
                         update = "SET @" + midVarName + "= N'AND (" + realColName + item.ParamType;
 
-                    var test = item.RealParamName + " " + item.ParamDataType +
-                               (!item.IsRequired ? "= NULL" : string.Empty);
-                    procedureParameters.Add(test);
+                    procedureParameters.Add(item.RealParamName + " " + item.ParamDataType +
+                               (!item.IsRequired ? "= NULL" : string.Empty));
 
-                    var eqqtmp2 = "'+@" + midVarName + "+N'";
-                    parameters.Add(eqqtmp2);
+                    parameters.Add("'+@" + midVarName + "+N'");
 
                     if (item.ParamDataType.Contains("date"))
                         update = update + "'+''''+CONVERT(NVARCHAR," + item.RealParamName + " ,121)+''''+')'";
