@@ -332,7 +332,7 @@ namespace WelveRio.Models.Repository
                     }
                 }
 
-                if (queryObj.StatusId.Value != 128)
+                if (queryObj.StatusId.Value != (int)Constants.Status.Active)
                 {
                     throw new Exception("Query is inactive.");
                 }
@@ -442,7 +442,7 @@ namespace WelveRio.Models.Repository
                     throw new Exception(string.Format("{0} is not found.", "Query"));
                 }
 
-                if (queryObj.StatusId.Value != 128)
+                if (queryObj.StatusId.Value != (int)Constants.Status.Active)
                 {
                     throw new Exception("Query is inactive.");
                 }
@@ -523,7 +523,7 @@ namespace WelveRio.Models.Repository
                     .Where(q => q.IsActive == true)
                     .Select(q => q.QuickQueryTypeKey)
                     .ToList();
-                var query = context.tqqsqlexecs.Where(e => activeTypeKeys.Contains(e.QuickQueryTypeKey) && e.StatusId == 128).AsQueryable();
+                var query = context.tqqsqlexecs.Where(e => activeTypeKeys.Contains(e.QuickQueryTypeKey) && e.StatusId == (int)Constants.Status.Active).AsQueryable();
 
                 if (model.Order != null)
                 {
@@ -622,7 +622,7 @@ namespace WelveRio.Models.Repository
 
                 var queryObj = context.tqqsqlexecs.Include("tQQSQLExecParams").Where(s => s.SQLExecId == queryObjTemp.SQLExecId).FirstOrDefault();
                 if (queryObj == null) throw new Exception(string.Format("{0} is not found.", "Query"));
-                if (queryObj.StatusId.Value != 128) throw new Exception("Query is inactive.");
+                if (queryObj.StatusId.Value != (int)Constants.Status.Active) throw new Exception("Query is inactive.");
 
                 var result = AutoMapper.Mapper.Map<GetUseQueryDetailViewModel>(queryObj);
                 result.Params = result.Params.OrderBy(a => a.ParamSeq).ToList();

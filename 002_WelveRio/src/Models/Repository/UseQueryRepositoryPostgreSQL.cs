@@ -326,7 +326,7 @@ namespace WelveRio.Models.Repository
                     }
                 }
 
-                if (qqSQLExec.StatusId.Value != 128)
+                if (qqSQLExec.StatusId.Value != (int)Constants.Status.Active)
                 {
                     throw new Exception("Query is inactive.");
                 }
@@ -443,7 +443,7 @@ namespace WelveRio.Models.Repository
                 {
                     throw new Exception(string.Format("{0} is not found.", "Query"));
                 }
-                if (sqlExec.StatusId.Value != 128)
+                if (sqlExec.StatusId.Value != (int)Constants.Status.Active)
                 {
                     throw new Exception("Query is inactive.");
                 }
@@ -525,7 +525,7 @@ namespace WelveRio.Models.Repository
                     .ToList();
 
                 var rawDataQueryable = context.tQQSQLExecs
-                    .Where(e => activeTypeKeys.Contains(e.QuickQueryTypeKey) && e.StatusId == 128)
+                    .Where(e => activeTypeKeys.Contains(e.QuickQueryTypeKey) && e.StatusId == (int)Constants.Status.Active)
                     .AsQueryable();
 
                 // sorting  
@@ -634,7 +634,7 @@ namespace WelveRio.Models.Repository
                 tQQSQLExec sqlExecWithParams = context.tQQSQLExecs.Include(e => e.tQQSQLExecParams).FirstOrDefault(s => s.SQLExecId == qqSQLExec.SQLExecId);
                 if (sqlExecWithParams == null) throw new Exception(string.Format("{0} is not found.", "Query"));
                 
-                if (sqlExecWithParams.StatusId.Value != 128) throw new Exception("Query is inactive.");
+                if (sqlExecWithParams.StatusId.Value != (int)Constants.Status.Active) throw new Exception("Query is inactive.");
                 var detail = Mapper.Map<GetUseQueryDetailViewModel>(sqlExecWithParams);
                 detail.Params = detail.Params.OrderBy(a => a.ParamSeq).ToList();
                 foreach (var item in detail.Params)
