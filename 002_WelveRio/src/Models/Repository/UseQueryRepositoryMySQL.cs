@@ -110,14 +110,7 @@ namespace WelveRio.Models.Repository
             }
             catch (Exception)
             {
-                if (userId == "anonymous")
-                {
-                    throw;
-                }
-                else
-                {
-                    throw;
-                }
+                throw;
             }
         }
         #endregion
