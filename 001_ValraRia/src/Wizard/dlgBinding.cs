@@ -155,15 +155,8 @@ namespace ValraRia.Wizard
 
       // Duplicates compare protocol, IP, port and host only; the certificate is not part of the
       // identity.
-      if (HasBindingConflict(InstallerState.Current.SiteBindings, candidate, _editIndex))
-      {
-        MessageBox.Show(
-          "An IIS binding with the same protocol, IP address, port, and host name already exists.",
-          "Validation",
-          MessageBoxButtons.OK,
-          MessageBoxIcon.Error);
+      if (RefusedAsDuplicate(candidate))
         return;
-      }
 
       Result = candidate;
 
@@ -172,13 +165,8 @@ namespace ValraRia.Wizard
       if (isHttps && cert?.Value != null)
       {
         ValidateCertBinding(cert.Value, Result);
-        if (HasBindingConflict(InstallerState.Current.SiteBindings, Result, _editIndex))
+        if (RefusedAsDuplicate(Result))
         {
-          MessageBox.Show(
-            "An IIS binding with the same protocol, IP address, port, and host name already exists.",
-            "Validation",
-            MessageBoxButtons.OK,
-            MessageBoxIcon.Error);
           Result = null;
           return;
         }
@@ -186,6 +174,21 @@ namespace ValraRia.Wizard
 
       DialogResult = DialogResult.OK;
       Close();
+    }
+
+    /// <summary>
+    /// True, after telling the user, when the binding duplicates another one of the site.
+    /// </summary>
+    private bool RefusedAsDuplicate(SiteBinding binding)
+    {
+      if (!HasBindingConflict(InstallerState.Current.SiteBindings, binding, _editIndex))
+        return false;
+      MessageBox.Show(
+        "An IIS binding with the same protocol, IP address, port, and host name already exists.",
+        "Validation",
+        MessageBoxButtons.OK,
+        MessageBoxIcon.Error);
+      return true;
     }
 
     /// <summary>
