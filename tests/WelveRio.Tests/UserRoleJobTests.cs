@@ -68,6 +68,7 @@ namespace WelveRio.Tests
                 LockoutEnabled = true, RoleIds = new[] { "4" }, DatabaseIds = new[] { 1 }, RequireLength = 8
             }, apiKey: fixture.ApiKey).Content.ReadAsStringAsync().Result);
 
+            Assert.NotEqual(HttpStatusCode.OK, fixture.Send(HttpMethod.Post, "api/v1/Account/ResetPasswordDefault", new { UserId = id }, KeyOf(CreateUser("clerk3"))).StatusCode);
             Assert.True((bool)fixture.SendOk(HttpMethod.Post, "api/v1/Account/ResetPasswordDefault", new { UserId = id })["IsSuccess"]);
             Assert.Contains("currently locked", fixture.Send(HttpMethod.Post, "api/v1/Account/ResendInvitation/" + id, apiKey: fixture.ApiKey).Content.ReadAsStringAsync().Result);
 
@@ -83,8 +84,11 @@ namespace WelveRio.Tests
 
             Assert.Equal(HttpStatusCode.OK, fixture.Send(HttpMethod.Post, "api/v1/Account/UpdateMyUser",
                 new { OwnName = "Analyst Two", Email = "analyst2@localhost", PhoneNumber = "555" }, key).StatusCode);
-            Assert.Equal(HttpStatusCode.OK, fixture.Send(HttpMethod.Post, "api/v1/Account/UpdateSecurityUser",
+            // Security options, the role among them, are changed by a security administrator, for the account named.
+            Assert.NotEqual(HttpStatusCode.OK, fixture.Send(HttpMethod.Post, "api/v1/Account/UpdateSecurityUser",
                 new { Id = id, UserName = "analyst2", Email = "analyst2@localhost", PasswordNeverExpires = true }, key).StatusCode);
+            fixture.SendOk(HttpMethod.Post, "api/v1/Account/UpdateSecurityUser",
+                new { Id = id, UserName = "analyst2", Email = "analyst2@localhost", PasswordNeverExpires = true });
             JToken user = fixture.SendOk(HttpMethod.Get, "api/v1/Account/GetUser/" + id);
             Assert.Equal("Analyst Two", (string)user["OwnName"]);
             Assert.False((bool)user["ApplyPasswordExpiration"]);

@@ -208,6 +208,14 @@ namespace WelveRio.Controllers
                     return BadRequest(ModelState);
                 }
 
+                // Only callers holding SecurityAdmin at Use level may reset another account's password.
+                var currentRoleCode = Constants.PELRIMEXRole.SecurityAdmin;
+                var currentPermissionLevel = Constants.PELRIMEXPermissionLevel.Use;
+                if (!Utility.VerifyUserRole(HttpContext.Current.User.Identity.GetUserId(), currentRoleCode, currentPermissionLevel))
+                {
+                    throw new Exception(string.Format("Requires role level '{0} - {1}' for this action.", Utility.GetEnumDescription(currentRoleCode), currentPermissionLevel.ToString()));
+                }
+
                 var user = UserManager.FindById(model.UserId);
                 if (user == null)
                 {

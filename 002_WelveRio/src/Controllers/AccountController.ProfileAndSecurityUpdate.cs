@@ -156,7 +156,15 @@ namespace WelveRio.Controllers
                 return BadRequest(ModelState);
             }
 
-            string targetUserId = this.User.Identity.GetUserId();
+            // Only callers holding SecurityAdmin at Use level may change an account's security options.
+            var currentRoleCode = Constants.PELRIMEXRole.SecurityAdmin;
+            var currentPermissionLevel = Constants.PELRIMEXPermissionLevel.Use;
+            if (!Utility.VerifyUserRole(this.User.Identity.GetUserId(), currentRoleCode, currentPermissionLevel))
+            {
+                return ResponseMessage(Request.CreateErrorResponse(HttpStatusCode.NotFound, string.Format("Requires role level '{0} - {1}' for this action.", Utility.GetEnumDescription(currentRoleCode), currentPermissionLevel.ToString())));
+            }
+
+            string targetUserId = model.Id;
             if (ConnectionSQLModel.DBSystem == DBSystemName.MSSQL)
             {
                 using (SQLServerEQQueryEntities db = new SQLServerEQQueryEntities())
