@@ -506,11 +506,10 @@ namespace WelveRio.Controllers
                     tQQSecurityOption tQQSecurityOption =
                         context.tQQSecurityOptions.Where(
                             e => e.AspNetUserId == userId).FirstOrDefault();
-                    if (tQQSecurityOption == null)
-                        throw new Exception($"{"User Security Option"} is not found.");
-
-                    securityOptionViewModel =
-                        AutoMapper.Mapper.Map<GetSecurityOptionViewModel>(tQQSecurityOption);
+                    // Without the user's own row the default rules below apply, as on activation.
+                    if (tQQSecurityOption != null)
+                        securityOptionViewModel =
+                            AutoMapper.Mapper.Map<GetSecurityOptionViewModel>(tQQSecurityOption);
                 }
             }
             else if (ConnectionSQLModel.DBSystem == DBSystemName.MySQL)
@@ -520,11 +519,10 @@ namespace WelveRio.Controllers
                     tqqsecurityoption tQQSecurityOption =
                         context.tqqsecurityoptions.Where(
                             e => e.AspNetUserId == userId).FirstOrDefault();
-                    if (tQQSecurityOption == null)
-                        throw new Exception($"{"User Security Option"} is not found.");
-
-                    securityOptionViewModel =
-                        AutoMapper.Mapper.Map<GetSecurityOptionViewModel>(tQQSecurityOption);
+                    // Without the user's own row the default rules below apply, as on activation.
+                    if (tQQSecurityOption != null)
+                        securityOptionViewModel =
+                            AutoMapper.Mapper.Map<GetSecurityOptionViewModel>(tQQSecurityOption);
                 }
             }
             else if (ConnectionSQLModel.DBSystem == DBSystemName.PostgreSQL)

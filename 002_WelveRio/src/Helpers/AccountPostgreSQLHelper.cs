@@ -1624,12 +1624,11 @@ namespace WelveRio.Helpers
             using (var context = new PostgreSQLEQQueryEntities())
             {
                 var securityOption = context.tQQSecurityOptions.Where(e => e.AspNetUserId == userId).FirstOrDefault();
-                if (securityOption == null)
+                // Without the user's own row the default rules below apply, as on activation.
+                if (securityOption != null)
                 {
-                    throw new Exception(String.Format("{0} is not found.", "User Security Option"));
+                    data = Mapper.Map<GetSecurityOptionViewModel>(securityOption);
                 }
-
-                data = Mapper.Map<GetSecurityOptionViewModel>(securityOption);
             }
 
             var manager = new PasswordValidator
