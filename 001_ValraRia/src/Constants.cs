@@ -312,10 +312,10 @@ namespace ValraRia
                                                     "GRANT ALL PRIVILEGES ON DATABASE \"{1}\" TO \"PELRIMEXLogin\";";
 
         /// <summary>
-        /// {0} is a schema name. This also hands ownership of the postgres database to PELRIMEXLogin and
+        /// {0} is a schema name. This also hands ownership of the EQQuery database to PELRIMEXLogin and
         /// enables postgres_fdw for cross-database access.
         /// </summary>
-        public const string GrantUserToEQQuery = "ALTER DATABASE postgres OWNER TO \"PELRIMEXLogin\";" +
+        public const string GrantUserToEQQuery = "ALTER DATABASE \"EQQuery\" OWNER TO \"PELRIMEXLogin\";" +
                                                  "GRANT USAGE, CREATE ON SCHEMA \"{0}\" TO \"PELRIMEXLogin\";" +
                                                  "GRANT ALL ON ALL TABLES IN SCHEMA \"{0}\" TO \"PELRIMEXLogin\";" +
                                                  "CREATE EXTENSION IF NOT EXISTS postgres_fdw;" +

@@ -107,7 +107,7 @@ namespace ValraRia.Tests
 
         /// <summary>
         /// I2-I5 on PostgreSQL through the headless command: install build 118 (databases, role,
-        /// Web.config, site, profile; a build-118 schema has no index on ExpiresDate); upgrade
+        /// Web.config, site, profile; a build-118 schema has no index on ExpiresDate), twice; upgrade
         /// without Version takes the package's build, 119, and runs the 3_Upgrade/5-2-119 scripts
         /// once (a second upgrade does not run them again); uninstall removes the databases, the
         /// role, the site, its folder and the profile.
@@ -122,6 +122,10 @@ namespace ValraRia.Tests
             using (var iis = new ServerManager())
                 Assert.NotNull(iis.Sites["PELRIMEX_PgTest"]);
             Assert.Contains(HeadlessRunner.LoadProfilesFromRegistry(), p => p.SiteName == "PELRIMEX_PgTest");
+            // A second install over the first succeeds; PELRIMEXLogin owns EQQuery, not the maintenance database.
+            Succeeds(PostgreSQL("install"));
+            Assert.Equal("PELRIMEXLogin", PostgreSQLScalar("postgres", "SELECT pg_get_userbyid(datdba)::text FROM pg_database WHERE datname = 'EQQuery'"));
+            Assert.NotEqual("PELRIMEXLogin", PostgreSQLScalar("postgres", "SELECT pg_get_userbyid(datdba)::text FROM pg_database WHERE datname = 'postgres'"));
 
             PostgreSQLScalar("EQQuery", "DROP INDEX \"IX_tQQBackgroundJob_ExpiresDate\"");
             Succeeds(PostgreSQL("upgrade", null));

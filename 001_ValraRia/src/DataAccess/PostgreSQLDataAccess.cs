@@ -111,7 +111,7 @@ namespace ValraRia.DataAccess
             {
                  // Foreign-data-wrapper usage is granted after the extension is created, because
                  // the grant fails while the wrapper does not exist.
-                 grantUserStr = $"ALTER DATABASE postgres OWNER TO \"PELRIMEXLogin\";" +
+                 grantUserStr = $"ALTER DATABASE \"EQQuery\" OWNER TO \"PELRIMEXLogin\";" +
                 $"GRANT USAGE, CREATE ON SCHEMA \"{schema}\" TO \"PELRIMEXLogin\";" +
                 $"GRANT ALL ON ALL TABLES IN SCHEMA \"{schema}\" TO \"PELRIMEXLogin\";" +
                 $"CREATE EXTENSION IF NOT EXISTS postgres_fdw;" +
