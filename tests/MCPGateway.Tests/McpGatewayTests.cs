@@ -3,6 +3,9 @@ using System.Text;
 using System.Text.Json;
 using Microsoft.AspNetCore.Hosting;
 using Microsoft.AspNetCore.Mvc.Testing;
+using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Extensions.Options;
+using DORVARIA.MCPGateway.Services;
 using Xunit;
 
 namespace MCPGateway.Tests;
@@ -62,6 +65,15 @@ public sealed class McpGatewayTests : IDisposable
         Assert.Equal(11, tools.GetArrayLength());
         // With the key in the header, the schemas no longer ask for apiKey.
         Assert.DoesNotContain("apiKey", tools.GetRawText());
+    }
+
+    [Fact]
+    public async Task Execute_query_advertises_the_gateways_own_timeout_as_its_default()
+    {
+        var tools = (await PostAsync("tools/list", null)).GetProperty("result").GetProperty("tools");
+        var executeQuery = tools.EnumerateArray().Single(t => t.GetProperty("name").GetString() == "execute_query");
+        var advertised = executeQuery.GetProperty("inputSchema").GetProperty("properties").GetProperty("timeoutSeconds").GetProperty("default").GetInt32();
+        Assert.Equal(_factory.Services.GetRequiredService<IOptions<Pelrimex2ApiOptions>>().Value.TimeoutSeconds, advertised);
     }
 
     [Fact]

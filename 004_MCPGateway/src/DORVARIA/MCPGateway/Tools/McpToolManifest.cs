@@ -83,7 +83,7 @@ public static class McpToolManifest
                     queryId = new { type = "integer" },
                     queryName = new { type = "string" },
                     parameters = new { type = "object" },
-                    timeoutSeconds = new { type = "integer", @default = 1, description = "Override the default execute timeout (seconds). Increase for known long-running queries." }
+                    timeoutSeconds = new { type = "integer", @default = 100, description = "Override the default execute timeout (seconds). Increase for known long-running queries." }
                 },
                 required = new[] { "apiKey" }
             }
