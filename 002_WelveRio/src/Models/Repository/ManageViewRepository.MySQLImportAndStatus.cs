@@ -117,12 +117,28 @@ namespace WelveRio.Models.Repository
                             Regex rg = new Regex(@"^\s*\b;\b", RegexOptions.Multiline | RegexOptions.IgnoreCase);
                             string[] queryBlocks = rg.Split(fileContent);
 
-                            foreach (string queryBlock in queryBlocks)
+                            try
                             {
-                                if (queryBlock.Length > 0 && !string.IsNullOrEmpty(queryBlock.Trim()))
+                                foreach (string queryBlock in queryBlocks)
                                 {
-                                    db.Database.ExecuteSqlCommand(queryBlock);
+                                    if (queryBlock.Length > 0 && !string.IsNullOrEmpty(queryBlock.Trim()))
+                                    {
+                                        db.Database.ExecuteSqlCommand(queryBlock);
+                                    }
                                 }
+                            }
+                            catch
+                            {
+                                // restore the previous view from its stored script
+                                db.Database.ExecuteSqlCommand(string.Format("DROP VIEW IF EXISTS `EQQuery`.`{0}`", (parser.result.TechnicalImportedViewName ?? string.Empty).Replace("`", "``")));
+                                foreach (string oldBlock in rg.Split(view.ViewContent ?? string.Empty))
+                                {
+                                    if (oldBlock.Length > 0 && !string.IsNullOrEmpty(oldBlock.Trim()))
+                                    {
+                                        db.Database.ExecuteSqlCommand(oldBlock);
+                                    }
+                                }
+                                throw;
                             }
 
                             view.SQLName = parser.result.TechnicalImportedViewName;

@@ -247,6 +247,34 @@ namespace WelveRio.Models.Repository
                         var sql = string.Format("IF  EXISTS (SELECT * FROM sys.views WHERE object_id = OBJECT_ID(N'[dbo].[{0}]')) DROP VIEW [dbo].[{0}]", view.SQLName);
                         _executor.ExecuteNonQuery(sql);
 
+                        //sperate text to exec - note: split text if there are GO keywords within until EOF
+                        Regex rgx = new Regex(@"^\s*\bGO\b", RegexOptions.IgnoreCase | RegexOptions.Multiline);
+                        string[] sqlScritpt = rgx.Split(txtScript); 
+                        try
+                        {
+                            foreach (string str in sqlScritpt)
+                            {
+                                if (str.Length > 0 && !string.IsNullOrEmpty(str.Trim()))
+                                {
+                                    _executor.ExecuteNonQuery(str);
+                                }                   
+                            }
+                        }
+                        catch
+                        {
+                            // restore the previous view from its stored script
+                            string newViewName = "[dbo].[" + (parseResult.Visitor.TechnicalImportedViewName ?? string.Empty).Replace("]", "]]") + "]";
+                            _executor.ExecuteNonQuery(string.Format("IF  EXISTS (SELECT * FROM sys.views WHERE object_id = OBJECT_ID(@p0)) DROP VIEW {0}", newViewName), newViewName);
+                            foreach (string oldStr in rgx.Split(view.ViewContent ?? string.Empty))
+                            {
+                                if (oldStr.Length > 0 && !string.IsNullOrEmpty(oldStr.Trim()))
+                                {
+                                    _executor.ExecuteNonQuery(oldStr);
+                                }
+                            }
+                            throw;
+                        }
+
                         view.SQLName = parseResult.Visitor.TechnicalImportedViewName;
                         view.ViewName = model.ViewName;
                         view.ViewContent = txtScript;
@@ -276,18 +304,6 @@ namespace WelveRio.Models.Repository
                         ctx.tQQSQLViews.Attach(view);
                         ctx.Entry(view).State = System.Data.Entity.EntityState.Modified;
                         ctx.SaveChanges();                      
-
-                        //sperate text to exec - note: split text if there are GO keywords within until EOF
-                        Regex rgx = new Regex(@"^\s*\bGO\b", RegexOptions.IgnoreCase | RegexOptions.Multiline);
-                        string[] sqlScritpt = rgx.Split(txtScript); 
-                
-                        foreach (string str in sqlScritpt)
-                        {
-                            if (str.Length > 0 && !string.IsNullOrEmpty(str.Trim()))
-                            {
-                                _executor.ExecuteNonQuery(str);
-                            }                   
-                        }
 
                         vm.IsSuccess = true;
                         vm.ViewStatus = stt.StatusDescription;
