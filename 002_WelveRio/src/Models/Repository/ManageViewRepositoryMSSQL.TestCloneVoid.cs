@@ -96,6 +96,7 @@ namespace WelveRio.Models.Repository
                         obj.StatusId = stt.StatusId;
                 }
 
+                var conditionOriginalIds = obj.tQQSQLViewConditions.ToDictionary(c => c, c => c.SQLViewConditionId);
                 context.tQQSQLViews.Add(obj);
                 context.SaveChanges();
 
@@ -109,12 +110,10 @@ namespace WelveRio.Models.Repository
                     var viewConditionIdMap = new Dictionary<int, int>();
                     var viewColumnIdMap = new Dictionary<int, int>();
 
-                    // Get original and cloned conditions/columns in same order to map old IDs to new IDs
-                    var originalConditions = context.tQQSQLViewConditions.Where(c => c.SQLViewId == model.SQLViewId).OrderBy(c => c.DateLastChanged).ToList();
-                    var clonedConditions = obj.tQQSQLViewConditions.OrderBy(c => c.DateLastChanged).ToList();
-                    for (int i = 0; i < originalConditions.Count && i < clonedConditions.Count; i++)
+                    // Each cloned condition keeps the id it was read with until saved; columns are matched by name
+                    foreach (var conditionOriginalId in conditionOriginalIds)
                     {
-                        viewConditionIdMap[originalConditions[i].SQLViewConditionId] = clonedConditions[i].SQLViewConditionId;
+                        viewConditionIdMap[conditionOriginalId.Value] = conditionOriginalId.Key.SQLViewConditionId;
                     }
 
                     var originalColumns = context.tQQSQLViewColumns.Where(c => c.SQLViewId == model.SQLViewId).OrderBy(c => c.SQLViewColumnId).ToList();

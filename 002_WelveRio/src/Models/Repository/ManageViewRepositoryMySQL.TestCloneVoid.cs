@@ -122,6 +122,7 @@ namespace WelveRio.Models.Repository
                     if (sqlStatus != null) obj.StatusId = sqlStatus.StatusId;
                 }
 
+                var conditionOriginalIds = obj.tqqsqlviewconditions.ToDictionary(c => c, c => c.SQLViewConditionId);
                 context.tqqsqlviews.Add(obj);
                 context.SaveChanges();
 
@@ -136,19 +137,10 @@ namespace WelveRio.Models.Repository
                     var columnIdMapping = new Dictionary<int, int>();
                     
                     // Get original and new conditions and columns for mapping
-                    var originalConditions = context.tqqsqlviewconditions
-                        .Where(c => c.SQLViewId == model.SQLViewId)
-                        .OrderBy(c => c.DateLastChanged)
-                        .ToList();
-                    
-                    var newConditions = obj.tqqsqlviewconditions
-                        .OrderBy(c => c.DateLastChanged)
-                        .ToList();
-                    
-                    // Map conditions by index (assuming order is preserved)
-                    for (int i = 0; i < originalConditions.Count && i < newConditions.Count; i++)
+                    // Map each cloned condition from the id it was read with
+                    foreach (var conditionOriginalId in conditionOriginalIds)
                     {
-                        conditionIdMapping[originalConditions[i].SQLViewConditionId] = newConditions[i].SQLViewConditionId;
+                        conditionIdMapping[conditionOriginalId.Value] = conditionOriginalId.Key.SQLViewConditionId;
                     }
                     
                     var originalColumns = context.tqqsqlviewcolumns

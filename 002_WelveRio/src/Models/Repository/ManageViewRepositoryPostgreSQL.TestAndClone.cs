@@ -136,6 +136,7 @@ namespace WelveRio.Models.Repository
                     }
                 }
 
+                var conditionOriginalIds = obj.tQQSQLViewConditions.ToDictionary(c => c, c => c.SQLViewConditionId);
                 context.tQQSQLViews.Add(obj);
                 context.SaveChanges();
 
@@ -149,11 +150,9 @@ namespace WelveRio.Models.Repository
                     var viewConditionMapping = new Dictionary<int, int>();
                     var viewColumnMapping = new Dictionary<int, int>();
                     
-                    var originalConditions = context.tQQSQLViewConditions.Where(c => c.SQLViewId == model.SQLViewId).OrderBy(c => c.DateLastChanged).ToList();
-                    var newConditions = obj.tQQSQLViewConditions.OrderBy(c => c.DateLastChanged).ToList();
-                    for (int i = 0; i < originalConditions.Count && i < newConditions.Count; i++)
+                    foreach (var conditionOriginalId in conditionOriginalIds)
                     {
-                        viewConditionMapping[originalConditions[i].SQLViewConditionId] = newConditions[i].SQLViewConditionId;
+                        viewConditionMapping[conditionOriginalId.Value] = conditionOriginalId.Key.SQLViewConditionId;
                     }
 
                     var originalColumns = context.tQQSQLViewColumns.Where(c => c.SQLViewId == model.SQLViewId).OrderBy(c => c.SQLViewColumnId).ToList();
