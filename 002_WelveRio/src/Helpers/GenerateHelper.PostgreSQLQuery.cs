@@ -117,19 +117,19 @@ namespace WelveRio.Helpers
                                     string v_tempunaryOperator = string.Empty;
                                     if (v_item.NewColumnDataType.Equals(NewColumnDataType.Nvarchar.ToString()))
                                     {
-                                        v_tempunaryOperator = "\'\'\'," + queryParameterExec.RealParamName + ",\'\'\'";
+                                        v_tempunaryOperator = "\'\'\'||" + queryParameterExec.RealParamName + "||\'\'\'";
                                     }
                                     else if (v_item.NewColumnDataType.Equals(NewColumnDataType.Datetime.ToString()))
                                     {
-                                        v_tempunaryOperator = "CONVERT(\'\'\'," + queryParameterExec.RealParamName + ",\'\'\', timestamp)";
+                                        v_tempunaryOperator = "CAST(\'\'\'||" + queryParameterExec.RealParamName + "||\'\'\' AS timestamp)";
                                     }
                                     else if (v_item.NewColumnDataType.Equals(NewColumnDataType.Bit.ToString()))
                                     {
-                                        v_tempunaryOperator = "\'\'\',CONVERT(" + queryParameterExec.RealParamName + ",CHAR(10)),\'\'\'";
+                                        v_tempunaryOperator = "\'\'\'||CAST(" + queryParameterExec.RealParamName + " AS CHAR(10))||\'\'\'";
                                     }
                                     else if (v_item.NewColumnDataType.Equals(NewColumnDataType.Float.ToString()))
                                     {
-                                        v_tempunaryOperator = "\',CAST(" + queryParameterExec.RealParamName + " AS CHAR(255)),\'";
+                                        v_tempunaryOperator = "\'||CAST(" + queryParameterExec.RealParamName + " AS CHAR(255))||\'";
                                     }
                                     bool IsFound = false;
                                     foreach (var column in queryModel.QuerySelectedColumnsList)
@@ -295,7 +295,7 @@ namespace WelveRio.Helpers
                         }
                         else
                         {
-                            tempColumn = "(" + (string.IsNullOrEmpty(newCol.Expression) ? "\'\'\',REPLACE(CAST(" + queryParameterExec.RealParamName + " as CHAR(255)), \'\', \'\'\'\'),\'\'\'" : newCol.Expression) + ")";
+                            tempColumn = "(" + (string.IsNullOrEmpty(newCol.Expression) ? "\'\'\'||REPLACE(CAST(" + queryParameterExec.RealParamName + " as CHAR(255)), \'\', \'\'\'\')||\'\'\'" : newCol.Expression) + ")";
                         }
                     }
                 }
@@ -578,9 +578,9 @@ namespace WelveRio.Helpers
                         {
                             string conditionedColumnDataType = queryModel.QuerySelectedColumnsList.Where(a => !string.IsNullOrEmpty(a.NewColumnName) && a.NewColumnName.Equals(item.ColumnName)).Select(a => a.NewColumnDataType).FirstOrDefault();
                             if (conditionedColumnDataType.Equals(NewColumnDataType.Float.ToString()))
-                                conditionedColumn = "(\',REPLACE(CAST(" + queryParameterExec.RealParamName + " as CHAR(255)), \'\', \'\'\'\'),\') ";
+                                conditionedColumn = "(\'||REPLACE(CAST(" + queryParameterExec.RealParamName + " as CHAR(255)), \'\', \'\'\'\')||\') ";
                             else
-                                conditionedColumn = "(\'\'\',REPLACE(CAST(" + queryParameterExec.RealParamName + " as CHAR(255)), \'\', \'\'\'\'),\'\'\') ";
+                                conditionedColumn = "(\'\'\'||REPLACE(CAST(" + queryParameterExec.RealParamName + " as CHAR(255)), \'\', \'\'\'\')||\'\'\') ";
                         }
                     }
                 }
