@@ -176,7 +176,7 @@ namespace WelveRio.Models.Repository
             }
         }
 
-        private static string GetOrderingString(Type entityType, string fieldName, string direction)
+        internal static string GetOrderingString(Type entityType, string fieldName, string direction)
         {
             PropertyInfo property = string.IsNullOrWhiteSpace(fieldName) ? null
                 : entityType.GetProperty(fieldName.Trim(), BindingFlags.Public | BindingFlags.Instance | BindingFlags.IgnoreCase);

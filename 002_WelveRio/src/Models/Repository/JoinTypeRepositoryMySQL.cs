@@ -37,7 +37,7 @@ namespace WelveRio.Models.Repository
                 var listJoinType = db.tqqjointypes.AsQueryable();
                 if (model.Order != null)
                 {
-                    listJoinType = listJoinType.OrderBy(model.Order.FieldName + " " + model.Order.Type);
+                    listJoinType = listJoinType.OrderBy(JoinTypeRepository.GetOrderingString(typeof(WelveRio.Models.ModelContexts.MySQLContext.tqqjointype), model.Order.FieldName, model.Order.Type));
                 }
                 else
                 {

@@ -37,7 +37,7 @@ namespace WelveRio.Models.Repository
                 var listJoinType = db.tQQJoinTypes.AsQueryable();
                 if (model.Order != null)
                 {
-                    listJoinType = listJoinType.OrderBy(model.Order.FieldName + " " + model.Order.Type);
+                    listJoinType = listJoinType.OrderBy(JoinTypeRepository.GetOrderingString(typeof(WelveRio.Models.ModelContexts.PostgreSQLContext.tQQJoinType), model.Order.FieldName, model.Order.Type));
                 }
                 else
                 {
