@@ -165,5 +165,27 @@ namespace WelveRio.Tests
             fixture.SendOk(HttpMethod.Delete, $"api/v1/ManageFunction/DeleteImportedFunction/{greet}");
             fixture.SendOk(HttpMethod.Delete, $"api/v1/ManageFunction/DeleteImportedFunction/{twice}");
         }
+
+        [Fact]
+        public void Functions_of_other_database_kinds_are_neither_listed_nor_counted()
+        {
+            using (var db = new WelveRio.Models.ModelContexts.MySQLContext.MySQLEQQueryEntities())
+            {
+                db.Database.ExecuteSqlCommand("INSERT INTO tqqsqlfunction (FunctionName, DatabaseTypes) VALUES ('mdb_paged_pg', 'PostgreSQL')");
+                int paged = (int)fixture.SendOk(HttpMethod.Post, "api/v1/ManageFunction/CreateImportedFunction", new
+                {
+                    Data = System.Text.Encoding.UTF8.GetBytes("CREATE FUNCTION mdb_paged(p_value INT) RETURNS INT DETERMINISTIC RETURN p_value;"),
+                    IsGlobalFunction = true, FunctionCategoryIds = new int[0]
+                })["FunctionId"];
+
+                // The PostgreSQL row comes first by id: the first page of one still holds the MySQL function.
+                string filters = Uri.EscapeDataString("{\"FieldName\":\"FunctionName\",\"FilterValue\":\"mdb_paged\"}");
+                JToken page = fixture.SendOk(HttpMethod.Get, "api/v1/ManageFunction/GetBuiltInFunctions?Page=1&Count=1&Filters=" + filters);
+                Assert.Equal(paged, (int)page["Data"].Single()["FunctionId"]);
+                Assert.Equal(1, (int)page["TotalItems"]);
+                fixture.SendOk(HttpMethod.Delete, $"api/v1/ManageFunction/DeleteImportedFunction/{paged}");
+                db.Database.ExecuteSqlCommand("DELETE FROM tqqsqlfunction WHERE FunctionName = 'mdb_paged_pg'");
+            }
+        }
     }
 }

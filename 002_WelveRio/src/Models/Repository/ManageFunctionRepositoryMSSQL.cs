@@ -288,6 +288,7 @@ namespace WelveRio.Models.Repository
                 IQueryable<tQQSQLFunction> lsts = context.tQQSQLFunctions
                     .Include("tQQSQLFunctionParameters")
                     .Include("tQQSQLFunctionCatTags.tQQSQLFunctionCategory")
+                    .Where(f => f.DatabaseTypes.Contains("SQLServer")) // only functions compatible with MSSQL
                     .AsQueryable();
 
                 if (authorizedDatabases.Count > 0)
@@ -374,10 +375,8 @@ namespace WelveRio.Models.Repository
                     lsts = lsts.Skip((model.Page - 1) * model.Count).Take(model.Count);
                 }
 
-                // Only return functions compatible with MSSQL
-                // Also determine Scope based on actual match in authorizedDatabases
+                // Determine Scope based on actual match in authorizedDatabases
                 var data = lsts.AsEnumerable()
-                    .Where(s => s.DatabaseTypes.Split(',').Contains("SQLServer"))
                     .Select(f =>
                     {
                         // Determine Scope based on actual match in authorizedDatabases

@@ -226,6 +226,7 @@ namespace WelveRio.Models.Repository
                 var queryableData = (from f in context.tqqsqlfunctions
                                                 .Include("tqqsqlfunctionparameters")
                                                 .Include("tqqsqlfunctioncattags.tqqsqlfunctioncategory")
+                                     where f.DatabaseTypes.Contains("MySQL")
                                      select f).AsQueryable();
 
                 //SQLCatalog and SQLSchema null means global function
@@ -314,7 +315,7 @@ namespace WelveRio.Models.Repository
                     queryableData = queryableData.Skip((model.Page - 1) * model.Count).Take(model.Count);
                 }
 
-                var listData = queryableData.AsEnumerable().Where(s => s.DatabaseTypes.Split(',').Contains("MySQL")).Select(f => new GetFunctionModel
+                var listData = queryableData.AsEnumerable().Select(f => new GetFunctionModel
                 {
                     FunctionId = f.FunctionId,
                     Categories = f.tqqsqlfunctioncattags.Select(ct => ct.tqqsqlfunctioncategory.FunctionCategory).ToList(),
