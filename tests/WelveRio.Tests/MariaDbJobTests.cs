@@ -167,6 +167,27 @@ namespace WelveRio.Tests
         }
 
         [Fact]
+        public void Function_of_a_database_updated_with_a_new_script_keeps_the_database_name()
+        {
+            int id = (int)fixture.SendOk(HttpMethod.Post, "api/v1/ManageFunction/CreateImportedFunction", new
+            {
+                Data = System.Text.Encoding.UTF8.GetBytes("CREATE FUNCTION mdb_scaled(p_value INT) RETURNS INT DETERMINISTIC RETURN p_value * 2;"),
+                IsGlobalFunction = false, UsingDatabaseId = 1, FunctionCategoryIds = new int[0]
+            })["FunctionId"];
+            JToken updated = fixture.SendOk(HttpMethod.Post, "api/v1/ManageFunction/UpdateImportedFunction", new
+            {
+                FunctionId = id, IsGlobalFunction = false, UsingDatabaseId = 1, IsActive = true, FunctionCategoryIds = new int[0],
+                Data = System.Text.Encoding.UTF8.GetBytes("CREATE FUNCTION mdb_scaled(p_value INT) RETURNS INT DETERMINISTIC RETURN p_value * 3;")
+            });
+            Assert.Equal("mdb_scaled_PELRIMEXDemo", (string)updated["FunctionName"]);
+            using (var db = new WelveRio.Models.ModelContexts.MySQLContext.MySQLEQQueryEntities())
+            {
+                Assert.Equal(6, db.Database.SqlQuery<int>("SELECT mdb_scaled_PELRIMEXDemo(2)").Single());
+            }
+            fixture.SendOk(HttpMethod.Delete, $"api/v1/ManageFunction/DeleteImportedFunction/{id}");
+        }
+
+        [Fact]
         public void Functions_of_other_database_kinds_are_neither_listed_nor_counted()
         {
             using (var db = new WelveRio.Models.ModelContexts.MySQLContext.MySQLEQQueryEntities())

@@ -878,6 +878,14 @@ namespace WelveRio.Models.Repository
                     // Preserve backticks; don't lowercase if script used them (backticks make identifiers case-sensitive)
                     string functionNameForComparison = parser.result.HasBacktick ? functionNameWithoutSchema : functionNameWithoutSchema.ToLower();
 
+                    // A database's own function carries the database name as suffix, as on import
+                    if (!model.IsGlobalFunction)
+                    {
+                        var dbSuffix = $"_{Regex.Replace(selectedDatabase.DatabaseName, @"[^\w]", "_")}";
+                        if (!functionNameForComparison.EndsWith(dbSuffix, StringComparison.OrdinalIgnoreCase))
+                            functionNameForComparison += dbSuffix;
+                    }
+
                     bool duplicatedTechnicalName = context.tqqsqlfunctions.Any(a => a.FunctionName.Equals(functionNameForComparison) && a.FunctionId != model.FunctionId);
                     if (duplicatedTechnicalName)
                         throw new Exception("This technical name already exists on either database or function management table.");
