@@ -207,6 +207,20 @@ namespace WelveRio.Tests
         }
 
         [Fact]
+        public void Function_kept_when_its_replacement_script_fails()
+        {
+            int id = (int)fixture.SendOk(HttpMethod.Post, "api/v1/ManageFunction/CreateImportedFunction",
+                new { Data = Script("fqq_kept", "numeric", "RETURN p_amount + p_rate;"), IsGlobalFunction = true, FunctionCategoryIds = new int[0] })["FunctionId"];
+            Refusal(HttpMethod.Post, "api/v1/ManageFunction/UpdateImportedFunction", new
+            {
+                FunctionId = id, IsGlobalFunction = true, IsActive = true, FunctionCategoryIds = new int[0],
+                Data = Script("fqq_kept", "numeric", "RETURN p_amount +;")
+            });
+            Assert.Equal(3m, Sql(null, "SELECT public.fqq_kept(1, 2)"));
+            Assert.True((bool)fixture.SendOk(HttpMethod.Delete, $"api/v1/ManageFunction/DeleteImportedFunction/{id}")["IsSuccess"]);
+        }
+
+        [Fact]
         public void Functions_already_in_the_database_scanned_and_imported()
         {
             Sql(null, "CREATE OR REPLACE FUNCTION public.fqq_scanned(p_value integer) RETURNS integer LANGUAGE sql AS $$ SELECT p_value + 1 $$");

@@ -188,6 +188,27 @@ namespace WelveRio.Tests
         }
 
         [Fact]
+        public void Function_kept_when_its_replacement_script_fails()
+        {
+            int id = (int)fixture.SendOk(HttpMethod.Post, "api/v1/ManageFunction/CreateImportedFunction", new
+            {
+                Data = System.Text.Encoding.UTF8.GetBytes("CREATE FUNCTION mdb_kept(p_value INT) RETURNS INT DETERMINISTIC RETURN p_value + 1;"),
+                IsGlobalFunction = true, FunctionCategoryIds = new int[0]
+            })["FunctionId"];
+            HttpResponseMessage failed = fixture.Send(HttpMethod.Post, "api/v1/ManageFunction/UpdateImportedFunction", new
+            {
+                FunctionId = id, IsGlobalFunction = true, IsActive = true, FunctionCategoryIds = new int[0],
+                Data = System.Text.Encoding.UTF8.GetBytes("CREATE FUNCTION mdb_kept(p_value INT) RETURNS INT DETERMINISTIC RETURN p_value +;")
+            }, fixture.ApiKey);
+            Assert.NotEqual(HttpStatusCode.OK, failed.StatusCode);
+            using (var db = new WelveRio.Models.ModelContexts.MySQLContext.MySQLEQQueryEntities())
+            {
+                Assert.Equal(3, db.Database.SqlQuery<int>("SELECT mdb_kept(2)").Single());
+            }
+            fixture.SendOk(HttpMethod.Delete, $"api/v1/ManageFunction/DeleteImportedFunction/{id}");
+        }
+
+        [Fact]
         public void Functions_of_other_database_kinds_are_neither_listed_nor_counted()
         {
             using (var db = new WelveRio.Models.ModelContexts.MySQLContext.MySQLEQQueryEntities())

@@ -900,7 +900,27 @@ namespace WelveRio.Models.Repository
                         scripttoExec = MySQLFunctionParser.CleanScriptForStorage(scripttoExec);
                         scripttoExec = RemoveDropFunctionStatements(scripttoExec);
                         scripttoExec = FormatSqlScript(scripttoExec);
-                        _executor.ExecuteNonQuery(scripttoExec);
+                        try
+                        {
+                            _executor.ExecuteNonQuery(scripttoExec);
+                        }
+                        catch
+                        {
+                            // Re-create the previous definition so the stored record still points to an existing function
+                            var previousSyntax = function.tqqsqlfunctionsyntaxs.FirstOrDefault(f => f.DatabaseType == "MySQL");
+                            if (previousSyntax != null && !string.IsNullOrWhiteSpace(previousSyntax.FunctionContent))
+                            {
+                                try
+                                {
+                                    _executor.ExecuteNonQuery(previousSyntax.FunctionContent);
+                                }
+                                catch
+                                {
+                                    // the new script's error is the one reported
+                                }
+                            }
+                            throw;
+                        }
                     }
                     function.FunctionName = functionNameForComparison;
                     function.SQLCatalog = newCatalog;

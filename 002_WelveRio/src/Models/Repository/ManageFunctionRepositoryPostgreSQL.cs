@@ -901,7 +901,27 @@ namespace WelveRio.Models.Repository
                         cleanedScript = FormatSqlScript(cleanedScript);
 
                         // Execute new function script
-                        _executor.ExecuteNonQuery(cleanedScript);
+                        try
+                        {
+                            _executor.ExecuteNonQuery(cleanedScript);
+                        }
+                        catch
+                        {
+                            // Re-create the previous definition so the stored record still points to an existing function
+                            var previousSyntax = function.tQQSQLFunctionSyntaxs.FirstOrDefault(f => f.DatabaseType == "PostgreSQL");
+                            if (previousSyntax != null && !string.IsNullOrWhiteSpace(previousSyntax.FunctionContent))
+                            {
+                                try
+                                {
+                                    _executor.ExecuteNonQuery(previousSyntax.FunctionContent);
+                                }
+                                catch
+                                {
+                                    // the new script's error is the one reported
+                                }
+                            }
+                            throw;
+                        }
                     }
 
                     // Update function entity
