@@ -127,7 +127,9 @@ namespace WelveRio.Models.Repository
                     throw new Exception("Query name is in used.");
                 }
 
-                // Remove old excel template file
+                // Old excel template file: its path is resolved here, but the file is deleted
+                // only after SaveChanges succeeds.
+                string oldTemplateFilePath = null;
                 if (!string.IsNullOrEmpty(currentObj.ExcelTemplateToUse) && currentObj.ExcelTemplateToUse != updatedObj.ExcelTemplateToUse)
                 {
                     if (!string.IsNullOrEmpty(path))
@@ -138,15 +140,7 @@ namespace WelveRio.Models.Repository
                         }
                         // A stored name that resolves outside the folder gives null and is
                         // skipped.
-                        string filePath = GetPathInFolder(path, currentObj.ExcelTemplateToUse);
-                        if (filePath != null && File.Exists(filePath))
-                        {
-                            try
-                            {
-                                File.Delete(filePath);
-                            }
-                            catch { }
-                        }
+                        oldTemplateFilePath = GetPathInFolder(path, currentObj.ExcelTemplateToUse);
                     }
                 }
 
@@ -194,6 +188,16 @@ namespace WelveRio.Models.Repository
                 // template on disk.
                 returnValue.IsSuccess = context.SaveChanges() > 0;
                 returnValue.QueryStatus = context.tqqstatus.Where(a => a.StatusId == updatedObj.StatusId).Select(a => a.StatusDescription).FirstOrDefault();
+
+                // Remove old excel template file
+                if (returnValue.IsSuccess && oldTemplateFilePath != null && File.Exists(oldTemplateFilePath))
+                {
+                    try
+                    {
+                        File.Delete(oldTemplateFilePath);
+                    }
+                    catch { }
+                }
 
                 // Save excel file
                 if (returnValue.IsSuccess)
